@@ -12,10 +12,7 @@ using System.ServiceProcess;
 using System.Xml.XPath;
 using System.Diagnostics;
 using Microsoft.Win32;
-using WiRNS.INI;
-using WiRNS.Plugin;
 using WiRNS.Replay;
-using WiRNS.RSA;
 using System.IO.Compression;
 
 namespace WiRNS.Server
@@ -56,6 +53,7 @@ namespace WiRNS.Server
 		private bool ShuttingDown = false;
 
 		private Thread m_serverThread = null;
+		private Socket myListener = null;
 		private System.Threading.Timer m_LostTimer = null;
 
 		protected int maxClients = 100;
@@ -135,18 +133,6 @@ namespace WiRNS.Server
 			LoadPlugins();
 		}
 
-		protected void SendData(IAsyncResult l_AsyncResult)
-		{
-			Socket l_socket = (Socket)l_AsyncResult.AsyncState;
-			try
-			{
-				l_socket.EndSend(l_AsyncResult);
-			}
-			catch (Exception)
-			{
-			}
-		}
-
 		public void SendMessage(string textMessage, Socket handler)
 		{
 			this.SendMessage(Encoding.Default.GetBytes(textMessage), handler);
@@ -156,10 +142,10 @@ namespace WiRNS.Server
 		{
 			try
 			{
-				// Begin sending the data to the remote device.
+				// Sent whole before the caller may close the socket.
 				if (messageData.Length > 0)
 				{
-					handler.BeginSend(messageData, 0, messageData.Length, 0, new AsyncCallback(SendData), handler);
+					handler.Send(messageData, 0, messageData.Length, 0);
 				}
 			}
 			catch (SocketException)
@@ -626,7 +612,6 @@ namespace WiRNS.Server
 
 		public void StartListening()
 		{
-			Socket myListener = null;
 			try
 			{
 				// Initialize the listening socket
@@ -724,10 +709,17 @@ namespace WiRNS.Server
 
 		public void Stop()
 		{
-			m_serverThread.Abort();
+			ShuttingDown = true;
+			m_LostTimer.Dispose();
+			try
+			{
+				myListener.Close();
+			}
+			catch { }
+			l_allDone.Set();
+			m_serverThread.Join(5000);
 			pluginList = null;
 			connectedSockets = null;
-			ShuttingDown = true;
 		}
 
 		protected byte[] GrowArray(byte[] array, int size)
@@ -845,7 +837,14 @@ namespace WiRNS.Server
 			Type t = this.GetType();
 			System.Reflection.Assembly a = t.Assembly;
 			DirectoryInfo dir = new DirectoryInfo(a.Location.Substring(0, a.Location.LastIndexOf(delimeter)) + delimeter + "Plugins");
-			foreach (FileSystemInfo fsi in dir.GetFileSystemInfos())
+			// In name order, as the folder lists on the code's own platform: the first plugin
+			// that claims a request answers it.
+			FileSystemInfo[] files = dir.GetFileSystemInfos();
+			string[] names = new string[files.Length];
+			for (int i = 0; i < files.Length; i++)
+				names[i] = files[i].Name;
+			Array.Sort(names, files, StringComparer.OrdinalIgnoreCase);
+			foreach (FileSystemInfo fsi in files)
 			{
 				if (fsi.Name.EndsWith(".dll") && (proxyServer ? true : fsi.Name.StartsWith("ServerManagement")) && listenPort == WiRNSMain.config.wirnsportnum)
 				{

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Globalization;
+using Microsoft.Win32;
+using WiRNS.Logger;
+using WiRNS.Server;
+
+namespace WiRNS
+{
+	/// <summary>
+	/// The start and stop of the server: the data folder, the logs, the configuration, the
+	/// databases and the servers that WiRNS.exe sets going.
+	/// </summary>
+	public partial class WiRNSMain
+	{
+		public static Configuration config;
+		public static FileLogger WiRNSLogger;
+		public static FileLogger DebugLogger;
+		public static FileLogger SQLLogger;
+		public static string aPath;
+		public static DateTimeFormatInfo dtf;
+		public static CultureInfo ci;
+		public static bool debugMode = false;
+		public static ReplayNetworkServer wirnsServer = null;
+		private static ReplayNetworkServer configServer = null;
+		private static ReplayNetworkServer ispServer = null;
+
+		/// <summary>
+		/// dataPath is the folder of the databases and logs (aPath); the plugins are always read
+		/// from the Plugins folder beside WiRNS_Main.dll.
+		/// </summary>
+		public static void Start(string dataPath)
+		{
+			aPath = dataPath;
+			Directory.CreateDirectory(aPath);
+			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
+			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email").Close();
+			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\plugins").Close();
+			debugMode = (string)configKey.GetValue("debugMode", "false") == "true";
+
+			ci = new CultureInfo(CultureInfo.CurrentCulture.Name);
+			dtf = (DateTimeFormatInfo)ci.DateTimeFormat.Clone();
+			string format = (string)configKey.GetValue("DateFormat", "");
+			if (format != "")
+				dtf.ShortDatePattern = format;
+			format = (string)configKey.GetValue("TimeFormat", "");
+			if (format != "")
+			{
+				dtf.LongTimePattern = format;
+				dtf.ShortTimePattern = format.Replace(":ss", "");
+			}
+			configKey.Close();
+
+			WiRNSLogger = new FileLogger();
+			DebugLogger = new FileLogger(aPath + @"\wirns.debug.log", false, true, debugMode);
+			SQLLogger = new FileLogger(aPath + @"\wirns.sql.log", false, debugMode);
+			WiRNSLogger.Log("WiRNS starting in " + aPath);
+
+			config = new Configuration();
+			DBCreate.CreateDatabase(false);
+
+			string delimeter = Path.DirectorySeparatorChar.ToString();
+			configServer = new ReplayNetworkServer("127.0.0.1", 8923, false, delimeter);
+			configServer.Start();
+			if (config.configured)
+			{
+				wirnsServer = new ReplayNetworkServer(config.wirnsip, config.wirnsportnum, true, delimeter);
+				wirnsServer.Start();
+				if (config.ispportnum > 0)
+				{
+					ispServer = new ReplayNetworkServer(config.wirnsip, config.ispportnum, false, delimeter);
+					ispServer.Start();
+				}
+			}
+			configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
+			configKey.SetValue("WiRNSStartTime", DateTime.Now.ToString());
+			configKey.SetValue("running", "1");
+			configKey.Close();
+		}
+
+		public static void Stop()
+		{
+			ReplayNetworkServer[] servers = { wirnsServer, ispServer, configServer };
+			foreach (ReplayNetworkServer server in servers)
+			{
+				if (server != null)
+					server.Stop();
+			}
+			wirnsServer = ispServer = configServer = null;
+			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
+			configKey.SetValue("running", "0");
+			configKey.Close();
+			WiRNSLogger.Log("WiRNS stopped.");
+			WiRNSLogger.Close();
+			DebugLogger.Close();
+			SQLLogger.Close();
+		}
+	}
+}

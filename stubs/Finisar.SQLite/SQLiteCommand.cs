@@ -1,0 +1,149 @@
+// Stand-in for the SQLite provider the code was written against, over Mono.Data.Sqlite.
+// A command: SQL text with '?' (bound in order) or '@name' parameters.
+using System;
+using System.Data;
+using Mono.Data.Sqlite;
+
+namespace Finisar.SQLite
+{
+	public class SQLiteCommand : IDbCommand
+	{
+		private SQLiteConnection connection;
+		private SQLiteTransaction transaction;
+		private SqliteCommand command;
+
+		public SQLiteCommand()
+		{
+			command = new SqliteCommand();
+		}
+
+		internal SQLiteCommand(SQLiteConnection connection, SqliteCommand command)
+		{
+			this.connection = connection;
+			this.command = command;
+		}
+
+		public string CommandText
+		{
+			get { return command.CommandText; }
+			set { command.CommandText = value; }
+		}
+
+		/// <summary>
+		/// A parameter with no name binds to the next '?'; one named "@x" binds to @x.
+		/// </summary>
+		public IDataParameterCollection Parameters
+		{
+			get { return command.Parameters; }
+		}
+
+		public IDbDataParameter CreateParameter()
+		{
+			return command.CreateParameter();
+		}
+
+		public int ExecuteNonQuery()
+		{
+			return command.ExecuteNonQuery();
+		}
+
+		/// <summary>
+		/// A statement that fails gives a reader whose first Read throws, as the old provider's did.
+		/// </summary>
+		public SQLiteDataReader ExecuteReader()
+		{
+			try
+			{
+				return new SQLiteDataReader(command.ExecuteReader());
+			}
+			catch (SqliteException ex)
+			{
+				return new SQLiteDataReader(ex);
+			}
+		}
+
+		/// <summary>
+		/// The first column of the first row, as the reader's GetValue gives it; null when there
+		/// is no row.
+		/// </summary>
+		public object ExecuteScalar()
+		{
+			SQLiteDataReader reader = ExecuteReader();
+			try
+			{
+				if (reader.Read() && reader.FieldCount > 0)
+				{
+					return ((IDataRecord)reader).GetValue(0);
+				}
+				return null;
+			}
+			finally
+			{
+				reader.Close();
+			}
+		}
+
+		public void Dispose()
+		{
+			command.Dispose();
+		}
+
+		IDbConnection IDbCommand.Connection
+		{
+			get { return connection; }
+			set
+			{
+				connection = (SQLiteConnection)value;
+				command.Connection = (connection == null) ? null : connection.Inner;
+			}
+		}
+
+		IDbTransaction IDbCommand.Transaction
+		{
+			get { return transaction; }
+			set
+			{
+				transaction = (SQLiteTransaction)value;
+				command.Transaction = (transaction == null) ? null : transaction.Inner;
+			}
+		}
+
+		int IDbCommand.CommandTimeout
+		{
+			get { return command.CommandTimeout; }
+			set { command.CommandTimeout = value; }
+		}
+
+		CommandType IDbCommand.CommandType
+		{
+			get { return command.CommandType; }
+			set { command.CommandType = value; }
+		}
+
+		UpdateRowSource IDbCommand.UpdatedRowSource
+		{
+			get { return command.UpdatedRowSource; }
+			set { command.UpdatedRowSource = value; }
+		}
+
+		void IDbCommand.Prepare()
+		{
+			command.Prepare();
+		}
+
+		void IDbCommand.Cancel()
+		{
+			command.Cancel();
+		}
+
+		IDataReader IDbCommand.ExecuteReader()
+		{
+			return ExecuteReader();
+		}
+
+		IDataReader IDbCommand.ExecuteReader(CommandBehavior behavior)
+		{
+			return new SQLiteDataReader(command.ExecuteReader(behavior));
+		}
+	}
+}

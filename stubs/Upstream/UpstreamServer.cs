@@ -1,0 +1,93 @@
+// Stand-in for the upstream DVR service (config.production), which can't be had here.
+// It answers each request on 127.0.0.1 from the files of a folder of its own: the file named by
+// the request's path and query (e.g. cgi-bin/2.0/getzipcode2.pl?zip=10001), else by its path
+// alone, as a 200 reply; else 404. It keeps the request lines it was sent.
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace WiRNS.Stubs
+{
+	public class UpstreamServer
+	{
+		public ArrayList Requests = ArrayList.Synchronized(new ArrayList());
+		private TcpListener listener;
+		private string dataFolder;
+
+		public UpstreamServer(string dataFolder, int port)
+		{
+			this.dataFolder = dataFolder;
+			listener = new TcpListener(IPAddress.Loopback, port);
+			listener.Start();
+			Thread thread = new Thread(new ThreadStart(Serve));
+			thread.IsBackground = true;
+			thread.Start();
+		}
+
+		public int Port
+		{
+			get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+		}
+
+		public void Stop()
+		{
+			listener.Stop();
+		}
+
+		private void Serve()
+		{
+			try
+			{
+				while (true)
+				{
+					TcpClient client = listener.AcceptTcpClient();
+					try
+					{
+						Answer(client.GetStream());
+					}
+					catch (IOException) { }
+					client.Close();
+				}
+			}
+			catch (SocketException) { }
+			catch (ObjectDisposedException) { }
+		}
+
+		private void Answer(NetworkStream stream)
+		{
+			string head = "";
+			while (!head.EndsWith("\r\n\r\n"))
+			{
+				int b = stream.ReadByte();
+				if (b < 0)
+					return;
+				head += (char)b;
+			}
+			string requestLine = head.Substring(0, head.IndexOf("\r\n"));
+			Requests.Add(requestLine);
+			string target = requestLine.Split(' ')[1];
+			string file = Path.Combine(dataFolder, target.TrimStart('/'));
+			if (!File.Exists(file) && target.IndexOf('?') >= 0)
+				file = Path.Combine(dataFolder, target.Substring(0, target.IndexOf('?')).TrimStart('/'));
+			byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+			string status = File.Exists(file) ? "200 OK" : "404 Not Found";
+			byte[] reply = Encoding.GetEncoding(28591).GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: text/plain\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+			stream.Write(reply, 0, reply.Length);
+			stream.Write(body, 0, body.Length);
+		}
+
+		/// <summary>
+		/// UpstreamServer.exe folder port: serves the folder until stopped (Ctrl+C).
+		/// </summary>
+		public static void Main(string[] args)
+		{
+			UpstreamServer server = new UpstreamServer(args[0], Convert.ToInt32(args[1]));
+			Console.WriteLine("Upstream stand-in on 127.0.0.1:" + server.Port + " serving " + args[0]);
+			Thread.Sleep(Timeout.Infinite);
+		}
+	}
+}
