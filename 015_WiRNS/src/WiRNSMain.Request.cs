@@ -6,8 +6,8 @@ using System.Text;
 namespace WiRNS
 {
 	/// <summary>
-	/// What the server reads off a box's request: its serial number, the per-unit flag files,
-	/// gzip bodies, and the times and time zone the replies carry.
+	/// What the server reads off a box's request: its serial number, the per-unit flag files
+	/// and gzip bodies.
 	/// </summary>
 	public partial class WiRNSMain
 	{
@@ -87,35 +87,6 @@ namespace WiRNS
 			head.CopyTo(result, 0);
 			zipped.CopyTo(result, head.Length);
 			return result;
-		}
-
-		/// <summary>
-		/// Seconds since 1970 of the time as given (no time zone conversion).
-		/// </summary>
-		public static int UnixTime(DateTime time)
-		{
-			return (int)(time - new DateTime(1970, 1, 1)).TotalSeconds;
-		}
-
-		public static int MakeTime(DateTime time)
-		{
-			return UnixTime(time);
-		}
-
-		/// <summary>
-		/// The UTC time of a count of seconds since 1970.
-		/// </summary>
-		public static DateTime MakeTime(int unixTime)
-		{
-			return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(unixTime);
-		}
-
-		/// <summary>
-		/// This machine's time zone by its Unix name, e.g. America/Chicago.
-		/// </summary>
-		public static string GetUnixTimeZone()
-		{
-			return TimeZoneInfo.Local.Id;
 		}
 	}
 }
