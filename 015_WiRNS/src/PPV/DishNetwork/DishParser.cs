@@ -151,6 +151,17 @@ namespace WiRNS.PPV.DishNetwork
 			}			
 		}
 
+		/// <summary>
+		/// A value under Software\WiRNS\ppv, as Login reads its own.
+		/// </summary>
+		private static string PPVSetting(string name, string defaultValue)
+		{
+			RegistryKey ppvconfig = Registry.LocalMachine.CreateSubKey("Software\\WiRNS\\ppv");
+			string value = (string)ppvconfig.GetValue(name, defaultValue);
+			ppvconfig.Close();
+			return value;
+		}
+
 		private bool Login()
 		{
 			// Both keys are read-only. If the configuration key is absent, mainconfig is null and
@@ -305,7 +316,7 @@ namespace WiRNS.PPV.DishNetwork
 			string PostDataStr = null;
 			string weekdayStr = null;
 			string stationStr = null;
-			string TitlesURLStr = @"http://dishnetwork.tvlistings.zap2it.com/dishsite/listings/listings_redirect.asp";
+			string TitlesURLStr = PPVSetting("TitlesURL", @"http://dishnetwork.tvlistings.zap2it.com/dishsite/listings/listings_redirect.asp");
 			string PostResStartStr = null;
 			// This trailing second form, with its fixed date, is sent unchanged with every
 			// request. Only the first form's start day and station vary.
@@ -476,7 +487,7 @@ namespace WiRNS.PPV.DishNetwork
 		private bool FetchTitleData()
 		{
 			try {
-				string FetchURLStr = @"http://dishnetwork.tvlistings.zap2it.com/dishsite/listings/progdetails.asp?prog_id=";
+				string FetchURLStr = PPVSetting("DetailsURL", @"http://dishnetwork.tvlistings.zap2it.com/dishsite/listings/progdetails.asp?prog_id=");
 				string titleRegexStr = "<b>(?<title>.+)\\s*</b>";
 				string genreRegexStr = "<i>(?<category>.+)\\s*</i>";
 				string extraRegexStr = @"<b>  \s*(?<mpaa>.+)\s+(?<stars>.*)</b><br";
