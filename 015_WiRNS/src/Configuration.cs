@@ -37,6 +37,7 @@ namespace WiRNS
                  public String IVSCategory = "Uncategorized";
                  public String[] datadirectlogin = new String[3];
                  public String[] datadirectpassword = new String[3];
+                 public String[] ZipCode = new String[0];
                  public String UserTimeZone = "";
                  public Int32 datadirectdays = 14;
                  public String cgUpdateTime = "";
@@ -111,6 +112,7 @@ namespace WiRNS
             rKey.SetValue("datadirectpassword1", (Object) datadirectpassword[1]);
             rKey.SetValue("datadirectlogin2", (Object) datadirectlogin[2]);
             rKey.SetValue("datadirectpassword2", (Object) datadirectpassword[2]);
+            rKey.SetValue("ZipCode", (Object) String.Join(",", ZipCode));
             rKey.SetValue("backupDB", (Object) backupDB.ToString().ToLower());
             String daysText = datadirectdays.ToString();
             rKey.SetValue("datadirectdays", (Object)daysText);
@@ -205,6 +207,8 @@ namespace WiRNS
                 datadirectpassword[1] = (String)configKey.GetValue("datadirectpassword1", "");
                 datadirectlogin[2] = (String)configKey.GetValue("datadirectlogin2", "");
                 datadirectpassword[2] = (String)configKey.GetValue("datadirectpassword2", "");
+                // The postal codes whose lineups the logins fetch, separated by commas.
+                ZipCode = ((String)configKey.GetValue("ZipCode", "")).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 // This conversion has no try/catch, unlike the two port conversions above.
                 String temp = (String)configKey.GetValue("datadirectdays", "14");
                 datadirectdays = Convert.ToInt32(temp);

@@ -9,7 +9,6 @@ namespace WiRNS {
 	{
 		public static int DoDNNAGuideUpdate(bool replayStyle)
 		{
-            RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration", true);
             // With no zip code, or a first entry of "0", nothing is downloaded and the stored
             // update time is left alone.
             if (WiRNSMain.config.ZipCode == null || WiRNSMain.config.ZipCode.Length == 0 || WiRNSMain.config.ZipCode[0] == "0" )
@@ -196,8 +195,11 @@ namespace WiRNS {
             if (WiRNSMain.config.configured)
             {
                 DateTime lastDate = DateTime.Now;
+                // Opened here: a key held open goes stale when other code writes the key meanwhile.
+                RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration", true);
                 // The stamp uses local time, while the guide windows use UTC.
                 key.SetValue("GuideUpdated", string.Format("{0:yyyy-MM-dd} {1:HH:mm:ss}", lastDate, lastDate));
+                key.Close();
             }
 
             return 0;		}					

@@ -230,7 +230,7 @@ namespace WiRNS
 								{
 									test.CommandText = "INSERT INTO schedules (program, station, unixtime, time, unixduration, duration) VALUES ('" +
 										tprogram + "','" + tstation + "','" + WiRNSMain.MakeTime(da) + "','" + 
-										da + "','" + tdurat + "','" + tpdurat + "')";
+										pdate + "','" + tdurat + "','" + tpdurat + "')";
 									test.ExecuteNonQuery();
 								}
 							}

@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using Microsoft.Win32;
 
 namespace WiRNS
 {
@@ -9,6 +11,19 @@ namespace WiRNS
 	public partial class WiRNSMain
 	{
 		public static string wirnsStatus = "IDLE";
+		public static GuideTimer myGuideTimer;
+		/// <summary>
+		/// Updates, and tries of their listings service step, since that step last went through;
+		/// startDDTimer is set while it has failed since.
+		/// </summary>
+		public static int guideAttempt = 0;
+		public static int DDAttempt = 0;
+		public static bool startDDTimer = false;
+		/// <summary>
+		/// Set, the listings service step fetches listings for the lineups already there only.
+		/// </summary>
+		public static bool skipZip = false;
+		private static Thread guideThread;
 
 		/// <summary>
 		/// Sets what the pages show the server doing; log also writes it to the log.
@@ -18,6 +33,88 @@ namespace WiRNS
 			wirnsStatus = status;
 			if (log)
 				WiRNSLogger.Log(status);
+		}
+
+		/// <summary>
+		/// Starts the guide update in the background, unless it is running.
+		/// </summary>
+		public static void UpdateGuideManual()
+		{
+			if (IsGuideUpdating())
+				return;
+			guideThread = new Thread(new ThreadStart(UpdateGuide));
+			guideThread.IsBackground = true;
+			guideThread.Start();
+		}
+
+		public static bool IsGuideUpdating()
+		{
+			return guideThread != null && guideThread.IsAlive;
+		}
+
+		/// <summary>
+		/// In order: the listings service's lineups and listings (GetDNNAData), the xmlTV
+		/// command's listings, the channels of addchannels.csv; then the stamp GuideUpdated,
+		/// unless the listings service failed.
+		/// </summary>
+		private static void UpdateGuide()
+		{
+			guideAttempt++;
+			SetStatus("Updating guide data", true);
+			waitForQueue(60);
+			if (config.backupDB)
+				BackupDatabase();
+			bool fetched = true;
+			try
+			{
+				DDAttempt++;
+				GetDNNAData.DoDNNAGuideUpdate(true);
+			}
+			catch (Exception ex)
+			{
+				fetched = false;
+				startDDTimer = true;
+				WiRNSLogger.Log("Guide update from the listings service failed: " + ex.Message);
+			}
+			HeadEndRemap.AddChannels();
+			deQueue();
+			if (fetched)
+			{
+				RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
+				key.SetValue("GuideUpdated", String.Format("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now));
+				key.Close();
+			}
+			WiRNSLogger.Log("Guide update finished.");
+			SetStatus("IDLE", false);
+		}
+
+		/// <summary>
+		/// Moves registry value GuideTimer, the time of the next guide update, on by days until
+		/// it is ahead of now.
+		/// </summary>
+		public static void AdjustGuideTime()
+		{
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
+			DateTime timer = Convert.ToDateTime((string)key.GetValue("GuideTimer"));
+			while (timer <= DateTime.Now)
+				timer = timer.AddDays(1);
+			key.SetValue("GuideTimer", String.Format("{0:yyyy-MM-dd HH:mm:ss}", timer));
+			key.Close();
+		}
+
+		/// <summary>
+		/// Sets the guide timer going; with no GuideTimer yet, at midnight, the time that
+		/// /manage/ConfigureDataDirect shows then.
+		/// </summary>
+		private static void StartGuideTimer()
+		{
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
+			if (key.GetValue("GuideTimer") == null)
+				key.SetValue("GuideTimer", String.Format("{0:yyyy-MM-dd} 00:00:00", DateTime.Today));
+			key.Close();
+			AdjustGuideTime();
+			myGuideTimer = new GuideTimer();
+			myGuideTimer.Start();
 		}
 	}
 }

@@ -76,6 +76,7 @@ namespace WiRNS
 			configKey.SetValue("WiRNSStartTime", DateTime.Now.ToString());
 			configKey.SetValue("running", "1");
 			configKey.Close();
+			StartGuideTimer();
 		}
 
 		public static void Stop()
@@ -87,6 +88,7 @@ namespace WiRNS
 					server.Stop();
 			}
 			wirnsServer = ispServer = configServer = null;
+			myGuideTimer.Stop();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();

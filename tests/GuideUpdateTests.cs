@@ -1,0 +1,186 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.IO;
+using System.Threading;
+using Finisar.SQLite;
+using Microsoft.Win32;
+using WiRNS;
+using WiRNS.Stubs;
+using Xunit;
+
+namespace WiRNS.Tests
+{
+	/// <summary>
+	/// The guide update (WiRNSMain.UpdateGuideManual, as /manage/GuideUpdate starts it) fills the
+	/// listings tables from the listings service stand-in.
+	/// </summary>
+	[Collection("server")]
+	public class GuideUpdateTests
+	{
+		private ServerFixture server;
+		private string folder;
+
+		public GuideUpdateTests(ServerFixture server)
+		{
+			this.server = server;
+			folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "listings");
+			Directory.CreateDirectory(folder);
+			Sql("DELETE FROM stations; DELETE FROM lineups; DELETE FROM lineupmaps; DELETE FROM schedules; DELETE FROM programs; DELETE FROM productionCrew; DELETE FROM programGenre; DELETE FROM replays; DELETE FROM ppv");
+			foreach (string file in new string[] { "addchannels.csv", "remapchan.csv", "remapProvider.txt" })
+				File.Delete(Path.Combine(server.DataPath, file));
+			ServerFixture.SetConfig("ZipCode", "");
+			ServerFixture.SetConfig("xmlTVpath", "");
+			ServerFixture.SetConfig("datadirectdays", "2");
+		}
+
+		internal static void Sql(string sql)
+		{
+			SQLiteConnection conn = WiRNSMain.OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = sql;
+			cmd.ExecuteNonQuery();
+			conn.Close();
+		}
+
+		/// <summary>
+		/// Each row's columns joined by '|'.
+		/// </summary>
+		internal static string[] Rows(string sql)
+		{
+			SQLiteConnection conn = WiRNSMain.OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = sql;
+			IDataReader reader = cmd.ExecuteReader();
+			ArrayList rows = new ArrayList();
+			while (reader.Read())
+			{
+				string[] values = new string[reader.FieldCount];
+				for (int i = 0; i < values.Length; i++)
+					values[i] = reader.IsDBNull(i) ? "" : reader.GetString(i);
+				rows.Add(String.Join("|", values));
+			}
+			reader.Close();
+			conn.Close();
+			return (string[])rows.ToArray(typeof(string));
+		}
+
+		/// <summary>
+		/// Restarts the program, so that it reads the settings, and runs the update to its end.
+		/// </summary>
+		internal static void Update(ServerFixture server)
+		{
+			WiRNSMain.Stop();
+			server.Start();
+			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration").DeleteValue("GuideUpdated", false);
+			WiRNSMain.UpdateGuideManual();
+			for (int i = 0; i < 600 && WiRNSMain.IsGuideUpdating(); i++)
+				Thread.Sleep(100);
+		}
+
+		internal static string GuideUpdated()
+		{
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			string value = (string)key.GetValue("GuideUpdated");
+			key.Close();
+			return value;
+		}
+
+		private static string Time(int day, int hour)
+		{
+			return String.Format("{0:yyyy-MM-dd}T{1:00}:00:00Z", DateTime.UtcNow.Date.AddDays(day), hour);
+		}
+
+		/// <summary>
+		/// The service's data: lineup "Cable A" in 10001 with WAAA on 2 and WBBB on 4, a program
+		/// on each on days 0 and 1 and one more on day 2; login user / secret.
+		/// </summary>
+		private ListingsServer Service()
+		{
+			File.WriteAllText(Path.Combine(folder, "users.txt"), "user secret\n");
+			string schedules = "";
+			for (int day = 0; day < 3; day++)
+				schedules += "<schedule program='EP1' station='10001' time='" + Time(day, 13) + "' duration='PT00H30M' stereo='true'/>" +
+					(day < 2 ? "<schedule program='MV2' station='10002' time='" + Time(day, 20) + "' duration='PT02H00M' partNumber='1' partTotal='2'/>" : "");
+			File.WriteAllText(Path.Combine(folder, "xtvd.xml"), "<xtvd><stations>" +
+				"<station id='10001'><callSign>WAAA</callSign><name>WAAA Channel</name><affiliate>ABC Affiliate</affiliate><fccChannelNumber>2</fccChannelNumber></station>" +
+				"<station id='10002'><callSign>WBBB</callSign><name>WBBB Channel</name></station><station id='10003'><callSign>WCCC</callSign></station></stations>" +
+				"<lineups><lineup id='NY001:X' name='Cable A' type='Cable' device='X' postalCode='10001'/><lineup id='CA001' name='Far' postalCode='90210'/></lineups>" +
+				"<lineupmaps><map lineup='NY001:X' station='10001' channel='2' from='2005-01-01'/><map lineup='NY001:X' station='10002' channel='4'/><map lineup='CA001' station='10003' channel='5'/></lineupmaps>" +
+				"<schedules>" + schedules + "</schedules><programs><program id='EP1'><series>SH1</series><title>News</title><description>Today's news</description></program>" +
+				"<program id='MV2'><title>Movie</title><year>1999</year></program></programs>" +
+				"<productionCrew><member program='MV2' role='Actor' fullname='Ann Lee'/></productionCrew><genres><genre program='MV2' class='Drama' relevance='0'/></genres></xtvd>");
+			int port = ServerFixture.FreePort();
+			ServerFixture.SetConfig("datadirectURL", "http://127.0.0.1:" + port + "/");
+			ServerFixture.SetConfig("datadirectlogin", "user");
+			ServerFixture.SetConfig("datadirectpassword", "secret");
+			ServerFixture.SetConfig("ZipCode", "10001");
+			Sql("INSERT INTO replays (name, serialnumber, lineup1) VALUES ('Den', 'RTV5000', 'Cable A'); INSERT INTO lineups (name, included) VALUES ('Cable A', 'true')");
+			return new ListingsServer(folder, port);
+		}
+
+		[Fact]
+		public void GuideUpdateFillsTheListingsFromTheListingsService()
+		{
+			ListingsServer service = Service();
+			try
+			{
+				Update(server);
+				Assert.Equal(new string[] { "Cable A|X|Cable|10001|NY001:X|true" }, Rows("SELECT name, device, type, postalCode, headendid, included FROM lineups"));
+				Assert.Equal(new string[] { "Cable A|10001|2|2005-01-01|true|2", "Cable A|10002|4||true|4" }, Rows("SELECT name, station, channel, datefrom, Included, originalChannel FROM lineupmaps ORDER BY station"));
+				Assert.Equal(new string[] { "10001|WAAA|WAAA Channel|ABC Affiliate|2|WAAA", "10002|WBBB|WBBB Channel|||WBBB" }, Rows("SELECT * FROM stations ORDER BY id"));
+				string[] schedules = new string[4];
+				for (int day = 0; day < 2; day++)
+				{
+					schedules[2 * day] = "EP1|10001|" + WiRNSMain.UnixTime(DateTime.UtcNow.Date.AddDays(day).AddHours(13)) + "|" + Time(day, 13) + "|1800|PT00H30M|true|0|0";
+					schedules[2 * day + 1] = "MV2|10002|" + WiRNSMain.UnixTime(DateTime.UtcNow.Date.AddDays(day).AddHours(20)) + "|" + Time(day, 20) + "|7200|PT02H00M||1|2";
+				}
+				Assert.Equal(schedules, Rows("SELECT program, station, unixtime, time, unixduration, duration, stereo, partNumber, partTotal FROM schedules ORDER BY unixtime"));
+				Assert.Equal(new string[] { "EP1|SH1|News|Today's news|", "MV2||Movie||1999" }, Rows("SELECT id, series, title, description, year FROM programs ORDER BY id"));
+				Assert.Equal(new string[] { "MV2|Actor|Ann Lee" }, Rows("SELECT id, role, fullname FROM productionCrew"));
+				Assert.Equal(new string[] { "MV2|Drama|0" }, Rows("SELECT id, class, relevance FROM programGenre"));
+				Assert.True(Convert.ToDateTime(GuideUpdated()) > DateTime.Now.AddMinutes(-1));
+				Assert.Equal("IDLE", WiRNSMain.wirnsStatus);
+
+				// The next update refreshes the days it fetched: no schedule twice.
+				Update(server);
+				Assert.Equal(4, Rows("SELECT * FROM schedules").Length);
+			}
+			finally
+			{
+				service.Stop();
+			}
+		}
+
+		[Fact]
+		public void WithNoZipCodeNothingIsFetchedAndAWrongLoginFetchesNothingAndStampsNothing()
+		{
+			ListingsServer service = Service();
+			try
+			{
+				ServerFixture.SetConfig("ZipCode", "");
+				Update(server);
+				Assert.Empty(service.Requests);
+				Assert.Equal(new string[] { "Cable A|" }, Rows("SELECT name, type FROM lineups"));
+				Assert.NotNull(GuideUpdated());
+
+				ServerFixture.SetConfig("ZipCode", "10001");
+				ServerFixture.SetConfig("datadirectpassword", "wrong");
+				Update(server);
+				Assert.Single(service.Requests);
+				Assert.Empty(Rows("SELECT * FROM lineupmaps"));
+				Assert.Null(GuideUpdated());
+				Assert.True(WiRNSMain.startDDTimer);
+
+				ServerFixture.SetConfig("datadirectpassword", "secret");
+				Update(server);
+				Assert.False(WiRNSMain.startDDTimer);
+				Assert.Equal(0, WiRNSMain.DDAttempt);
+			}
+			finally
+			{
+				service.Stop();
+			}
+		}
+	}
+}
