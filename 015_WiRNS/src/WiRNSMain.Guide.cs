@@ -76,11 +76,26 @@ namespace WiRNS
 				startDDTimer = true;
 				WiRNSLogger.Log("Guide update from the listings service failed: " + ex.Message);
 			}
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			string command = (string)key.GetValue("xmlTVpath", "");
+			string arguments = (string)key.GetValue("xmlTVArguments", "");
+			key.Close();
+			if (command != "")
+			{
+				try
+				{
+					GetXmltvGuide(command, arguments);
+				}
+				catch (Exception ex)
+				{
+					WiRNSLogger.Log("Guide update from the xmlTV command failed: " + ex.Message);
+				}
+			}
 			HeadEndRemap.AddChannels();
 			deQueue();
 			if (fetched)
 			{
-				RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
+				key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 				key.SetValue("GuideUpdated", String.Format("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now));
 				key.Close();
 			}
