@@ -78,10 +78,10 @@ namespace WiRNS.Tests
 				Thread.Sleep(100);
 		}
 
-		internal static string GuideUpdated()
+		internal static string Setting(string name)
 		{
 			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
-			string value = (string)key.GetValue("GuideUpdated");
+			string value = (string)key.GetValue(name);
 			key.Close();
 			return value;
 		}
@@ -139,7 +139,7 @@ namespace WiRNS.Tests
 				Assert.Equal(new string[] { "EP1|SH1|News|Today's news|", "MV2||Movie||1999" }, Rows("SELECT id, series, title, description, year FROM programs ORDER BY id"));
 				Assert.Equal(new string[] { "MV2|Actor|Ann Lee" }, Rows("SELECT id, role, fullname FROM productionCrew"));
 				Assert.Equal(new string[] { "MV2|Drama|0" }, Rows("SELECT id, class, relevance FROM programGenre"));
-				Assert.True(Convert.ToDateTime(GuideUpdated()) > DateTime.Now.AddMinutes(-1));
+				Assert.True(Convert.ToDateTime(Setting("GuideUpdated")) > DateTime.Now.AddMinutes(-1));
 				Assert.Equal("IDLE", WiRNSMain.wirnsStatus);
 
 				// The next update refreshes the days it fetched: no schedule twice.
@@ -162,14 +162,14 @@ namespace WiRNS.Tests
 				Update(server);
 				Assert.Empty(service.Requests);
 				Assert.Equal(new string[] { "Cable A|" }, Rows("SELECT name, type FROM lineups"));
-				Assert.NotNull(GuideUpdated());
+				Assert.NotNull(Setting("GuideUpdated"));
 
 				ServerFixture.SetConfig("ZipCode", "10001");
 				ServerFixture.SetConfig("datadirectpassword", "wrong");
 				Update(server);
 				Assert.Single(service.Requests);
 				Assert.Empty(Rows("SELECT * FROM lineupmaps"));
-				Assert.Null(GuideUpdated());
+				Assert.Null(Setting("GuideUpdated"));
 				Assert.True(WiRNSMain.startDDTimer);
 
 				ServerFixture.SetConfig("datadirectpassword", "secret");
@@ -203,7 +203,7 @@ namespace WiRNS.Tests
 			Assert.Equal(new string[] { "XM21106098200|Caf\u00e9|Pilot|News", "XM200071106092800|Nature||" }, Rows("SELECT id, title, subtitle, showType FROM programs ORDER BY title"));
 			Assert.Equal(new string[] { "XM200071106092800|20007|1106092800|2005-01-19T00:00:00Z|900|PT00H15M||", "XM21106098200|2|1106098200|2005-01-19T01:30:00Z|3600|PT01H00M|true|TV-PG" },
 				Rows("SELECT program, station, unixtime, time, unixduration, duration, repeat, tvRating FROM schedules ORDER BY unixtime"));
-			Assert.NotNull(GuideUpdated());
+			Assert.NotNull(Setting("GuideUpdated"));
 		}
 
 		[Fact]
@@ -232,6 +232,28 @@ namespace WiRNS.Tests
 			{
 				service.Stop();
 			}
+		}
+
+		[Fact]
+		public void GuideTimerRunsTheUpdateAtTheConfiguredTimeThenMovesToTheNextDay()
+		{
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
+			key.DeleteValue("GuideTimer", false);
+			key.DeleteValue("GuideUpdated", false);
+			key.Close();
+			WiRNSMain.Stop();
+			server.Start();
+			Assert.Equal(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd 00:00:00"), Setting("GuideTimer"));
+
+			DateTime at = DateTime.Now.AddSeconds(3);
+			ServerFixture.SetConfig("GuideTimer", at.ToString("yyyy-MM-dd HH:mm:ss"));
+			WiRNSMain.Stop();
+			server.Start();
+			Assert.Null(Setting("GuideUpdated"));
+			for (int i = 0; i < 200 && Setting("GuideUpdated") == null; i++)
+				Thread.Sleep(100);
+			Assert.True(Convert.ToDateTime(Setting("GuideUpdated")) >= at.AddSeconds(-1));
+			Assert.Equal(at.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss"), Setting("GuideTimer"));
 		}
 	}
 }
