@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Collections;
 using Finisar.SQLite;
-using WiRNSMain;
 
 namespace WiRNS.PPV.DirecTV
 {
@@ -30,7 +29,7 @@ namespace WiRNS.PPV.DirecTV
 			//delete reference in schedules table.
 			string sDProgram = "";
 
-			SQLiteConnection conn = WiRNSMain.WiRNSMain.OpenDatabase();
+			SQLiteConnection conn = WiRNSMain.OpenDatabase();
 			SQLiteCommand cmd = conn.CreateCommand();
 
 
@@ -60,7 +59,7 @@ namespace WiRNS.PPV.DirecTV
 		{
 			string sStation="";
 			int i=100;
-			SQLiteConnection conn = WiRNSMain.WiRNSMain.OpenDatabase();
+			SQLiteConnection conn = WiRNSMain.OpenDatabase();
 			SQLiteCommand cmdl = conn.CreateCommand();
 			for(;i<201;i++)
 			{
@@ -104,7 +103,7 @@ namespace WiRNS.PPV.DirecTV
 
 		private void ProcessStationTable()
 		{
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("Processing Station Table...");
+			WiRNSMain.WiRNSLogger.Log("Processing Station Table...");
 			
 			try
 			{
@@ -115,7 +114,7 @@ namespace WiRNS.PPV.DirecTV
 				
 				
 				//find station lineup
-				SQLiteConnection conn = WiRNSMain.WiRNSMain.OpenDatabase();
+				SQLiteConnection conn = WiRNSMain.OpenDatabase();
 				SQLiteCommand cmdl = conn.CreateCommand();
 				cmdl.CommandText = "SELECT name from lineups";
 				IDataReader myReader = cmdl.ExecuteReader();
@@ -146,7 +145,7 @@ namespace WiRNS.PPV.DirecTV
 					//see if mapped
 					cmdl.CommandText = "SELECT datefrom from lineupmaps where channel = '" + Escape(station.sStationNum) + "'";
 					myReader = cmdl.ExecuteReader();
-					while (!myReader.Read())
+					if (myReader.Read())
 					{
 						sDatefrom = myReader.GetString(0);
 						//doesn't exist
@@ -166,9 +165,9 @@ namespace WiRNS.PPV.DirecTV
 			}
 			catch(Exception ex)
 			{
-				WiRNSMain.WiRNSMain.WiRNSLogger.Log(String.Format("Error processing stations: {0}", ex.Message));
+				WiRNSMain.WiRNSLogger.Log(String.Format("Error processing stations: {0}", ex.Message));
 			}
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("Done.");
+			WiRNSMain.WiRNSLogger.Log("Done.");
 		}
 
 
@@ -177,12 +176,12 @@ namespace WiRNS.PPV.DirecTV
 		{
 			string sLast = "";
 			string sCur = "";
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("Processing Program Table...");
+			WiRNSMain.WiRNSLogger.Log("Processing Program Table...");
 			try
 			{				
 				IEnumerator enumerator = DTVParser.aPrograms.GetEnumerator();
 
-				SQLiteConnection conn = WiRNSMain.WiRNSMain.OpenDatabase();
+				SQLiteConnection conn = WiRNSMain.OpenDatabase();
 				SQLiteCommand cmd1 = conn.CreateCommand();
 				IDbTransaction tx = conn.BeginTransaction();
 					
@@ -215,9 +214,9 @@ namespace WiRNS.PPV.DirecTV
 			}
 			catch(Exception ex)
 			{
-				WiRNSMain.WiRNSMain.WiRNSLogger.Log(String.Format("Error processing PROGRAM_TABLE: {0}", ex.Message));
+				WiRNSMain.WiRNSLogger.Log(String.Format("Error processing PROGRAM_TABLE: {0}", ex.Message));
 			}
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("Done.");
+			WiRNSMain.WiRNSLogger.Log("Done.");
 
 		}
 
@@ -226,11 +225,11 @@ namespace WiRNS.PPV.DirecTV
 
 			string sDStation = "";
 
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("Processing Episode Table...");
+			WiRNSMain.WiRNSLogger.Log("Processing Episode Table...");
 
 			try
 			{
-				SQLiteConnection conn = WiRNSMain.WiRNSMain.OpenDatabase();
+				SQLiteConnection conn = WiRNSMain.OpenDatabase();
 				SQLiteCommand cmdl = conn.CreateCommand();
 				IDbTransaction tx = conn.BeginTransaction();
 
@@ -247,9 +246,9 @@ namespace WiRNS.PPV.DirecTV
 						+ Convert.ToInt32(episode.sStartTime);
 
 					//DirecTV gives time in EDT, adjust for Tribune which uses seconds since Jan 1 1970 UTC
-					iStart = iStart + Convert.ToInt32((WiRNSMain.WiRNSMain.getMyTimeZoneOffset()-.5) * 60 * 60);
+					iStart = iStart + Convert.ToInt32((WiRNSMain.getMyTimeZoneOffset()-.5) * 60 * 60);
 					
-					DateTime whenStart = WiRNSMain.WiRNSMain.MakeTime(iStart);
+					DateTime whenStart = WiRNSMain.MakeTime(iStart);
 					string sDStart = string.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss}Z",whenStart);
 
 					//this line should always have one, but until audited cover for the case that it isn't...
@@ -267,7 +266,7 @@ namespace WiRNS.PPV.DirecTV
 						//calc duration
 
 						Int32 iDuration = Convert.ToInt32(episode.sDuration);
-						DateTime whenDur = WiRNSMain.WiRNSMain.MakeTime(iDuration);
+						DateTime whenDur = WiRNSMain.MakeTime(iDuration);
 						string sDDuration = String.Format("PT{0:HH}H{0:mm}M",whenDur); 
 					
 						//ready to insert into schedules
@@ -287,9 +286,9 @@ namespace WiRNS.PPV.DirecTV
 			}
 			catch(Exception ex)
 			{
-				WiRNSMain.WiRNSMain.WiRNSLogger.Log(String.Format("Error processing episodes: {0}", ex.Message));
+				WiRNSMain.WiRNSLogger.Log(String.Format("Error processing episodes: {0}", ex.Message));
 			}
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("Done.");
+			WiRNSMain.WiRNSLogger.Log("Done.");
 		}
 	}
 }

@@ -3,9 +3,6 @@ using System.IO;
 using System.Net;
 using System.Collections;
 using Finisar.SQLite;
-using Pop3MimeClient;
-using SplashScreen;
-using WiRNSMain;
 
 namespace WiRNS.PPV.DirecTV
 {
@@ -25,10 +22,10 @@ namespace WiRNS.PPV.DirecTV
 			aPrograms = new ArrayList();
 			aEpisodes = new ArrayList();
 
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("Fetching DirecTV PPV Listings.");
+			WiRNSMain.WiRNSLogger.Log("Fetching DirecTV PPV Listings.");
 			System.DateTime Now = System.DateTime.Now;
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log(Now.ToLongTimeString()+" "+Now.ToLongDateString());
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("");
+			WiRNSMain.WiRNSLogger.Log(Now.ToLongTimeString()+" "+Now.ToLongDateString());
+			WiRNSMain.WiRNSLogger.Log("");
 
 			if(File.Exists(FILE_NAME))
 			{
@@ -47,13 +44,13 @@ namespace WiRNS.PPV.DirecTV
 					File.Copy("showlist.old",FILE_NAME,true);
 					String sMsg = String.Format("Error downloading \"{0}\" from \"{1}\". Using old file.",
 						FILE_NAME, REMOTE_URI);
-					WiRNSMain.WiRNSMain.WiRNSLogger.Log(sMsg);
+					WiRNSMain.WiRNSLogger.Log(sMsg);
 				}
 				else
 				{
 					String sMsg = String.Format("Error downloading {0} from {1}. Exiting",
 						FILE_NAME, REMOTE_URI);
-					WiRNSMain.WiRNSMain.WiRNSLogger.Log(sMsg);
+					WiRNSMain.WiRNSLogger.Log(sMsg);
 				}
 			}
 
@@ -82,21 +79,21 @@ namespace WiRNS.PPV.DirecTV
 
 			string sMessage = String.Format("Downloading File \"{0}\" from \"{1}\".....",
 				FILE_NAME, REMOTE_URI);
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log(sMessage);		
+			WiRNSMain.WiRNSLogger.Log(sMessage);		
 			
 
 			try
 			{
 				client.DownloadFile(sRequestUri,FILE_NAME);
 				iRetVal = 1;
-				WiRNSMain.WiRNSMain.WiRNSLogger.Log("Success.");
+				WiRNSMain.WiRNSLogger.Log("Success.");
 
 			}
 			catch (WebException e)
 			{
 				iRetVal = -1;
 				sMessage = String.Format("Download failed: {0}.",e.Message);
-				WiRNSMain.WiRNSMain.WiRNSLogger.Log(sMessage);
+				WiRNSMain.WiRNSLogger.Log(sMessage);
 			}
 			return iRetVal;
 		}
@@ -108,12 +105,12 @@ namespace WiRNS.PPV.DirecTV
 			bool sAdverts = false;
 			bool sPrograms = false;
 
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("Begin parsing downloaded file.");
+			WiRNSMain.WiRNSLogger.Log("Begin parsing downloaded file.");
 
 			if(! File.Exists(sFileName)){
                 
 				string sMessage = String.Format("{0} does not exist.",sFileName);
-				WiRNSMain.WiRNSMain.WiRNSLogger.Log(sMessage);
+				WiRNSMain.WiRNSLogger.Log(sMessage);
 				return -1;
 			}
 			StreamReader sr = File.OpenText(sFileName);
@@ -208,7 +205,7 @@ namespace WiRNS.PPV.DirecTV
 				}
 
 			}
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log("End of file. Done parsing.");
+			WiRNSMain.WiRNSLogger.Log("End of file. Done parsing.");
 			sr.Close();
 			return 1;
 		}
@@ -389,10 +386,10 @@ namespace WiRNS.PPV.DirecTV
 		{
 			String sMsg = string.Format("{0} Channels retrieved and {1} Programs retrieved.",
 				aStations.Count, aPrograms.Count);
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log(sMsg);
+			WiRNSMain.WiRNSLogger.Log(sMsg);
 
 			sMsg = String.Format("{0} Episodes retrieved.",  aEpisodes.Count);
-			WiRNSMain.WiRNSMain.WiRNSLogger.Log(sMsg);
+			WiRNSMain.WiRNSLogger.Log(sMsg);
 		}
 
 

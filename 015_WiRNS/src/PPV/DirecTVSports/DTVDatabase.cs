@@ -445,9 +445,9 @@ namespace WiRNS.PPV.DirecTVSports
                         var sPart = String.Format(strSQLFormat,
                                                     EscapeSql(pProg.sProgramID),                        // 0 ProgramID
                                                     EscapeSql(test_sEPGID),                             // 1
-                                                    EscapeSql(pProg.sTitle),
+                                                    pProg.sTitle,                                       // DTVSports doubled its quotes
                                                     " ",
-                                                    EscapeSql(pProg.sDescription),
+                                                    pProg.sDescription,
                                                     "PG-13",
                                                     EscapeSql(pProg.sStars),
                                                     " ",
