@@ -6,6 +6,7 @@ using System.Threading;
 using Finisar.SQLite;
 using Microsoft.Win32;
 using WiRNS;
+using WiRNS.PPV.DishNetwork;
 using WiRNS.Stubs;
 using Xunit;
 
@@ -254,6 +255,56 @@ namespace WiRNS.Tests
 				Thread.Sleep(100);
 			Assert.True(Convert.ToDateTime(Setting("GuideUpdated")) >= at.AddSeconds(-1));
 			Assert.Equal(at.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss"), Setting("GuideTimer"));
+		}
+
+		/// <summary>
+		/// The PPV site's data: 501 on PPV 101 and 502 on PPV 102 twice tomorrow; the PPV row of
+		/// lineup "Dish Network".
+		/// </summary>
+		private PPVSiteServer Site()
+		{
+			string site = Path.Combine(Path.GetDirectoryName(server.DataPath), "ppvsite");
+			Directory.CreateDirectory(site);
+			string day = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd ");
+			File.WriteAllText(Path.Combine(site, "channels.txt"), "51234 101\n51235 102\n");
+			File.WriteAllText(Path.Combine(site, "programs.txt"), "501|Boxing Night|Sports|TV-14|**|2005|120|Two fights\n502|New Movie|Drama|PG-13|***|2004|150|A film\n");
+			File.WriteAllText(Path.Combine(site, "showings.txt"), "501|101|" + day + "20:00\n501|101|" + day + "22:00\n502|102|" + day + "19:00\n502|102|" + day + "21:30\n");
+			int port = ServerFixture.FreePort();
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\ppv");
+			key.SetValue("StartURL", "http://127.0.0.1:" + port + "/whats_on.shtml");
+			key.SetValue("LoginURL", "http://127.0.0.1:" + port + "/highlights.asp");
+			key.SetValue("TitlesURL", "http://127.0.0.1:" + port + "/listings/listings_redirect.asp");
+			key.SetValue("DetailsURL", "http://127.0.0.1:" + port + "/listings/progdetails.asp?prog_id=");
+			key.Close();
+			Sql("INSERT INTO ppv (driver, provider, timezone) VALUES ('DISH', 'Dish Network', 'Eastern')");
+			return new PPVSiteServer(site, port);
+		}
+
+		[Fact]
+		public void DishParserReadsThePPVSiteIntoStationsLineupmapsAndListings()
+		{
+			PPVSiteServer site = Site();
+			try
+			{
+				Xmltv.Listings listings = new DishParser().FetchListings();
+				Assert.Equal(new string[] { "51234|PPV101|101 PPV101|Local Pay-Per-View", "51235|PPV102|102 PPV102|Local Pay-Per-View" }, Rows("SELECT id, callSign, name, affiliate FROM stations ORDER BY id"));
+				Assert.Equal(new string[] { "Dish Network|51234|101|2000-06-19|true", "Dish Network|51235|102|2000-06-19|true" }, Rows("SELECT name, station, channel, datefrom, Included FROM lineupmaps ORDER BY station"));
+				ArrayList programmes = new ArrayList();
+				foreach (Xmltv.Programme programme in listings.Programs)
+					programmes.Add(programme.channelId + "|" + programme.programId + "|" + programme.programmeTitle + "|" + programme.programmeCategory + "|" + programme.rating[0].value + "|" +
+						programme.starrating.value + "|" + programme.year + "|" + programme.programmeDescription + "|" + WiRNSMain.UnixTimeFromXmlTv(programme.startTime) + "|" + WiRNSMain.UnixTimeFromXmlTvDuration(programme.startTime, programme.stopTime));
+				programmes.Sort();
+				DateTime day = DateTime.Today.AddDays(1);
+				Assert.Equal(new string[] {
+					"C101PPV101.zap2it.com|501|Boxing Night|Sports|TV-14|**|2005|Two fights|" + WiRNSMain.UnixTime(day.AddHours(20).ToUniversalTime()) + "|7200",
+					"C101PPV101.zap2it.com|501|Boxing Night|Sports|TV-14|**|2005|Two fights|" + WiRNSMain.UnixTime(day.AddHours(22).ToUniversalTime()) + "|7200",
+					"C102PPV102.zap2it.com|502|New Movie|Drama|PG-13|***|2004|A film|" + WiRNSMain.UnixTime(day.AddHours(19).ToUniversalTime()) + "|9000",
+					"C102PPV102.zap2it.com|502|New Movie|Drama|PG-13|***|2004|A film|" + WiRNSMain.UnixTime(day.AddHours(21.5).ToUniversalTime()) + "|9000" }, programmes.ToArray());
+			}
+			finally
+			{
+				site.Stop();
+			}
 		}
 	}
 }
