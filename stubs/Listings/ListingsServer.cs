@@ -17,50 +17,24 @@ using System.Xml;
 
 namespace WiRNS.Stubs
 {
-	public class ListingsServer
+	public class ListingsServer : HttpStandIn
 	{
 		public ArrayList Requests = ArrayList.Synchronized(new ArrayList());
-		private HttpListener listener = new HttpListener();
-		private string dataFolder;
 
-		public ListingsServer(string dataFolder, int port)
+		public ListingsServer(string dataFolder, int port) : base(dataFolder, port)
 		{
-			this.dataFolder = dataFolder;
-			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-			listener.Start();
-			Thread thread = new Thread(new ThreadStart(Serve));
-			thread.IsBackground = true;
-			thread.Start();
 		}
 
-		public void Stop()
+		protected override byte[] Answer(HttpListenerContext context)
 		{
-			listener.Close();
-		}
-
-		private void Serve()
-		{
-			try
-			{
-				while (true)
-				{
-					HttpListenerContext context = listener.GetContext();
-					string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-					Requests.Add(body);
-					NameValueCollection form = HttpUtility.ParseQueryString(body);
-					byte[] reply = new byte[0];
-					if (!KnowsLogin(form["user"], form["password"]))
-						context.Response.StatusCode = 401;
-					else
-						reply = Encoding.UTF8.GetBytes(Answer(form).OuterXml);
-					context.Response.ContentType = "text/xml";
-					context.Response.ContentLength64 = reply.Length;
-					context.Response.OutputStream.Write(reply, 0, reply.Length);
-					context.Response.Close();
-				}
-			}
-			catch (HttpListenerException) { }
-			catch (ObjectDisposedException) { }
+			string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+			Requests.Add(body);
+			NameValueCollection form = HttpUtility.ParseQueryString(body);
+			context.Response.ContentType = "text/xml";
+			if (KnowsLogin(form["user"], form["password"]))
+				return Encoding.UTF8.GetBytes(Answer(form).OuterXml);
+			context.Response.StatusCode = 401;
+			return new byte[0];
 		}
 
 		private bool KnowsLogin(string user, string password)

@@ -20,66 +20,41 @@ using System.Web;
 
 namespace WiRNS.Stubs
 {
-	public class PPVSiteServer
+	public class PPVSiteServer : HttpStandIn
 	{
-		private HttpListener listener = new HttpListener();
-		private string dataFolder;
 		private ArrayList sessions = ArrayList.Synchronized(new ArrayList());
 
-		public PPVSiteServer(string dataFolder, int port)
+		public PPVSiteServer(string dataFolder, int port) : base(dataFolder, port)
 		{
-			this.dataFolder = dataFolder;
-			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-			listener.Start();
-			Thread thread = new Thread(new ThreadStart(Serve));
-			thread.IsBackground = true;
-			thread.Start();
 		}
 
-		public void Stop()
+		protected override byte[] Answer(HttpListenerContext context)
 		{
-			listener.Close();
-		}
-
-		private void Serve()
-		{
-			try
+			string page = context.Request.Url.AbsolutePath;
+			page = page.Substring(page.LastIndexOf('/') + 1);
+			NameValueCollection form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
+			Cookie session = context.Request.Cookies["session"];
+			context.Response.ContentType = "text/html";
+			string reply;
+			if (page != "highlights.asp" && page != "listings_redirect.asp" && page != "progdetails.asp")
 			{
-				while (true)
-				{
-					HttpListenerContext context = listener.GetContext();
-					string page = context.Request.Url.AbsolutePath;
-					page = page.Substring(page.LastIndexOf('/') + 1);
-					NameValueCollection form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
-					Cookie session = context.Request.Cookies["session"];
-					string reply;
-					if (page != "highlights.asp" && page != "listings_redirect.asp" && page != "progdetails.asp")
-					{
-						string id = Guid.NewGuid().ToString("N");
-						sessions.Add(id);
-						context.Response.AppendHeader("Set-Cookie", "session=" + id + "; path=/");
-						reply = "<html>What's on</html>";
-					}
-					else if (session == null || !sessions.Contains(session.Value))
-					{
-						context.Response.StatusCode = 403;
-						reply = "";
-					}
-					else if (page == "highlights.asp")
-						reply = Highlights();
-					else if (page == "listings_redirect.asp")
-						reply = Titles(form["station1"], DateTime.ParseExact(form["startDay1"], "M/d/yyyy", CultureInfo.InvariantCulture));
-					else
-						reply = Details(context.Request.QueryString["prog_id"]);
-					byte[] body = Encoding.Default.GetBytes(reply);
-					context.Response.ContentType = "text/html";
-					context.Response.ContentLength64 = body.Length;
-					context.Response.OutputStream.Write(body, 0, body.Length);
-					context.Response.Close();
-				}
+				string id = Guid.NewGuid().ToString("N");
+				sessions.Add(id);
+				context.Response.AppendHeader("Set-Cookie", "session=" + id + "; path=/");
+				reply = "<html>What's on</html>";
 			}
-			catch (HttpListenerException) { }
-			catch (ObjectDisposedException) { }
+			else if (session == null || !sessions.Contains(session.Value))
+			{
+				context.Response.StatusCode = 403;
+				reply = "";
+			}
+			else if (page == "highlights.asp")
+				reply = Highlights();
+			else if (page == "listings_redirect.asp")
+				reply = Titles(form["station1"], DateTime.ParseExact(form["startDay1"], "M/d/yyyy", CultureInfo.InvariantCulture));
+			else
+				reply = Details(context.Request.QueryString["prog_id"]);
+			return Encoding.Default.GetBytes(reply);
 		}
 
 		private string[] Lines(string file)
