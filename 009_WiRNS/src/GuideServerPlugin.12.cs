@@ -506,7 +506,7 @@ namespace WiRNS
 				}
 
                 string filename = "/Video/" + showID + ".mpg";
-                string hexname = FileStuff.ByteArrayToHexString(ReplayCrypt.HTTPFSEncrypt("name=" + filename)).ToLower();
+                string hexname = ReplayCrypt.ByteArrayToHexString(ReplayCrypt.HTTPFSEncrypt("name=" + filename)).ToLower();
                 string url = String.Format("http://{0}/httpfs-readfile?__Q_={1}", replayIP, hexname);
 				HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(url);
 				HttpWebResponse webResp = (HttpWebResponse)webReq.GetResponse();

@@ -153,7 +153,7 @@ namespace WiRNS
 								isRDDNS = false;
 						}
 						if(lKu == null || lKu.IndexOf("ISN not found") >= 0) {
-							lKu = WiRNS.Replay.RDDNS.RDDNSLookup2(ISN, false, "backup.rddns.cc", 5000);
+							lKu = WiRNS.Replay.RDDNS.RDDNSLookup2(ISN, false, WiRNSMain.config.rddns_rns, 5000);
 							isRDDNS = false;
 						}
 						if(lKu == null || lKu.IndexOf("ISN not found") >= 0) {

@@ -362,7 +362,7 @@ namespace WiRNS
                               }
                               else
                               {
-                                  streaminfo = RDDNS.RDDNSLookup2(datareader.GetString(12),false,"backup.relay.example",5000);
+                                  streaminfo = RDDNS.RDDNSLookup2(datareader.GetString(12),false,WiRNSMain.config.rddns_rns,5000);
                                   if (streaminfo != null)
                                   {
                                       rddnscolor = "up";
@@ -626,7 +626,7 @@ namespace WiRNS
 		      //Lookup backup
 		      if (streaminfo == null || streaminfo.IndexOf("ISN not found") >= 0)
 		      {
-			streaminfo = RDDNS.RDDNSLookup2(recipientISN,false,"backup.relay.example",5000);
+			streaminfo = RDDNS.RDDNSLookup2(recipientISN,false,WiRNSMain.config.rddns_rns,5000);
 			isFromMain = false;
 		      }
 			

@@ -418,7 +418,7 @@ namespace WiRNS
           if (showPaths[0, i] != null && showPaths[0, i].Length > 0)
           {
             ulong don = 0;
-            WiRNSMain.getDiskAvail(showPaths[0, i], ref don);
+            WiRNSMain.getDiskAvail(showPaths[0, i], out don);
             // Free bytes become whole GB by integer division, which truncates. For example,
             // 1,610,612,736 bytes (1.5 GB) shows as 1.
             string diskSpace = (Convert.ToInt32((don / 1024 / 1024 / 1024))).ToString();

@@ -10,10 +10,7 @@ using System.Xml.Serialization;
 using System.Windows.Forms;
 
 using WiRNS.Replay;
-using WiRNS.ListingsProvider;
 using WiRNS.Logger;
-using WiRNS.ProgramData;
-using WiRNS.Xmltv.Dom;
 
 // Contains all the globals/methods and functions applecable to WiRNS
 namespace WiRNS

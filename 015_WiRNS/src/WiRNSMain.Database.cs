@@ -25,6 +25,11 @@ namespace WiRNS
 			return OpenDatabase(false, path, 3, "OpenDatabase");
 		}
 
+		public static SQLiteConnection OpenDatabase(string path, int version)
+		{
+			return OpenDatabase(false, path, version, "OpenDatabase");
+		}
+
 		/// <summary>
 		/// createNew starts the file afresh; callerName names the caller in the SQL log.
 		/// </summary>

@@ -21,6 +21,15 @@ namespace WiRNS
 		}
 
 		/// <summary>
+		/// A unit's show title as the to-do compares it with substr(title,1,37): its first 37
+		/// characters (a title the unit cut to 37 and "..." loses the dots), escaped.
+		/// </summary>
+		public static string sqlEscapeToDo(string title)
+		{
+			return sqlEscape((title.Length > 37) ? title.Substring(0, 37) : title);
+		}
+
+		/// <summary>
 		/// Waits up to seconds for the database queue, then goes on either way.
 		/// </summary>
 		public static void waitForQueue(int seconds)

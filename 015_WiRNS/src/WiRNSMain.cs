@@ -8,7 +8,6 @@ using System.Resources;
 using System.CodeDom;
 using System.Collections;
 using System.Text;
-using Pop3MimeClient;
 using WiRNS.Logger;
 using Finisar.SQLite;
 
@@ -21,7 +20,7 @@ namespace WiRNS
 			return value == null ? null : value.Replace("'", "''");
 		}
 
-		private static void SetSqlParameters(SQLiteCommand cmd, params object[] values)
+		internal static void SetSqlParameters(SQLiteCommand cmd, params object[] values)
 		{
 			IDbCommand command = cmd;
 			command.Parameters.Clear();

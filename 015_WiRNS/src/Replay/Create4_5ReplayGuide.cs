@@ -7,7 +7,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Net.Sockets;
 using System.ComponentModel;
-using WiRNSCommon;
 
 namespace WiRNS.Replay {
     /// <summary>
@@ -105,7 +104,7 @@ namespace WiRNS.Replay {
         }
 
         /// <summary>
-        /// Returns one 512-byte show record as a string. Title is sql-unescaped here, but the other
+        /// Returns one 444-byte show record as a string. Title is sql-unescaped here, but the other
         /// text fields are used exactly as passed.
         /// </summary>
         public static string GetReplayShows(int eventTime, int duration, int channelID, int showID, string title, string episode,
@@ -185,9 +184,9 @@ namespace WiRNS.Replay {
             maxChannel = ReplayIntToByte(numChannels, 4);
             sizeShow = ReplayIntToByte(32, 4);
             offsetChannel = ReplayIntToByte(offsetShowIndex, 4);
-            // Shows follow all the 712-byte channel records. For example, 3 channels give 808 + 3
-            // * 712 = 2944.
-            offsetShow = ReplayIntToByte(offsetShowIndex + (712 * numChannels), 4);
+            // Shows follow all the 624-byte channel records. For example, 3 channels give 808 + 3
+            // * 624 = 2680.
+            offsetShow = ReplayIntToByte(offsetShowIndex + (624 * numChannels), 4);
             unusedBool = ReplayIntToByte(1, 4);
 
             byte[] buffer = new byte[32];
@@ -531,9 +530,8 @@ namespace WiRNS.Replay {
         }
 
         /// <summary>
-        /// Builds the 512-byte show record. It embeds the 80-byte channel record at 24 and the
-        /// 272-byte program record at 104, and the trailing fields end with 68 reserved bytes at
-        /// 444.
+        /// Builds the 444-byte show record. It embeds the 80-byte channel record at 24 and the
+        /// 272-byte program record at 104.
         /// </summary>
         private static byte[] ReplayShow()
         {
@@ -546,13 +544,12 @@ namespace WiRNS.Replay {
                         replayPSecsAd = new byte[4], replaySecs = new byte[4],
                         replayGOPCount = new byte[4], replayIVSStatus = new byte[4], replayDroppedStreamFrame = new byte[4],
                         replayDupStreamFrame = new byte[4], replayDupDecodedFrame = new byte[4],
-                        replaySortHint = new byte[4], replayStreamFlags = new byte[2], scrambled = new byte[1], reserved2 = new byte[1],
-                        reserved3 = new byte[68];
+                        replaySortHint = new byte[4], replayStreamFlags = new byte[2], scrambled = new byte[1], reserved2 = new byte[1];
 
                 byte[] programStruct = new byte[272],
                         channel = new byte[80];
 
-                int size = 512;
+                int size = 444;
 
                 replayChannelID = ReplayIntToByte(ChannelID, 4);
                 replayShowID = ReplayIntToByte(ShowID, 4);
@@ -582,7 +579,6 @@ namespace WiRNS.Replay {
                 reserved2 = ReplayIntToByte(0, 1);
                 replayIndexSize = ReplayLongToByte(IndexSize, 8);
                 replayMpegFilesize = ReplayLongToByte(MpegSize, 8);
-                reserved3 = ReplayIntToByte(0, 68);
 
                 byte[] tempBuf = new byte[size];
 
@@ -611,7 +607,6 @@ namespace WiRNS.Replay {
                 Array.Copy(reserved2, 0, tempBuf, 427, 1);
                 Array.Copy(replayIndexSize, 0, tempBuf, 428, 8);
                 Array.Copy(replayMpegFilesize, 0, tempBuf, 436, 8);
-                Array.Copy(reserved3, 0, tempBuf, 444, 68);
 
                 return tempBuf;
             }
@@ -624,26 +619,25 @@ namespace WiRNS.Replay {
         }
 
         /// <summary>
-        /// Builds the 712-byte channel entry, which is the size the header uses to place the show
-        /// area. The 512-byte show record comes first, and the channel title at 608 may use up to
-        /// 48 bytes.
+        /// Builds the 624-byte channel entry, which is the size the header uses to place the show
+        /// area: 116 bytes of channel settings (type, quality, space, keep, stored, days, padding,
+        /// flags, category bit, channel ID, seconds, title at 68 of up to 48 bytes), the 444-byte
+        /// show record at 116, then 64 bytes left zero.
         /// </summary>
         private static string ReplayChannel()
         {
             try
             {
-                byte[] replayShow = new byte[512], replayUnused = new byte[60], replayChannelID = new byte[4], replayTVRating = new byte[4],
+                byte[] replayShow = new byte[444], replayChannelID = new byte[4], replayTVRating = new byte[4],
                         replayCategories = new byte[4], replayQuality = new byte[4], replaySTORE = new byte[4], replayKEEP = new byte[4],
                         enabled = new byte[1], unused2 = new byte[1], readOnly = new byte[1], flags = new byte[1],
-                        titleLength = new byte[4], favoriteIndex = new byte[4], textDescription = new byte[32], replayReserved64 = new byte[8],
-                        replayTs = new byte[4], replayAv = new byte[4], replayAvTs = new byte[4], replayReserved = new byte[4];
+                        favoriteIndex = new byte[4], replayReserved64 = new byte[8];
 
                 byte[] tempCategory = new byte[1];
 
-                int size = 712;
+                int size = 624;
 
                 replayShow = ReplayShow();
-                replayUnused = ReplayIntToByte(0, 60);
                 replayChannelID = ReplayIntToByte(ChannelID, 4);
                 replayTVRating = ReplayIntToByte(0, 4);
                 if (categoryTab != -1)
@@ -671,38 +665,25 @@ namespace WiRNS.Replay {
 
                 flags = ReplayIntToByte(ChannelFlag, 1);
 
-                titleLength = ReplayIntToByte(0, 4);
                 favoriteIndex = ReplayIntToByte(0, 4);
-                textDescription = ReplayIntToByte(0, 32);
                 replayReserved64 = ReplayIntToByte(0, 8);
-                replayTs = ReplayIntToByte(3, 4);
-                replayAv = ReplayIntToByte(2, 4);
-                replayAvTs = ReplayIntToByte(-1, 4);
-                replayReserved = ReplayIntToByte(0, 4);
 
                 byte[] outBuf = new byte[size];
 
-                Array.Copy(replayShow, 0, outBuf, 0, 512);
-                Array.Copy(replayUnused, 0, outBuf, 512, 60);
-                Array.Copy(replayChannelID, 0, outBuf, 572, 4);
-                Array.Copy(replayTVRating, 0, outBuf, 576, 4);
-                Array.Copy(replayCategories, 0, outBuf, 580, 4);
-                Array.Copy(replayQuality, 0, outBuf, 584, 4);
-                Array.Copy(replaySTORE, 0, outBuf, 588, 4);
-                Array.Copy(replayKEEP, 0, outBuf, 592, 4);
-                Array.Copy(enabled, 0, outBuf, 596, 1);
-                Array.Copy(unused2, 0, outBuf, 597, 1);
-                Array.Copy(readOnly, 0, outBuf, 598, 1);
-                Array.Copy(flags, 0, outBuf, 599, 1);
-                Array.Copy(titleLength, 0, outBuf, 600, 4);
-                Array.Copy(favoriteIndex, 0, outBuf, 604, 4);
-                Array.Copy(Encoding.Default.GetBytes(ReplayChannelTitle), 0, outBuf, 608, ReplayChannelTitle.Length);
-                Array.Copy(textDescription, 0, outBuf, 656, 32);
-                Array.Copy(replayReserved64, 0, outBuf, 688, 8);
-                Array.Copy(replayTs, 0, outBuf, 696, 4);
-                Array.Copy(replayAv, 0, outBuf, 700, 4);
-                Array.Copy(replayAvTs, 0, outBuf, 704, 4);
-                Array.Copy(replayReserved, 0, outBuf, 708, 4);
+                Array.Copy(replayCategories, 0, outBuf, 0, 4);
+                Array.Copy(replayQuality, 0, outBuf, 4, 4);
+                Array.Copy(replayReserved64, 0, outBuf, 8, 8);
+                Array.Copy(replayKEEP, 0, outBuf, 16, 4);
+                Array.Copy(replaySTORE, 0, outBuf, 20, 4);
+                Array.Copy(enabled, 0, outBuf, 24, 1);
+                Array.Copy(unused2, 0, outBuf, 25, 1);
+                Array.Copy(readOnly, 0, outBuf, 26, 1);
+                Array.Copy(flags, 0, outBuf, 27, 1);
+                Array.Copy(replayTVRating, 0, outBuf, 28, 4);
+                Array.Copy(replayChannelID, 0, outBuf, 32, 4);
+                Array.Copy(favoriteIndex, 0, outBuf, 64, 4);
+                Array.Copy(Encoding.Default.GetBytes(ReplayChannelTitle), 0, outBuf, 68, ReplayChannelTitle.Length);
+                Array.Copy(replayShow, 0, outBuf, 116, 444);
 
                 return Encoding.Default.GetString(outBuf);
             }

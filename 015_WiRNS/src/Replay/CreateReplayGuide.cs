@@ -680,7 +680,7 @@ namespace WiRNS.Replay
                 reserved2 = ReplayIntToByte(0, 2);
                 reserved3 =  ReplayIntToByte(0, 1);
                 reserved4  =  ReplayIntToByte(0, 1);
-                indexSize = ReplayIntToByte(IndexSize, 8);
+                indexSize = ReplayLongToByte(IndexSize, 8);
                 mpegSize = ReplayLongToByte(MpegSize, 8);
                 reserved5 = ReplayIntToByte(0, 68);
 

@@ -416,12 +416,12 @@ namespace WiRNS.Replay
 						xferRate			= elapsed;
 						this.EstCompletion	= EstCompletion;
 
-						if (doLordaraUpdate && WiRNSMain.config.doLordaraUpdate)
+						if (doLordaraUpdate && WiRNSMain.config.doVoopliUpdate)
 						{
 							try
 							{
 								Thread vu = new Thread(new ParameterizedThreadStart(UpdateLordara));
-								vu.Start("http://"+WiRNSMain.config.lordara
+								vu.Start("http://"+WiRNSMain.config.voopli
 												 + "/ivs_progress?recv_ip=" + RecipientIP
 												 + "&recv_isn=" + RecipientRealISN
 												 + "&send_ip=" + ReplayIP

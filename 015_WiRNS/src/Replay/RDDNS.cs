@@ -31,7 +31,7 @@ namespace WiRNS.Replay
             try {
                 string toEncrypt = "isn=" + isn;
                 byte[] encryptedbytes = ReplayCrypt.RDDNSEncrypt(toEncrypt);
-                string encrypted = FileStuff.ByteArrayToHexString(encryptedbytes).ToLower();
+                string encrypted = ReplayCrypt.ByteArrayToHexString(encryptedbytes).ToLower();
                 string queryUrl = String.Format("http://{0}/rd/servlet/gu?q={1}", rddnsServer, encrypted);
                 byte[] response = HTTPClient.Get(queryUrl);
                 result = ParseRDDNSResponse(response);
@@ -119,6 +119,14 @@ namespace WiRNS.Replay
         /// </summary>
         public static string RDDNSLookup2(string isn, string server, int timeout) {
 
+            return RDDNSLookup2(isn, server, timeout, false);
+        }
+
+        /// <summary>
+        /// final: this is already the one retry after a "SERVER" error.
+        /// </summary>
+        private static string RDDNSLookup2(string isn, string server, int timeout, bool final) {
+
             string ret = null;
             if (server != WiRNSMain.config.wirnsip || (WiRNSMain.wirnsServer != null && WiRNSMain.IsIVSLoaded)) {
                 try {
@@ -127,15 +135,15 @@ namespace WiRNS.Replay
 
                     string toEncrypt = "isn=" + isn;
                     byte[] encryptedbytes = ReplayCrypt.RDDNSEncrypt(toEncrypt);
-                    string encrypted = FileStuff.ByteArrayToHexString(encryptedbytes).ToLower();
+                    string encrypted = ReplayCrypt.ByteArrayToHexString(encryptedbytes).ToLower();
                     string queryUrl = String.Format("http://{0}/rd/servlet/gu?q={1}", server, encrypted);
                     byte[] response = HTTPClient.Get(queryUrl, timeout);
                     ret = ParseRDDNSResponse2(response);
 
                     // If we get the "SERVER" error response, try again.
-                    if (erRespType.Equals("SERVER") && erRespId.Equals("-1")) {
+                    if (!final && erRespType.Equals("SERVER") && erRespId.Equals("-1")) {
                         WiRNSMain.DebugLogger.Log("Clock off, trying again.");
-                        ret = RDDNSLookup2(isn, true, server);
+                        ret = RDDNSLookup2(isn, server, -1, true);
                     }
                 } catch (Exception) {
                     ret = null;
@@ -163,7 +171,7 @@ namespace WiRNS.Replay
                     toEncrypt += "&port=" + values[1];
                 }
                 byte[] encryptedbytes = ReplayCrypt.RDDNSEncrypt(toEncrypt);
-                string encrypted = FileStuff.ByteArrayToHexString(encryptedbytes);
+                string encrypted = ReplayCrypt.ByteArrayToHexString(encryptedbytes);
                 string queryUrl = String.Format("http://{0}/rd/servlet/rl?q={1}", rddnsServer, encrypted);
                 byte[] response = HTTPClient.Get(queryUrl, timeout);
                 result = ParseRDDNSResponse2(response);
@@ -195,7 +203,7 @@ namespace WiRNS.Replay
                 string toEncrypt = "isn=" + values[0] + "&port=" + values[1] + "&ip=" + values[2];
 
                 byte[] encryptedbytes = ReplayCrypt.RDDNSEncrypt(toEncrypt);
-                string encrypted = FileStuff.ByteArrayToHexString(encryptedbytes);
+                string encrypted = ReplayCrypt.ByteArrayToHexString(encryptedbytes);
                 string queryUrl = String.Format("http://{0}/rd/servlet/ul?q={1}", rddnsServer, encrypted);
                 byte[] response = HTTPClient.Get(queryUrl, timeout);
                 result = ParseRDDNSResponse2(response);
@@ -263,7 +271,7 @@ namespace WiRNS.Replay
                 result = RDDNS.RDDNSLookup2(recipientISN, false, "");
                 if (result == null || result.IndexOf("ISN not found") >= 0) {
                     // check the backup
-                    result = RDDNS.RDDNSLookup2(recipientISN, false, "backup.unitdirectory.example", 5000);
+                    result = RDDNS.RDDNSLookup2(recipientISN, false, WiRNSMain.config.rddns_rns, 5000);
                     if (result == null || result.IndexOf("ISN not found") >= 0) {
                         // check the direct server
                         result = RDDNS.RDDNSLookup2(recipientISN, false, WiRNSMain.config.rddns_production, 5000);

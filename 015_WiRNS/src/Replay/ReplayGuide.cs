@@ -1272,6 +1272,7 @@ namespace WiRNS.Replay
 						{
 							test.Close();
 							showReceive = null;
+							retVal = false;
 						}
 					}
 					catch (Exception e)
@@ -1282,6 +1283,8 @@ namespace WiRNS.Replay
 					}
 					wconn.Close(db);
 				}
+				if (showReceive == null)
+					return retVal;
 				showReceive.title = cprogram;
 				showReceive.episode = episode;
 				showReceive.indexSize = recipIndexSize;

@@ -1,0 +1,178 @@
+using System;
+using System.Collections;
+using System.IO;
+using Finisar.SQLite;
+using WiRNS.Replay;
+
+namespace WiRNS
+{
+	/// <summary>
+	/// The folders this server keeps shows in (table showPaths, given to units by
+	/// replayShowPaths), the shows found there (localfiles in shows.db) and their disks.
+	/// </summary>
+	public partial class WiRNSMain
+	{
+		/// <summary>
+		/// Serial number -> ArrayList of the unit's enabled show paths; "all" holds every one.
+		/// </summary>
+		public static SortedList ShowPaths = new SortedList();
+
+		public static void BuildPathList()
+		{
+			SortedList paths = new SortedList();
+			paths["all"] = new ArrayList();
+			SQLiteConnection conn = OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT a.path, b.serialnumber FROM showPaths AS a LEFT JOIN replayShowPaths AS b ON a.pathkey = b.pathkey WHERE lower(a.enabled) = 'true'";
+			SQLiteDataReader reader = cmd.ExecuteReader();
+			while (reader.Read())
+			{
+				string path = reader.GetString(0).TrimEnd('\\', '/');
+				foreach (string serial in new string[] { "all", reader.GetString(1) })
+				{
+					if (serial == "")
+						continue;
+					if (!paths.ContainsKey(serial))
+						paths[serial] = new ArrayList();
+					if (!((ArrayList)paths[serial]).Contains(path))
+						((ArrayList)paths[serial]).Add(path);
+				}
+			}
+			reader.Close();
+			conn.Close();
+			ShowPaths = paths;
+		}
+
+		public static string[] GetShowPaths()
+		{
+			return (string[])((ArrayList)ShowPaths["all"]).ToArray(typeof(string));
+		}
+
+		/// <summary>
+		/// [0, i]: the show paths that are there; [1, i]: a line for each one that is not.
+		/// </summary>
+		public static string[,] GetAllShowPaths()
+		{
+			string[] paths = GetShowPaths();
+			string[,] result = new string[2, paths.Length];
+			for (int i = 0; i < paths.Length; i++)
+			{
+				if (Directory.Exists(paths[i]))
+					result[0, i] = paths[i];
+				else
+					result[1, i] = "Show path not found: " + paths[i];
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The local show's file, folder and name without extension, or null.
+		/// </summary>
+		public static string GetRealFileName(string showID)
+		{
+			string[] show = GetLocalShow(showID);
+			return (show == null) ? null : show[0].TrimEnd('\\', '/') + @"\" + show[1];
+		}
+
+		/// <summary>
+		/// "Title: Episode" of a local show, or "".
+		/// </summary>
+		public static string GetShowName(string showID)
+		{
+			string[] show = GetLocalShow(showID);
+			if (show == null)
+				return "";
+			return (show[3] == "") ? show[2] : show[2] + ": " + show[3];
+		}
+
+		private static string[] GetLocalShow(string showID)
+		{
+			string[] show = null;
+			SQLiteConnection conn = OpenDatabase(aPath + @"\shows.db");
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT Path, FileName, Title, Episode FROM localfiles WHERE ShowID = ?";
+			SetSqlParameters(cmd, showID);
+			SQLiteDataReader reader = cmd.ExecuteReader();
+			if (reader.Read())
+				show = new string[] { reader.GetString(0), sqlUnEscape(reader.GetString(1)), sqlUnEscape(reader.GetString(2)), sqlUnEscape(reader.GetString(3)) };
+			reader.Close();
+			conn.Close();
+			return show;
+		}
+
+		/// <summary>
+		/// The disk (mounted file system) that holds path, or null.
+		/// </summary>
+		private static DriveInfo GetDrive(string path)
+		{
+			DriveInfo found = null;
+			string full = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
+			foreach (DriveInfo drive in DriveInfo.GetDrives())
+			{
+				string root = drive.RootDirectory.FullName;
+				if (drive.IsReady && full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && (found == null || root.Length > found.RootDirectory.FullName.Length))
+					found = drive;
+			}
+			return found;
+		}
+
+		/// <summary>
+		/// The name of path's disk ("C" for C:\), or null.
+		/// </summary>
+		public static string getPathDrive(string path)
+		{
+			DriveInfo drive = GetDrive(path);
+			return (drive == null) ? null : drive.Name.TrimEnd('\\', ':');
+		}
+
+		/// <summary>
+		/// free: the bytes free on path's disk. Returns the disk's name.
+		/// </summary>
+		public static string getDiskAvail(string path, out UInt64 free)
+		{
+			DriveInfo drive = GetDrive(path);
+			free = (drive == null) ? 0 : (ulong)drive.AvailableFreeSpace;
+			return (drive == null) ? "" : drive.Name.TrimEnd('\\', ':');
+		}
+
+		public static void getDiskSize(string path, ref ulong size, ref ulong inUse)
+		{
+			DriveInfo drive = GetDrive(path);
+			if (drive != null)
+			{
+				size = (ulong)drive.TotalSize;
+				inUse = (ulong)(drive.TotalSize - drive.TotalFreeSpace);
+			}
+		}
+
+		/// <summary>
+		/// The bytes a unit sets aside for minutes of recording at a quality (0 high, 1 medium,
+		/// 2 standard).
+		/// </summary>
+		public static long getSpaceAllocated(int minutes, int quality)
+		{
+			long[] bytesPerMinute = { 56250000, 27000000, 15000000 };
+			return minutes * bytesPerMinute[(quality >= 0 && quality <= 2) ? quality : 2];
+		}
+
+		/// <summary>
+		/// The first show path of the unit at ip (else any show path) with bytesNeeded free; the
+		/// first such path if none has.
+		/// </summary>
+		public static string GetAvailPath(UInt64 bytesNeeded, string ip)
+		{
+			ReplayType replay = FindReplay(ip);
+			ArrayList paths = (replay == null) ? null : (ArrayList)ShowPaths[replay.serial];
+			if (paths == null || paths.Count == 0)
+				paths = (ArrayList)ShowPaths["all"];
+			foreach (string path in paths)
+			{
+				ulong free;
+				getDiskAvail(path, out free);
+				if (free >= bytesNeeded)
+					return path;
+			}
+			return (paths.Count > 0) ? (string)paths[0] : aPath;
+		}
+	}
+}
