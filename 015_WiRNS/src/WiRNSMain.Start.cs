@@ -58,6 +58,8 @@ namespace WiRNS
 
 			config = new Configuration();
 			DBCreate.CreateDatabase(false);
+			BuildPathList();
+			RefreshReplays();
 
 			string delimeter = Path.DirectorySeparatorChar.ToString();
 			configServer = new ReplayNetworkServer("127.0.0.1", 8923, false, delimeter);
@@ -77,6 +79,8 @@ namespace WiRNS
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			StartGuideTimer();
+			myNetConnectTimer = new NetConnectTimer();
+			myNetConnectTimer.Start();
 		}
 
 		public static void Stop()
@@ -89,6 +93,7 @@ namespace WiRNS
 			}
 			wirnsServer = ispServer = configServer = null;
 			myGuideTimer.Stop();
+			myNetConnectTimer.Stop();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();

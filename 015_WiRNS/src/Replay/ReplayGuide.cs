@@ -71,6 +71,10 @@ namespace WiRNS.Replay
 			SQLiteCommand _cmd = _conn.CreateCommand();
 			_cmd.CommandText = "DELETE FROM replayguide where serialnumber = '" + serial + "'";
 			_cmd.ExecuteNonQuery();
+			_cmd.CommandText = "DELETE FROM categories WHERE serialnumber = @serial";
+			AddTextParameter(_cmd, "@serial", serial);
+			_cmd.ExecuteNonQuery();
+			((IDbCommand)_cmd).Parameters.Clear();
 			IDbTransaction dbTrans = _conn.BeginTransaction();
 			
 			try

@@ -1,0 +1,107 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+using System.Threading;
+using WiRNS;
+using WiRNS.Replay;
+using WiRNS.Stubs;
+using Xunit;
+
+namespace WiRNS.Tests
+{
+	/// <summary>
+	/// The units (table replays) as the program loads and refreshes them from their boxes (the
+	/// DVR box stand-in), the guides it reads and builds, and the boxes it finds and connects.
+	/// </summary>
+	[Collection("server")]
+	public class ReplayTests : IDisposable
+	{
+		private ServerFixture server;
+		private ArrayList boxes = new ArrayList();
+		/// <summary>
+		/// The shows' start: yesterday 20:00 UTC.
+		/// </summary>
+		private static int showTime = WiRNSMain.UnixTime(DateTime.UtcNow.Date.AddDays(-1).AddHours(20));
+
+		public ReplayTests(ServerFixture server)
+		{
+			this.server = server;
+			GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayguide; DELETE FROM categories");
+		}
+
+		public void Dispose()
+		{
+			foreach (DvrBoxServer box in boxes)
+				box.Stop();
+			GuideUpdateTests.Sql("DELETE FROM replays");
+		}
+
+		/// <summary>
+		/// A box with its unit.txt, two photos and, unless null, its snapshot.
+		/// </summary>
+		private DvrBoxServer Box(string name, string model, string serial, byte[] snapshot)
+		{
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-" + name);
+			Directory.CreateDirectory(Path.Combine(folder, "Photo", "Trip"));
+			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=" + name + "\nmodel=" + model + "\nserial=" + serial + "\nisn=00004-00001-0000" + boxes.Count + "\nnickname=" + name + "\n");
+			File.WriteAllText(Path.Combine(folder, "Photo", "a.jpg"), "jpeg");
+			File.WriteAllText(Path.Combine(folder, "Photo", "Trip", "b.jpg"), "jpeg");
+			if (snapshot != null)
+				File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), snapshot);
+			DvrBoxServer box = new DvrBoxServer(folder, ServerFixture.FreePort());
+			boxes.Add(box);
+			return box;
+		}
+
+		private static void AddUnit(string name, string serial, string ip, int type)
+		{
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, includeReceived, enabled) VALUES ('" + name + "', '" + serial + "', '" + ip + "', " + type + ", '', 'true', 'true')");
+		}
+
+		/// <summary>
+		/// A unit's snapshot of one channel "title" (category Science, station KQED) holding one
+		/// show "title: Black Holes" at showTime, in the 4000 format (with the disk figures 72 GiB
+		/// and 16 GiB after it) or the 5000 format.
+		/// </summary>
+		private static byte[] Snapshot(bool is4000, string title)
+		{
+			SortedList categories = new SortedList();
+			categories.Add("Science", 3);
+			string[] channel = { title, "1", showTime.ToString(), "7", "KQED", "KQED San Francisco", "3600", "1234", "3", "false" };
+			string guide = is4000
+				? Create4_5ReplayGuide.GetHeaders(1, 1, categories) + Create4_5ReplayGuide.GetReplayChannel(0, 0, 1001, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0, channel)
+					+ Create4_5ReplayGuide.GetReplayShows(showTime, 60, 1001, showTime, title, "Black Holes", "About " + title, "", "", "", "", "", "High", 3600, 0, 0, 0, 0, title, 7, 1234, "KQED San Francisco", "KQED", 0, 0, 0, 0)
+					+ Encoding.Default.GetString(new byte[] { 0, 0, 0, 0x12, 0, 0, 0, 0, 0, 0, 0, 4, 0, 0, 0, 0 })
+				: CreateReplayGuide.GetHeaders(1, 1, categories) + CreateReplayGuide.GetReplayChannel(0, 0, 1001, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0, channel)
+					+ CreateReplayGuide.GetReplayShows(showTime, 60, 1001, showTime, title, "Black Holes", "About " + title, "", "", "", "", "", "High", 3600, 0, 0, 0, 0, title, 7, 1234, "KQED San Francisco", "KQED", 0, 0, 0, 0);
+			return Encoding.Default.GetBytes(guide);
+		}
+
+		[Fact]
+		public void StartLoadsEveryUnitAndRefreshesTheOnesWhoseBoxAnswers()
+		{
+			DvrBoxServer den = Box("Den", "4080", "RTV4080DEN", Snapshot(true, "Nova"));
+			DvrBoxServer loft = Box("Loft", "5040", "RTV5040LOFT", Snapshot(false, "Frontline"));
+			AddUnit("Den", "RTV4080DEN", "127.0.0.1:" + den.Port, 4080);
+			AddUnit("Loft", "RTV5040LOFT", "127.0.0.1:" + loft.Port, 5040);
+			AddUnit("Attic", "RTV5040ATTIC", "127.0.0.1:" + ServerFixture.FreePort(), 5040);
+			WiRNSMain.Stop();
+			server.Start();
+
+			Assert.Equal(new object[] { "Attic", "Den", "Loft" }, new ArrayList(WiRNSMain.replays.Keys).ToArray());
+			Assert.Equal(new string[] { "RTV4080DEN|Nova", "RTV5040LOFT|Frontline" }, GuideUpdateTests.Rows("SELECT serialnumber, program FROM replayguide ORDER BY serialnumber"));
+			Assert.Equal(new string[] { "RTV4080DEN|8|Science", "RTV5040LOFT|8|Science" }, GuideUpdateTests.Rows("SELECT * FROM categories WHERE categoryID > 0 ORDER BY serialnumber"));
+			Assert.Contains("title=\"Frontline\"", File.ReadAllText(Path.Combine(server.DataPath, "RTV5040LOFT", "guide.xml")));
+
+			ReplayType unit = WiRNSMain.FindReplay("RTV4080DEN");
+			Assert.Equal(0x1200000000UL, unit.totalSize);
+			Assert.Equal(0x400000000UL, unit.spaceAvailable);
+			ArrayList photos = (ArrayList)WiRNSMain.ReplayPhotos[unit.ip];
+			Assert.Equal(2, photos.Count);
+			Assert.True(photos.Contains("/Photo/Trip/b.jpg"));
+			Assert.False(WiRNSMain.FindReplay("Attic").hasGuide);
+			Assert.Contains("There was an error refreshing the recording guide for Attic", server.Log("wirns.log"));
+		}
+	}
+}
