@@ -40,9 +40,14 @@ namespace WiRNS.Tests
 		/// <summary>
 		/// A box with its unit.txt, two photos and, unless null, its snapshot.
 		/// </summary>
+		private string BoxFolder(string name)
+		{
+			return Path.Combine(Path.GetDirectoryName(server.DataPath), "box-" + name);
+		}
+
 		private DvrBoxServer Box(string name, string model, string serial, byte[] snapshot)
 		{
-			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-" + name);
+			string folder = BoxFolder(name);
 			Directory.CreateDirectory(Path.Combine(folder, "Photo", "Trip"));
 			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=" + name + "\nmodel=" + model + "\nserial=" + serial + "\nisn=00004-00001-0000" + boxes.Count + "\nnickname=" + name + "\n");
 			File.WriteAllText(Path.Combine(folder, "Photo", "a.jpg"), "jpeg");
@@ -102,6 +107,36 @@ namespace WiRNS.Tests
 			Assert.True(photos.Contains("/Photo/Trip/b.jpg"));
 			Assert.False(WiRNSMain.FindReplay("Attic").hasGuide);
 			Assert.Contains("There was an error refreshing the recording guide for Attic", server.Log("wirns.log"));
+		}
+
+		[Fact]
+		public void ARefreshReadsEachBoxsNewSnapshotInEitherFormat()
+		{
+			DvrBoxServer den = Box("Den", "4080", "RTV4080DEN", Snapshot(true, "Nova"));
+			DvrBoxServer loft = Box("Loft", "5040", "RTV5040LOFT", Snapshot(false, "Frontline"));
+			AddUnit("Den", "RTV4080DEN", "127.0.0.1:" + den.Port, 4080);
+			AddUnit("Loft", "RTV5040LOFT", "127.0.0.1:" + loft.Port, 5040);
+			WiRNSMain.Stop();
+			server.Start();
+			foreach (string name in new string[] { "Den", "Loft" })
+			{
+				string snapshot = Path.Combine(BoxFolder(name), "snapshot.dat");
+				File.WriteAllBytes(snapshot, Snapshot(name == "Den", "Cosmos"));
+				File.SetLastWriteTimeUtc(snapshot, DateTime.UtcNow.AddMinutes(1));
+			}
+			WiRNSMain.ForceReplayUpdate();
+			for (int i = 0; i < 100 && WiRNSMain.IsReplayUpdating(); i++)
+				Thread.Sleep(100);
+
+			foreach (string name in new string[] { "Den", "Loft" })
+			{
+				ReplayGuideEntry entry = (ReplayGuideEntry)WiRNSMain.FindReplay(name).guideEntries[0];
+				Assert.Equal("Cosmos|1001|3|8|1|1|2|KQED|7|1234|" + showTime, String.Join("|", new object[] { entry.showTitle, entry.channelID, entry.channelType,
+					entry.category, entry.keep, entry.stored, entry.Quality, entry.callSign, entry.realTuning, entry.tmsid, entry.showTime }));
+			}
+			string show = "|Cosmos|Black Holes|About Cosmos|60|High|" + showTime + "|Cosmos|KQED|KQED San Francisco|Science";
+			Assert.Equal(new string[] { "RTV4080DEN" + show, "RTV5040LOFT" + show }, GuideUpdateTests.Rows("SELECT serialnumber, program, episode, description, duration, quality, showid, channel, callSign, stationName, Category FROM replayguide ORDER BY serialnumber"));
+			Assert.Equal(4, GuideUpdateTests.Rows("SELECT * FROM categories").Length);
 		}
 	}
 }
