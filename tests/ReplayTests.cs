@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Text;
 using System.Threading;
+using Finisar.SQLite;
 using WiRNS;
 using WiRNS.Replay;
 using WiRNS.Stubs;
@@ -137,6 +138,36 @@ namespace WiRNS.Tests
 			string show = "|Cosmos|Black Holes|About Cosmos|60|High|" + showTime + "|Cosmos|KQED|KQED San Francisco|Science";
 			Assert.Equal(new string[] { "RTV4080DEN" + show, "RTV5040LOFT" + show }, GuideUpdateTests.Rows("SELECT serialnumber, program, episode, description, duration, quality, showid, channel, callSign, stationName, Category FROM replayguide ORDER BY serialnumber"));
 			Assert.Equal(4, GuideUpdateTests.Rows("SELECT * FROM categories").Length);
+		}
+
+		[Fact]
+		public void TheServersOwnUnitGetsAGuideOfItsLocalShowsInItsFormat()
+		{
+			string shows = Path.Combine(Path.GetDirectoryName(server.DataPath), "shows");
+			GuideUpdateTests.Sql("DELETE FROM showPaths; DELETE FROM replayShowPaths; INSERT INTO showPaths VALUES (1, '" + shows + "', 'true')");
+			SQLiteConnection conn = WiRNSMain.OpenDatabase(Path.Combine(server.DataPath, "shows.db"));
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "DELETE FROM localfiles; INSERT INTO localfiles (ReplayChannelID, ReplayChannelName, EventTime, Seconds, Duration, ShowID, Title, Episode, Description, Quality, " +
+				"GOPCount, IndexSize, MpegSize, tuning, tmsID, stationName, stationID, tvRating, flags, ReplayCategory, FileName, Path) VALUES " +
+				"(1001, 'Nova', " + showTime + ", 3600, 60, " + showTime + ", 'Nova', 'Black Holes', 'About black holes', 'High', 0, 1000, 0, 7, 1234, 'KQED San Francisco', 'KQED', 0, 0, 'Science', 'nova', '" + shows + "'), " +
+				"(1002, 'Frontline', " + (showTime + 3600) + ", 1800, 30, " + (showTime + 3600) + ", 'Frontline', 'The Vote', 'About the vote', 'Standard', 0, 0, 0, 9, 5678, 'KCSM', 'KCSM', 0, 0, '', 'frontline', '" + shows + "')";
+			cmd.ExecuteNonQuery();
+			conn.Close();
+			string expected = "Nova|Black Holes|About black holes|60|High|" + showTime + "|Nova|Science" + "|Frontline|The Vote|About the vote|30|Standard|" + (showTime + 3600) + "|Frontline|Uncategorized";
+			foreach (string serial in new string[] { "RTV4998HOME", "RTV5998HOME" })
+			{
+				ServerFixture.SetConfig("serialNumber", serial);
+				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayShowPaths; INSERT INTO replayShowPaths VALUES ('" + serial + "', 1, 'guide')");
+				AddUnit("Home", serial, "127.0.0.1", 4998);
+				WiRNSMain.Stop();
+				server.Start();
+
+				byte[] guide = File.ReadAllBytes(Path.Combine(server.DataPath, serial, "guide.dat"));
+				Assert.Equal(serial.StartsWith("RTV4") ? 0x00050001 : 2, WiRNSMain.ReplayByteToInt(guide, 0, 4));
+				Assert.Equal(expected, String.Join("|", GuideUpdateTests.Rows("SELECT program, episode, description, duration, quality, showid, channel, Category FROM replayguide WHERE serialnumber = '" + serial + "' ORDER BY showid")));
+				Assert.Equal(1000, WiRNSMain.ReplayByteToLong(new ReplayGuide("Home", serial).GetReplayShow(showTime), 428, 8));
+			}
+			ServerFixture.SetConfig("serialNumber", "");
 		}
 	}
 }
