@@ -169,5 +169,22 @@ namespace WiRNS.Tests
 			}
 			ServerFixture.SetConfig("serialNumber", "");
 		}
+
+		[Fact]
+		public void DiscoveryAddsTheBoxesThatAreNotUnitsYet()
+		{
+			DvrBoxServer den = Box("Den", "4080", "RTV4080DEN", null);
+			DvrBoxServer loft = Box("Loft", "5040", "RTV5040LOFT", null);
+			AddUnit("Den", "RTV4080DEN", "127.0.0.1:" + den.Port, 4080);
+			WiRNSMain.Stop();
+			server.Start();
+			WiRNSMain.AutoAddThread();
+			for (int i = 0; i < 100 && WiRNSMain.IsReplayUpdating(); i++)
+				Thread.Sleep(100);
+
+			Assert.Equal(new string[] { "Den|RTV4080DEN|127.0.0.1:" + den.Port + "|4080|||", "Loft|RTV5040LOFT|127.0.0.1:" + loft.Port + "|5040|00004-00001-00001|" + loft.Port + "|Loft" },
+				GuideUpdateTests.Rows("SELECT name, serialnumber, ipaddress, type, isn, port, ivsNickname FROM replays WHERE name IN ('Den', 'Loft') ORDER BY name"));
+			Assert.NotNull(WiRNSMain.FindReplay("Loft"));
+		}
 	}
 }

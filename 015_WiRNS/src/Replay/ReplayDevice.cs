@@ -20,13 +20,13 @@ namespace WiRNS.Replay
 
 		/// <summary>
 		/// ip is "address" or "address:port" of the unit's web server; port is its IVS port,
-		/// null for that same web server's port.
+		/// null or "" for that same web server's port.
 		/// </summary>
 		public ReplayDevice(string ip, string port)
 		{
 			this.ip = ip;
 			string[] hostPort = ip.Split(':');
-			this.port = (port != null) ? port : (hostPort.Length > 1) ? hostPort[1] : "80";
+			this.port = (port != null && port != "") ? port : (hostPort.Length > 1) ? hostPort[1] : "80";
 			XmlDocument description = new XmlDocument();
 			description.LoadXml(HTTPClient.GetAsString("http://" + ip + "/Device_Descr.xml"));
 			friendlyName = Text(description, "friendlyName");

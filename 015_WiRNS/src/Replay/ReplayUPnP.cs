@@ -29,19 +29,10 @@ namespace WiRNS.Replay
 				byte[] search = Encoding.ASCII.GetBytes("M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nMAN: \"ssdp:discover\"\r\nMX: 2\r\nST: " + DeviceType + "\r\n\r\n");
 				udp.Send(search, search.Length, new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900));
 				DateTime end = DateTime.Now.AddSeconds(3);
-				while (DateTime.Now < end)
+				while (DateTime.Now < end && udp.Client.Poll(Math.Max(1, (int)(end - DateTime.Now).TotalMilliseconds) * 1000, SelectMode.SelectRead))
 				{
-					udp.Client.ReceiveTimeout = Math.Max(1, (int)(end - DateTime.Now).TotalMilliseconds);
 					IPEndPoint sender = null;
-					string reply;
-					try
-					{
-						reply = Encoding.ASCII.GetString(udp.Receive(ref sender));
-					}
-					catch (SocketException)
-					{
-						break;
-					}
+					string reply = Encoding.ASCII.GetString(udp.Receive(ref sender));
 					foreach (string line in reply.Split(new string[] { "\r\n" }, StringSplitOptions.None))
 					{
 						if (!line.ToUpper().StartsWith("LOCATION:"))
