@@ -186,5 +186,37 @@ namespace WiRNS.Tests
 				GuideUpdateTests.Rows("SELECT name, serialnumber, ipaddress, type, isn, port, ivsNickname FROM replays WHERE name IN ('Den', 'Loft') ORDER BY name"));
 			Assert.NotNull(WiRNSMain.FindReplay("Loft"));
 		}
+
+		[Fact]
+		public void TheNetConnectTimerConnectsEveryEnabledUnitAtItsTime()
+		{
+			DvrBoxServer den = Box("Den", "4080", "RTV4080DEN", null);
+			DvrBoxServer loft = Box("Loft", "5040", "RTV5040LOFT", null);
+			DvrBoxServer attic = Box("Attic", "5040", "RTV5040ATTIC", null);
+			AddUnit("Den", "RTV4080DEN", "127.0.0.1:" + den.Port, 4080);
+			AddUnit("Loft", "RTV5040LOFT", "127.0.0.1:" + loft.Port, 5040);
+			AddUnit("Attic", "RTV5040ATTIC", "127.0.0.1:" + attic.Port, 5040);
+			GuideUpdateTests.Sql("UPDATE replays SET enabled = 'false' WHERE name = 'Attic'");
+			while (DateTime.Now.Second > 40)
+				Thread.Sleep(1000);
+			ServerFixture.SetConfig("NetConnectTime", "127|" + DateTime.Now.ToString("HH:mm"));
+			ServerFixture.SetConfig("NetConnect", "true");
+			try
+			{
+				WiRNSMain.Stop();
+				server.Start();
+				for (int i = 0; i < 250 && GuideUpdateTests.Rows("SELECT name FROM replays WHERE lastNetConnect != ''").Length < 2; i++)
+					Thread.Sleep(100);
+			}
+			finally
+			{
+				ServerFixture.SetConfig("NetConnect", "false");
+			}
+
+			Assert.Equal(new string[] { "Den", "Loft" }, GuideUpdateTests.Rows("SELECT name FROM replays WHERE lastNetConnect != '' ORDER BY name"));
+			Assert.NotEmpty(den.Codes);
+			Assert.Equal(den.Codes.ToArray(), loft.Codes.ToArray());
+			Assert.Empty(attic.Codes);
+		}
 	}
 }
