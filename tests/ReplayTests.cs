@@ -218,5 +218,46 @@ namespace WiRNS.Tests
 			Assert.Equal(den.Codes.ToArray(), loft.Codes.ToArray());
 			Assert.Empty(attic.Codes);
 		}
+
+		[Fact]
+		public void TheServersIsnReachesTheUnitDirectoryAndItsLookupFindsIt()
+		{
+			RddnsServer directory = new RddnsServer(ServerFixture.FreePort());
+			try
+			{
+				AddUnit("Home", "RTV5998HOME", "127.0.0.1", 4998);
+				GuideUpdateTests.Sql("UPDATE replays SET isn = '00004-12345-12345', port = '7800' WHERE name = 'Home'");
+				WiRNSMain.Stop();
+				server.Start();
+				WiRNSMain.config.rddns_production = WiRNSMain.config.rddns_rns = "127.0.0.1:" + directory.Port;
+				ReplayType home = WiRNSMain.FindReplay(WiRNSMain.config.wirnsip);
+				Assert.Equal("1000 OK", RDDNS.RDDNSUpdate2(home.isn + "|" + home.port + "|" + home.ip, false, WiRNSMain.config.rddns_production));
+
+				Assert.Equal("127.0.0.1:7800", RDDNS.GetRemoteIpPort("00004-12345-12345"));
+				Assert.Equal("RDDNS Reverse lookup found ISN(s): 00004-12345-12345", RDDNS.ReverseRDDNSLookup2("127.0.0.1", false, ""));
+				Assert.Equal("RDDNS Server up; ISN not found", RDDNS.RDDNSLookup2("00004-99999-99999", false, WiRNSMain.config.rddns_production, 2000));
+				Assert.Equal("", RDDNS.GetRemoteIpPort("00004-99999-99999"));
+			}
+			finally
+			{
+				directory.Stop();
+			}
+		}
+
+		/// <summary>
+		/// A directory that keeps answering with its "SERVER" error is asked once more, not on
+		/// and on.
+		/// </summary>
+		[Fact]
+		public void ALookupRetriesADirectoryServerErrorOnce()
+		{
+			string servlet = Path.Combine(Path.GetDirectoryName(server.DataPath), "upstream", "rd", "servlet");
+			Directory.CreateDirectory(servlet);
+			File.WriteAllBytes(Path.Combine(servlet, "gu"), ReplayCrypt.RDDNSEncrypt("<ReplayError code=\"1\" type=\"SERVER\" id=\"-1\" />"));
+			server.Upstream.Requests.Clear();
+
+			Assert.Null(RDDNS.RDDNSLookup2("00004-12345-12345", false, "127.0.0.1:" + server.Upstream.Port, 2000));
+			Assert.Equal(2, server.Upstream.Requests.Count);
+		}
 	}
 }

@@ -60,6 +60,8 @@ namespace WiRNS
 			DBCreate.CreateDatabase(false);
 			BuildPathList();
 			RefreshReplays();
+			myNetConnectTimer = new NetConnectTimer();
+			myNetConnectTimer.Start();
 
 			string delimeter = Path.DirectorySeparatorChar.ToString();
 			configServer = new ReplayNetworkServer("127.0.0.1", 8923, false, delimeter);
@@ -79,8 +81,6 @@ namespace WiRNS
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			StartGuideTimer();
-			myNetConnectTimer = new NetConnectTimer();
-			myNetConnectTimer.Start();
 		}
 
 		public static void Stop()
