@@ -12,9 +12,17 @@ namespace WiRNS
 	{
 		public Thread GTUThread;
 		private ManualResetEvent stopped = new ManualResetEvent(false);
+		private DateTime next;
 
+		/// <summary>
+		/// Reads GuideTimer here, on the caller's thread: under Mono a key read on one thread
+		/// while another thread opens it can come back without its values.
+		/// </summary>
 		public GuideTimer()
 		{
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			next = Convert.ToDateTime((string)key.GetValue("GuideTimer"));
+			key.Close();
 			GTUThread = new Thread(new ThreadStart(Run));
 			GTUThread.IsBackground = true;
 		}
@@ -34,16 +42,13 @@ namespace WiRNS
 		{
 			while (true)
 			{
-				RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
-				DateTime next = Convert.ToDateTime((string)key.GetValue("GuideTimer"));
-				key.Close();
 				TimeSpan wait;
 				while ((wait = next - DateTime.Now) > TimeSpan.Zero)
 				{
 					if (stopped.WaitOne(wait))
 						return;
 				}
-				WiRNSMain.AdjustGuideTime();
+				next = WiRNSMain.AdjustGuideTime(next);
 				WiRNSMain.UpdateGuideManual();
 			}
 		}

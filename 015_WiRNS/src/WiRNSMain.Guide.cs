@@ -109,12 +109,23 @@ namespace WiRNS
 		/// </summary>
 		public static void AdjustGuideTime()
 		{
-			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
-			DateTime timer = Convert.ToDateTime((string)key.GetValue("GuideTimer"));
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			string timer = (string)key.GetValue("GuideTimer");
+			key.Close();
+			AdjustGuideTime(Convert.ToDateTime(timer));
+		}
+
+		/// <summary>
+		/// Sets GuideTimer to timer moved on by days until it is ahead of now, and gives it.
+		/// </summary>
+		public static DateTime AdjustGuideTime(DateTime timer)
+		{
 			while (timer <= DateTime.Now)
 				timer = timer.AddDays(1);
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 			key.SetValue("GuideTimer", String.Format("{0:yyyy-MM-dd HH:mm:ss}", timer));
 			key.Close();
+			return timer;
 		}
 
 		/// <summary>
