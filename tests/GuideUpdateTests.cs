@@ -6,7 +6,6 @@ using System.Threading;
 using Finisar.SQLite;
 using Microsoft.Win32;
 using WiRNS;
-using WiRNS.PPV.DishNetwork;
 using WiRNS.Stubs;
 using Xunit;
 
@@ -281,25 +280,26 @@ namespace WiRNS.Tests
 		}
 
 		[Fact]
-		public void DishParserReadsThePPVSiteIntoStationsLineupmapsAndListings()
+		public void GuideUpdateFillsThePPVChannelsAndShowingsFromThePPVSite()
 		{
 			PPVSiteServer site = Site();
 			try
 			{
-				Xmltv.Listings listings = new DishParser().FetchListings();
+				Update(server);
+				Update(server);
 				Assert.Equal(new string[] { "51234|PPV101|101 PPV101|Local Pay-Per-View", "51235|PPV102|102 PPV102|Local Pay-Per-View" }, Rows("SELECT id, callSign, name, affiliate FROM stations ORDER BY id"));
 				Assert.Equal(new string[] { "Dish Network|51234|101|2000-06-19|true", "Dish Network|51235|102|2000-06-19|true" }, Rows("SELECT name, station, channel, datefrom, Included FROM lineupmaps ORDER BY station"));
-				ArrayList programmes = new ArrayList();
-				foreach (Xmltv.Programme programme in listings.Programs)
-					programmes.Add(programme.channelId + "|" + programme.programId + "|" + programme.programmeTitle + "|" + programme.programmeCategory + "|" + programme.rating[0].value + "|" +
-						programme.starrating.value + "|" + programme.year + "|" + programme.programmeDescription + "|" + WiRNSMain.UnixTimeFromXmlTv(programme.startTime) + "|" + WiRNSMain.UnixTimeFromXmlTvDuration(programme.startTime, programme.stopTime));
-				programmes.Sort();
+				Assert.Equal(new string[] { "PV0000501000|Boxing Night|Two fights|TV-14|**|2005|Movie", "PV0000502000|New Movie|A film|PG-13|***|2004|Movie" },
+					Rows("SELECT id, title, description, mpaaRating, starRating, year, showType FROM programs ORDER BY id"));
 				DateTime day = DateTime.Today.AddDays(1);
-				Assert.Equal(new string[] {
-					"C101PPV101.zap2it.com|501|Boxing Night|Sports|TV-14|**|2005|Two fights|" + WiRNSMain.UnixTime(day.AddHours(20).ToUniversalTime()) + "|7200",
-					"C101PPV101.zap2it.com|501|Boxing Night|Sports|TV-14|**|2005|Two fights|" + WiRNSMain.UnixTime(day.AddHours(22).ToUniversalTime()) + "|7200",
-					"C102PPV102.zap2it.com|502|New Movie|Drama|PG-13|***|2004|A film|" + WiRNSMain.UnixTime(day.AddHours(19).ToUniversalTime()) + "|9000",
-					"C102PPV102.zap2it.com|502|New Movie|Drama|PG-13|***|2004|A film|" + WiRNSMain.UnixTime(day.AddHours(21.5).ToUniversalTime()) + "|9000" }, programmes.ToArray());
+				string[] schedules = new string[4];
+				double[] hours = { 19, 20, 21.5, 22 };
+				for (int i = 0; i < 4; i++)
+				{
+					int time = WiRNSMain.UnixTime(day.AddHours(hours[i]).ToUniversalTime());
+					schedules[i] = ((i % 2 == 1) ? "PV0000501000|51234|" : "PV0000502000|51235|") + time + "|" + String.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss}Z", WiRNSMain.MakeTime(time)) + "|" + ((i % 2 == 1) ? 7200 : 9000);
+				}
+				Assert.Equal(schedules, Rows("SELECT program, station, unixtime, time, unixduration FROM schedules ORDER BY unixtime"));
 			}
 			finally
 			{

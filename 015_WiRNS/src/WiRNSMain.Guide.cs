@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.Data;
 using System.Threading;
+using Finisar.SQLite;
 using Microsoft.Win32;
 
 namespace WiRNS
@@ -54,8 +57,9 @@ namespace WiRNS
 
 		/// <summary>
 		/// In order: the listings service's lineups and listings (GetDNNAData), the xmlTV
-		/// command's listings, the channels of addchannels.csv; then the stamp GuideUpdated,
-		/// unless the listings service failed.
+		/// command's listings, the PPV of each row of table ppv (driver DISH: DishParser), the
+		/// channels of addchannels.csv; then the stamp GuideUpdated, unless the listings service
+		/// failed.
 		/// </summary>
 		private static void UpdateGuide()
 		{
@@ -90,6 +94,20 @@ namespace WiRNS
 				{
 					WiRNSLogger.Log("Guide update from the xmlTV command failed: " + ex.Message);
 				}
+			}
+			SQLiteConnection conn = OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT driver, provider, timezone FROM ppv";
+			IDataReader reader = cmd.ExecuteReader();
+			ArrayList ppv = new ArrayList();
+			while (reader.Read())
+				ppv.Add(new string[] { reader.GetString(0), reader.GetString(1), reader.GetString(2) });
+			reader.Close();
+			conn.Close();
+			foreach (string[] row in ppv)
+			{
+				if (row[0] == "DISH")
+					DoDishPPV(row[1], row[2]);
 			}
 			HeadEndRemap.AddChannels();
 			deQueue();
