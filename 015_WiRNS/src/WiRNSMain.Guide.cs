@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.Data;
 using System.Threading;
+using Finisar.SQLite;
 using Microsoft.Win32;
 
 namespace WiRNS
@@ -54,8 +57,9 @@ namespace WiRNS
 
 		/// <summary>
 		/// In order: the listings service's lineups and listings (GetDNNAData), the xmlTV
-		/// command's listings, the channels of addchannels.csv; then the stamp GuideUpdated,
-		/// unless the listings service failed.
+		/// command's listings, the PPV of each row of table ppv (driver DISH: DishParser), the
+		/// channels of addchannels.csv; then the stamp GuideUpdated, unless the listings service
+		/// failed.
 		/// </summary>
 		private static void UpdateGuide()
 		{
@@ -91,6 +95,20 @@ namespace WiRNS
 					WiRNSLogger.Log("Guide update from the xmlTV command failed: " + ex.Message);
 				}
 			}
+			SQLiteConnection conn = OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT driver, provider, timezone FROM ppv";
+			IDataReader reader = cmd.ExecuteReader();
+			ArrayList ppv = new ArrayList();
+			while (reader.Read())
+				ppv.Add(new string[] { reader.GetString(0), reader.GetString(1), reader.GetString(2) });
+			reader.Close();
+			conn.Close();
+			foreach (string[] row in ppv)
+			{
+				if (row[0] == "DISH")
+					DoDishPPV(row[1], row[2]);
+			}
 			HeadEndRemap.AddChannels();
 			deQueue();
 			if (fetched)
@@ -109,12 +127,23 @@ namespace WiRNS
 		/// </summary>
 		public static void AdjustGuideTime()
 		{
-			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
-			DateTime timer = Convert.ToDateTime((string)key.GetValue("GuideTimer"));
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			string timer = (string)key.GetValue("GuideTimer");
+			key.Close();
+			AdjustGuideTime(Convert.ToDateTime(timer));
+		}
+
+		/// <summary>
+		/// Sets GuideTimer to timer moved on by days until it is ahead of now, and gives it.
+		/// </summary>
+		public static DateTime AdjustGuideTime(DateTime timer)
+		{
 			while (timer <= DateTime.Now)
 				timer = timer.AddDays(1);
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 			key.SetValue("GuideTimer", String.Format("{0:yyyy-MM-dd HH:mm:ss}", timer));
 			key.Close();
+			return timer;
 		}
 
 		/// <summary>
