@@ -120,7 +120,7 @@ namespace WiRNS
 						if (count == index) {
 							name = reader.GetString(0);
 							string irbData = "";
-							if (!reader.IsDBNull(4)) {
+							if (!reader.IsDBNull(3)) {
 								irbData = reader.GetString(3);
 							}
 

@@ -2,6 +2,8 @@ using System;
 using System.Net.Sockets;
 using System.Text;
 using System.IO;
+using WiRNS;
+using WiRNS.Replay;
 
 namespace IxteTix
 {
@@ -38,15 +40,15 @@ namespace IxteTix
             if (replayipport.IndexOf(":") >= 0)
                 replayip = replayipport.Substring(0, replayipport.IndexOf(":"));
 
-            if (IxteTixMain.debugMode)
+            if (WiRNSMain.debugMode)
             {
                 string serial = getSerial(replayip);
 
-                IxteTixMain.IxteTixLogger.Log("[PLUGIN] PutSyslogProvider processing syslog: " + serial + " for: " + replayip);
+                WiRNSMain.WiRNSLogger.Log("[PLUGIN] PutSyslogProvider processing syslog: " + serial + " for: " + replayip);
                 writesyslog(serial, replayip, data);
             }
             else
-                IxteTixMain.IxteTixLogger.Log("[PLUGIN] PutSyslogProvider skipping syslog for: " + replayip);
+                WiRNSMain.WiRNSLogger.Log("[PLUGIN] PutSyslogProvider skipping syslog for: " + replayip);
 
             // Create OK response and send it back to the replay.
             return System.Text.Encoding.Default.GetBytes("HTTP/1.1 200 OK\r\n" +
@@ -63,7 +65,7 @@ namespace IxteTix
         {
             string serial = pollIP;
 
-            IxteTix.Replay.ReplayType replay = IxteTixMain.FindReplay(pollIP);
+            ReplayType replay = WiRNSMain.FindReplay(pollIP);
             // The recorder's serial is used only when it is at least 16 characters long; otherwise
             // the file name falls back to the IP address.
             if ((replay != null) && (replay.serial != null))
@@ -75,8 +77,8 @@ namespace IxteTix
 
         void writesyslog(string ReplaySerial, string remoteIP, byte[] data)
         {
-            string aPath = IxteTixMain.aPath + "\\Syslogs";
-            string prefix = aPath + "\\" + ReplaySerial + "_" + IxteTixMain.MakeTime(System.DateTime.Now.ToUniversalTime());
+            string aPath = WiRNSMain.aPath + "\\Syslogs";
+            string prefix = aPath + "\\" + ReplaySerial + "_" + WiRNSMain.MakeTime(System.DateTime.Now.ToUniversalTime());
 
             // Writing out the raw data to a file.
             try
@@ -87,11 +89,11 @@ namespace IxteTix
                 // A failure writing the raw file is only logged, and decoding into the text file
                 // still goes ahead.
                 File.WriteAllBytes(prefix + ".dat", data);
-                IxteTixMain.DebugLogger.Log("Wrote syslog to: " + prefix.Replace('\\', '/') + ".dat");
+                WiRNSMain.DebugLogger.Log("Wrote syslog to: " + prefix.Replace('\\', '/') + ".dat");
             }
             catch (Exception exc)
             {
-                IxteTixMain.DebugLogger.Log("Syslog writesyslog: " + exc);
+                WiRNSMain.DebugLogger.Log("Syslog writesyslog: " + exc);
             }
 
             int offset = 0;
@@ -108,11 +110,11 @@ namespace IxteTix
                     // value, a 2-byte fraction and a 2-byte text length, followed by the text.
                     string code = ReplayByteToLong(data, offset, 4).ToString("x");
                     offset += 4;
-                    int version = IxteTixMain.ReplayByteToInt(data, offset, 4);
+                    int version = WiRNSMain.ReplayByteToInt(data, offset, 4);
                     offset += 4;
-                    int fraction = (int)IxteTixMain.ReplayByteToInt(data, offset, 2);
+                    int fraction = (int)WiRNSMain.ReplayByteToInt(data, offset, 2);
                     offset += 2;
-                    int txtlen = (int)IxteTixMain.ReplayByteToInt(data, offset, 2);
+                    int txtlen = (int)WiRNSMain.ReplayByteToInt(data, offset, 2);
                     offset += 2;
                     string txt = "";
                     if (txtlen > 0)
@@ -122,7 +124,7 @@ namespace IxteTix
                         if (offset + txtlen <= data.Length)
                             txt = Encoding.Default.GetString(data, offset, txtlen);
                         else
-                            IxteTixMain.DebugLogger.Log("writesyslog: out of range: offset = " + offset + ", length = " + txtlen + ", size = " + data.Length + " (code: " + code + ", time: " + version + ", fraction: " + fraction + ")");
+                            WiRNSMain.DebugLogger.Log("writesyslog: out of range: offset = " + offset + ", length = " + txtlen + ", size = " + data.Length + " (code: " + code + ", time: " + version + ", fraction: " + fraction + ")");
                     }
                     // Each entry's text is padded to a 4-byte boundary, so txtlen 5 advances 8 and
                     // txtlen 8 advances 8. The offset moves past the padded length even when the
@@ -138,7 +140,7 @@ namespace IxteTix
                     {
                         // The fraction counts 1/64000 of a second, so 32000 adds 500 ms to the
                         // seconds value converted by MakeTime.
-                        string time = string.Format("{0:MM-dd-yyyy} {0:hh:mm:ss.ffftt}", IxteTixMain.MakeTime(version).ToLocalTime().AddMilliseconds((fraction * 1000.0) / 64000));
+                        string time = string.Format("{0:MM-dd-yyyy} {0:hh:mm:ss.ffftt}", WiRNSMain.MakeTime(version).ToLocalTime().AddMilliseconds((fraction * 1000.0) / 64000));
                         if (txtlen == 0)
                             tsw.WriteLine("[{0}]\t[{1}]", time, code);
                         else if (txt != "")
@@ -150,12 +152,12 @@ namespace IxteTix
             }
             catch (Exception exc)
             {
-                IxteTixMain.DebugLogger.Log("Syslog write decoded syslog file: " + exc);
+                WiRNSMain.DebugLogger.Log("Syslog write decoded syslog file: " + exc);
             }
 
             tsw.Flush();
             tsw.Close();
-            IxteTixMain.DebugLogger.Log("Plain text syslog: " + prefix.Replace('\\', '/') + ".txt");
+            WiRNSMain.DebugLogger.Log("Plain text syslog: " + prefix.Replace('\\', '/') + ".txt");
         }
 
         long ReplayByteToLong(byte[] array, int offset, int length)

@@ -93,6 +93,7 @@ namespace WiRNS
 			}
 			HeadEndRemap.AddChannels();
 			deQueue();
+			LoadDeviceNames();
 			if (fetched)
 			{
 				key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);

@@ -58,6 +58,7 @@ namespace WiRNS
 
 			config = new Configuration();
 			DBCreate.CreateDatabase(false);
+			LoadDeviceNames();
 			BuildPathList();
 			RefreshReplays();
 
