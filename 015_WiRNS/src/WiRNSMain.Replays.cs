@@ -22,7 +22,7 @@ namespace WiRNS
 
 		public static Replays replays = new Replays();
 		/// <summary>
-		/// The photo file names of each unit's /Photo folder, keyed by the unit's IP.
+		/// ArrayList of the photos (full names, /Photo/...) on each unit, keyed by the unit's IP.
 		/// </summary>
 		public static SortedList ReplayPhotos = new SortedList();
 		public static bool doPhotoGuide = true;
