@@ -1,5 +1,6 @@
-// Shared by the HTTP stand-ins in stubs/ (ListingsServer, PPVSiteServer): a server on
-// 127.0.0.1 that serves a folder of its own, each request answered by the stand-in's Answer.
+// Shared by the HTTP stand-ins in stubs/ (ListingsServer, PPVSiteServer, DvrBoxServer,
+// RddnsServer): a server on 127.0.0.1 that serves a folder of its own, each request answered by
+// the stand-in's Answer.
 using System;
 using System.Net;
 using System.Threading;
