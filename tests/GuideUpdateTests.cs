@@ -34,31 +34,47 @@ namespace WiRNS.Tests
 			ServerFixture.SetConfig("datadirectdays", "2");
 		}
 
-		internal static void Sql(string sql)
+		internal static void Sql(string sql, params object[] values)
 		{
-			SQLiteConnection conn = WiRNSMain.OpenDatabase();
-			SQLiteCommand cmd = conn.CreateCommand();
-			cmd.CommandText = sql;
-			cmd.ExecuteNonQuery();
+			Sql(WiRNSMain.OpenDatabase(), sql, values);
+		}
+
+		/// <summary>
+		/// Runs sql on conn with values for its '?', then closes conn.
+		/// </summary>
+		internal static void Sql(SQLiteConnection conn, string sql, params object[] values)
+		{
+			Command(conn, sql, values).ExecuteNonQuery();
 			conn.Close();
+		}
+
+		private static IDbCommand Command(SQLiteConnection conn, string sql, object[] values)
+		{
+			IDbCommand cmd = conn.CreateCommand();
+			cmd.CommandText = sql;
+			foreach (object value in values)
+			{
+				IDbDataParameter parameter = cmd.CreateParameter();
+				parameter.Value = value;
+				cmd.Parameters.Add(parameter);
+			}
+			return cmd;
 		}
 
 		/// <summary>
 		/// Each row's columns joined by '|'.
 		/// </summary>
-		internal static string[] Rows(string sql)
+		internal static string[] Rows(string sql, params object[] values)
 		{
 			SQLiteConnection conn = WiRNSMain.OpenDatabase();
-			SQLiteCommand cmd = conn.CreateCommand();
-			cmd.CommandText = sql;
-			IDataReader reader = cmd.ExecuteReader();
+			IDataReader reader = Command(conn, sql, values).ExecuteReader();
 			ArrayList rows = new ArrayList();
 			while (reader.Read())
 			{
-				string[] values = new string[reader.FieldCount];
-				for (int i = 0; i < values.Length; i++)
-					values[i] = reader.IsDBNull(i) ? "" : reader.GetString(i);
-				rows.Add(String.Join("|", values));
+				string[] columns = new string[reader.FieldCount];
+				for (int i = 0; i < columns.Length; i++)
+					columns[i] = reader.IsDBNull(i) ? "" : reader.GetString(i);
+				rows.Add(String.Join("|", columns));
 			}
 			reader.Close();
 			conn.Close();

@@ -62,7 +62,7 @@ namespace WiRNS.Tests
 
 		private static void AddUnit(string name, string serial, string ip, int type)
 		{
-			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, includeReceived, enabled) VALUES ('" + name + "', '" + serial + "', '" + ip + "', " + type + ", '', 'true', 'true')");
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, includeReceived, enabled) VALUES (?, ?, ?, ?, '', 'true', 'true')", name, serial, ip, type);
 		}
 
 		/// <summary>
@@ -144,27 +144,28 @@ namespace WiRNS.Tests
 		public void TheServersOwnUnitGetsAGuideOfItsLocalShowsInItsFormat()
 		{
 			string shows = Path.Combine(Path.GetDirectoryName(server.DataPath), "shows");
-			GuideUpdateTests.Sql("DELETE FROM showPaths; DELETE FROM replayShowPaths; INSERT INTO showPaths VALUES (1, '" + shows + "', 'true')");
-			SQLiteConnection conn = WiRNSMain.OpenDatabase(Path.Combine(server.DataPath, "shows.db"));
-			SQLiteCommand cmd = conn.CreateCommand();
-			cmd.CommandText = "DELETE FROM localfiles; INSERT INTO localfiles (ReplayChannelID, ReplayChannelName, EventTime, Seconds, Duration, ShowID, Title, Episode, Description, Quality, " +
+			GuideUpdateTests.Sql("DELETE FROM showPaths; DELETE FROM replayShowPaths");
+			GuideUpdateTests.Sql("INSERT INTO showPaths VALUES (1, ?, 'true')", shows);
+			string showsDb = Path.Combine(server.DataPath, "shows.db");
+			GuideUpdateTests.Sql(WiRNSMain.OpenDatabase(showsDb), "DELETE FROM localfiles");
+			GuideUpdateTests.Sql(WiRNSMain.OpenDatabase(showsDb), "INSERT INTO localfiles (ReplayChannelID, ReplayChannelName, EventTime, Seconds, Duration, ShowID, Title, Episode, Description, Quality, " +
 				"GOPCount, IndexSize, MpegSize, tuning, tmsID, stationName, stationID, tvRating, flags, ReplayCategory, FileName, Path) VALUES " +
-				"(1001, 'Nova', " + showTime + ", 3600, 60, " + showTime + ", 'Nova', 'Black Holes', 'About black holes', 'High', 0, 1000, 0, 7, 1234, 'KQED San Francisco', 'KQED', 0, 0, 'Science', 'nova', '" + shows + "'), " +
-				"(1002, 'Frontline', " + (showTime + 3600) + ", 1800, 30, " + (showTime + 3600) + ", 'Frontline', 'The Vote', 'About the vote', 'Standard', 0, 0, 0, 9, 5678, 'KCSM', 'KCSM', 0, 0, '', 'frontline', '" + shows + "')";
-			cmd.ExecuteNonQuery();
-			conn.Close();
+				"(1001, 'Nova', ?, 3600, 60, ?, 'Nova', 'Black Holes', 'About black holes', 'High', 0, 1000, 0, 7, 1234, 'KQED San Francisco', 'KQED', 0, 0, 'Science', 'nova', ?), " +
+				"(1002, 'Frontline', ?, 1800, 30, ?, 'Frontline', 'The Vote', 'About the vote', 'Standard', 0, 0, 0, 9, 5678, 'KCSM', 'KCSM', 0, 0, '', 'frontline', ?)",
+				showTime, showTime, shows, showTime + 3600, showTime + 3600, shows);
 			string expected = "Nova|Black Holes|About black holes|60|High|" + showTime + "|Nova|Science" + "|Frontline|The Vote|About the vote|30|Standard|" + (showTime + 3600) + "|Frontline|Uncategorized";
 			foreach (string serial in new string[] { "RTV4998HOME", "RTV5998HOME" })
 			{
 				ServerFixture.SetConfig("serialNumber", serial);
-				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayShowPaths; INSERT INTO replayShowPaths VALUES ('" + serial + "', 1, 'guide')");
+				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayShowPaths");
+				GuideUpdateTests.Sql("INSERT INTO replayShowPaths VALUES (?, 1, 'guide')", serial);
 				AddUnit("Home", serial, "127.0.0.1", 4998);
 				WiRNSMain.Stop();
 				server.Start();
 
 				byte[] guide = File.ReadAllBytes(Path.Combine(server.DataPath, serial, "guide.dat"));
 				Assert.Equal(serial.StartsWith("RTV4") ? 0x00050001 : 2, WiRNSMain.ReplayByteToInt(guide, 0, 4));
-				Assert.Equal(expected, String.Join("|", GuideUpdateTests.Rows("SELECT program, episode, description, duration, quality, showid, channel, Category FROM replayguide WHERE serialnumber = '" + serial + "' ORDER BY showid")));
+				Assert.Equal(expected, String.Join("|", GuideUpdateTests.Rows("SELECT program, episode, description, duration, quality, showid, channel, Category FROM replayguide WHERE serialnumber = ? ORDER BY showid", serial)));
 				Assert.Equal(1000, WiRNSMain.ReplayByteToLong(new ReplayGuide("Home", serial).GetReplayShow(showTime), 428, 8));
 			}
 			ServerFixture.SetConfig("serialNumber", "");

@@ -22,7 +22,10 @@ namespace WiRNS.Tests
 		{
 			SQLiteConnection conn = WiRNSMain.OpenDatabase(Path.Combine(WiRNSMain.aPath, file));
 			IDbCommand cmd = conn.CreateCommand();
-			cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = '" + table + "'";
+			cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = ?";
+			IDbDataParameter name = cmd.CreateParameter();
+			name.Value = table;
+			cmd.Parameters.Add(name);
 			int count = Convert.ToInt32(cmd.ExecuteScalar());
 			conn.Close();
 			return count;
