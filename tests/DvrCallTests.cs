@@ -20,17 +20,12 @@ namespace WiRNS.Tests
 			this.server = server;
 		}
 
-		private static string Body(string reply)
-		{
-			return reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
-		}
-
 		[Fact]
 		public void TimeZoneIsTheConfiguredOneOnlyWhenTurnedOn()
 		{
 			ServerFixture.SetConfig("UserTimeZone", "America/Chicago");
 			ServerFixture.SetConfig("doUserTimeZone", "true");
-			Assert.Equal("America/Chicago\n", Body(ServerFixture.Get("/cgi-bin/2.0/gettimezone.pl")));
+			Assert.Equal("America/Chicago\n", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/gettimezone.pl")));
 			ServerFixture.SetConfig("doUserTimeZone", "false");
 			Assert.Equal("HTTP/1.1 200 OK\r\n\r\n", ServerFixture.Get("/cgi-bin/2.0/gettimezone.pl"));
 		}
@@ -40,21 +35,19 @@ namespace WiRNS.Tests
 		{
 			ServerFixture.SetConfig("globalNum", "(212) 555-0199");
 			ServerFixture.SetConfig("localNum", "5550199");
-			Assert.StartsWith("(212) 555-0199|", Body(ServerFixture.Get("/cgi-bin/2.0/getglobaldial3.pl")));
-			Assert.StartsWith("(123) 555-0100|", Body(ServerFixture.Get("/cgi-bin/2.0/getlocaldial2.pl")));
+			Assert.StartsWith("(212) 555-0199|", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getglobaldial3.pl")));
+			Assert.StartsWith("(123) 555-0100|", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getlocaldial2.pl")));
 
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\plugins").SetValue("MyPhoneNumbers", "0");
 			try
 			{
-				WiRNSMain.Stop();
-				server.Start();
+				server.Restart();
 				Assert.StartsWith("HTTP/1.1 304 Not Modified", ServerFixture.Get("/cgi-bin/2.0/getglobaldial3.pl"));
 			}
 			finally
 			{
 				Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\plugins").SetValue("MyPhoneNumbers", "1");
-				WiRNSMain.Stop();
-				server.Start();
+				server.Restart();
 			}
 		}
 
@@ -68,20 +61,18 @@ namespace WiRNS.Tests
 		public void ServersAreTheConfiguredOnesAndAFlaggedUnitKeepsTheOriginalDomain()
 		{
 			ServerFixture.SetConfig("wirnsdomain", "example.net");
-			WiRNSMain.Stop();
-			server.Start();
+			server.Restart();
 			try
 			{
 				File.WriteAllText(Path.Combine(server.DataPath, "servers.no"), "0123456789ABCDEF\n");
 				string servers = "production.example.net\nproduction-1.example.net\nproduction-2.example.net\nproduction-backup.example.net\n";
-				Assert.Equal(servers, Body(ServerFixture.Get("/cgi-bin/2.0/getservers.pl?serial=1111")));
-				Assert.Equal(servers.Replace("example.net", "replaytv.net"), Body(ServerFixture.Get("/cgi-bin/2.0/getservers.pl?serial=0123456789abcdef")));
+				Assert.Equal(servers, ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getservers.pl?serial=1111")));
+				Assert.Equal(servers.Replace("example.net", "replaytv.net"), ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getservers.pl?serial=0123456789abcdef")));
 			}
 			finally
 			{
 				ServerFixture.SetConfig("wirnsdomain", "replaytv.net");
-				WiRNSMain.Stop();
-				server.Start();
+				server.Restart();
 			}
 		}
 
@@ -93,7 +84,7 @@ namespace WiRNS.Tests
 			File.WriteAllText(Path.Combine(dir, "getchannels.pl"), "channels for the box\n");
 			string reply = ServerFixture.Get("/cgi-bin/2.0/getchannels.pl?serial=2222");
 			Assert.StartsWith("HTTP/1.1 200 OK", reply);
-			Assert.Equal("channels for the box\n", Body(reply));
+			Assert.Equal("channels for the box\n", ServerFixture.Body(reply));
 			Assert.Contains("GET /cgi-bin/2.0/getchannels.pl?serial=2222 HTTP/1.0", server.Upstream.Requests.ToArray());
 
 			File.WriteAllText(Path.Combine(server.DataPath, "skip.no"), "3333\n");

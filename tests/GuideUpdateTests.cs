@@ -86,8 +86,7 @@ namespace WiRNS.Tests
 		/// </summary>
 		internal static void Update(ServerFixture server)
 		{
-			WiRNSMain.Stop();
-			server.Start();
+			server.Restart();
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration").DeleteValue("GuideUpdated", false);
 			WiRNSMain.UpdateGuideManual();
 			for (int i = 0; i < 600 && WiRNSMain.IsGuideUpdating(); i++)
@@ -257,14 +256,12 @@ namespace WiRNS.Tests
 			key.DeleteValue("GuideTimer", false);
 			key.DeleteValue("GuideUpdated", false);
 			key.Close();
-			WiRNSMain.Stop();
-			server.Start();
+			server.Restart();
 			Assert.Equal(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd 00:00:00"), Setting("GuideTimer"));
 
 			DateTime at = DateTime.Now.AddSeconds(3);
 			ServerFixture.SetConfig("GuideTimer", at.ToString("yyyy-MM-dd HH:mm:ss"));
-			WiRNSMain.Stop();
-			server.Start();
+			server.Restart();
 			Assert.Null(Setting("GuideUpdated"));
 			for (int i = 0; i < 200 && Setting("GuideUpdated") == null; i++)
 				Thread.Sleep(100);

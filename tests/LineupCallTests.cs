@@ -23,11 +23,6 @@ namespace WiRNS.Tests
 				File.Delete(Path.Combine(server.DataPath, flag));
 		}
 
-		private static string Body(string reply)
-		{
-			return reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
-		}
-
 		/// <summary>
 		/// A 124-byte lineup record: number, name, type, providers.
 		/// </summary>
@@ -48,15 +43,6 @@ namespace WiRNS.Tests
 			File.WriteAllText(file, body, Encoding.Default);
 		}
 
-		/// <summary>
-		/// Restarts the program so that it loads the units of table replays.
-		/// </summary>
-		private void Restart()
-		{
-			WiRNSMain.Stop();
-			server.Start();
-		}
-
 		[Fact]
 		public void ZipCodeGetsTheUpstreamLineupsAndTheIncludedLocalOnes()
 		{
@@ -65,10 +51,10 @@ namespace WiRNS.Tests
 			GuideUpdateTests.Sql("INSERT INTO lineups (name, type, included) VALUES ('Comcast Digital', 'Cable', 'true'), ('DirecTV Satellite', 'Satellite', 'true'), ('Unused', 'Cable', 'false')");
 			string reply = ServerFixture.Get("/cgi-bin/2.0/getzipcode2.pl?serial=1111&zip=10001");
 			Assert.Contains("Content-Type: application/vnd.replay.zipcode", reply);
-			Assert.Equal(upstream + Record("WIRNS01", "WiRNS:Comcast Digital", 'C', "") + Record("WIRNS02", "WiRNS:DirecTV Satellite", 'S', "DTV Providers"), Body(reply));
+			Assert.Equal(upstream + Record("WIRNS01", "WiRNS:Comcast Digital", 'C', "") + Record("WIRNS02", "WiRNS:DirecTV Satellite", 'S', "DTV Providers"), ServerFixture.Body(reply));
 
 			File.WriteAllText(Path.Combine(server.DataPath, "lineups.no"), "1111\n");
-			Assert.Equal(upstream, Body(ServerFixture.Get("/cgi-bin/2.0/getzipcode2.pl?serial=1111&zip=10001")));
+			Assert.Equal(upstream, ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getzipcode2.pl?serial=1111&zip=10001")));
 		}
 
 		[Fact]
@@ -95,8 +81,8 @@ namespace WiRNS.Tests
 			GuideUpdateTests.Sql("INSERT INTO lineups (name, device, type, irb_data, included) VALUES ('Other', '', 'Cable', '', 'false'), ('Comcast Digital', 'Rebuild', 'Cable', '', 'true');" +
 				"INSERT INTO stations (id, callSign, name) VALUES (10022, 'WNBC', 'WNBC New York'), (10033, 'WABC', 'WABC New York');" +
 				"INSERT INTO lineupmaps (name, station, channel, Included) VALUES ('Comcast Digital', 10033, 7, 'true'), ('Comcast Digital', 10022, 4, 'true')");
-			Restart();
-			string body = Body(ServerFixture.Get("/cgi-bin/2.0/getheadend.pl?serial=1111&headend=WIRNS01"));
+			server.Restart();
+			string body = ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getheadend.pl?serial=1111&headend=WIRNS01"));
 			byte[] headend = Encoding.Default.GetBytes(body);
 			Assert.Equal(36 + 2 * 56, headend.Length);
 			// The lineup's device "Rebuild" is band 0: bit 0 of the mask and a marker in slot 0.
@@ -110,7 +96,7 @@ namespace WiRNS.Tests
 		public void HeadendOfAnyOtherLineupGoesUpstreamExceptForASkippedUnit()
 		{
 			Upstream("cgi-bin/2.0/getheadend.pl", "upstream headend");
-			Assert.Equal("upstream headend", Body(ServerFixture.Get("/cgi-bin/2.0/getheadend.pl?serial=1111&headend=NY31234")));
+			Assert.Equal("upstream headend", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getheadend.pl?serial=1111&headend=NY31234")));
 			File.WriteAllText(Path.Combine(server.DataPath, "skip.no"), "1111\n");
 			Assert.StartsWith("HTTP/1.1 500 ERROR", ServerFixture.Get("/cgi-bin/2.0/getheadend.pl?serial=1111&headend=NY31234"));
 		}
@@ -122,16 +108,16 @@ namespace WiRNS.Tests
 			ServerFixture.SetConfig("NextCallStartTime", "45");
 			ServerFixture.SetConfig("GetNextCall", "03:30");
 			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, enabled) VALUES ('Den', 'RTV5000DEN', '127.0.0.1', 5000, '1', 'true'), ('Loft', 'RTV2000LOFT', '127.0.0.1', 2000, '1', 'true'), ('Porch', 'RTV4000PORCH', '127.0.0.1', 4000, '1', 'true')");
-			Restart();
+			server.Restart();
 			// 02:00 plus 45 minutes is 9900 s; Den (network) adds 8 minutes, Loft (dial-up) 16.
-			Assert.Equal("time=9900,720\r\nwtime=180,55;180,35;180,6;180,4\r\n", Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=RTV5000DEN")));
-			Assert.Equal("time=10380,720\r\n", Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=RTV2000LOFT")).Split('w')[0]);
-			Assert.Equal("time=11340,720\r\n", Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=RTV4000PORCH")).Split('w')[0]);
+			Assert.Equal("time=9900,720\r\nwtime=180,55;180,35;180,6;180,4\r\n", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=RTV5000DEN")));
+			Assert.Equal("time=10380,720\r\n", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=RTV2000LOFT")).Split('w')[0]);
+			Assert.Equal("time=11340,720\r\n", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=RTV4000PORCH")).Split('w')[0]);
 			// A unit not yet known comes after all of them, with ten minutes a unit.
-			Assert.Equal("time=12300,1800\r\n", Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=NEW")).Split('w')[0]);
+			Assert.Equal("time=12300,1800\r\n", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=NEW")).Split('w')[0]);
 
 			WiRNSMain.config.forceGNC = true;
-			Assert.Equal("time=13080,720\r\n", Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=RTV2000LOFT")).Split('w')[0]);
+			Assert.Equal("time=13080,720\r\n", ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getnextcall.pl?serial=RTV2000LOFT")).Split('w')[0]);
 			WiRNSMain.config.forceGNC = false;
 		}
 
@@ -150,12 +136,12 @@ namespace WiRNS.Tests
 		public void SyslogIsStoredAndDecodedOnlyInDebugMode()
 		{
 			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, enabled) VALUES ('Den', '0123456789ABCDEF', '127.0.0.1', 5000, '1', 'true')");
-			Restart();
+			server.Restart();
 			string syslog = Entry(0, 5, 0, "") + Entry(0x1234, 1700000000, 32000, "disk ok");
 			string post = "POST /cgi-bin/2.0/putsyslog.pl HTTP/1.1\r\nHost: production.replaytv.net\r\nContent-Length: " + syslog.Length + "\r\n\r\n" + syslog;
 			string folder = Path.Combine(server.DataPath, "Syslogs");
 
-			Assert.Equal("", Body(ServerFixture.Send(WiRNSMain.config.wirnsportnum, post)));
+			Assert.Equal("", ServerFixture.Body(ServerFixture.Send(WiRNSMain.config.wirnsportnum, post)));
 			Assert.False(Directory.Exists(folder));
 
 			WiRNSMain.debugMode = true;

@@ -92,8 +92,7 @@ namespace WiRNS.Tests
 			AddUnit("Den", "RTV4080DEN", "127.0.0.1:" + den.Port, 4080);
 			AddUnit("Loft", "RTV5040LOFT", "127.0.0.1:" + loft.Port, 5040);
 			AddUnit("Attic", "RTV5040ATTIC", "127.0.0.1:" + ServerFixture.FreePort(), 5040);
-			WiRNSMain.Stop();
-			server.Start();
+			server.Restart();
 
 			Assert.Equal(new object[] { "Attic", "Den", "Loft" }, new ArrayList(WiRNSMain.replays.Keys).ToArray());
 			Assert.Equal(new string[] { "RTV4080DEN|Nova", "RTV5040LOFT|Frontline" }, GuideUpdateTests.Rows("SELECT serialnumber, program FROM replayguide ORDER BY serialnumber"));
@@ -117,8 +116,7 @@ namespace WiRNS.Tests
 			DvrBoxServer loft = Box("Loft", "5040", "RTV5040LOFT", Snapshot(false, "Frontline"));
 			AddUnit("Den", "RTV4080DEN", "127.0.0.1:" + den.Port, 4080);
 			AddUnit("Loft", "RTV5040LOFT", "127.0.0.1:" + loft.Port, 5040);
-			WiRNSMain.Stop();
-			server.Start();
+			server.Restart();
 			foreach (string name in new string[] { "Den", "Loft" })
 			{
 				string snapshot = Path.Combine(BoxFolder(name), "snapshot.dat");
@@ -160,8 +158,7 @@ namespace WiRNS.Tests
 				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayShowPaths");
 				GuideUpdateTests.Sql("INSERT INTO replayShowPaths VALUES (?, 1, 'guide')", serial);
 				AddUnit("Home", serial, "127.0.0.1", 4998);
-				WiRNSMain.Stop();
-				server.Start();
+				server.Restart();
 
 				byte[] guide = File.ReadAllBytes(Path.Combine(server.DataPath, serial, "guide.dat"));
 				Assert.Equal(serial.StartsWith("RTV4") ? 0x00050001 : 2, WiRNSMain.ReplayByteToInt(guide, 0, 4));
@@ -177,8 +174,7 @@ namespace WiRNS.Tests
 			DvrBoxServer den = Box("Den", "4080", "RTV4080DEN", null);
 			DvrBoxServer loft = Box("Loft", "5040", "RTV5040LOFT", null);
 			AddUnit("Den", "RTV4080DEN", "127.0.0.1:" + den.Port, 4080);
-			WiRNSMain.Stop();
-			server.Start();
+			server.Restart();
 			WiRNSMain.AutoAddThread();
 			for (int i = 0; i < 100 && WiRNSMain.IsReplayUpdating(); i++)
 				Thread.Sleep(100);
@@ -204,8 +200,7 @@ namespace WiRNS.Tests
 			ServerFixture.SetConfig("NetConnect", "true");
 			try
 			{
-				WiRNSMain.Stop();
-				server.Start();
+				server.Restart();
 				for (int i = 0; i < 250 && GuideUpdateTests.Rows("SELECT name FROM replays WHERE lastNetConnect != ''").Length < 2; i++)
 					Thread.Sleep(100);
 			}
@@ -228,8 +223,7 @@ namespace WiRNS.Tests
 			{
 				AddUnit("Home", "RTV5998HOME", "127.0.0.1", 4998);
 				GuideUpdateTests.Sql("UPDATE replays SET isn = '00004-12345-12345', port = '7800' WHERE name = 'Home'");
-				WiRNSMain.Stop();
-				server.Start();
+				server.Restart();
 				WiRNSMain.config.rddns_production = WiRNSMain.config.rddns_rns = "127.0.0.1:" + directory.Port;
 				ReplayType home = WiRNSMain.FindReplay(WiRNSMain.config.wirnsip);
 				Assert.Equal("1000 OK", RDDNS.RDDNSUpdate2(home.isn + "|" + home.port + "|" + home.ip, false, WiRNSMain.config.rddns_production));

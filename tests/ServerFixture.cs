@@ -42,6 +42,17 @@ namespace WiRNS.Tests
 			WiRNSMain.config.production = "127.0.0.1:" + Upstream.Port;
 		}
 
+		public void Restart()
+		{
+			WiRNSMain.Stop();
+			Start();
+		}
+
+		public static string Body(string reply)
+		{
+			return reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
+		}
+
 		public void Dispose()
 		{
 			WiRNSMain.Stop();

@@ -112,7 +112,6 @@ namespace WiRNS
             rKey.SetValue("datadirectpassword1", (Object) datadirectpassword[1]);
             rKey.SetValue("datadirectlogin2", (Object) datadirectlogin[2]);
             rKey.SetValue("datadirectpassword2", (Object) datadirectpassword[2]);
-            rKey.SetValue("ZipCode", (Object) String.Join(",", ZipCode));
             rKey.SetValue("backupDB", (Object) backupDB.ToString().ToLower());
             String daysText = datadirectdays.ToString();
             rKey.SetValue("datadirectdays", (Object)daysText);

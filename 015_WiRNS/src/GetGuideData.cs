@@ -29,29 +29,35 @@ namespace WiRNS
 
 			SQLiteConnection conn = WiRNSMain.OpenDatabase();
 			SQLiteCommand cmd = conn.CreateCommand();
-			IDbTransaction trans = conn.BeginTransaction();
-			foreach (Program program in xtvd.programs)
+			try
 			{
-				SQLStuff.Execute(cmd, "DELETE FROM programs WHERE id = ?", program.id);
-				SQLStuff.Execute(cmd, "DELETE FROM productionCrew WHERE id = ?", program.id);
-				SQLStuff.Execute(cmd, "DELETE FROM programGenre WHERE id = ?", program.id);
-				SQLStuff.Execute(cmd, "INSERT INTO programs (id, series, title, subtitle, description, mpaaRating, starRating, runtime, year, showType, colorCode, originalAirDate, syndicatedEpisodeNumber, advisories) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
-					program.id, program.series, program.title, program.subtitle, program.description, program.mpaaRating, program.starRating, program.runtime,
-					program.year, program.showType, program.colorCode, program.originalAirDate, program.syndicatedEpisodeNumber, program.advisories);
+				IDbTransaction trans = conn.BeginTransaction();
+				foreach (Program program in xtvd.programs)
+				{
+					SQLStuff.Execute(cmd, "DELETE FROM programs WHERE id = ?", program.id);
+					SQLStuff.Execute(cmd, "DELETE FROM productionCrew WHERE id = ?", program.id);
+					SQLStuff.Execute(cmd, "DELETE FROM programGenre WHERE id = ?", program.id);
+					SQLStuff.Execute(cmd, "INSERT INTO programs (id, series, title, subtitle, description, mpaaRating, starRating, runtime, year, showType, colorCode, originalAirDate, syndicatedEpisodeNumber, advisories) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
+						program.id, program.series, program.title, program.subtitle, program.description, program.mpaaRating, program.starRating, program.runtime,
+						program.year, program.showType, program.colorCode, program.originalAirDate, program.syndicatedEpisodeNumber, program.advisories);
+				}
+				foreach (Member member in xtvd.productionCrew)
+					SQLStuff.Execute(cmd, "INSERT INTO productionCrew (id, role, fullname) VALUES (?, ?, ?)", member.program, member.role, member.fullname);
+				foreach (Genre genre in xtvd.genres)
+					SQLStuff.Execute(cmd, "INSERT INTO programGenre (id, class, relevance) VALUES (?, ?, ?)", genre.program, genre.genreClass, genre.relevance);
+				foreach (Schedule schedule in xtvd.schedules)
+				{
+					DateTime time = XmlConvert.ToDateTime(schedule.time, XmlDateTimeSerializationMode.Utc);
+					SQLStuff.Execute(cmd, "INSERT INTO schedules (program, station, unixtime, time, unixduration, duration, repeat, stereo, subtitled, hdtv, closeCaptioned, tvRating, partNumber, partTotal) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
+						schedule.program, schedule.station, WiRNSMain.UnixTime(time), schedule.time, (int)XmlConvert.ToTimeSpan(schedule.duration).TotalSeconds, schedule.duration,
+						schedule.repeat, schedule.stereo, schedule.subtitled, schedule.hdtv, schedule.closeCaptioned, schedule.tvRating, schedule.partNumber, schedule.partTotal);
+				}
+				trans.Commit();
 			}
-			foreach (Member member in xtvd.productionCrew)
-				SQLStuff.Execute(cmd, "INSERT INTO productionCrew (id, role, fullname) VALUES (?, ?, ?)", member.program, member.role, member.fullname);
-			foreach (Genre genre in xtvd.genres)
-				SQLStuff.Execute(cmd, "INSERT INTO programGenre (id, class, relevance) VALUES (?, ?, ?)", genre.program, genre.genreClass, genre.relevance);
-			foreach (Schedule schedule in xtvd.schedules)
+			finally
 			{
-				DateTime time = XmlConvert.ToDateTime(schedule.time, XmlDateTimeSerializationMode.Utc);
-				SQLStuff.Execute(cmd, "INSERT INTO schedules (program, station, unixtime, time, unixduration, duration, repeat, stereo, subtitled, hdtv, closeCaptioned, tvRating, partNumber, partTotal) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
-					schedule.program, schedule.station, WiRNSMain.UnixTime(time), schedule.time, (int)XmlConvert.ToTimeSpan(schedule.duration).TotalSeconds, schedule.duration,
-					schedule.repeat, schedule.stereo, schedule.subtitled, schedule.hdtv, schedule.closeCaptioned, schedule.tvRating, schedule.partNumber, schedule.partTotal);
+				conn.Close();
 			}
-			trans.Commit();
-			conn.Close();
 		}
 	}
 }

@@ -40,36 +40,42 @@ namespace WiRNS
 			}
 			SQLiteConnection conn = WiRNSMain.OpenDatabase();
 			SQLiteCommand cmd = conn.CreateCommand();
-			IDbTransaction trans = conn.BeginTransaction();
-			foreach (Lineup lineup in xtvd.lineups)
+			try
 			{
-				string name = lineup.name;
-				string device = lineup.device;
-				string type = lineup.type;
-				if (renames.ContainsKey(name))
+				IDbTransaction trans = conn.BeginTransaction();
+				foreach (Lineup lineup in xtvd.lineups)
 				{
-					RemapProvider.ProviderRemap remap = (RemapProvider.ProviderRemap)renames[name];
-					name = remap.name;
-					device = remap.device;
-					type = remap.type;
+					string name = lineup.name;
+					string device = lineup.device;
+					string type = lineup.type;
+					if (renames.ContainsKey(name))
+					{
+						RemapProvider.ProviderRemap remap = (RemapProvider.ProviderRemap)renames[name];
+						name = remap.name;
+						device = remap.device;
+						type = remap.type;
+					}
+					if (WiRNSMain.config.DDaddZIP)
+						name += " " + lineup.postalCode;
+					SQLStuff.UpdateLineups(cmd, name, device, type, lineup.postalCode, lineup.id);
+					foreach (Map map in xtvd.lineupmaps)
+					{
+						if (map.lineup != lineup.id)
+							continue;
+						Station station = (Station)stations[map.station];
+						// channel, callsign and whether the channel is included
+						string[] remapped = HeadEndRemap.ReMapChan(map.channel, station.callSign, name).Split(',');
+						SQLStuff.UpdateLineupMaps(cmd, name, map.station, remapped[0], map.channelMinor, map.from, map.to, map.onAirFrom, map.onAirTo, remapped[2].ToLower(), map.channel);
+						SQLStuff.Execute(cmd, "DELETE FROM stations WHERE id = ?", station.id);
+						SQLStuff.UpdateStations(cmd, station.id, remapped[1], station.name, station.affiliate, station.fccChannelNumber, station.callSign);
+					}
 				}
-				if (WiRNSMain.config.DDaddZIP)
-					name += " " + lineup.postalCode;
-				SQLStuff.UpdateLineups(cmd, name, device, type, lineup.postalCode, lineup.id);
-				foreach (Map map in xtvd.lineupmaps)
-				{
-					if (map.lineup != lineup.id)
-						continue;
-					Station station = (Station)stations[map.station];
-					// channel, callsign and whether the channel is included
-					string[] remapped = HeadEndRemap.ReMapChan(map.channel, station.callSign, name).Split(',');
-					SQLStuff.UpdateLineupMaps(cmd, name, map.station, remapped[0], map.channelMinor, map.from, map.to, map.onAirFrom, map.onAirTo, remapped[2].ToLower(), map.channel);
-					SQLStuff.Execute(cmd, "DELETE FROM stations WHERE id = ?", station.id);
-					SQLStuff.UpdateStations(cmd, station.id, remapped[1], station.name, station.affiliate, station.fccChannelNumber, station.callSign);
-				}
+				trans.Commit();
 			}
-			trans.Commit();
-			conn.Close();
+			finally
+			{
+				conn.Close();
+			}
 		}
 	}
 }

@@ -45,7 +45,8 @@ namespace WiRNS
 				TimeSpan wait;
 				while ((wait = next - DateTime.Now) > TimeSpan.Zero)
 				{
-					if (stopped.WaitOne(wait))
+					// A day at a time: WaitOne takes no more than about 24 days.
+					if (stopped.WaitOne((wait > TimeSpan.FromDays(1)) ? TimeSpan.FromDays(1) : wait))
 						return;
 				}
 				next = WiRNSMain.AdjustGuideTime(next);

@@ -41,17 +41,10 @@ namespace WiRNS
 		/// </summary>
 		public static void Execute(SQLiteCommand cmd, string sql, params object[] values)
 		{
-			IDbCommand command = cmd;
-			command.CommandText = sql;
-			command.Parameters.Clear();
-			foreach (object value in values)
-			{
-				IDbDataParameter parameter = command.CreateParameter();
-				parameter.Value = (value == null) ? DBNull.Value : value;
-				command.Parameters.Add(parameter);
-			}
-			command.ExecuteNonQuery();
-			command.Parameters.Clear();
+			cmd.CommandText = sql;
+			WiRNSMain.SetSqlParameters(cmd, values);
+			cmd.ExecuteNonQuery();
+			WiRNSMain.SetSqlParameters(cmd);
 		}
 
 		private static string NullText(string value)

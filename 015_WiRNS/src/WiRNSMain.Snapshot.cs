@@ -195,8 +195,8 @@ namespace WiRNS
 					: CreateReplayGuide.GetReplayShows(n[2], n[4], n[0], n[5], s[6], s[7], s[8], s[9], s[10], s[11], s[12], s[13], s[14], n[3], n[15], n[16], Convert.ToInt64(s[17]), i, s[1], n[18], n[19], s[20], s[21], n[22], (int)programFlag, movieRecord, n[25]));
 			}
 			ReplayGuide = guide.ToString();
-			Directory.CreateDirectory(aPath + @"\" + serial);
-			File.WriteAllBytes(aPath + @"\" + serial + @"\guide.dat", Encoding.Default.GetBytes(ReplayGuide));
+			Directory.CreateDirectory(GetGuideDirName(serial));
+			File.WriteAllBytes(GetGuideDirName(serial) + @"\guide.dat", Encoding.Default.GetBytes(ReplayGuide));
 			WiRNSLogger.Log("Built the guide of " + shows.Count + " local shows for " + serial + ".");
 		}
 	}

@@ -12,7 +12,7 @@ namespace WiRNS
 
 		public static string sqlEscape(string text)
 		{
-			return text.Replace("'", "''");
+			return QuoteSql(text);
 		}
 
 		public static string sqlUnEscape(string text)

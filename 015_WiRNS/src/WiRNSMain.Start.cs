@@ -32,7 +32,7 @@ namespace WiRNS
 		public static void Start(string dataPath)
 		{
 			aPath = dataPath;
-			Directory.CreateDirectory(aPath);
+			StartWiRNSLog();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email").Close();
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\plugins").Close();

@@ -60,35 +60,41 @@ namespace WiRNS
 
 			SQLiteConnection conn = OpenDatabase();
 			SQLiteCommand cmd = conn.CreateCommand();
-			IDbTransaction trans = conn.BeginTransaction();
-			SQLStuff.Execute(cmd, "DELETE FROM programs WHERE id like 'XM%'");
-			SQLStuff.Execute(cmd, "DELETE FROM schedules WHERE program like 'XM%'");
-			SQLStuff.UpdateLineups(cmd, "XMLTV", null, null, "XMLTV", "XMLTV");
-			Hashtable stations = new Hashtable();
-			foreach (Channel channel in listings.Channels)
+			try
 			{
-				string tuning = listings.GetChannelTuningByChannelID(channel.channelId);
-				string station = (channel.tmsid != 0) ? channel.tmsid.ToString() : tuning;
-				string callSign = (channel.callsign != null) ? channel.callsign : channel.displayName[0];
-				stations[channel.channelId] = station;
-				SQLStuff.UpdateLineupMaps(cmd, "XMLTV", station, tuning, null, null, null, null, null, "true", tuning);
-				SQLStuff.Execute(cmd, "DELETE FROM stations WHERE id = ?", station);
-				SQLStuff.UpdateStations(cmd, station, callSign, channel.displayName[0], null, null, callSign);
+				IDbTransaction trans = conn.BeginTransaction();
+				SQLStuff.Execute(cmd, "DELETE FROM programs WHERE id like 'XM%'");
+				SQLStuff.Execute(cmd, "DELETE FROM schedules WHERE program like 'XM%'");
+				SQLStuff.UpdateLineups(cmd, "XMLTV", null, null, "XMLTV", "XMLTV");
+				Hashtable stations = new Hashtable();
+				foreach (Channel channel in listings.Channels)
+				{
+					string tuning = listings.GetChannelTuningByChannelID(channel.channelId);
+					string station = (channel.tmsid != 0) ? channel.tmsid.ToString() : tuning;
+					string callSign = (channel.callsign != null) ? channel.callsign : channel.displayName[0];
+					stations[channel.channelId] = station;
+					SQLStuff.UpdateLineupMaps(cmd, "XMLTV", station, tuning, null, null, null, null, null, "true", tuning);
+					SQLStuff.Execute(cmd, "DELETE FROM stations WHERE id = ?", station);
+					SQLStuff.UpdateStations(cmd, station, callSign, channel.displayName[0], null, null, callSign);
+				}
+				foreach (Programme programme in listings.Programs)
+				{
+					string station = (string)stations[programme.channelId];
+					int time = UnixTimeFromXmlTv(programme.startTime);
+					int duration = UnixTimeFromXmlTvDuration(programme.startTime, programme.stopTime);
+					string id = "XM" + station + time;
+					SQLStuff.Execute(cmd, "INSERT INTO programs (id, title, subtitle, description, showType, year) VALUES (?, ?, ?, ?, ?, ?)",
+						id, programme.programmeTitle, programme.episodeTitle, programme.programmeDescription, programme.programmeCategory, programme.year);
+					SQLStuff.Execute(cmd, "INSERT INTO schedules (program, station, unixtime, time, unixduration, duration, repeat, tvRating) VALUES (?, ?, ?, ?, ?, ?, ?, ?)",
+						id, station, time, String.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss}Z", MakeTime(time)), duration, String.Format("PT{0:00}H{1:00}M", duration / 3600, duration / 60 % 60),
+						(programme.previouslyShown != null) ? "true" : null, (programme.rating != null) ? programme.rating[0].value : null);
+				}
+				trans.Commit();
 			}
-			foreach (Programme programme in listings.Programs)
+			finally
 			{
-				string station = (string)stations[programme.channelId];
-				int time = UnixTimeFromXmlTv(programme.startTime);
-				int duration = UnixTimeFromXmlTvDuration(programme.startTime, programme.stopTime);
-				string id = "XM" + station + time;
-				SQLStuff.Execute(cmd, "INSERT INTO programs (id, title, subtitle, description, showType, year) VALUES (?, ?, ?, ?, ?, ?)",
-					id, programme.programmeTitle, programme.episodeTitle, programme.programmeDescription, programme.programmeCategory, programme.year);
-				SQLStuff.Execute(cmd, "INSERT INTO schedules (program, station, unixtime, time, unixduration, duration, repeat, tvRating) VALUES (?, ?, ?, ?, ?, ?, ?, ?)",
-					id, station, time, String.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss}Z", MakeTime(time)), duration, String.Format("PT{0:00}H{1:00}M", duration / 3600, duration / 60 % 60),
-					(programme.previouslyShown != null) ? "true" : null, (programme.rating != null) ? programme.rating[0].value : null);
+				conn.Close();
 			}
-			trans.Commit();
-			conn.Close();
 			WiRNSLogger.Log("xmlTV: " + listings.ChannelSize + " channels, " + listings.ProgrammeSize + " programmes.");
 		}
 	}

@@ -12,6 +12,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using WiRNS.Replay;
 
 namespace WiRNS.Stubs
 {
@@ -27,7 +28,7 @@ namespace WiRNS.Stubs
 		{
 			this.port = port;
 			ssdp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-			ssdp.Client.Bind(new IPEndPoint(IPAddress.Any, 1900));
+			ssdp.Client.Bind(new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900));
 			ssdp.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"), IPAddress.Loopback);
 			Thread thread = new Thread(new ThreadStart(AnswerSearches));
 			thread.IsBackground = true;
@@ -74,12 +75,31 @@ namespace WiRNS.Stubs
 			catch (ObjectDisposedException) { }
 		}
 
+		/// <summary>
+		/// An /httpfs- call's values: its query is __Q_= and the hex of "name=...&pos=..." with
+		/// each byte XORed in turn with the key "httpfs" (the box's side of
+		/// ReplayCrypt.HTTPFSEncrypt), or else plain.
+		/// </summary>
+		private Hashtable FsValues(Uri url)
+		{
+			string query = Uri.UnescapeDataString(url.Query.TrimStart('?'));
+			if (query.StartsWith("__Q_="))
+			{
+				query = bytes.GetString(ReplayCrypt.HTTPFSDecrypt(ReplayCrypt.HexStringToByteArray(query.Substring(5))));
+			}
+			Hashtable values = new Hashtable();
+			foreach (string pair in query.Split('&'))
+				values[pair.Split('=')[0]] = pair.Substring(pair.IndexOf('=') + 1);
+			return values;
+		}
+
 		protected override byte[] Answer(HttpListenerContext context)
 		{
 			string command = context.Request.Url.AbsolutePath;
-			string name = (context.Request.QueryString["name"] ?? "").Trim('"');
+			Hashtable fs = FsValues(context.Request.Url);
+			string name = ((string)fs["name"] ?? "").Trim('"');
 			string local = Path.Combine(dataFolder, name.TrimStart('/'));
-			long pos = Convert.ToInt64(context.Request.QueryString["pos"] ?? "0");
+			long pos = Convert.ToInt64(fs["pos"] ?? "0");
 			string reply = "80820005\n";
 			switch (command)
 			{

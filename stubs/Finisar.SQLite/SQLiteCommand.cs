@@ -62,25 +62,9 @@ namespace Finisar.SQLite
 			}
 		}
 
-		/// <summary>
-		/// The first column of the first row, as the reader's GetValue gives it; null when there
-		/// is no row.
-		/// </summary>
-		public object ExecuteScalar()
+		object IDbCommand.ExecuteScalar()
 		{
-			SQLiteDataReader reader = ExecuteReader();
-			try
-			{
-				if (reader.Read() && reader.FieldCount > 0)
-				{
-					return ((IDataRecord)reader).GetValue(0);
-				}
-				return null;
-			}
-			finally
-			{
-				reader.Close();
-			}
+			return command.ExecuteScalar();
 		}
 
 		public void Dispose()

@@ -6,7 +6,6 @@
 using System;
 using System.Data;
 using System.Globalization;
-using System.Text;
 using Mono.Data.Sqlite;
 
 namespace Finisar.SQLite
@@ -66,8 +65,7 @@ namespace Finisar.SQLite
 		}
 
 		/// <summary>
-		/// NULL gives "". An integer gives its digits, a real SQLite's text for it ("2.0",
-		/// "1.5").
+		/// NULL gives "", a number its text.
 		/// </summary>
 		public string GetString(int i)
 		{
@@ -75,22 +73,6 @@ namespace Finisar.SQLite
 			if (value is DBNull)
 			{
 				return "";
-			}
-			if (value is string)
-			{
-				return (string)value;
-			}
-			if (value is double)
-			{
-				return RealText((double)value);
-			}
-			if (value is bool)
-			{
-				return ((bool)value) ? "1" : "0";
-			}
-			if (value is byte[])
-			{
-				return Encoding.UTF8.GetString((byte[])value);
 			}
 			return Convert.ToString(value, CultureInfo.InvariantCulture);
 		}
@@ -105,27 +87,11 @@ namespace Finisar.SQLite
 			{
 				return 0;
 			}
-			if (value is long)
-			{
-				return (long)value;
-			}
-			if (value is double)
-			{
-				return RealToInteger((double)value);
-			}
 			if (value is string)
 			{
 				return IntegerPrefix((string)value);
 			}
-			if (value is bool)
-			{
-				return ((bool)value) ? 1 : 0;
-			}
-			if (value is byte[])
-			{
-				return IntegerPrefix(Encoding.UTF8.GetString((byte[])value));
-			}
-			return Convert.ToInt64(value, CultureInfo.InvariantCulture);
+			return (long)Convert.ToDouble(value, CultureInfo.InvariantCulture);
 		}
 
 		public int GetInt32(int i)
@@ -139,7 +105,7 @@ namespace Finisar.SQLite
 		}
 
 		/// <summary>
-		/// NULL gives 0, text the number it starts with ("1.5e3x" gives 1500).
+		/// NULL gives 0, text its number or else the whole number it starts with.
 		/// </summary>
 		public double GetDouble(int i)
 		{
@@ -148,25 +114,10 @@ namespace Finisar.SQLite
 			{
 				return 0;
 			}
-			if (value is double)
+			double number;
+			if (value is string && !Double.TryParse((string)value, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
 			{
-				return (double)value;
-			}
-			if (value is long)
-			{
-				return (long)value;
-			}
-			if (value is string)
-			{
-				return RealPrefix((string)value);
-			}
-			if (value is bool)
-			{
-				return ((bool)value) ? 1 : 0;
-			}
-			if (value is byte[])
-			{
-				return RealPrefix(Encoding.UTF8.GetString((byte[])value));
+				return IntegerPrefix((string)value);
 			}
 			return Convert.ToDouble(value, CultureInfo.InvariantCulture);
 		}
@@ -177,10 +128,6 @@ namespace Finisar.SQLite
 		public bool GetBoolean(int i)
 		{
 			object value = GetRaw(i);
-			if (value is bool)
-			{
-				return (bool)value;
-			}
 			if (value is string)
 			{
 				string text = ((string)value).Trim();
@@ -192,14 +139,13 @@ namespace Finisar.SQLite
 				{
 					return false;
 				}
-				return RealPrefix(text) != 0;
 			}
 			return GetDouble(i) != 0;
 		}
 
 		/// <summary>
-		/// The value as Mono.Data.Sqlite reads it: DBNull, long, double, string or byte[]. It
-		/// reads a REAL column as float, so that one is read again at full precision.
+		/// The value as Mono.Data.Sqlite reads it. It reads a REAL column as float, so that one
+		/// is read again at full precision.
 		/// </summary>
 		private object GetRaw(int i)
 		{
@@ -208,141 +154,23 @@ namespace Finisar.SQLite
 			{
 				return reader.GetDouble(i);
 			}
-			if (value is decimal)
-			{
-				return Convert.ToDouble(value, CultureInfo.InvariantCulture);
-			}
 			return value;
 		}
 
 		/// <summary>
-		/// SQLite's text for a real: up to 15 significant digits, and always a point or an
-		/// exponent, so 2 is "2.0" and 1E+20 is "1.0e+20".
-		/// </summary>
-		private static string RealText(double value)
-		{
-			if (Double.IsPositiveInfinity(value))
-			{
-				return "Inf";
-			}
-			if (Double.IsNegativeInfinity(value))
-			{
-				return "-Inf";
-			}
-			string text = value.ToString("G15", CultureInfo.InvariantCulture);
-			int e = text.IndexOf('E');
-			string mantissa = (e < 0) ? text : text.Substring(0, e);
-			string exponent = (e < 0) ? "" : "e" + text.Substring(e + 1);
-			if (mantissa.IndexOf('.') < 0)
-			{
-				mantissa += ".0";
-			}
-			return mantissa + exponent;
-		}
-
-		private static long RealToInteger(double value)
-		{
-			if (Double.IsNaN(value))
-			{
-				return 0;
-			}
-			if (value >= 9223372036854775807.0)
-			{
-				return Int64.MaxValue;
-			}
-			if (value <= -9223372036854775808.0)
-			{
-				return Int64.MinValue;
-			}
-			return (long)value;
-		}
-
-		private static int SkipSpace(string text)
-		{
-			int pos = 0;
-			while (pos < text.Length && Char.IsWhiteSpace(text[pos]))
-			{
-				pos++;
-			}
-			return pos;
-		}
-
-		/// <summary>
-		/// The whole number that text starts with after any spaces, 0 when there is none. Too
-		/// many digits give the largest or smallest long.
+		/// The whole number (sign and digits) that text starts with after any spaces, 0 when
+		/// there is none.
 		/// </summary>
 		private static long IntegerPrefix(string text)
 		{
-			int pos = SkipSpace(text);
-			bool negative = false;
-			if (pos < text.Length && (text[pos] == '-' || text[pos] == '+'))
+			text = text.Trim();
+			int end = (text.StartsWith("-") || text.StartsWith("+")) ? 1 : 0;
+			while (end < text.Length && Char.IsDigit(text[end]))
 			{
-				negative = (text[pos] == '-');
-				pos++;
+				end++;
 			}
-			long result = 0;
-			while (pos < text.Length && text[pos] >= '0' && text[pos] <= '9')
-			{
-				int digit = text[pos] - '0';
-				if (result > (Int64.MaxValue - digit) / 10)
-				{
-					return negative ? Int64.MinValue : Int64.MaxValue;
-				}
-				result = result * 10 + digit;
-				pos++;
-			}
-			return negative ? -result : result;
-		}
-
-		/// <summary>
-		/// The number (sign, digits, point, exponent) that text starts with after any spaces,
-		/// 0 when there is none.
-		/// </summary>
-		private static double RealPrefix(string text)
-		{
-			int start = SkipSpace(text);
-			int pos = start;
-			if (pos < text.Length && (text[pos] == '-' || text[pos] == '+'))
-			{
-				pos++;
-			}
-			int digits = 0;
-			while (pos < text.Length && text[pos] >= '0' && text[pos] <= '9')
-			{
-				pos++;
-				digits++;
-			}
-			if (pos < text.Length && text[pos] == '.')
-			{
-				pos++;
-				while (pos < text.Length && text[pos] >= '0' && text[pos] <= '9')
-				{
-					pos++;
-					digits++;
-				}
-			}
-			if (digits == 0)
-			{
-				return 0;
-			}
-			int end = pos;
-			if (pos < text.Length && (text[pos] == 'e' || text[pos] == 'E'))
-			{
-				pos++;
-				if (pos < text.Length && (text[pos] == '-' || text[pos] == '+'))
-				{
-					pos++;
-				}
-				if (pos < text.Length && text[pos] >= '0' && text[pos] <= '9')
-				{
-					while (pos < text.Length && text[pos] >= '0' && text[pos] <= '9')
-					{
-						pos++;
-					}
-					end = pos;
-				}
-			}
-			return Double.Parse(text.Substring(start, end - start), NumberStyles.Float, CultureInfo.InvariantCulture);
+			long number;
+			return Int64.TryParse(text.Substring(0, end), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out number) ? number : 0;
 		}
 
 		int IDataReader.Depth

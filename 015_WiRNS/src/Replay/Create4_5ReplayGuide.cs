@@ -157,7 +157,7 @@ namespace WiRNS.Replay {
                 ChannelFlag = 13;
             }
 
-            // On failure ReplayShow returns the single byte "0" rather than 512 bytes, so callers
+            // On failure ReplayShow returns the single byte "0" rather than 444 bytes, so callers
             // see a much shorter string.
             string buffer = System.Text.Encoding.Default.GetString(ReplayShow());
 

@@ -51,9 +51,13 @@ namespace WiRNS.Replay
 			this.size = size;
 		}
 
-		private static string Url(string ip, string command, string path)
+		/// <summary>
+		/// The call's values ("name=path&pos=0") travel as __Q_, the lower-case hex of their
+		/// HTTPFSEncrypt.
+		/// </summary>
+		private static string Url(string ip, string command, string query)
 		{
-			return "http://" + ip + "/httpfs-" + command + "?name=" + Uri.EscapeDataString("\"" + path + "\"");
+			return "http://" + ip + "/httpfs-" + command + "?__Q_=" + ReplayCrypt.ByteArrayToHexString(ReplayCrypt.HTTPFSEncrypt(query)).ToLower();
 		}
 
 		/// <summary>
@@ -61,7 +65,7 @@ namespace WiRNS.Replay
 		/// </summary>
 		private static string[] Call(string ip, string command, string path)
 		{
-			return HTTPClient.GetAsString(Url(ip, command, path)).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+			return HTTPClient.GetAsString(Url(ip, command, "name=" + path)).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		private static string Value(string[] reply, string key)
@@ -138,7 +142,7 @@ namespace WiRNS.Replay
 		/// </summary>
 		public static string httpfsreadfile(string fileName, string replayDir, string wirnsDir, string ip)
 		{
-			byte[] data = HTTPClient.Get(Url(ip, "readfile", replayDir + "/" + fileName) + "&pos=0");
+			byte[] data = HTTPClient.Get(Url(ip, "readfile", "name=" + replayDir + "/" + fileName));
 			File.WriteAllBytes(wirnsDir + @"\" + fileName, data);
 			return "0";
 		}
@@ -163,7 +167,7 @@ namespace WiRNS.Replay
 			if (status != "0")
 				return status;
 			WebClient client = new WebClient();
-			byte[] reply = client.UploadData(Url(ip, "writefile", path) + "&pos=0", File.ReadAllBytes(wirnsDir + @"\" + fileName));
+			byte[] reply = client.UploadData(Url(ip, "writefile", "name=" + path + "&pos=0"), File.ReadAllBytes(wirnsDir + @"\" + fileName));
 			return Encoding.Default.GetString(reply).Split('\n')[0];
 		}
 
@@ -190,7 +194,7 @@ namespace WiRNS.Replay
 			FileStream output = new FileStream(localFile, FileMode.Append);
 			try
 			{
-				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Url(ip, "readfile", remoteFile) + "&pos=" + output.Length);
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Url(ip, "readfile", "name=" + remoteFile + "&pos=" + output.Length));
 				Stream input = request.GetResponse().GetResponseStream();
 				byte[] buffer = new byte[65536];
 				int read;

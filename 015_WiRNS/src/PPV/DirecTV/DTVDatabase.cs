@@ -148,8 +148,7 @@ namespace WiRNS.PPV.DirecTV
 					if (myReader.Read())
 					{
 						sDatefrom = myReader.GetString(0);
-						//doesn't exist
-						//insert it.
+						//mapped: put in the PPV lineup's entry, keeping its date
 						//clean up first
 						myReader.Close();
 						cmdl.CommandText = "DELETE from lineupmaps where channel = '" + Escape(station.sStationNum)  + "'";

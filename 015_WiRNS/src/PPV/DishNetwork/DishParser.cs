@@ -156,7 +156,7 @@ namespace WiRNS.PPV.DishNetwork
 		/// </summary>
 		private static string PPVSetting(string name, string defaultValue)
 		{
-			RegistryKey ppvconfig = Registry.LocalMachine.CreateSubKey("Software\\WiRNS\\ppv");
+			RegistryKey ppvconfig = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\ppv");
 			string value = (string)ppvconfig.GetValue(name, defaultValue);
 			ppvconfig.Close();
 			return value;
