@@ -8,7 +8,7 @@ using Finisar.SQLite;
 
 namespace WiRNS
 {
-	public class ServerManagementPlugin
+	public partial class ServerManagementPlugin
 	{
 		/// <summary>
 		/// Doubles every double quote so the value can sit inside the double-quoted string literals

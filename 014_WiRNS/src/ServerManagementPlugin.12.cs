@@ -8,7 +8,7 @@ using System.Data.SqlClient;
 
 namespace WiRNS
 {
-	public class ServerManagementPlugin
+	public partial class ServerManagementPlugin
 	{
  string UpdatePageConfiguration(string requestValues) { 
 	RegistryKey rkConfiguration = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);

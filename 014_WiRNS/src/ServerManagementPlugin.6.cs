@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Xml.Xsl;
 using System.Web;
-using WiRNS_Main;
 using Microsoft.Win32;
 
 namespace WiRNS

@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 namespace WiRNS
 {
-    public class ServerManagementPlugin
+    public partial class ServerManagementPlugin
     {
         private String UpdateUpdaterConfiguration(String requestValues)
         {

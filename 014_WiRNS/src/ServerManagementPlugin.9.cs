@@ -8,7 +8,7 @@ using Finisar.SQLite;
 using Microsoft.Win32;
 
 namespace WiRNS {
-    public class ServerManagementPlugin {        
+    public partial class ServerManagementPlugin {        
         private static string EscapeSql(string value) {
             if (value == null) return "";
             return value.Replace("\"", "\"\"");

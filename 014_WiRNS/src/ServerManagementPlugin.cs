@@ -8,7 +8,7 @@ using Microsoft.Win32;
 
 namespace WiRNS
 {
-	public class ServerManagementPlugin
+	public partial class ServerManagementPlugin
 	{
 		private static String rnsip;
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using WiRNS.Replay;
 
 namespace WiRNS
 {
@@ -51,6 +52,35 @@ namespace WiRNS
 		public static bool CheckSkip(string serial)
 		{
 			return GetExists(serial, "skip.no", true) != null;
+		}
+
+		/// <summary>
+		/// Text as hex digits, so that it passes through a URL or a form value unchanged.
+		/// </summary>
+		public static string EncodeHex(string text)
+		{
+			return ReplayCrypt.ByteArrayToHexString(Encoding.Default.GetBytes(text == null ? "" : text));
+		}
+
+		/// <summary>
+		/// The text that EncodeHex made.
+		/// </summary>
+		public static string DecodeHex(string hex)
+		{
+			return Encoding.Default.GetString(ReplayCrypt.HexStringToByteArray(hex == null ? "" : hex));
+		}
+
+		/// <summary>
+		/// The text gzipped, as a reply body.
+		/// </summary>
+		public static byte[] GZip(string text)
+		{
+			MemoryStream body = new MemoryStream();
+			GZipStream gzip = new GZipStream(body, CompressionMode.Compress);
+			byte[] data = Encoding.Default.GetBytes(text);
+			gzip.Write(data, 0, data.Length);
+			gzip.Close();
+			return body.ToArray();
 		}
 
 		public static byte[] GZipDecompress(byte[] data)
