@@ -66,12 +66,12 @@ namespace WiRNS
 		}
 
 		/// <summary>
-		/// The local show's file, folder and name without extension, or null.
+		/// The local show's file, folder and name without extension, or "".
 		/// </summary>
 		public static string GetRealFileName(string showID)
 		{
 			string[] show = GetLocalShow(showID);
-			return (show == null) ? null : show[0].TrimEnd('\\', '/') + @"\" + show[1];
+			return (show == null) ? "" : show[0].TrimEnd('\\', '/') + @"\" + show[1];
 		}
 
 		/// <summary>

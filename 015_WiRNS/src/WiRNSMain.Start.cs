@@ -61,6 +61,12 @@ namespace WiRNS
 			LoadDeviceNames();
 			BuildPathList();
 			RefreshReplays();
+			FindPlugins();
+			SetSecurity();
+			JITCount = config.JITFactor;
+			BuildToDoBitmaps();
+			StartTodoTimer();
+			ReStartUpdateTimer();
 			myNetConnectTimer = new NetConnectTimer();
 			myNetConnectTimer.Start();
 
@@ -95,6 +101,7 @@ namespace WiRNS
 			wirnsServer = ispServer = configServer = null;
 			myGuideTimer.Stop();
 			myNetConnectTimer.Stop();
+			StopTodoTimer();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();

@@ -23,7 +23,7 @@ namespace WiRNS
 		/// <summary>
 		/// The UTC time of a count of seconds since 1970.
 		/// </summary>
-		public static DateTime MakeTime(int unixTime)
+		public static DateTime MakeTime(long unixTime)
 		{
 			return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(unixTime);
 		}
