@@ -20,7 +20,7 @@ namespace WiRNS
 			return value == null ? null : value.Replace("'", "''");
 		}
 
-		internal static void SetSqlParameters(SQLiteCommand cmd, params object[] values)
+		public static void SetSqlParameters(SQLiteCommand cmd, params object[] values)
 		{
 			IDbCommand command = cmd;
 			command.Parameters.Clear();
