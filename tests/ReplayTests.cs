@@ -70,7 +70,7 @@ namespace WiRNS.Tests
 		/// show "title: Black Holes" at showTime, in the 4000 format (with the disk figures 72 GiB
 		/// and 16 GiB after it) or the 5000 format.
 		/// </summary>
-		private static byte[] Snapshot(bool is4000, string title)
+		internal static byte[] Snapshot(bool is4000, string title)
 		{
 			SortedList categories = new SortedList();
 			categories.Add("Science", 3);

@@ -4,6 +4,7 @@ using System.Globalization;
 using Microsoft.Win32;
 using WiRNS.Logger;
 using WiRNS.Server;
+using WiRNS.EventProcessing;
 
 namespace WiRNS
 {
@@ -60,6 +61,7 @@ namespace WiRNS
 			DBCreate.CreateDatabase(false);
 			LoadDeviceNames();
 			BuildPathList();
+			Events.LoadEvents();
 			RefreshReplays();
 			myNetConnectTimer = new NetConnectTimer();
 			myNetConnectTimer.Start();

@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using WiRNS;
+using WiRNS.Stubs;
+using Xunit;
+
+namespace WiRNS.Tests
+{
+	/// <summary>
+	/// The events a user sets up (table triggerEvents) as the server runs them when it reports
+	/// one: here the refresh of the units at the start.
+	/// </summary>
+	[Collection("server")]
+	public class EventTests
+	{
+		private ServerFixture server;
+
+		public EventTests(ServerFixture server)
+		{
+			this.server = server;
+		}
+
+		[Fact]
+		public void ARefreshRunsTheEnabledScriptsOfItsResultInSequenceOrder()
+		{
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "events");
+			Directory.CreateDirectory(folder);
+			string output = Path.Combine(folder, "out.txt");
+			string append = Path.Combine(folder, "append.sh");
+			string script = Path.Combine(folder, "append.txt");
+			File.WriteAllText(append, "echo \"$1\" >> " + output + "\n");
+			File.WriteAllText(script, "RunProcess wait|/bin/sh|" + append + " %args\n");
+			File.Delete(output);
+
+			string box = Path.Combine(folder, "box");
+			Directory.CreateDirectory(box);
+			File.WriteAllText(Path.Combine(box, "unit.txt"), "name=Den\nmodel=4080\nserial=RTV4080EVT\nisn=00004-00001-00009\nnickname=Den\n");
+			File.WriteAllBytes(Path.Combine(box, "snapshot.dat"), ReplayTests.Snapshot(true, "Nova"));
+			DvrBoxServer den = new DvrBoxServer(box, ServerFixture.FreePort());
+			try
+			{
+				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM triggerEvents");
+				GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, includeReceived, enabled) VALUES " +
+					"('Attic', 'RTV5040ATTIC', ?, 5040, '', 'true', 'true'), ('Den', 'RTV4080EVT', ?, 4080, '', 'true', 'true')",
+					"127.0.0.1:" + ServerFixture.FreePort(), "127.0.0.1:" + den.Port);
+				GuideUpdateTests.Sql("INSERT INTO triggerEvents (event, result, sequence, process, arguments, enabled) VALUES " +
+					"('Refresh Replay', 'Success', 2, ?, 'second', 'Y'), ('Refresh Replay', 'Success', 1, ?, 'first', 'Y'), ('Refresh Replay', 'Success', 3, ?, 'off', 'N'), " +
+					"('Refresh Replay', 'Failed', 1, ?, 'failed', 'Y'), ('Net Connect', 'Success', 1, ?, 'net', 'Y')",
+					script, script, script, script, script);
+				server.Restart();
+
+				Assert.Equal("failed\nfirst\nsecond\n", File.ReadAllText(output));
+			}
+			finally
+			{
+				den.Stop();
+				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM triggerEvents");
+			}
+		}
+	}
+}
