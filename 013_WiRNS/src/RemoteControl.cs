@@ -12,11 +12,9 @@ namespace WiRNS{
 
 		private static string remotefile = WiRNSMain.aPath + @"\WirnsRemote.csv";
 		private static string remoteHtml = WiRNSMain.remoteHtml;
-		private static SortedList replays = (SortedList) WiRNSMain.replays;
+		private static SortedList replays { get { return (SortedList) WiRNSMain.replays; } }
 
 		private string [,,] remoteConfig = new string [26,11,11];
-
-		private RegistryKey registryKeyConfig = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 
 		public int GetHTTPCapabilities()
 		{
@@ -120,7 +118,9 @@ namespace WiRNS{
 						remotePage += "<BR><BR><BR><TABLE BORDER=2 CELLPADDING=1 CELLSPACING=1 FRAME=\"BORDER\" RULES=\"NONE\" ALIGN=\"LEFT\"><TR ALIGN=\"LEFT\"><TD><FONT FACE=\"Verdana\" COLOR=\"red\" SIZE=\"1\">Replays</FONT></TD></TR>\n";
 						int first = 0;
 						bool screenShot = false;
+						RegistryKey registryKeyConfig = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 						string LastRemote = System.Convert.ToString(registryKeyConfig.GetValue("LastRemote",""));
+						registryKeyConfig.Close();
 						for (int replay = 0; replay < replays.Count; replay++){
 							WiRNS.Replay.ReplayType rtv = (WiRNS.Replay.ReplayType) WiRNSMain.replays.GetByIndex(replay);
 							if (rtv.rtvtype != 4999 && rtv.rtvtype != 4998 && rtv.rtvtype >= 4000 && rtv.enabled == true && rtv.RemoteReplay == false){
@@ -213,7 +213,7 @@ namespace WiRNS{
 						string [] mac = replayArgs[1].Split('&');
 						string [] codes = mac[1].Split('_');
 						
-						SendCodes(mac[0], codes);
+						SendCodes(Uri.UnescapeDataString(mac[0]), codes);
 						break;
 					}
 				}
@@ -244,7 +244,9 @@ namespace WiRNS{
 					WiRNS.Replay.HTTPClient.GetAsString("http://" + replay + "/httputils-sendciomessage?cioc=" + sendcode);
 				} catch {}
 			}
+			RegistryKey registryKeyConfig = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 			registryKeyConfig.SetValue("LastRemote", replay);
+			registryKeyConfig.Close();
 		}
 
 		private static bool IsKnownReplay(string replay)
