@@ -144,7 +144,7 @@ namespace WiRNS
 		}
 
 		/// <summary>
-		/// The unit of that name, serial number or IP, or null.
+		/// The unit of that name, serial number, IP or ISN, or null.
 		/// </summary>
 		public static ReplayType FindReplay(string replay)
 		{
@@ -156,7 +156,7 @@ namespace WiRNS
 			for (int i = 0; i < list.Count; i++)
 			{
 				ReplayType r = (ReplayType)list.GetByIndex(i);
-				if (String.Compare(r.serial, replay, true) == 0 || r.ip == replay)
+				if (String.Compare(r.serial, replay, true) == 0 || r.ip == replay || (r.isn != "" && r.isn == replay))
 					return r;
 			}
 			return null;

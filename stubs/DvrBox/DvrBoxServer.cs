@@ -2,9 +2,10 @@
 // the calls the server makes of a box from a folder of its own, read anew for each request:
 // unit.txt (name=, model=, serial=, isn=, nickname= lines), snapshot.dat (its guide snapshot,
 // dated by the file's last write) and the folders under it (Photo, Video: its file system, for
-// /httpfs-*). It keeps the remote-control codes it is sent (Codes), and answers the UPnP (SSDP)
-// search for its device type, sent to 239.255.255.250:1900 on the loopback interface, with the
-// place of its description.
+// /httpfs-*; Video/<showid>.mpg, .ndx and .evt are also the shows it sends to another unit,
+// /ivs-IVSGetFileChunk). It keeps the remote-control codes it is sent (Codes), and answers the
+// UPnP (SSDP) search for its device type, sent to 239.255.255.250:1900 on the loopback
+// interface, with the place of its description.
 using System;
 using System.Collections;
 using System.IO;
@@ -120,6 +121,16 @@ namespace WiRNS.Stubs
 						"  <serialNumber>" + Unit("serial") + "</serialNumber>\n</device>\n</root>\n");
 				case "/ivs-IVSGetUnitInfo":
 					return Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='UTF-8'?>\n<UnitInfo isn=\"" + Unit("isn") + "\" nickname=\"" + Unit("nickname") + "\" />\n");
+				case "/ivs-IVSGetFileChunk":
+					// A show's file sent to another unit: up to chunksize bytes from start of
+					// Video/<showid>.<ext>, between the chunk markers.
+					string shown = Path.Combine(dataFolder, "Video", Path.GetFileName(context.Request.QueryString["filepath"] ?? ""));
+					if (context.Request.QueryString["isn"] != Unit("isn") || !File.Exists(shown))
+						return bytes.GetBytes("2001 File Not Found");
+					byte[] content = File.ReadAllBytes(shown);
+					long start = Math.Min(Convert.ToInt64(context.Request.QueryString["start"]), content.Length);
+					int length = (int)Math.Min(content.Length - start, Convert.ToInt64(context.Request.QueryString["chunksize"]));
+					return bytes.GetBytes("#####REPLAY_CHUNK_START#####4194304#####0\r\n" + bytes.GetString(content, (int)start, length) + "#####REPLAY_CHUNK_END#####\r\n");
 				case "/httputils-sendciomessage":
 					Codes.Add(context.Request.QueryString["cioc"]);
 					reply = "0\n";
