@@ -20,10 +20,6 @@ namespace WiRNS
 		public static string wirnsVersion = typeof(WiRNSMain).Assembly.GetName().Version.ToString();
 		public static string runMode = "application";
 		/// <summary>
-		/// The show transfer plugin (Plugins\IVS.dll) is there and not turned off.
-		/// </summary>
-		public static bool doIVS;
-		/// <summary>
 		/// A feed plugin (Plugins\RSS.NET*.dll) is there.
 		/// </summary>
 		public static bool doRSS;
@@ -92,9 +88,6 @@ namespace WiRNS
 		private static void FindPlugins()
 		{
 			string plugins = Path.GetDirectoryName(typeof(WiRNSMain).Assembly.Location) + @"\Plugins";
-			RegistryKey pluginKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\plugins");
-			doIVS = File.Exists(plugins + @"\IVS.dll") && (string)pluginKey.GetValue("IVS", "1") != "0";
-			pluginKey.Close();
 			doRSS = Directory.Exists(plugins) && Directory.GetFiles(plugins, "RSS.NET*.dll").Length > 0;
 		}
 
@@ -181,24 +174,6 @@ namespace WiRNS
 			WiRNSLogger.Log("Log rotated.");
 		}
 
-		/// <summary>
-		/// Waits, up to a few seconds, until no other process or thread holds the file open.
-		/// </summary>
-		public static void CheckFileInUse(string path)
-		{
-			for (int tries = 0; tries < 10 && File.Exists(path); tries++)
-			{
-				try
-				{
-					File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
-					return;
-				}
-				catch (IOException)
-				{
-					Thread.Sleep(500);
-				}
-			}
-		}
 
 		/// <summary>
 		/// At configuration\DownloadTimer ("HH:mm") downloads the shows queued for later (table
