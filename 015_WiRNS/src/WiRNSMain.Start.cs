@@ -82,6 +82,7 @@ namespace WiRNS
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			StartGuideTimer();
+			StartEmail();
 		}
 
 		public static void Stop()
@@ -95,6 +96,7 @@ namespace WiRNS
 			wirnsServer = ispServer = configServer = null;
 			myGuideTimer.Stop();
 			myNetConnectTimer.Stop();
+			Email.StopEmailTimer();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();

@@ -34,7 +34,7 @@ namespace WiRNS
 		/// <summary>
 		/// The stored value is hex-decoded twice.
 		/// </summary>
-		private static string       password        = WiRNSMain.DecodeHex(WiRNSMain.DecodeHex((string)registryKeyEmail.GetValue("Eassword", "")));
+		private static string       password        = WiRNSMain.DecodeHex(WiRNSMain.DecodeHex((string)registryKeyEmail.GetValue("EPassword", "")));
 		private static string       host            = (string)registryKeyEmail.GetValue("Server", "");
 		private static int          checkInterval   = Convert.ToInt32((string)registryKeyEmail.GetValue("CheckInterval", "0"));
 		/// <summary>
@@ -77,7 +77,10 @@ namespace WiRNS
 				WiRNSMain.WiRNSLogger.Log("Checking e-mail...");
 
 				// Settings are re-read on every check so registry changes take effect without a
-				// restart.
+				// restart; the key is opened anew, since a key held open goes stale when other
+				// code writes it.
+				registryKeyEmail = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\email", true);
+				port      = 110;
 				method    = (string)registryKeyEmail.GetValue("Method", "pop3");
 				account   = (string)registryKeyEmail.GetValue("Account", "");
 				password  = WiRNSMain.DecodeHex(WiRNSMain.DecodeHex((string)registryKeyEmail.GetValue("EPassword", "")));
@@ -86,6 +89,7 @@ namespace WiRNS
 				deleteMessage = Convert.ToBoolean((string)registryKeyEmail.GetValue("Delete", "false"));
 				markAsRead    = Convert.ToBoolean((string)registryKeyEmail.GetValue("MarkAsRead", "false"));
 				useSSL        = Convert.ToBoolean((string)registryKeyEmail.GetValue("useSSL", "false"));
+				registryKeyEmail.Close();
 				// Only plain "pop3" is switched to SSL on port 995, when useSSL is set or the
 				// account name contains the tested string.
 				if (useSSL || account.ToLower().IndexOf("gmail") >= 0)
@@ -110,26 +114,34 @@ namespace WiRNS
 					catch{}
 				}
 
-				switch(method)
+				// A failed check is logged and leaves the next one free to run.
+				try
 				{
-					case "pop3":
-						CheckEmailPop3();
-						break;
-					case "pop3SSL":
-						CheckEmailpop3SSL();
-						break;
-					// Reads a local test file instead of a server, with extra parser logging for
-					// the duration.
-					case "pop3Debug":
-						emailDebug = true;
-						Pop3Debug();
-						emailDebug = false;
-						break;
-					case "mapi":
-						CheckEmailMAPI();
-						break;
-					default:
-						break;
+					switch(method)
+					{
+						case "pop3":
+							CheckEmailPop3();
+							break;
+						case "pop3SSL":
+							CheckEmailpop3SSL();
+							break;
+						// Reads a local test file instead of a server, with extra parser logging for
+						// the duration.
+						case "pop3Debug":
+							emailDebug = true;
+							Pop3Debug();
+							emailDebug = false;
+							break;
+						case "mapi":
+							CheckEmailMAPI();
+							break;
+						default:
+							break;
+					}
+				}
+				catch (Exception e)
+				{
+					WiRNSMain.WiRNSLogger.Log("Error checking e-mail: " + e.Message);
 				}
 				WiRNSMain.WiRNSLogger.Log("Finished checking e-mail");
 				checking = false;
@@ -189,8 +201,8 @@ namespace WiRNS
 						StreamReader s = new StreamReader(filename, Encoding.Default);
 
 						emailText = s.ReadLine();
-						// Reads up to the "." line that ends a POP3 message.
-						while(emailText != ".")
+						// Reads to the end of the message, or up to a "." line.
+						while(emailText != null && emailText != ".")
 						{
 							// A Subject line seen before From is kept here so it can still be
 							// classified once From names the sender; the IVSBase and Voopli
@@ -837,7 +849,7 @@ namespace WiRNS
 				}
 
 				endPos     = messageText.IndexOf(",");
-				if (endPos == 0)
+				if (endPos < 0)
 					endPos     = messageText.IndexOf("recorded on"); //No episode title
 				else
 				{
@@ -1084,7 +1096,7 @@ namespace WiRNS
 					// The episode ends at the first " - " after it; the original title runs from
 					// there to the quote before " shown on".
 					endPos     = messageText.IndexOf(" - ", startPos);
-					if (endPos == 0)
+					if (endPos < 0)
 						endPos     = messageText.IndexOf("\" shown on"); //No episode title
 					else
 					{
@@ -1565,8 +1577,10 @@ namespace WiRNS
 
 		public static void StartEmailTimer()
 		{
+			registryKeyEmail = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\email", true);
 			checkEmail     = Convert.ToBoolean((string)registryKeyEmail.GetValue("CheckEmail", "false"));
 			checkInterval  = Convert.ToInt32((string)registryKeyEmail.GetValue("CheckInterval", "0"));
+			registryKeyEmail.Close();
 			if (checkEmail && checkInterval > 0)
 			{
 				// A running timer is left as is, so a new interval applies only after

@@ -42,9 +42,26 @@ namespace Finisar.SQLite
 			return command.CreateParameter();
 		}
 
+		/// <summary>
+		/// A row that breaks a unique index fails in the old provider's words, "columns a, b are
+		/// not unique", which the code looks for.
+		/// </summary>
 		public int ExecuteNonQuery()
 		{
-			return command.ExecuteNonQuery();
+			try
+			{
+				return command.ExecuteNonQuery();
+			}
+			catch (SqliteException ex)
+			{
+				int at = ex.Message.IndexOf("UNIQUE constraint failed: ");
+				if (at < 0)
+					throw;
+				string[] columns = ex.Message.Substring(at + 26).Trim().Split(',');
+				for (int i = 0; i < columns.Length; i++)
+					columns[i] = columns[i].Substring(columns[i].IndexOf('.') + 1);
+				throw new SqliteException(((columns.Length > 1) ? "columns " : "column ") + String.Join(", ", columns) + ((columns.Length > 1) ? " are not unique" : " is not unique"), ex);
+			}
 		}
 
 		/// <summary>
