@@ -90,6 +90,7 @@ namespace WiRNS
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			StartGuideTimer();
+			StartEmail();
 		}
 
 		public static void Stop()
@@ -104,6 +105,7 @@ namespace WiRNS
 			myGuideTimer.Stop();
 			myNetConnectTimer.Stop();
 			StopTodoTimer();
+			Email.StopEmailTimer();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();
