@@ -17,7 +17,7 @@ using Process = System.Diagnostics.Process;
 
 namespace WiRNS
 {
-    public class modMain
+    public partial class modMain
     {
         private static NotifyIcon mobNotifyIcon;
         private static ContextMenu mobContextMenu;
@@ -27,8 +27,8 @@ namespace WiRNS
         private static bool DoBackup;
         private static int MaxBackup;
         private static string sAppPath;
-        private static RegistryKey regKey;
-        private static RegistryKey regKeyUpdates;
+        private static RegistryValues regKey;
+        private static RegistryValues regKeyUpdates;
         private static string fileViewer;
         private static string httpGet;
         private static Mutex objMutex;
@@ -96,6 +96,8 @@ namespace WiRNS
                 {
                     UpdateServerPath = "http://www.updates.example/RDDNSUpdater3/";
                 }
+                if (regKeyUpdates != null)
+                    UpdateServerPath = Convert.ToString(regKeyUpdates.GetValue("UpdateServerPath", UpdateServerPath));
 
                 string strRunning = GetWiRNSProcess();
                 if (args.GetLength(0) > 0)
@@ -207,7 +209,7 @@ namespace WiRNS
                 if ((!iDoService) | strRunning == "0")
                 {
                     strRunning = "1";
-                    Process[] WiRNSProcesses = Process.GetProcessesByName("WiRNS");
+                    Process[] WiRNSProcesses = GetWiRNSProcesses();
                     if (WiRNSProcesses.GetLength(0) > 0)
                         WiRNSProcess = WiRNSProcesses[0];
                     else
@@ -314,7 +316,7 @@ namespace WiRNS
         private static void CheckIsRunning()
         {
             int isRunning = 0;
-            Process[] WiRNSProcesses = Process.GetProcessesByName("WiRNS");
+            Process[] WiRNSProcesses = GetWiRNSProcesses();
             if (WiRNSProcesses.Length > 0)
             {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", false);
@@ -447,6 +449,7 @@ namespace WiRNS
 
                 if (httpGet != "")
                 {
+                    process.StartInfo.FileName = httpGet;
                     process.StartInfo.Arguments = strURL;
                 }
                 else
@@ -523,7 +526,7 @@ namespace WiRNS
         {
             try
             {
-                Process[] WiRNSProcesses = Process.GetProcessesByName("WiRNS");
+                Process[] WiRNSProcesses = GetWiRNSProcesses();
 
                 if (iDoService)
                 {
@@ -542,10 +545,10 @@ namespace WiRNS
 
                         for (int i = 0; ((!mobServiceController.CanStop) && i < 25); i++)
                         {
-                            mobNotifyIcon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Running.ico"));
+                            mobNotifyIcon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("WiRNSController.Running.ico"));
                             Thread.Sleep(100);
 
-                            mobNotifyIcon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Starting.ico"));
+                            mobNotifyIcon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("WiRNSController.Starting.ico"));
                             Thread.Sleep(100);
                         }
 
@@ -555,7 +558,7 @@ namespace WiRNS
                             mobServiceController.Stop();
                             while (WiRNSProcesses.GetLength(0) > 0)
                             {
-                                WiRNSProcesses = Process.GetProcessesByName("WiRNS");
+                                WiRNSProcesses = GetWiRNSProcesses();
                                 Thread.Sleep(1000);
                             }
                             if (CanWriteReg) { regKey.SetValue("running", "0"); }
@@ -1452,7 +1455,7 @@ namespace WiRNS
         {
             try
             {
-                string fullBase = Path.GetFullPath(basePath).TrimEnd('\\') + @"\";
+                string fullBase = Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string fullPath = Path.GetFullPath(path);
                 return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
             }
