@@ -8,7 +8,7 @@ namespace WiRNS.Tests
 {
 	/// <summary>
 	/// The events a user sets up (table triggerEvents) as the server runs them when it reports
-	/// one: here the refresh of the units at the start.
+	/// one (here the refresh of the units at the start), and the Timer rows as the timer runs them.
 	/// </summary>
 	[Collection("server")]
 	public class EventTests
@@ -55,6 +55,45 @@ namespace WiRNS.Tests
 			{
 				den.Stop();
 				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM triggerEvents");
+			}
+		}
+
+		[Fact]
+		public void TheTimerRunsTheRowsDueInTheMinuteOfTheStartAndSwitchesOffAOneTimeRow()
+		{
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "timer");
+			Directory.CreateDirectory(folder);
+			string output = Path.Combine(folder, "out.txt");
+			string append = Path.Combine(folder, "append.sh");
+			string script = Path.Combine(folder, "append.txt");
+			File.WriteAllText(append, "echo \"$1\" >> " + output + "\n");
+			File.WriteAllText(script, "RunProcess wait|/bin/sh|" + append + " %args\n");
+			File.Delete(output);
+			try
+			{
+				GuideUpdateTests.Sql("DELETE FROM triggerEvents");
+				GuideUpdateTests.Sql("INSERT INTO triggerEvents (event, result, sequence, process, arguments, enabled, frequency, timerType, year, month, day, hour, minute, everyNumber, everyPeriod) VALUES " +
+					"('Timer', 'Success', 1, ?, 'each-minute', 'Y', 'repeat', 'at', -1, -1, -1, -1, -1, 15, 'minutes'), " +
+					"('Timer', 'Success', 2, ?, 'once', 'Y', 'once', 'at', -1, -1, -1, -1, -1, 15, 'minutes'), " +
+					"('Timer', 'Success', 3, ?, 'next-year', 'Y', 'repeat', 'at', ?, -1, -1, -1, -1, 15, 'minutes'), " +
+					"('Timer', 'Success', 4, ?, 'every-hour', 'Y', 'repeat', 'every', -1, -1, -1, -1, -1, 1, 'hours'), " +
+					"('Timer', 'Success', 5, ?, 'off', 'N', 'repeat', 'at', -1, -1, -1, -1, -1, 15, 'minutes')",
+					script, script, script, DateTime.Now.Year + 1, script, script);
+				server.Restart();
+
+				DateTime until = DateTime.Now.AddSeconds(20);
+				while (GuideUpdateTests.Rows("SELECT enabled FROM triggerEvents WHERE sequence = 2")[0] == "Y" && DateTime.Now < until)
+					System.Threading.Thread.Sleep(200);
+				Assert.Equal("N", GuideUpdateTests.Rows("SELECT enabled FROM triggerEvents WHERE sequence = 2")[0]);
+				Assert.StartsWith("each-minute\nonce\n", File.ReadAllText(output));
+				Assert.DoesNotContain("next-year", File.ReadAllText(output));
+				Assert.DoesNotContain("every-hour", File.ReadAllText(output));
+				Assert.DoesNotContain("off", File.ReadAllText(output));
+			}
+			finally
+			{
+				GuideUpdateTests.Sql("DELETE FROM triggerEvents");
+				WiRNS.EventProcessing.Events.LoadEvents();
 			}
 		}
 	}

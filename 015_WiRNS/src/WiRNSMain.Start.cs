@@ -90,6 +90,7 @@ namespace WiRNS
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			StartGuideTimer();
+			Events.StartTimer();
 		}
 
 		public static void Stop()
@@ -104,6 +105,7 @@ namespace WiRNS
 			myGuideTimer.Stop();
 			myNetConnectTimer.Stop();
 			StopTodoTimer();
+			Events.StopTimer();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();
