@@ -91,6 +91,7 @@ namespace WiRNS
 			configKey.Close();
 			StartGuideTimer();
 			StartEmail();
+			Events.StartTimer();
 		}
 
 		public static void Stop()
@@ -106,6 +107,7 @@ namespace WiRNS
 			myNetConnectTimer.Stop();
 			StopTodoTimer();
 			Email.StopEmailTimer();
+			Events.StopTimer();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();
