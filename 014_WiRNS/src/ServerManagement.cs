@@ -15,9 +15,15 @@ namespace WiRNS
 {
 	public partial class ServerManagementPlugin
 	{
+		// NOTE: Up the CAP and VERSION when any nav handles it differently
+		static int CAP_HANDLES_BOTH = 0;
+		static int VERSION_HANDLES_BOTH = 12;
+
 		private static System.Timers.Timer guideInfoTimer = null;
+		private static System.Timers.Timer isnTimer = null;
 
 		private static System.IO.FileSystemWatcher[] watchers = null;
+		private static Boolean secondaryWeb = true;
 
 		/// <summary>
 		/// Splits a requested web path into a directory and, for a file directly under "video", the

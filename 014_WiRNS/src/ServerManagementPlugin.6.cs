@@ -202,6 +202,7 @@ namespace WiRNS
                }
             }
 
+            regkey.SetValue("configured", "true");
             WiRNSMain.config.Save();
             WiRNSMain.config = new Configuration();
             WiRNSMain.JITCount = WiRNSMain.config.JITFactor;

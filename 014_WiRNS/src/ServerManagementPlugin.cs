@@ -19,12 +19,6 @@ namespace WiRNS
 		private static String delimeter = "%3a";
 		private static NetConnect myNetConnect;
 		private System.Threading.Thread updateThread = null;
-		//Current V1 Httpassist in Replay.cs only supports POST.  Set up for CAP_HANDLES_BOTH
-		//if your plugin supports GET also.
-		private static int CAP_HANDLES_BOTH = 3; //Bit 0 set for HTTP_POST requests, Bit 1 set for HTTP_GET requests
-		private static int VERSION_HANDLES_BOTH = 2;  //1 - v1 API only, >1 - v2 API
-		private static System.Timers.Timer isnTimer;
-		private static bool secondaryWeb = false;
 
 
 		public int GetHTTPCapabilities()

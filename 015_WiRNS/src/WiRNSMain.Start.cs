@@ -34,9 +34,8 @@ namespace WiRNS
 		{
 			aPath = dataPath;
 			StartWiRNSLog();
+			CheckRegistry.CheckReg(false);
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
-			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email").Close();
-			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\plugins").Close();
 			debugMode = (string)configKey.GetValue("debugMode", "false") == "true";
 
 			ci = new CultureInfo(CultureInfo.CurrentCulture.Name);

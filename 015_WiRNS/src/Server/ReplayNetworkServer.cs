@@ -618,6 +618,9 @@ namespace WiRNS.Server
 				IPEndPoint ipLocal = new IPEndPoint(IPAddress.Parse(ipaddress), listenPort);
 
 				myListener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				// As on Windows, a restarted server may take its port while the last connections
+				// are still closing.
+				myListener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 				myListener.Bind(ipLocal);
 
 				myListener.LingerState = new LingerOption(true, 15);

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace WiRNS {
 	/// <summary>
-	/// The monitor's check of the registry at its start.
+	/// The check of the registry at the monitor's and the server's start.
 	/// </summary>
 	public class CheckRegistry {
 		/// <summary>
@@ -12,13 +12,15 @@ namespace WiRNS {
 		private static string[] keys = { "configuration", @"configuration\pageformat", @"configuration\splash", "email", "plugins", "ppv", "updates", "Photos", "VLC", "WebProxy" };
 		
 		/// <summary>
-		/// Creates those keys where they are missing. The monitor calls it with false; what true
-		/// asked for is not known, so it changes nothing here.
+		/// Creates those keys where they are missing, and the programs-run-at-logon key that the
+		/// admin page reads and that Windows always has. The monitor calls it with false; what
+		/// true asked for is not known, so it changes nothing here.
 		/// </summary>
 		public static void CheckReg(bool check) {
 			foreach (string key in keys) {
 				Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\" + key).Close();
 			}
+			Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run").Close();
 		}
 	}
 }
