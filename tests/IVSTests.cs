@@ -122,11 +122,7 @@ namespace WiRNS.Tests
 		public void APeerGetsALocalShowInChunksUntilItsSendIsDenied()
 		{
 			byte[] mpg = Content(100000);
-			File.WriteAllBytes(Path.Combine(shows, "nova.mpg"), mpg);
-			GuideUpdateTests.Sql(WiRNSMain.OpenDatabase(Path.Combine(server.DataPath, "shows.db")), "DELETE FROM localfiles");
-			GuideUpdateTests.Sql(WiRNSMain.OpenDatabase(Path.Combine(server.DataPath, "shows.db")), "INSERT INTO localfiles (ReplayChannelID, ReplayChannelName, EventTime, Seconds, Duration, ShowID, Title, Episode, Description, " +
-				"Quality, GOPCount, IndexSize, MpegSize, tuning, tmsID, stationName, stationID, tvRating, flags, ReplayCategory, FileName, Path) VALUES " +
-				"(1001, 'Nova', ?, 3600, 60, ?, 'Nova', 'Black Holes', 'About black holes', 'High', 0, 0, ?, 7, 1234, 'KQED', 'KQED', 0, 0, '', 'nova', ?)", showTime, showTime, mpg.Length, shows);
+			ReplayTests.LocalShow(shows, "nova", showTime, "", "Nova", "Black Holes", "About black holes", "High", 3600, "1001", mpg);
 			server.Restart();
 			string chunk = "/ivs-IVSGetFileChunk?isn=" + HomeIsn + "&chunksize=4194304&filepath=/name/mpeg/" + showTime + ".mpg&start=";
 

@@ -138,19 +138,30 @@ namespace WiRNS.Tests
 			Assert.Equal(4, GuideUpdateTests.Rows("SELECT * FROM categories").Length);
 		}
 
+		/// <summary>
+		/// A local show as a download leaves it in a show path: name.xml (WriteShowXML) and,
+		/// unless mpg is null, name.mpg.
+		/// </summary>
+		internal static void LocalShow(string folder, string name, int time, string category, string title, string episode, string description, string quality, int seconds, string channelID, byte[] mpg)
+		{
+			DateTime recorded = new DateTime(1970, 1, 1).AddSeconds(time).ToLocalTime();
+			WiRNSMain.WriteShowXML(Path.Combine(folder, name + ".xml"), category, title, description, "", "", "", "", channelID, episode, recorded.ToString("yyyy/MM/dd"), "0", "",
+				name, time.ToString(), recorded.ToString("HH:mm"), "", "MPEG_RTV50", quality, seconds, "0", "7", "KQED", "KQED", "1234", "0", "", title);
+			if (mpg != null)
+				File.WriteAllBytes(Path.Combine(folder, name + ".mpg"), mpg);
+		}
+
 		[Fact]
 		public void TheServersOwnUnitGetsAGuideOfItsLocalShowsInItsFormat()
 		{
 			string shows = Path.Combine(Path.GetDirectoryName(server.DataPath), "shows");
 			GuideUpdateTests.Sql("DELETE FROM showPaths; DELETE FROM replayShowPaths");
 			GuideUpdateTests.Sql("INSERT INTO showPaths VALUES (1, ?, 'true')", shows);
-			string showsDb = Path.Combine(server.DataPath, "shows.db");
-			GuideUpdateTests.Sql(WiRNSMain.OpenDatabase(showsDb), "DELETE FROM localfiles");
-			GuideUpdateTests.Sql(WiRNSMain.OpenDatabase(showsDb), "INSERT INTO localfiles (ReplayChannelID, ReplayChannelName, EventTime, Seconds, Duration, ShowID, Title, Episode, Description, Quality, " +
-				"GOPCount, IndexSize, MpegSize, tuning, tmsID, stationName, stationID, tvRating, flags, ReplayCategory, FileName, Path) VALUES " +
-				"(1001, 'Nova', ?, 3600, 60, ?, 'Nova', 'Black Holes', 'About black holes', 'High', 0, 1000, 0, 7, 1234, 'KQED San Francisco', 'KQED', 0, 0, 'Science', 'nova', ?), " +
-				"(1002, 'Frontline', ?, 1800, 30, ?, 'Frontline', 'The Vote', 'About the vote', 'Standard', 0, 0, 0, 9, 5678, 'KCSM', 'KCSM', 0, 0, '', 'frontline', ?)",
-				showTime, showTime, shows, showTime + 3600, showTime + 3600, shows);
+			Directory.CreateDirectory(shows);
+			LocalShow(shows, "nova", showTime, "Science", "Nova", "Black Holes", "About black holes", "High", 3600, "1001", new byte[0]);
+			File.WriteAllBytes(Path.Combine(shows, "nova.ndx"), new byte[1000]);
+			LocalShow(shows, "frontline", showTime + 3600, "", "Frontline", "The Vote", "About the vote", "Standard", 1800, "1002", new byte[0]);
+			LocalShow(shows, "nompg", showTime + 7200, "", "Frontline", "No Video", "Only its description", "Standard", 1800, "1002", null);
 			string expected = "Nova|Black Holes|About black holes|60|High|" + showTime + "|Nova|Science" + "|Frontline|The Vote|About the vote|30|Standard|" + (showTime + 3600) + "|Frontline|Uncategorized";
 			foreach (string serial in new string[] { "RTV4998HOME", "RTV5998HOME" })
 			{
@@ -165,6 +176,7 @@ namespace WiRNS.Tests
 				Assert.Equal(expected, String.Join("|", GuideUpdateTests.Rows("SELECT program, episode, description, duration, quality, showid, channel, Category FROM replayguide WHERE serialnumber = ? ORDER BY showid", serial)));
 				Assert.Equal(1000, WiRNSMain.ReplayByteToLong(new ReplayGuide("Home", serial).GetReplayShow(showTime), 428, 8));
 			}
+			Assert.Equal(shows + @"\nova", WiRNSMain.GetRealFileName(showTime.ToString()));
 			ServerFixture.SetConfig("serialNumber", "");
 		}
 

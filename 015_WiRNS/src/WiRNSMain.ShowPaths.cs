@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Xml;
 using Finisar.SQLite;
 using WiRNS.Replay;
 
@@ -41,6 +42,79 @@ namespace WiRNS
 			reader.Close();
 			conn.Close();
 			ShowPaths = paths;
+			ScanLocalShows();
+		}
+
+		/// <summary>
+		/// Fills localfiles afresh with the shows in the show paths: each name.xml (as
+		/// WriteShowXML writes it) with its name.mpg beside it, one row a ShowID (the last file
+		/// found of two copies of one show).
+		/// </summary>
+		public static void ScanLocalShows()
+		{
+			SQLiteConnection conn = OpenDatabase(aPath + @"\shows.db");
+			SQLiteTransaction transaction = conn.BeginTransaction();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "DELETE FROM localfiles";
+			cmd.ExecuteNonQuery();
+			cmd.CommandText = "INSERT OR REPLACE INTO localfiles (ReplayChannelID, ReplayChannelName, EventTime, Seconds, Duration, ShowID, Title, Episode, Description, Actors, Guests, Suzuki, Producer, Director, " +
+				"Quality, GOPCount, IndexSize, MpegSize, tuning, tmsID, stationName, stationID, tvRating, programFlag, movieRecord, flags, ReplayCategory, MpegType, FileName, Path) " +
+				"VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
+			foreach (string path in GetShowPaths())
+			{
+				if (!Directory.Exists(path))
+					continue;
+				foreach (string file in Directory.GetFiles(path, "*.xml"))
+				{
+					string name = file.Substring(0, file.Length - 4);
+					if (!File.Exists(name + ".mpg"))
+						continue;
+					try
+					{
+						XmlDocument xml = new XmlDocument();
+						xml.Load(file);
+						int seconds = Convert.ToInt32(ShowNumber(xml, "RECORDING_INFO", "DURATION_IN_SECONDS"));
+						DateTime recorded = DateTime.ParseExact(ShowValue(xml, "RECORDING_INFO", "RECORDED_ON") + " " + ShowValue(xml, "RECORDING_INFO", "RECORDED_AT"), "yyyy/MM/dd HH:mm", null);
+						long indexSize = File.Exists(name + ".ndx") ? new FileInfo(name + ".ndx").Length : 0;
+						SetSqlParameters(cmd, ShowNumber(xml, "REPLAY_CHANNEL", "ID"), ShowValue(xml, "REPLAY_CHANNEL", "NAME"), UnixTime(recorded.ToUniversalTime()), seconds, seconds / 60,
+							ShowValue(xml, "REPLAY_SHOW", "SHOW_ID"), ShowValue(xml, "REPLAY_SHOW", "TITLE"), ShowValue(xml, "REPLAY_SHOW", "EPISODE"), ShowValue(xml, "EPISODE_SUMMARY", null),
+							ShowValue(xml, "ACTORS", null), ShowValue(xml, "GUEST_STARS", null), ShowValue(xml, "RECORDING_INFO", "SUZUKI"), ShowValue(xml, "PRODUCERS", null), ShowValue(xml, "DIRECTOR", null),
+							ShowValue(xml, "RECORDING_INFO", "RECORD_QUALITY"), ShowNumber(xml, "RECORDING_INFO", "GOP_COUNT"), indexSize, new FileInfo(name + ".mpg").Length,
+							ShowNumber(xml, "RECORDING_INFO", "TV_CHANNEL_NUM"), ShowNumber(xml, "RECORDING_INFO", "TV_CHANNEL_STATION_TMS"), ShowValue(xml, "RECORDING_INFO", "TV_CHANNEL_STATION_NAME"),
+							ShowValue(xml, "RECORDING_INFO", "TV_CHANNEL_STATION_ID"), ShowNumber(xml, "TV_RATINGS", "TV_RATING"), ShowValue(xml, "TV_RATINGS", "PROGRAM_FLAGS"),
+							ShowValue(xml, "TV_RATINGS", "MOVIE_RECORD"), ShowNumber(xml, "RECORDING_INFO", "FLAGS"), ShowValue(xml, "REPLAY_CATEGORY", "NAME"), ShowValue(xml, "REPLAY_SHOW", "MEDIA_TYPE"),
+							Path.GetFileName(name.Replace('\\', '/')), path);
+						cmd.ExecuteNonQuery();
+					}
+					catch (Exception ex)
+					{
+						DebugLogger.Log("ScanLocalShows: " + file + ": " + ex.Message);
+					}
+				}
+			}
+			transaction.Commit();
+			conn.Close();
+		}
+
+		/// <summary>
+		/// The attribute of a show description's element, or the element's text when attribute
+		/// is null; "" when missing.
+		/// </summary>
+		private static string ShowValue(XmlDocument xml, string element, string attribute)
+		{
+			XmlElement node = (XmlElement)xml.DocumentElement.SelectSingleNode(element);
+			if (node == null)
+				return "";
+			return (attribute == null) ? node.InnerText : node.GetAttribute(attribute);
+		}
+
+		/// <summary>
+		/// A number of a show description, 0 when empty.
+		/// </summary>
+		private static string ShowNumber(XmlDocument xml, string element, string attribute)
+		{
+			string value = ShowValue(xml, element, attribute);
+			return (value == "") ? "0" : value;
 		}
 
 		public static string[] GetShowPaths()
