@@ -23,10 +23,14 @@ namespace Finisar.SQLite
 			this.command = command;
 		}
 
+		/// <summary>
+		/// As in the connection's data source, the '\' of an ATTACH's file name become '/' on a
+		/// system whose separator is '/'.
+		/// </summary>
 		public string CommandText
 		{
 			get { return command.CommandText; }
-			set { command.CommandText = value; }
+			set { command.CommandText = (System.IO.Path.DirectorySeparatorChar == '/' && value.TrimStart().StartsWith("ATTACH", StringComparison.OrdinalIgnoreCase)) ? value.Replace('\\', '/') : value; }
 		}
 
 		/// <summary>
