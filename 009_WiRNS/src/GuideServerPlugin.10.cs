@@ -15,7 +15,7 @@ namespace WiRNS
 {
   public partial class GuideServerPlugin
   {		
-    private byte[] DoImage(string requestValues)
+    public static byte[] DoImage(string requestValues)
 		{
 			string color = "red";
 			string type = "single";
@@ -176,11 +176,11 @@ namespace WiRNS
                 }
 
 
-							data = this.DoImage("color=thumbs&type=" + currentStatus);							
+							data = DoImage("color=thumbs&type=" + currentStatus);							
 							WiRNSMain.lastRDDNSstatus = WiRNSMain.UnixTime(DateTime.Now);
 							break;
 						default:
-							BinaryReader reader = new BinaryReader(Assembly.GetCallingAssembly().GetManifestResourceStream(resource));
+							BinaryReader reader = new BinaryReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(resource));
 							data = reader.ReadBytes(8192);
 							reader.Close();
 							break;

@@ -5,10 +5,7 @@ using System.Web;
 using System.Text.RegularExpressions;
 using Finisar.SQLite;
 using Microsoft.Win32;
-using Matroska;
 
-using WiRNS.Tivo;
-using WiRNS.HttpProxyServer;
 
 using System.Web.UI;
 using System.Web.UI.WebControls;

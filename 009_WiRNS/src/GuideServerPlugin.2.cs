@@ -8,11 +8,7 @@ using System.Timers;
 using Finisar.SQLite;
 using Microsoft.Win32;
 using WiRNS;
-using WiRNS.ComparisonHelpers;
-using WiRNS.ProxyServer;
-using WiRNS.CommonCode;
 using WiRNS.Replay;
-using WiRNS.TRender;
 
 namespace WiRNS {
     public partial class GuideServerPlugin {

@@ -3,12 +3,11 @@ using System.Text;
 using System.Net.Sockets;
 using System.Web;
 using System.Collections;
-using WiRNS.GuideData;
 using Microsoft.Win32;
 
 namespace WiRNS
 {
-    public class GuideServerPlugin
+    public partial class GuideServerPlugin
     {
         private string DoRecordingSchedule()
         {

@@ -242,7 +242,7 @@ namespace WiRNS
 								//Let IVS Manager know sent is in Progress
 								if(WiRNSMain.IsValidIP(WiRNSMain.config.ivsmIPPort)) {
 									try {
-										String output = WiRNS.Replay.HTTPClient.Get("http://"+ WiRNSMain.config.ivsmIPPort + "/?page=send_show&register_send=1&show_id="+showID+"&isn_passed="+ISN+"&replay_ip="+replayIP);
+										WiRNS.Replay.HTTPClient.Get("http://"+ WiRNSMain.config.ivsmIPPort + "/?page=send_show&register_send=1&show_id="+showID+"&isn_passed="+ISN+"&replay_ip="+replayIP);
 									} catch(Exception)
 									{
 									}

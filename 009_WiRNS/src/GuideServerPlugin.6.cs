@@ -17,7 +17,7 @@ namespace WiRNS
 	using WiRNS;
 	using WiRNS.Replay;
 
-	public partial class GuideServerPlugin : Plugin, IExtensionLoader
+	public partial class GuideServerPlugin
 	{
 		private string DoIVSTracker()
 		{
@@ -376,7 +376,7 @@ namespace WiRNS
 
 			bool doPoopli = Convert.ToBoolean((string)emailsk.GetValue("Poopli", "false"));
 
-			int checkInterval = 1000 * 60 * Convert.ToInt32((string)emailsk.GetValue("CheckInterval", 0));
+			int checkInterval = 1000 * 60 * Convert.ToInt32(emailsk.GetValue("CheckInterval", 0));
 			bool doCheckEmail = Convert.ToBoolean((string)emailsk.GetValue("CheckEmail", "false"));
 
 			StringBuilder buf = new StringBuilder();
@@ -392,7 +392,7 @@ namespace WiRNS
 				string title = "";
 
 				RegistryKey config = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration", true);
-				int TrackerFreq = Convert.ToInt32((string)config.GetValue("IVSTrackerFrequency", 60));
+				int TrackerFreq = Convert.ToInt32(config.GetValue("IVSTrackerFrequency", 60));
 
 				buf.Append("\n<title>WiRNS - IVSTracker: " + title + "</title>");
 				buf.Append("\n<TABLE CLASS=\"pageheader\" BORDER=0 CELLPADDING=0 CELLSPACING=0 WIDTH=\"100%\">" +

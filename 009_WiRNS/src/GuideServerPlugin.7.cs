@@ -112,11 +112,11 @@ namespace WiRNS
                     //if we already have the hide flag, that means the user is saying Unhide.
                     if (action == "Hide")
                     {
-                        sqlGuideCommand.CommandText = "DELETE FROM CynerexHider WHERE id=@id AND serialnumber=@serialnumber AND type=@type";
+                        sqlGuideCommand.CommandText = "DELETE FROM PoopliHider WHERE id=@id AND serialnumber=@serialnumber AND type=@type";
                     }
                     else
                     {
-                        sqlGuideCommand.CommandText = "INSERT INTO CynerexHider VALUES (@serialnumber, @type, @id)";
+                        sqlGuideCommand.CommandText = "INSERT INTO PoopliHider VALUES (@serialnumber, @type, @id)";
                     }
                     // Parameters are cleared between statements because the category lookup above
                     // left its own @serialnumber and @id bound to the same command.

@@ -78,6 +78,7 @@ namespace WiRNS
             bool UseVLC = Convert.ToBoolean(regKey.GetValue("UseVLC","false".ToLower()));
             bool	ivsmOvrige	= false;
             bool	doFlags		= true;
+            bool	RDDNSLess	= false;
             if( WiRNSMain.IsValidIP(WiRNSMain.config.ivsmIPPort) )
 	      ivsmOvrige = true;	      
             //Colors and readyness of hide buttons.
@@ -329,7 +330,7 @@ namespace WiRNS
                       string XMLguidePath = WiRNSMain.GetGuidePathName(datareader.GetString(10));
                       if (File.Exists(XMLguidePath))
                       {
-                        int iRTVVer = CheckVersion(XMLguidePath);
+                        int iRTVVer = ReplayType.CheckVersion(XMLguidePath);
                         switch (iRTVVer)
                         {
                           case 1:
@@ -426,7 +427,7 @@ namespace WiRNS
                       }
                   }
                   datareader.Close();
-                  cmd.CommandText = "SELECT type from CynerexHider where serialnumber=? AND id=? AND type='showID'";
+                  cmd.CommandText = "SELECT type from PoopliHider where serialnumber=? AND id=? AND type='showID'";
                   SetSqlParameters(cmd, serialnumber, showID);
                   datareader = cmd.ExecuteReader();
                   if (datareader.Read())
@@ -435,7 +436,7 @@ namespace WiRNS
                       ShowHideButtonColor = "#FF0000";
                   }
                   datareader.Close();
-                  cmd.CommandText = "SELECT type from CynerexHider where serialnumber=? AND id=? AND type='channelID'";
+                  cmd.CommandText = "SELECT type from PoopliHider where serialnumber=? AND id=? AND type='channelID'";
                   SetSqlParameters(cmd, serialnumber, channelID);
                   datareader = cmd.ExecuteReader();
                   if (datareader.Read())
@@ -444,7 +445,7 @@ namespace WiRNS
                       ChannelHideButtonColor = "#FF0000";
                   }
                   datareader.Close();
-                  cmd.CommandText = "SELECT type from CynerexHider where serialnumber=? AND id=? AND type='categoryID'";
+                  cmd.CommandText = "SELECT type from PoopliHider where serialnumber=? AND id=? AND type='categoryID'";
                   SetSqlParameters(cmd, serialnumber, categoryID);
                   datareader = cmd.ExecuteReader();
                   if (datareader.Read())

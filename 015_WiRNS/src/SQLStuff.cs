@@ -9,7 +9,7 @@ namespace WiRNS
 	/// channels and the PPV parsers write them on the caller's command. Station and map values
 	/// come as text, where "null" in any case stands for SQL NULL.
 	/// </summary>
-	public class SQLStuff
+	public partial class SQLStuff
 	{
 		public static void UpdateStations(SQLiteCommand cmd, string id, string callSign, string name, string affiliate, string fccChannelNumber, string originalCallSign)
 		{

@@ -36,6 +36,8 @@ namespace WiRNS
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email").Close();
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\plugins").Close();
+			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration\pageformat").Close();
+			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\Photos").Close();
 			debugMode = (string)configKey.GetValue("debugMode", "false") == "true";
 
 			ci = new CultureInfo(CultureInfo.CurrentCulture.Name);

@@ -23,10 +23,14 @@ namespace Finisar.SQLite
 			this.command = command;
 		}
 
+		/// <summary>
+		/// On a system whose separator is '/', the '\' in the file of an ATTACH DATABASE become
+		/// '/', as in a connection's Data Source.
+		/// </summary>
 		public string CommandText
 		{
 			get { return command.CommandText; }
-			set { command.CommandText = value; }
+			set { command.CommandText = (System.IO.Path.DirectorySeparatorChar == '/' && value != null && value.StartsWith("ATTACH DATABASE '")) ? value.Replace('\\', '/') : value; }
 		}
 
 		/// <summary>

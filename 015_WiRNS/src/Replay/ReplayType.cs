@@ -622,7 +622,7 @@ namespace WiRNS.Replay
 			}
 		}
 
-		int CheckVersion(string guideFile)
+		public static int CheckVersion(string guideFile)
 		{
 			FileStream fs = File.OpenRead(guideFile);
 			byte[] data = new byte[fs.Length];

@@ -1,0 +1,137 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Text;
+using System.Web;
+using Finisar.SQLite;
+
+namespace WiRNS
+{
+	/// <summary>
+	/// What the guide pages (GuideServerPlugin) use of the server's state: the download in
+	/// progress, the to-do sessions, the button images, the known ISNs and the hide list.
+	/// </summary>
+	public partial class WiRNSMain
+	{
+		/// <summary>
+		/// The show that the download queue is fetching now (its id, its unit's IP, its file).
+		/// </summary>
+		public static bool downloading;
+		public static string dlShowID = "";
+		public static string dlReplayIP = "";
+		public static string dlName = "";
+		/// <summary>
+		/// The cast of a listed program by its id, one string per role; none gives null.
+		/// </summary>
+		public static Hashtable actorsList = new Hashtable();
+		public static Hashtable guestsList = new Hashtable();
+		public static Hashtable producersList = new Hashtable();
+		public static Hashtable directorsList = new Hashtable();
+
+		public static void waitForQueue()
+		{
+			waitForQueue(60);
+		}
+
+		/// <summary>
+		/// Text with its XML entities (&amp;amp; &amp;lt; &amp;gt; &amp;quot; &amp;apos;) turned
+		/// back into characters.
+		/// </summary>
+		public static string revertXMLSpecialChar(string text)
+		{
+			return text.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");
+		}
+
+		/// <summary>
+		/// The mask's black pixels in the colour (a name or #rrggbb), its other pixels as they
+		/// are, as a PNG.
+		/// </summary>
+		public static byte[] BuildBitmap(Bitmap mask, string color)
+		{
+			Color paint = ColorTranslator.FromHtml(color);
+			Bitmap image = new Bitmap(mask.Width, mask.Height, PixelFormat.Format32bppArgb);
+			for (int x = 0; x < mask.Width; x++)
+			{
+				for (int y = 0; y < mask.Height; y++)
+				{
+					Color pixel = mask.GetPixel(x, y);
+					image.SetPixel(x, y, (pixel.A > 0 && pixel.R == 0 && pixel.G == 0 && pixel.B == 0) ? Color.FromArgb(pixel.A, paint) : pixel);
+				}
+			}
+			MemoryStream png = new MemoryStream();
+			image.Save(png, ImageFormat.Png);
+			image.Dispose();
+			return png.ToArray();
+		}
+
+		/// <summary>
+		/// Counts the mailed show requests still pending (SendPending).
+		/// </summary>
+		public static void UpdateSendPending()
+		{
+			SQLiteConnection conn = OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT count(*) FROM sendRequests WHERE status = 'Pending'";
+			IDataReader reader = cmd.ExecuteReader();
+			SendPending = reader.Read() ? reader.GetInt32(0) : 0;
+			reader.Close();
+			conn.Close();
+		}
+
+		/// <summary>
+		/// The IVS provider's unit directory: the first line of aPath\IVSProvider.conf, or "".
+		/// </summary>
+		public static string getIVSProviderHost()
+		{
+			string file = aPath + @"\IVSProvider.conf";
+			if (!File.Exists(file))
+				return "";
+			foreach (string line in File.ReadAllLines(file))
+			{
+				if (line.Trim().Length > 0 && !line.Trim().StartsWith("#"))
+					return line.Trim();
+			}
+			return "";
+		}
+
+		/// <summary>
+		/// The known ISNs (table isn) as a list of size rows that fills the form's recipientISN.
+		/// </summary>
+		public static string isnList(int size)
+		{
+			StringBuilder list = new StringBuilder("<SELECT NAME=\"isnlist\" SIZE=\"" + size + "\" onchange=\"this.form.recipientISN.value=this.value\">");
+			SQLiteConnection conn = OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT nickname, isn FROM isn ORDER BY nickname";
+			IDataReader reader = cmd.ExecuteReader();
+			while (reader.Read())
+				list.Append("<OPTION VALUE=\"" + HttpUtility.HtmlAttributeEncode(reader.GetString(1)) + "\">" + HttpUtility.HtmlEncode(reader.GetString(0) + " (" + reader.GetString(1) + ")"));
+			reader.Close();
+			conn.Close();
+			return list.Append("</SELECT>").ToString();
+		}
+
+		/// <summary>
+		/// Writes the unit's hide list (table PoopliHider) to aPath\serial\hider.txt, one
+		/// "type id" a line.
+		/// </summary>
+		public static void WriteCynerexHider(string serial)
+		{
+			StringBuilder hider = new StringBuilder();
+			SQLiteConnection conn = OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT type, id FROM PoopliHider WHERE serialnumber = ? ORDER BY type, id";
+			SetSqlParameters(cmd, serial);
+			IDataReader reader = cmd.ExecuteReader();
+			while (reader.Read())
+				hider.Append(reader.GetString(0) + " " + reader.GetString(1) + "\r\n");
+			reader.Close();
+			conn.Close();
+			Directory.CreateDirectory(aPath + @"\" + serial);
+			File.WriteAllText(aPath + @"\" + serial + @"\hider.txt", hider.ToString());
+		}
+	}
+}
