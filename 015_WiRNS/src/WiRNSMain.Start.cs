@@ -4,6 +4,7 @@ using System.Globalization;
 using Microsoft.Win32;
 using WiRNS.Logger;
 using WiRNS.Server;
+using WiRNS.EventProcessing;
 
 namespace WiRNS
 {
@@ -62,7 +63,14 @@ namespace WiRNS
 			DBCreate.CreateDatabase(false);
 			LoadDeviceNames();
 			BuildPathList();
+			Events.LoadEvents();
 			RefreshReplays();
+			FindPlugins();
+			SetSecurity();
+			JITCount = config.JITFactor;
+			BuildToDoBitmaps();
+			StartTodoTimer();
+			ReStartUpdateTimer();
 			myNetConnectTimer = new NetConnectTimer();
 			myNetConnectTimer.Start();
 
@@ -97,6 +105,7 @@ namespace WiRNS
 			wirnsServer = ispServer = configServer = null;
 			myGuideTimer.Stop();
 			myNetConnectTimer.Stop();
+			StopTodoTimer();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();
