@@ -23,7 +23,7 @@ namespace WiRNS.Tests
 		/// <summary>
 		/// The shows' start: yesterday 20:00 UTC.
 		/// </summary>
-		private static int showTime = WiRNSMain.UnixTime(DateTime.UtcNow.Date.AddDays(-1).AddHours(20));
+		internal static int showTime = WiRNSMain.UnixTime(DateTime.UtcNow.Date.AddDays(-1).AddHours(20));
 
 		public ReplayTests(ServerFixture server)
 		{

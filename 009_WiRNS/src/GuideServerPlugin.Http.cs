@@ -159,7 +159,7 @@ namespace WiRNS
 						break;
 					case "/manage/RebuildToDo":
 					case "/manage/ToDoRefresh":
-						WiRNSMain.RebuildToDo(HttpUtility.UrlDecode(GetValue(rawQuery, "replay") ?? ""));
+						WiRNSMain.UpdateToDo();
 						response = Redirect("/manage/ToDoList");
 						break;
 					case "/manage/Login":

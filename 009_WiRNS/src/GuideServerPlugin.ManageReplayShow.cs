@@ -106,7 +106,7 @@ namespace WiRNS
 			      doFlags = false;
                             break;
                         case "replayIP":
-                            replayIP = kvarray[1];
+                            replayIP = HttpUtility.UrlDecode(kvarray[1]);
                             break;
                         case "category":
                             category = kvarray[1];

@@ -30,6 +30,38 @@ namespace WiRNS
 		public static Hashtable guestsList = new Hashtable();
 		public static Hashtable producersList = new Hashtable();
 		public static Hashtable directorsList = new Hashtable();
+		/// <summary>
+		/// The show popup offers Send Show and the hide buttons; nothing in the tree sets it.
+		/// </summary>
+		public static bool CynerexSender;
+		/// <summary>
+		/// The rows of table todo as object[] in its column order (text for serialnumber,
+		/// provider, program, clawfoot; a long for guaranteed; a double for priority; an int for
+		/// the rest), for the show search's record marks.
+		/// </summary>
+		public static ArrayList realTodo = new ArrayList();
+
+		/// <summary>
+		/// Reads table todo into realTodo.
+		/// </summary>
+		public static void LoadRealTodo()
+		{
+			ArrayList rows = new ArrayList();
+			SQLiteConnection conn = OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT * FROM todo";
+			SQLiteDataReader reader = cmd.ExecuteReader();
+			while (reader.Read())
+			{
+				object[] row = new object[reader.FieldCount];
+				for (int i = 0; i < row.Length; i++)
+					row[i] = (i <= 2 || i == 25) ? (object)reader.GetString(i) : (i == 7) ? (object)reader.GetDouble(i) : (i == 26) ? (object)reader.GetInt64(i) : (object)reader.GetInt32(i);
+				rows.Add(row);
+			}
+			reader.Close();
+			conn.Close();
+			realTodo = rows;
+		}
 
 		public static void waitForQueue()
 		{

@@ -37,7 +37,6 @@ namespace WiRNS
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email").Close();
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\plugins").Close();
-			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration\pageformat").Close();
 			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\Photos").Close();
 			debugMode = (string)configKey.GetValue("debugMode", "false") == "true";
 
@@ -69,6 +68,7 @@ namespace WiRNS
 			SetSecurity();
 			JITCount = config.JITFactor;
 			BuildToDoBitmaps();
+			LoadRealTodo();
 			StartTodoTimer();
 			ReStartUpdateTimer();
 			myNetConnectTimer = new NetConnectTimer();

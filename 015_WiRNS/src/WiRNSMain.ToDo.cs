@@ -51,6 +51,7 @@ namespace WiRNS
 			}
 			ResolveToDoConflicts(null, conn, cmd);
 			conn.Close();
+			LoadRealTodo();
 			configKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 			configKey.SetValue("ToDoUpdated", DateTime.Now.ToString());
 			configKey.Close();

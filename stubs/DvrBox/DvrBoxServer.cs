@@ -2,9 +2,9 @@
 // the calls the server makes of a box from a folder of its own, read anew for each request:
 // unit.txt (name=, model=, serial=, isn=, nickname= lines), snapshot.dat (its guide snapshot,
 // dated by the file's last write) and the folders under it (Photo, Video: its file system, for
-// /httpfs-*). It keeps the remote-control codes it is sent (Codes), and answers the UPnP (SSDP)
-// search for its device type, sent to 239.255.255.250:1900 on the loopback interface, with the
-// place of its description.
+// /httpfs-*). It keeps the remote-control codes (Codes) and the record requests (Records) it is
+// sent, and answers the UPnP (SSDP) search for its device type, sent to 239.255.255.250:1900 on
+// the loopback interface, with the place of its description.
 using System;
 using System.Collections;
 using System.IO;
@@ -20,6 +20,7 @@ namespace WiRNS.Stubs
 	{
 		private const string DeviceType = "urn:replaytv-com:device:ReplayDevice:1";
 		public ArrayList Codes = ArrayList.Synchronized(new ArrayList());
+		public ArrayList Records = ArrayList.Synchronized(new ArrayList());
 		private Encoding bytes = Encoding.GetEncoding(28591);
 		private int port;
 		private UdpClient ssdp = new UdpClient();
@@ -123,6 +124,10 @@ namespace WiRNS.Stubs
 				case "/httputils-sendciomessage":
 					Codes.Add(context.Request.QueryString["cioc"]);
 					reply = "0\n";
+					break;
+				case "/http_replay_guide-record_show":
+					Records.Add(context.Request.QueryString["record_request"]);
+					reply = "record_result=0x0\n";
 					break;
 				case "/http_replay_guide-delete_show":
 					string[] show = Directory.GetFiles(Path.Combine(dataFolder, "Video"), Convert.ToInt32(context.Request.QueryString["show_id"], 16) + ".*");

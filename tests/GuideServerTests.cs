@@ -1,0 +1,220 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Text;
+using Microsoft.Win32;
+using WiRNS;
+using WiRNS.Replay;
+using WiRNS.Stubs;
+using Xunit;
+
+namespace WiRNS.Tests
+{
+	/// <summary>
+	/// The guide pages (GuideServerPlugin) as a browser asks them of the main server: to-do,
+	/// replay guide, show search, the show popups, the record popup, the button images.
+	/// </summary>
+	[Collection("server")]
+	public class GuideServerTests : IDisposable
+	{
+		private ServerFixture server;
+		private DvrBoxServer box;
+		private static int later = WiRNSMain.UnixTime(DateTime.UtcNow.AddHours(3));
+
+		public GuideServerTests(ServerFixture server)
+		{
+			this.server = server;
+			GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM todo; DELETE FROM programs; DELETE FROM schedules; DELETE FROM lineups; DELETE FROM lineupmaps; DELETE FROM stations; " +
+				"DELETE FROM replayguide; DELETE FROM categories; DELETE FROM downloadshows; DELETE FROM PoopliHider");
+		}
+
+		public void Dispose()
+		{
+			if (box != null)
+				box.Stop();
+			GuideUpdateTests.Sql("DELETE FROM replays");
+		}
+
+		/// <summary>
+		/// Unit Den (blue, lineup Cable), a box whose snapshot holds the rule and show "Nova" (ReplayTests), as
+		/// the program holds it after a start.
+		/// </summary>
+		private void StartWithDen()
+		{
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide");
+			Directory.CreateDirectory(Path.Combine(folder, "Video"));
+			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=Den\nmodel=5040\nserial=RTV5040DEN\nisn=00004-00001-00009\nnickname=Den Box\n");
+			File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), ReplayTests.Snapshot(false, "Nova"));
+			box = new DvrBoxServer(folder, ServerFixture.FreePort());
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, color, isn, lineup1, enabled) VALUES ('Den', 'RTV5040DEN', ?, 5040, ?, 'blue', '00004-00001-00009', 'Cable', 'true')",
+				"127.0.0.1:" + box.Port, box.Port.ToString());
+			server.Restart();
+		}
+
+		private static string Post(string path, string body)
+		{
+			return ServerFixture.Send(WiRNSMain.config.wirnsportnum, "POST " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: " +
+				body.Length + "\r\n\r\n" + body);
+		}
+
+		private static string Config(string name)
+		{
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			string value = (string)key.GetValue(name);
+			key.Close();
+			return value;
+		}
+
+		[Fact]
+		public void ToDoListsTheUnitsSessionsInItsViewAndARefreshRebuildsIt()
+		{
+			StartWithDen();
+			GuideUpdateTests.Sql("INSERT INTO programs (id, title, subtitle, description, year) VALUES ('EP1', 'Frontline', 'Cosmos', 'About stars', 0)");
+			GuideUpdateTests.Sql("INSERT INTO schedules (program, station, unixtime, unixduration, repeat) VALUES ('EP1', '1234', ?, 1800, 'false')", later);
+			foreach (int conflict in new int[] { 0, 1 })
+				GuideUpdateTests.Sql("INSERT INTO todo (serialnumber, provider, program, station, unixtime, tuning, conflict, PrePad, PostPad, channelType, autorecord, guidetime, channelID, quality, guaranteed) " +
+					"VALUES ('RTV5040DEN', '', 'EP1', '1234', ?, ?, ?, 0, 0, 3, 1, ?, 1001, 0, 1)", later, 7 + conflict, conflict, later);
+
+			string page = ServerFixture.Get("/manage/ToDoList");
+			Assert.Contains("ToDo List: Full List", page);
+			Assert.Contains("<IMG SRC=\"/img/guideimage/?color=yes&type=record\" BORDER=\"0\" style=\"background-image: url(/img/guideimage/?color=blue&type=single)", page);
+			Assert.Contains("/img/guideimage/?color=no&type=record", page);
+			page = ServerFixture.Get("/manage/ToDoListCompact");
+			Assert.Equal("true", Config("CompactToDo"));
+			Assert.Contains("ToDo List: No Conflicts", page);
+			Assert.DoesNotContain("?color=no&type=record\" BORDER", page);
+
+			Assert.Contains("URL=/manage/ToDoList", Post("/manage/ToDoRefresh", "replay=Den"));
+			Assert.Empty(GuideUpdateTests.Rows("SELECT * FROM todo"));
+			Assert.NotNull(Config("ToDoUpdated"));
+		}
+
+		[Fact]
+		public void ARefreshReadsTheBoxAndThePagesShowItsRecordingsAndRules()
+		{
+			StartWithDen();
+			GuideUpdateTests.Sql("DELETE FROM replayguide");
+			Assert.Contains("URL=/manage/ReplayGuide", Post("/manage/ReplayGuideRefresh", "replay=Den"));
+			Assert.Equal(new string[] { "RTV5040DEN|Nova|Black Holes" }, GuideUpdateTests.Rows("SELECT serialnumber, program, episode FROM replayguide"));
+			Assert.NotNull(Config("GuideRefreshed"));
+
+			string page = ServerFixture.Get("/manage/ReplayGuide?Days=0&sort0=lower%28program%29&Desc0=DESC");
+			Assert.Contains(">Black Holes</A>", page);
+			Assert.Equal("lower(program) DESC", Config("ReplayGuideSort"));
+			page = ServerFixture.Get("/manage/RecordingSchedule");
+			Assert.Contains("<I>Den</I>: 1 schedule", page);
+			Assert.Contains(">Nova</FONT>", page);
+		}
+
+		[Fact]
+		public void ShowSearchListsTheComingShowingsThatMatchAndMarksTheOnesAUnitRecords()
+		{
+			GuideUpdateTests.Sql("INSERT INTO lineups (name, included) VALUES ('Cable', 'true')");
+			GuideUpdateTests.Sql("INSERT INTO lineupmaps (name, station, channel, Included) VALUES ('Cable', '1234', '7', 'true')");
+			GuideUpdateTests.Sql("INSERT INTO stations (id, callSign) VALUES ('1234', 'KQED')");
+			GuideUpdateTests.Sql("INSERT INTO programs (id, title, subtitle, description, year) VALUES ('EP1', 'Nova', 'Black Holes', 'About stars', 0), ('EP2', 'Frontline', 'Votes', '', 0)");
+			GuideUpdateTests.Sql("INSERT INTO schedules (program, station, unixtime, unixduration, repeat) VALUES ('EP1', '1234', ?, 1800, 'false'), ('EP1', '1234', ?, 1800, 'false'), ('EP2', '1234', ?, 1800, 'false')",
+				later, later - 86400, later);
+			GuideUpdateTests.Sql("INSERT INTO todo (serialnumber, provider, program, station, unixtime, tuning, conflict, PrePad, PostPad, channelType, autorecord, showduration, guideduration, guidetime, " +
+				"channelID, quality, guaranteed) VALUES ('RTV5040DEN', 'Cable', 'EP1', '1234', ?, 7, 0, 0, 0, 3, 1, 1800, 1800, ?, 1001, 0, 1)", later, later);
+			StartWithDen();
+
+			string page = Post("/manage/ShowSearch", "field=title&option=contains&showtitle=ov&SEARCH=Search");
+			Assert.Contains("Search results for: <b>ov</b>", page);
+			Assert.Equal(1, page.Split(new string[] { "/manage/SlotRequest?ShowTime=" + later + "&tmsid=1234" }, StringSplitOptions.None).Length - 1);
+			Assert.DoesNotContain("ShowTime=" + (later - 86400), page);
+			Assert.DoesNotContain("Frontline", page);
+			Assert.Contains("<IMG SRC=\"/img/guideimage/?color=yes&type=record\" BORDER=\"0\" style=\"background-image: url(/img/guideimage/?color=blue&type=single)", page);
+		}
+
+		[Fact]
+		public void TheRecordPopupSendsTheSlotToTheChosenUnitsBox()
+		{
+			StartWithDen();
+			string page = ServerFixture.Get("/manage/SlotRequest?ShowTime=" + later + "&year=2030&month=1&day=2&hour=20&minute=30&duration=60&title=" + WiRNSMain.EncodeHex("Nova") +
+				"&replayid=Den&quality=1&recordtype=3&tuning=7");
+			Assert.Contains("<OPTION SELECTED VALUE=\"Den\">Den", page);
+			string slot = page.Substring(page.IndexOf("NAME=\"slotdata\" VALUE=\"") + 23, 224);
+			Assert.Equal(new SlotData(new DateTime(2030, 1, 2, 20, 30, 0), 60, 1, 7, 3, 0, 0, 0, 0, 0, 0, 7, 0, 0, 0, 0, "Nova").ToString(), slot);
+
+			Assert.Contains("Show successfully added to Den.", Post("/manage/DoSlotRecord", "slotdata=" + slot + "&replayid=Den&quality=2"));
+			Assert.Equal(slot.Substring(0, 48) + "00000002" + slot.Substring(56, 88), (string)box.Records[0]);
+		}
+
+		[Fact]
+		public void AShowsButtonsQueueItsDownloadAndHideIt()
+		{
+			StartWithDen();
+			string show = ReplayTests.showTime.ToString();
+			string page = ServerFixture.Get("/manage/ManageReplayShow?showID=" + show + "&replay=Den&replayIP=127.0.0.1:" + box.Port);
+			Assert.Contains("<title>Nova - Black Holes</title>", page);
+			Assert.Contains("<OPTION VALUE=\"1\">Download Later", page);
+
+			Assert.StartsWith("HTTP/1.1 204", Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + box.Port + "&replay=Den&channelID=1001&action=1&Download=don%27t+d%2Fl"));
+			Assert.Equal(new string[] { "127.0.0.1:" + box.Port + "|" + show + "|Nova - Black Holes" }, GuideUpdateTests.Rows("SELECT replay, showid, filename FROM downloadshows"));
+			Assert.Contains("Black Holes", ServerFixture.Get("/manage/Queue"));
+
+			Assert.StartsWith("HTTP/1.1 204", Post("/manage/UpdateHider", "id=" + show + "&serialnumber=RTV5040DEN&type=showID&action=Unhide"));
+			Assert.Equal(new string[] { "RTV5040DEN|showID|" + show }, GuideUpdateTests.Rows("SELECT * FROM PoopliHider"));
+			Assert.Equal(new string[] { "true" }, GuideUpdateTests.Rows("SELECT hidden FROM replayguide"));
+			Assert.Equal("showID " + show + "\r\n", File.ReadAllText(Path.Combine(server.DataPath, "RTV5040DEN", "hider.txt")));
+		}
+
+		private static Bitmap Image(string query)
+		{
+			return new Bitmap(new MemoryStream(new WebClient().DownloadData("http://127.0.0.1:" + WiRNSMain.config.wirnsportnum + "/img/guideimage/?" + query)));
+		}
+
+		[Fact]
+		public void TheButtonImagesComeInTheUnitsColour()
+		{
+			Bitmap image = Image("color=blue&type=double&padded=padded&open=open");
+			Assert.Equal(new Size(28, 15), image.Size);
+			Assert.Equal(Color.Blue.ToArgb(), image.GetPixel(2, 6).ToArgb());
+			Assert.Equal(Color.White.ToArgb(), image.GetPixel(10, 7).ToArgb());
+			Assert.Equal(Color.Blue.ToArgb(), image.GetPixel(8, 13).ToArgb());
+			Assert.Equal(Color.Red.ToArgb(), Image("color=red&type=zone").GetPixel(1, 1).ToArgb());
+			Assert.Equal(Color.Red.ToArgb(), Image("color=no&type=record").GetPixel(14, 0).ToArgb());
+		}
+
+		[Fact]
+		public void IsnLookupFindsTheUnitAtTheDirectoryAndAsksItsName()
+		{
+			StartWithDen();
+			RddnsServer directory = new RddnsServer(ServerFixture.FreePort());
+			try
+			{
+				WiRNSMain.config.rddns_production = WiRNSMain.config.rddns_rns = "127.0.0.1:" + directory.Port;
+				RDDNS.RDDNSUpdate2("00004-00001-00009|" + box.Port + "|127.0.0.1", false, WiRNSMain.config.rddns_production);
+
+				string page = ServerFixture.Get("/manage/RddnsLookup?isn=00004-00001-00009&Submit=Submit");
+				Assert.Contains("Address: 127.0.0.1:" + box.Port, page);
+				Assert.Contains("IVS Nickname: Den Box</FONT>", page);
+				Assert.Contains("ISN not found.", ServerFixture.Get("/manage/RddnsLookup?isn=00004-99999-99999&Submit=Submit"));
+				Assert.StartsWith("GIF89a", ServerFixture.Body(ServerFixture.Get("/img/guideimage/?color=rddns&type=status")));
+				Assert.Equal("up", WiRNSMain.currentRDDNSStatus);
+			}
+			finally
+			{
+				directory.Stop();
+			}
+		}
+
+		[Fact]
+		public void EveryOtherPageAnswersWithItsPage()
+		{
+			string[] pages = { "/manage/CurrentRecording", "What's Happening List", "/manage/DoIVSTracker", "IVSTracker: ", "/manage/JITlist", "Upcoming JIT List",
+				"/manage/DoShowSearch", "NAME=\"showtitle\"", "/manage/Photos", "Manage Replay Photos", "/manage/Shows", "Manage Replay Shows",
+				"/manage/ScreenShot?ReplayIP=127.0.0.1", "/manage/GetScreenShot?ReplayIP=127.0.0.1", "/manage/Login", "NAME=\"Password\"" };
+			for (int i = 0; i < pages.Length; i += 2)
+			{
+				string page = ServerFixture.Get(pages[i]);
+				Assert.StartsWith("HTTP/1.1 200 OK", page);
+				Assert.Contains(pages[i + 1], page);
+			}
+			Assert.Contains("Set-Cookie: WiRNS=", Post("/manage/Login", "UserID=WiRNS&Password=WiRNS"));
+			Assert.StartsWith("HTTP/1.1 404", ServerFixture.Get("/robots.txt"));
+		}
+	}
+}
