@@ -126,6 +126,10 @@ namespace WiRNS.Tests
 			Assert.DoesNotContain("ShowTime=" + (later - 86400), page);
 			Assert.DoesNotContain("Frontline", page);
 			Assert.Contains("<IMG SRC=\"/img/guideimage/?color=yes&type=record\" BORDER=\"0\" style=\"background-image: url(/img/guideimage/?color=blue&type=single)", page);
+			page = ServerFixture.Get("/manage/GuideServer");
+			Assert.Contains("<TR><TD ALIGN=\"RIGHT\">7</TD><TD>KQED</TD>", page);
+			Assert.Contains("popUp('/manage/SlotRequest?ShowTime=" + later + "&tmsid=1234", page);
+			Assert.Contains(" Frontline</A>", page);
 		}
 
 		[Fact]
@@ -153,6 +157,8 @@ namespace WiRNS.Tests
 
 			Assert.StartsWith("HTTP/1.1 204", Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + box.Port + "&replay=Den&channelID=1001&action=1&Download=don%27t+d%2Fl"));
 			Assert.Equal(new string[] { "127.0.0.1:" + box.Port + "|" + show + "|Nova - Black Holes" }, GuideUpdateTests.Rows("SELECT replay, showid, filename FROM downloadshows"));
+			File.WriteAllText(Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide", "Video", show + ".mpg"), "mpeg of the show");
+			Assert.EndsWith("Content-Type: video/mpeg\r\n\r\nmpeg of the show", ServerFixture.Get("/replayShow.mpg?ReplayIP=127.0.0.1:" + box.Port + "&Show=" + show));
 			Assert.Contains("Black Holes", ServerFixture.Get("/manage/Queue"));
 
 			Assert.StartsWith("HTTP/1.1 204", Post("/manage/UpdateHider", "id=" + show + "&serialnumber=RTV5040DEN&type=showID&action=Unhide"));

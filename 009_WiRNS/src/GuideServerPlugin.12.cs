@@ -492,10 +492,10 @@ namespace WiRNS
 						showData = aval.Split('=');
 						switch (showData[0])
 						{
-							case "replayIP":
+							case "ReplayIP":
 								replayIP = showData[1];
 								break;
-							case "showID":
+							case "Show":
 								showID = showData[1];
 								break;
 							case "size":
@@ -515,18 +515,19 @@ namespace WiRNS
 				byte[] read = new byte[8388608];
 				byte[] buf = new byte[0];
 				string date = String.Format("{0:r}", DateTime.Now);
-				byte[] crlf = new byte[0];
+				byte[] show = new byte[0];
 
 				{
-					buf = Encoding.Default.GetBytes("HTTP/1.1 200 OK\r\nDate: " + date + "\r\nServer: Apache/1.3.20 (Unix) mod_perl/1.26\r\nContent-Length: " + size + "\r\nContent-Type: video/mpeg\r\n\r\n");
-					int nbytes = strm.Read(read, 0, read.Length);
-					sizeWritten += nbytes;
-					if (nbytes > 0)
+					int nbytes;
+					while ((nbytes = strm.Read(read, 0, read.Length)) > 0)
 					{
-						buf = GrowArray(read, nbytes);
-						Array.Copy(crlf, 0, buf, buf.Length - crlf.Length, crlf.Length);
-						return buf;
+						sizeWritten += nbytes;
+						show = GrowArray(show, nbytes);
+						Array.Copy(read, 0, show, show.Length - nbytes, nbytes);
 					}
+					buf = Encoding.Default.GetBytes("HTTP/1.1 200 OK\r\nDate: " + date + "\r\nServer: Apache/1.3.20 (Unix) mod_perl/1.26\r\nContent-Length: " + sizeWritten + "\r\nContent-Type: video/mpeg\r\n\r\n");
+					buf = GrowArray(buf, show.Length);
+					Array.Copy(show, 0, buf, buf.Length - show.Length, show.Length);
 					return buf;
 				}
 			}

@@ -323,12 +323,10 @@ namespace WiRNS
             }
             catch (Exception ex)
             {
-				WiRNS.WiRNSMain.deQueue();
                 WiRNSMain.DebugLogger.Log("RecordingSchedule: " + ex);
                 page = new StringBuilder(); ;
                 return "\n<SCRIPT language=JavaScript>contentTop();</SCRIPT><BR>Unable to display the Recording Schedule List.  Please try again";
             }
-			WiRNS.WiRNSMain.deQueue();
             page.Append("</TR></TABLE>");
 
             return page.ToString();

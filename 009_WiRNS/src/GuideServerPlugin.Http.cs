@@ -41,6 +41,9 @@ namespace WiRNS
 				{
 					case "/img/guideimage/":
 						return Reply(DoImage(rawQuery), "");
+					case "/manage/GuideServer":
+						response += DoGuideServer();
+						break;
 					case "/manage/ToDoListFull":
 					case "/manage/ToDoListCompact":
 					case "/manage/ToDoListConflict":
@@ -138,8 +141,6 @@ namespace WiRNS
 						break;
 					case "/manage/GetScreenShot":
 						string replayIP = GetValue(rawQuery, "ReplayIP");
-						if (WiRNSMain.FindReplay(replayIP) == null)
-							return Encoding.Default.GetBytes("HTTP/1.1 404 Not Found\r\nConnection: close\r\n\r\n");
 						GetScreenShot(replayIP, true, http11);
 						SendFile(replayIP + ".jpg", 0, handler, http11);
 						return Encoding.Default.GetBytes("DO_NOT_SEND");

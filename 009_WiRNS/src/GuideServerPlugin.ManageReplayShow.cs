@@ -874,7 +874,6 @@ namespace WiRNS
                           xmltext.Append("\t</FORM>\n");
                           xmltext.Append("</body>\n");
                           xmltext.Append("</HTML>\n");
-                          WiRNSMain.deQueue();
                           return xmltext.ToString();
                       }
                   }else if(action=="5")
@@ -924,7 +923,6 @@ namespace WiRNS
 
                       return ("<HTML><FONT FACE=\"Verdana\" SIZE=\"2\">" + HttpUtility.HtmlEncode(program) + " : " + HttpUtility.HtmlEncode(subtitle) + theresult + "</FONT><BR>");
 		  }
-                  WiRNSMain.deQueue();
                   return "<HTML><FONT FACE=\"Verdana\" SIZE=\"2\">Done...</FONT><BR>";
             }
             if (action == "4")

@@ -3,17 +3,63 @@ using System.IO;
 using System.Text;
 using System.Web;
 using System.Xml;
+using System.Data;
+using Finisar.SQLite;
 using Microsoft.Win32;
 using WiRNS.Replay;
 
 namespace WiRNS
 {
 	/// <summary>
-	/// The pages that the other pages' links and forms point at: the record popup, the ISN
-	/// lookup, the login, and the refresh of a unit; and the helpers the pages call.
+	/// The pages that the other pages' links and forms and the tray menu point at: the channel
+	/// guide, the record popup, the ISN lookup, the login, and the refresh of a unit; and the
+	/// helpers the pages call.
 	/// </summary>
 	public partial class GuideServerPlugin
 	{
+		/// <summary>
+		/// The channel guide: each included channel with what it shows in the next GuideHours
+		/// hours, each showing a link to the record popup.
+		/// </summary>
+		private string DoGuideServer()
+		{
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			int hours = Convert.ToInt32((string)key.GetValue("GuideHours", "6"));
+			key.Close();
+			int now = WiRNSMain.UnixTime(DateTime.UtcNow);
+			StringBuilder page = new StringBuilder("<title>WiRNS - Channel Guide</title></DIV>" + WiRNSMain.pupWindow + "<SCRIPT language=JavaScript>contentTop();</SCRIPT><TABLE BORDER=1 CELLPADDING=2 CELLSPACING=0>");
+			SQLiteConnection conn = WiRNSMain.OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT DISTINCT c.channel, e.callSign, b.unixtime, b.unixduration, a.title, a.subtitle, a.description, c.station FROM programs AS a, schedules AS b, lineupmaps AS c, " +
+				"stations AS e, lineups AS f WHERE a.id = b.program AND c.station = b.station AND e.id = c.station AND c.Included = 'true' AND f.name = c.name AND f.included = 'true' " +
+				"AND b.unixtime + b.unixduration > ? AND b.unixtime < ? ORDER BY c.channel + 0, b.unixtime";
+			foreach (int time in new int[] { now, now + hours * 3600 })
+			{
+				IDbDataParameter parameter = cmd.CreateParameter();
+				parameter.Value = time;
+				cmd.Parameters.Add(parameter);
+			}
+			IDataReader reader = cmd.ExecuteReader();
+			string channel = null;
+			while (reader.Read())
+			{
+				if (reader.GetString(0) != channel)
+				{
+					channel = reader.GetString(0);
+					page.Append("<TR><TD ALIGN=\"RIGHT\">" + HttpUtility.HtmlEncode(channel) + "</TD><TD>" + HttpUtility.HtmlEncode(reader.GetString(1)) + "</TD><TD>");
+				}
+				DateTime start = WiRNSMain.MakeTime(reader.GetInt32(2));
+				page.Append("<A HREF=\"javascript:popUp('/manage/SlotRequest?ShowTime=" + reader.GetInt32(2) + "&tmsid=" + reader.GetString(7) + "&year=" + start.Year + "&month=" + start.Month +
+					"&day=" + start.Day + "&hour=" + start.Hour + "&minute=" + start.Minute + "&duration=" + (reader.GetInt32(3) / 60) + "&tuning=" + HttpUtility.UrlEncode(channel) +
+					"&title=" + WiRNSMain.EncodeHex(sqlUnEscape(reader.GetString(4))) + "&subtitle=" + WiRNSMain.EncodeHex(sqlUnEscape(reader.GetString(5))) +
+					"&description=" + WiRNSMain.EncodeHex(sqlUnEscape(reader.GetString(6))) + "')\">" + start.ToLocalTime().ToString("t", WiRNSMain.dtf) + " " +
+					HttpUtility.HtmlEncode(sqlUnEscape(reader.GetString(4))) + "</A> ");
+			}
+			reader.Close();
+			conn.Close();
+			return page.Append("</TABLE>").ToString();
+		}
+
 		/// <summary>
 		/// The record popup: the show the link names and a form that sends its slot, built from
 		/// the link's values, to DoSlotRecord on the chosen unit at the chosen quality.
