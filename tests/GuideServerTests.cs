@@ -167,6 +167,35 @@ namespace WiRNS.Tests
 			Assert.Equal("showID " + show + "\r\n", File.ReadAllText(Path.Combine(server.DataPath, "RTV5040DEN", "hider.txt")));
 		}
 
+		[Fact]
+		public void SendShowOffersTheShowToTheUnitOfTheIsnFoundAtTheDirectory()
+		{
+			StartWithDen();
+			RddnsServer directory = new RddnsServer(ServerFixture.FreePort());
+			ServerFixture.SetConfig("IVSTracker", "true");
+			ServerFixture.SetConfig("NeedRealReplay", "false");
+			IVSTests.Ivs("DELETE FROM ivsxfer; DELETE FROM IVSShow");
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, isn, port, ivsNickname, enabled) VALUES ('Home', 'RTV5998HOME', '127.0.0.1', 4998, '00004-00009-00001', '7800', 'Home', 'true')");
+			try
+			{
+				server.Restart();
+				WiRNSMain.config.rddns_production = WiRNSMain.config.rddns_rns = "127.0.0.1:" + directory.Port;
+				RDDNS.RDDNSUpdate2("00004-00009-00001|" + WiRNSMain.config.wirnsportnum + "|127.0.0.1", false, WiRNSMain.config.rddns_production);
+				RDDNS.RDDNSUpdate2("00004-00001-00009|" + box.Port + "|127.0.0.1", false, WiRNSMain.config.rddns_production);
+
+				string page = Post("/manage/ManageReplayShow", "showID=" + ReplayTests.showTime + "&replay=Den&replayIP=127.0.0.1%3A" + box.Port + "&action=3&recipientISN=00004-00009-00001&submit=Submit");
+				Assert.Contains(" to 00004-00009-00001 successful.", page);
+				Assert.Equal(new string[] { "Nova|Black Holes|00004-00001-00009|" + ReplayTests.showTime }, IVSTests.IvsRows("SELECT program, episode, ISN, showid FROM IVSShow"));
+				Assert.Equal(new string[] { "Receive", "Send" }, IVSTests.IvsRows("SELECT Action FROM ivsxfer ORDER BY Action"));
+			}
+			finally
+			{
+				ServerFixture.SetConfig("IVSTracker", "false");
+				ServerFixture.SetConfig("NeedRealReplay", "true");
+				directory.Stop();
+			}
+		}
+
 		private static Bitmap Image(string query)
 		{
 			return new Bitmap(new MemoryStream(new WebClient().DownloadData("http://127.0.0.1:" + WiRNSMain.config.wirnsportnum + "/img/guideimage/?" + query)));

@@ -7,6 +7,7 @@ using System.IO;
 using System.Text;
 using System.Web;
 using Finisar.SQLite;
+using WiRNS.Replay;
 
 namespace WiRNS
 {
@@ -111,6 +112,93 @@ namespace WiRNS
 			SendPending = reader.Read() ? reader.GetInt32(0) : 0;
 			reader.Close();
 			conn.Close();
+		}
+
+		/// <summary>
+		/// Offers the unit's show to the unit of the ISN, found at the unit directories (the IVS
+		/// provider first when viaRDDNS), as a unit offers one: /ivs-IVSSendNotification with the
+		/// show's record from table replayguide in the layout ReplayGuide.DoIVSShow reads. 0 when
+		/// the other unit takes it.
+		/// </summary>
+		public static int SendShow(string replayName, string showID, string isn, bool viaRDDNS)
+		{
+			ReplayType replay = FindReplay(replayName);
+			string recipient = null;
+			if (viaRDDNS && getIVSProviderHost().Length > 0)
+			{
+				string found = RDDNS.RDDNSLookup2(isn, false, getIVSProviderHost(), 60000);
+				if (found != null && found.StartsWith("ISN:"))
+					recipient = found.Split(' ')[3] + ":" + found.Split(' ')[5];
+			}
+			if (recipient == null)
+				recipient = RDDNS.GetRemoteIpPort(isn);
+			if (replay == null || recipient == "")
+				return 1;
+			byte[] data = new byte[78 + 444];
+			SQLiteConnection conn = OpenDatabase();
+			SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "SELECT program, episode, description, duration, quality, callSign, channel, tmsID, Flags, GOPcount, channelID, partNumber, partTotal FROM replayguide " +
+				"WHERE serialnumber = ? AND showid = ?";
+			SetSqlParameters(cmd, replay.serial, showID);
+			SQLiteDataReader reader = cmd.ExecuteReader();
+			bool known = reader.Read();
+			if (known)
+			{
+				Encoding.Default.GetBytes(isn).CopyTo(data, 20);
+				Encoding.Default.GetBytes(replay.ivsNickname.Length > 20 ? replay.ivsNickname.Substring(0, 20) : replay.ivsNickname).CopyTo(data, 46);
+				string[] parts = replay.isn.Split('-');
+				for (int i = 0; i < 3 && parts.Length == 3; i++)
+					PutBytes(data, 67 + 2 * i, Convert.ToInt64(parts[i]), 2);
+				PutBytes(data, 78, reader.GetInt64(10), 4);
+				PutBytes(data, 78 + 4, Convert.ToInt64(showID), 4);
+				PutBytes(data, 78 + 12, Array.IndexOf(new string[] { "high", "medium", "standard" }, reader.GetString(4).ToLower()), 4);
+				CopyText(data, 78 + 44, reader.GetString(5), 7);
+				CopyText(data, 78 + 60, sqlUnEscape(reader.GetString(6)), 31);
+				PutBytes(data, 78 + 108, 1, 4);
+				PutBytes(data, 78 + 120, reader.GetInt64(8) & ~96L, 4);
+				PutBytes(data, 78 + 128, reader.GetInt64(7), 4);
+				int at = 226;
+				for (int i = 0; i < 8; i++)
+				{
+					string text = (i < 3) ? sqlUnEscape(reader.GetString(i)) : "";
+					text = text.Substring(0, Math.Min(text.Length, 78 + 380 - at - 9 + i));
+					data[218 + i] = (byte)(text.Length + 1);
+					Encoding.Default.GetBytes(text).CopyTo(data, at);
+					at += text.Length + 1;
+				}
+				PutBytes(data, 78 + 392, reader.GetInt64(3) * 60, 4);
+				PutBytes(data, 78 + 396, reader.GetInt64(9), 4);
+				PutBytes(data, 78 + 426, reader.GetInt64(11), 1);
+				PutBytes(data, 78 + 427, reader.GetInt64(12), 1);
+				PutBytes(data, 78 + 428, FileStuff.GetFileSize("/Video/" + showID + ".ndx", replay.ip), 8);
+				PutBytes(data, 78 + 436, FileStuff.GetFileSize("/Video/" + showID + ".mpg", replay.ip), 8);
+			}
+			reader.Close();
+			conn.Close();
+			if (!known)
+				return 1;
+			string hex = ReplayCrypt.ByteArrayToHexString(data);
+			try
+			{
+				return (HTTPClient.GetAsString("http://" + recipient + "/ivs-IVSSendNotification?isn=" + replay.isn + "&size=" + hex.Length + "&data=" + hex).IndexOf("0x00000000") >= 0) ? 0 : 1;
+			}
+			catch (Exception e)
+			{
+				DebugLogger.Log("SendShow: " + e.Message);
+				return 1;
+			}
+		}
+
+		private static void PutBytes(byte[] data, int offset, long value, int length)
+		{
+			for (int i = length - 1; i >= 0; i--, value >>= 8)
+				data[offset + i] = (byte)value;
+		}
+
+		private static void CopyText(byte[] data, int offset, string text, int length)
+		{
+			byte[] bytes = Encoding.Default.GetBytes(text);
+			Array.Copy(bytes, 0, data, offset, Math.Min(bytes.Length, length));
 		}
 
 		/// <summary>

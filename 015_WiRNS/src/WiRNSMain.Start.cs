@@ -34,10 +34,8 @@ namespace WiRNS
 		{
 			aPath = dataPath;
 			StartWiRNSLog();
+			CheckRegistry.CheckReg(false);
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
-			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email").Close();
-			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\plugins").Close();
-			Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\Photos").Close();
 			debugMode = (string)configKey.GetValue("debugMode", "false") == "true";
 
 			ci = new CultureInfo(CultureInfo.CurrentCulture.Name);
@@ -92,6 +90,8 @@ namespace WiRNS
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			StartGuideTimer();
+			StartEmail();
+			Events.StartTimer();
 		}
 
 		public static void Stop()
@@ -106,6 +106,8 @@ namespace WiRNS
 			myGuideTimer.Stop();
 			myNetConnectTimer.Stop();
 			StopTodoTimer();
+			Email.StopEmailTimer();
+			Events.StopTimer();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			configKey.SetValue("running", "0");
 			configKey.Close();

@@ -24,13 +24,13 @@ namespace Finisar.SQLite
 		}
 
 		/// <summary>
-		/// On a system whose separator is '/', the '\' in the file of an ATTACH DATABASE become
-		/// '/', as in a connection's Data Source.
+		/// As in the connection's data source, the '\' of an ATTACH's file name become '/' on a
+		/// system whose separator is '/'.
 		/// </summary>
 		public string CommandText
 		{
 			get { return command.CommandText; }
-			set { command.CommandText = (System.IO.Path.DirectorySeparatorChar == '/' && value != null && value.StartsWith("ATTACH DATABASE '")) ? value.Replace('\\', '/') : value; }
+			set { command.CommandText = (System.IO.Path.DirectorySeparatorChar == '/' && value.TrimStart().StartsWith("ATTACH", StringComparison.OrdinalIgnoreCase)) ? value.Replace('\\', '/') : value; }
 		}
 
 		/// <summary>
@@ -46,9 +46,26 @@ namespace Finisar.SQLite
 			return command.CreateParameter();
 		}
 
+		/// <summary>
+		/// A row that breaks a unique index fails in the old provider's words, "columns a, b are
+		/// not unique", which the code looks for.
+		/// </summary>
 		public int ExecuteNonQuery()
 		{
-			return command.ExecuteNonQuery();
+			try
+			{
+				return command.ExecuteNonQuery();
+			}
+			catch (SqliteException ex)
+			{
+				int at = ex.Message.IndexOf("UNIQUE constraint failed: ");
+				if (at < 0)
+					throw;
+				string[] columns = ex.Message.Substring(at + 26).Trim().Split(',');
+				for (int i = 0; i < columns.Length; i++)
+					columns[i] = columns[i].Substring(columns[i].IndexOf('.') + 1);
+				throw new SqliteException(((columns.Length > 1) ? "columns " : "column ") + String.Join(", ", columns) + ((columns.Length > 1) ? " are not unique" : " is not unique"), ex);
+			}
 		}
 
 		/// <summary>
