@@ -35,7 +35,6 @@ namespace WiRNS
 				bool localIP = IPAddress.IsLoopback(((IPEndPoint)handler.RemoteEndPoint).Address) || remoteIP == WiRNSMain.config.wirnsip;
 				string response = WiRNSMain.wirnsStatusHeader;
 				string extraHeaders = "";
-				bool bare = false;
 
 				switch (requestValues[0])
 				{

@@ -13,7 +13,8 @@ namespace WiRNS
 {
 	/// <summary>
 	/// What the guide pages (GuideServerPlugin) use of the server's state: the download in
-	/// progress, the to-do sessions, the button images, the known ISNs and the hide list.
+	/// progress, the to-do sessions, the button images, the known ISNs, the hide list and a
+	/// show offered to another unit.
 	/// </summary>
 	public partial class WiRNSMain
 	{
