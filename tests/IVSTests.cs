@@ -53,12 +53,12 @@ namespace WiRNS.Tests
 			GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM showPaths; DELETE FROM replayShowPaths");
 		}
 
-		private static void Ivs(string sql)
+		internal static void Ivs(string sql)
 		{
 			GuideUpdateTests.Sql(WiRNSMain.OpenDatabase(WiRNSMain.aPath + @"\ivsxfer.db"), sql);
 		}
 
-		private static string[] IvsRows(string sql)
+		internal static string[] IvsRows(string sql)
 		{
 			SQLiteConnection conn = WiRNSMain.OpenDatabase(WiRNSMain.aPath + @"\ivsxfer.db");
 			SQLiteCommand cmd = conn.CreateCommand();

@@ -78,6 +78,7 @@ namespace WiRNS
             bool UseVLC = Convert.ToBoolean(regKey.GetValue("UseVLC","false".ToLower()));
             bool	ivsmOvrige	= false;
             bool	doFlags		= true;
+            bool	RDDNSLess	= false;
             if( WiRNSMain.IsValidIP(WiRNSMain.config.ivsmIPPort) )
 	      ivsmOvrige = true;	      
             //Colors and readyness of hide buttons.
@@ -105,7 +106,7 @@ namespace WiRNS
 			      doFlags = false;
                             break;
                         case "replayIP":
-                            replayIP = kvarray[1];
+                            replayIP = HttpUtility.UrlDecode(kvarray[1]);
                             break;
                         case "category":
                             category = kvarray[1];
@@ -329,7 +330,7 @@ namespace WiRNS
                       string XMLguidePath = WiRNSMain.GetGuidePathName(datareader.GetString(10));
                       if (File.Exists(XMLguidePath))
                       {
-                        int iRTVVer = CheckVersion(XMLguidePath);
+                        int iRTVVer = ReplayType.CheckVersion(XMLguidePath);
                         switch (iRTVVer)
                         {
                           case 1:
@@ -426,7 +427,7 @@ namespace WiRNS
                       }
                   }
                   datareader.Close();
-                  cmd.CommandText = "SELECT type from CynerexHider where serialnumber=? AND id=? AND type='showID'";
+                  cmd.CommandText = "SELECT type from PoopliHider where serialnumber=? AND id=? AND type='showID'";
                   SetSqlParameters(cmd, serialnumber, showID);
                   datareader = cmd.ExecuteReader();
                   if (datareader.Read())
@@ -435,7 +436,7 @@ namespace WiRNS
                       ShowHideButtonColor = "#FF0000";
                   }
                   datareader.Close();
-                  cmd.CommandText = "SELECT type from CynerexHider where serialnumber=? AND id=? AND type='channelID'";
+                  cmd.CommandText = "SELECT type from PoopliHider where serialnumber=? AND id=? AND type='channelID'";
                   SetSqlParameters(cmd, serialnumber, channelID);
                   datareader = cmd.ExecuteReader();
                   if (datareader.Read())
@@ -444,7 +445,7 @@ namespace WiRNS
                       ChannelHideButtonColor = "#FF0000";
                   }
                   datareader.Close();
-                  cmd.CommandText = "SELECT type from CynerexHider where serialnumber=? AND id=? AND type='categoryID'";
+                  cmd.CommandText = "SELECT type from PoopliHider where serialnumber=? AND id=? AND type='categoryID'";
                   SetSqlParameters(cmd, serialnumber, categoryID);
                   datareader = cmd.ExecuteReader();
                   if (datareader.Read())
@@ -873,7 +874,6 @@ namespace WiRNS
                           xmltext.Append("\t</FORM>\n");
                           xmltext.Append("</body>\n");
                           xmltext.Append("</HTML>\n");
-                          WiRNSMain.deQueue();
                           return xmltext.ToString();
                       }
                   }else if(action=="5")
@@ -923,7 +923,6 @@ namespace WiRNS
 
                       return ("<HTML><FONT FACE=\"Verdana\" SIZE=\"2\">" + HttpUtility.HtmlEncode(program) + " : " + HttpUtility.HtmlEncode(subtitle) + theresult + "</FONT><BR>");
 		  }
-                  WiRNSMain.deQueue();
                   return "<HTML><FONT FACE=\"Verdana\" SIZE=\"2\">Done...</FONT><BR>";
             }
             if (action == "4")

@@ -66,6 +66,7 @@ namespace WiRNS
 			SetSecurity();
 			JITCount = config.JITFactor;
 			BuildToDoBitmaps();
+			LoadRealTodo();
 			StartTodoTimer();
 			ReStartUpdateTimer();
 			myNetConnectTimer = new NetConnectTimer();
