@@ -80,7 +80,21 @@ namespace WiRNS
 			}
 		}
 
-		public static string pupWindow = "<SCRIPT LANGUAGE=\"JavaScript\">function popUp(URL){window.open(URL,'popup','toolbar=0,scrollbars=1,resizable=1,width=760,height=535');}</SCRIPT>";
+		/// <summary>
+		/// The pages' scripts: popUp(url) opens a window; popup(text, colour) and kill() show and
+		/// hide a hover note; dlShow(id) flips a show's download button before its form posts;
+		/// delShow and preserveShow ask /manage/ReplayGuideShow to delete or keep a show (200:
+		/// done) and mark its button.
+		/// </summary>
+		public static string pupWindow = "<SCRIPT LANGUAGE=\"JavaScript\">function popUp(URL){window.open(URL,'popup','toolbar=0,scrollbars=1,resizable=1,width=760,height=535');}\n"
+			+ "function popup(t,c){var d=document.getElementById('pup');if(!d){d=document.createElement('DIV');d.id='pup';d.style.position='absolute';document.body.appendChild(d);}"
+			+ "d.style.background=c;d.innerHTML=t;d.style.display='block';document.onmousemove=function(e){e=e||window.event;d.style.left=(e.clientX+document.body.scrollLeft+10)+'px';d.style.top=(e.clientY+document.body.scrollTop+10)+'px';};}\n"
+			+ "function kill(){var d=document.getElementById('pup');if(d)d.style.display='none';document.onmousemove=null;}\n"
+			+ "function dlShow(id){var b=document.getElementById('B'+id);b.value=(b.value=='d/l later')?\"don't d/l\":'d/l later';}\n"
+			+ "function showAction(a){var x=new XMLHttpRequest();x.open('POST','/manage/ReplayGuideShow',false);x.send(a);return x.status==200;}\n"
+			+ "function delShow(id,t,c,s,ip,r,ch){if(c=='true'&&!confirm('Delete '+t+'?'))return;"
+			+ "if(showAction('showID='+s+'&replayIP='+encodeURIComponent(ip)+'&replay='+encodeURIComponent(r)+'&channelID='+ch+'&action=2'))document.getElementById('E'+id).style.visibility='hidden';}\n"
+			+ "function preserveShow(id,t,s,r,ch){if(showAction('showID='+s+'&replay='+encodeURIComponent(r)+'&channelID='+ch+'&action=7'))document.getElementById('E'+id).value='Kept';}</SCRIPT>";
 
 		/// <summary>
 		/// The search description browsers add as a search engine; --HOST-- is this server.

@@ -200,7 +200,11 @@ namespace WiRNS
 			cmd.CommandText = "SELECT replay, showid, program FROM downloadshows";
 			SQLiteDataReader reader = cmd.ExecuteReader();
 			while (reader.Read())
-				shows.Add("program=" + EncodeHex(sqlUnEscape(reader.GetString(2))) + "&showID=" + reader.GetString(1) + "&replayIP=" + reader.GetString(0));
+			{
+				ReplayType replay = FindReplay(reader.GetString(0));
+				shows.Add("program=" + EncodeHex(sqlUnEscape(reader.GetString(2))) + "&showID=" + reader.GetString(1) + "&replayIP=" + reader.GetString(0)
+					+ "&replay=" + ((replay == null) ? "" : Uri.EscapeDataString(replay.name)));
+			}
 			reader.Close();
 			conn.Close();
 			string page = "http://" + config.wirnsip + ":" + config.wirnsportnum + "/manage/ManageReplayShow?";

@@ -22,8 +22,8 @@ namespace WiRNS
 		/// </summary>
 		public static bool CustomToDo;
 		/// <summary>
-		/// GIF bytes of the to-do strike mark: "default" and one per pageformat todo* colour
-		/// value.
+		/// GIF bytes of the to-do strike mark ("default") and of the record button of each to-do
+		/// state (no, yes, maybe, already, earlier).
 		/// </summary>
 		public static Hashtable TodoBitmaps = new Hashtable();
 
@@ -71,29 +71,32 @@ namespace WiRNS
 		}
 
 		/// <summary>
-		/// Draws the strike mark in black and in each todo* colour of the page format.
+		/// The strike mark ("default", black) and the record buttons of the to-do states in the
+		/// page format's todo* colours (yes, which has none, in gray).
 		/// </summary>
 		public static void BuildToDoBitmaps()
 		{
 			RegistryKey pageFormat = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration\pageformat");
 			CustomToDo = Convert.ToBoolean((string)pageFormat.GetValue("CustomToDo", "false"));
 			Hashtable bitmaps = new Hashtable();
-			bitmaps["default"] = StrikeBitmap(Color.Black);
-			foreach (string name in new string[] { "todoNo", "todoMaybe", "todoAlready", "todoEarlier" })
-			{
-				string color = ((string)pageFormat.GetValue(name, "#000000")).TrimStart('#');
-				bitmaps[color] = StrikeBitmap(ColorTranslator.FromHtml("#" + color));
-			}
+			bitmaps["default"] = StrikeBitmap(Color.Black, false);
+			bitmaps["yes"] = StrikeBitmap(Color.Gray, true);
+			string[] states = { "no", "todoNo", "maybe", "todoMaybe", "already", "todoAlready", "earlier", "todoEarlier" };
+			for (int i = 0; i < states.Length; i += 2)
+				bitmaps[states[i]] = StrikeBitmap(ColorTranslator.FromHtml((string)pageFormat.GetValue(states[i + 1], "#000000")), true);
 			pageFormat.Close();
 			TodoBitmaps = bitmaps;
 		}
 
-		private static byte[] StrikeBitmap(Color color)
+		/// <summary>
+		/// A line across, or with filled a whole button, in the colour.
+		/// </summary>
+		private static byte[] StrikeBitmap(Color color, bool filled)
 		{
-			Bitmap strike = new Bitmap(16, 9);
+			Bitmap strike = new Bitmap(10, 10);
 			Graphics g = Graphics.FromImage(strike);
-			g.Clear(Color.Transparent);
-			g.DrawLine(new Pen(color, 2), 0, 4, 15, 4);
+			g.Clear(filled ? color : Color.Transparent);
+			g.DrawLine(new Pen(color, 2), 0, 5, 9, 5);
 			g.Dispose();
 			MemoryStream data = new MemoryStream();
 			strike.Save(data, ImageFormat.Gif);
