@@ -187,7 +187,7 @@ namespace WiRNS.Tests
 			DvrBoxServer loft = Box("Loft", "5040", "RTV5040LOFT", null);
 			AddUnit("Den", "RTV4080DEN", "127.0.0.1:" + den.Port, 4080);
 			server.Restart();
-			WiRNSMain.AutoAddThread();
+			Assert.Contains("Attempting to find more Replays.", ServerFixture.Get("/manage/ConfigureReplays?scan"));
 			for (int i = 0; i < 100 && WiRNSMain.IsReplayUpdating(); i++)
 				Thread.Sleep(100);
 
@@ -236,9 +236,14 @@ namespace WiRNS.Tests
 				AddUnit("Home", "RTV5998HOME", "127.0.0.1", 4998);
 				GuideUpdateTests.Sql("UPDATE replays SET isn = '00004-12345-12345', port = '7800' WHERE name = 'Home'");
 				server.Restart();
+				// The backup directory (rddns_rns) is down: the page's update goes on to the main one.
+				WiRNSMain.config.rddns_rns = "127.0.0.1:" + ServerFixture.FreePort();
+				WiRNSMain.config.rddns_production = "127.0.0.1:" + directory.Port;
+				Assert.Contains("NAME=\"uR\"  VALUE=\"TRUE\"", ServerFixture.Get("/manage/ConfigureIVS"));
+				Assert.Contains("IVS Configuration updated/reloaded.", ServerFixture.Post("/manage/ConfigureIVS", "TrackerInterval=60&throttleRate=0&addisn=TRUE&MaxReceives=3" +
+					"&IVSCategory=Uncategorized&IVSm=none_found%3A8080&showSendProtection=TRUE&uR=TRUE&UPDATE=UPDATE"));
+				Assert.Equal("true", GuideUpdateTests.Setting("ur"));
 				WiRNSMain.config.rddns_production = WiRNSMain.config.rddns_rns = "127.0.0.1:" + directory.Port;
-				ReplayType home = WiRNSMain.FindReplay(WiRNSMain.config.wirnsip);
-				Assert.Equal("1000 OK", RDDNS.RDDNSUpdate2(home.isn + "|" + home.port + "|" + home.ip, false, WiRNSMain.config.rddns_production));
 
 				Assert.Equal("127.0.0.1:7800", RDDNS.GetRemoteIpPort("00004-12345-12345"));
 				Assert.Equal("RDDNS Reverse lookup found ISN(s): 00004-12345-12345", RDDNS.ReverseRDDNSLookup2("127.0.0.1", false, ""));
@@ -248,6 +253,7 @@ namespace WiRNS.Tests
 			finally
 			{
 				directory.Stop();
+				ServerFixture.SetConfig("ur", "false");
 			}
 		}
 

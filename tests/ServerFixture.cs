@@ -89,6 +89,14 @@ namespace WiRNS.Tests
 			return Send(WiRNSMain.config.wirnsportnum, "GET " + path + " HTTP/1.1\r\nHost: production.replaytv.net\r\n\r\n");
 		}
 
+		/// <summary>
+		/// Posts a form to the main server as a browser posts it; returns the whole reply.
+		/// </summary>
+		public static string Post(string path, string form)
+		{
+			return Send(WiRNSMain.config.wirnsportnum, "POST " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: " + form.Length + "\r\n\r\n" + form);
+		}
+
 		public static string Send(int port, string request)
 		{
 			TcpClient client = new TcpClient("127.0.0.1", port);

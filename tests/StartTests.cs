@@ -46,7 +46,7 @@ namespace WiRNS.Tests
 				Assert.Contains("Plugin: " + plugin + ".dll (", log);
 
 			string config = ServerFixture.Send(8923, "GET /manage/index HTTP/1.1\r\n\r\n");
-			Assert.Contains("URL=/manage/index", config);
+			Assert.Contains("Accessing WiRNS using the Configuration Server limits functionality.", config);
 		}
 
 		[Fact]

@@ -162,6 +162,7 @@ namespace WiRNS {
 
 			WiRNSMain.myNetConnectTimer = new NetConnectTimer();
 			WiRNSMain.myNetConnectTimer.Start();
+			myKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 			break;
 
 		    case "DoServeGuide":    // Server Guide checkbox
@@ -274,7 +275,7 @@ namespace WiRNS {
 			}
 			WiRNSMain.myGuideTimer = new GuideTimer();
 			WiRNSMain.myGuideTimer.Start();
-
+			myKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
 			break;
  
 		    }

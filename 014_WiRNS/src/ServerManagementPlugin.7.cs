@@ -362,6 +362,7 @@ namespace WiRNS
                             reg.SetValue("CheckInterval", Convert.ToString(Convert.ToInt32(parts[1])));
                             Email.StopEmailTimer();
                             Email.StartEmailTimer();
+                            reg = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\email", true);
                             break;
                         case "Poopli":
                             reg.SetValue("Poopli", true.ToString().ToLower());

@@ -101,7 +101,7 @@ namespace WiRNS
 		}
 
 		/// <summary>
-		/// table=... refills that table of wirns.db from the copy made at the start; without it,
+		/// table=... refills that table of wirns.db from its backup (wirns.db.bak); without it,
 		/// the form that picks the table.
 		/// </summary>
 		private string RestoreDatabase(string requestValues)
@@ -114,12 +114,14 @@ namespace WiRNS
 			}
 			if (table != null)
 			{
+				WiRNSMain.BackupDatabase("wirns.db.bak", "wirns.db.startup");
 				bool restored = DBRestore.RestoreDatabase(table);
+				File.Delete(WiRNSMain.aPath + @"\wirns.db.startup");
 				return "<META HTTP-EQUIV=Refresh CONTENT=\"2; URL=/manage/index\"></DIV><BR><FONT FACE=\"Verdana\" SIZE=\"2\">Table " + HttpUtility.HtmlEncode(table)
-					+ (restored ? " restored" : " not restored: there is no copy from the start") + ".</FONT>";
+					+ (restored ? " restored" : " not restored: there is no backup") + ".</FONT>";
 			}
 			string page = "<title>WiRNS - Restore Database</title></DIV><SCRIPT language=JavaScript>contentTop();</SCRIPT>"
-				+ "<FORM ACTION=\"/manage/RestoreDatabase\" METHOD=\"POST\"><FONT FACE=\"Verdana\" SIZE=\"2\">Restore table from the copy made at the start: </FONT><SELECT NAME=\"table\">";
+				+ "<FORM ACTION=\"/manage/RestoreDatabase\" METHOD=\"POST\"><FONT FACE=\"Verdana\" SIZE=\"2\">Restore table from the backup: </FONT><SELECT NAME=\"table\">";
 			SQLiteConnection conn = WiRNSMain.OpenDatabase();
 			SQLiteCommand cmd = conn.CreateCommand();
 			cmd.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name";

@@ -847,6 +847,8 @@ namespace WiRNS.Server
 			for (int i = 0; i < files.Length; i++)
 				names[i] = files[i].Name;
 			Array.Sort(names, files, StringComparer.OrdinalIgnoreCase);
+			if (listenPort == WiRNSMain.config.wirnsportnum)
+				CurrentPluginsLoaded.Clear();
 			foreach (FileSystemInfo fsi in files)
 			{
 				if (fsi.Name.EndsWith(".dll") && (proxyServer ? true : fsi.Name.StartsWith("ServerManagement")) && listenPort == WiRNSMain.config.wirnsportnum)
