@@ -83,13 +83,17 @@ namespace WiRNS.Tests
 			try
 			{
 				Assert.Contains("NAME=\"DoLogin\"  VALUE=\"TRUE\"", ServerFixture.Get("/manage/ConfigureWirns"));
-				string reply = ServerFixture.Post("/manage/ConfigureWirns", "upnpHost=Den+Server&upnpSerial=&wirnsip=127.0.0.1&dnsserver=&wirnsport=" + WiRNSMain.config.wirnsport +
+				// The settings as a start before the first save has them: the defaults.
+				int port = WiRNSMain.config.wirnsportnum;
+				WiRNSMain.config = new Configuration();
+				WiRNSMain.config.wirnsportnum = port;
+				string reply = ServerFixture.Post("/manage/ConfigureWirns", "upnpHost=Den+Server&upnpSerial=&wirnsip=127.0.0.1&dnsserver=&wirnsport=" + port +
 					"&ispport=0&UserTimeZoneDD=&UserTimeZone=&doUserTimeZone=False&ntpip=pool.ntp.org&MaxLogBackups=5&upnpUUID=&refresh=4&jitfactor=1&DLHour=03&DLMin=15" +
 					"&DownloadPowerOff=TRUE&throttleRate=500&smartDownload=TRUE&DoLogin=TRUE&skipLogon=&UserID=admin&Password=secret&UPDATE=UPDATE");
 
 				Assert.Contains("Configuration updated/reloaded.", reply);
 				Assert.Equal("Den Server|03:15|512000|true|false|admin|secret|true", String.Join("|", new string[] { GuideUpdateTests.Setting("upnpHost"), GuideUpdateTests.Setting("DownloadTimer"),
-					Convert.ToString(Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration").GetValue("ThrottleRate")), GuideUpdateTests.Setting("DownloadPowerOff"),
+					GuideUpdateTests.Setting("ThrottleRate"), GuideUpdateTests.Setting("DownloadPowerOff"),
 					GuideUpdateTests.Setting("DownloadAll"), GuideUpdateTests.Setting("UserID"), GuideUpdateTests.Setting("Password"), GuideUpdateTests.Setting("configured") }));
 				Assert.Equal("Den Server", WiRNSMain.config.upnpHost);
 				Assert.True(WiRNSMain.doSecurity);
@@ -100,6 +104,7 @@ namespace WiRNS.Tests
 				ServerFixture.SetConfig("configured", "true");
 				ServerFixture.SetConfig("DoLogin", "false");
 				WiRNSMain.SetSecurity();
+				WiRNSMain.config = new Configuration();
 			}
 		}
 
@@ -111,9 +116,9 @@ namespace WiRNS.Tests
 		{
 			string den = Box();
 			Assert.Contains("NAME=\"FIND\" VALUE=\"IP Address:\"", ServerFixture.Get("/manage/ConfigureReplays"));
-			string form = "&lineup1=6E756C6C&serial=RTV5040DEN&lineup2=6E756C6C&ipaddress=" + Uri.EscapeDataString(den) + "&lineup3=6E756C6C&isn=&port=&ivsNickname=&IVSIntercept=TRUE&type=5040";
-			string reply = ServerFixture.Post("/manage/ConfigureReplays", "name=Den" + form + "&includeReceived=TRUE&color=blue&doJIT=TRUE&quality=2&doPhotoGuide=TRUE&keep=5&guaranteed=0&category=Uncategorized&enabled=TRUE&UPDATE=UPDATE");
-			Assert.Contains("URL=/manage/ConfigureReplays?name=Den&wait=edit", reply);
+			Assert.Contains("URL=/manage/ConfigureReplays?name=Den&wait=edit", ServerFixture.Post("/manage/ConfigureReplays", "name=Den&lineup1=6E756C6C&serial=RTV5040DEN&lineup2=6E756C6C" +
+				"&ipaddress=" + Uri.EscapeDataString(den) + "&lineup3=6E756C6C&isn=&port=&ivsNickname=&IVSIntercept=TRUE&type=5040&includeReceived=TRUE&color=blue&doJIT=TRUE&quality=2" +
+				"&doPhotoGuide=TRUE&keep=5&guaranteed=0&category=Uncategorized&enabled=TRUE&UPDATE=UPDATE"));
 			WaitForUnits();
 			Assert.Equal(new string[] { "Den|RTV5040DEN|" + den + "|5040|True|True|False" }, GuideUpdateTests.Rows("SELECT name, serialnumber, ipaddress, type, enabled, doJIT, doPoopli FROM replays"));
 			Assert.NotNull(WiRNSMain.FindReplay("Den"));

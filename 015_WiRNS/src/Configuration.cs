@@ -35,8 +35,8 @@ namespace WiRNS
                  public String StreamPort = "";
                  public String ivsmIPPort = "";
                  public String IVSCategory = "Uncategorized";
-                 public String[] datadirectlogin = new String[3];
-                 public String[] datadirectpassword = new String[3];
+                 public String[] datadirectlogin = { "", "", "" };
+                 public String[] datadirectpassword = { "", "", "" };
                  public String[] ZipCode = new String[0];
                  public String UserTimeZone = "";
                  public Int32 datadirectdays = 14;
