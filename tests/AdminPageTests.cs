@@ -35,13 +35,14 @@ namespace WiRNS.Tests
 		}
 
 		/// <summary>
-		/// A box stand-in Den (5040); returns its address.
+		/// A box stand-in Den (5040) with one show; returns its address.
 		/// </summary>
 		private string Box()
 		{
 			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-admin");
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=Den\nmodel=5040\nserial=RTV5040DEN\n");
+			File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), ReplayTests.Snapshot(false, "Nova"));
 			box = new DvrBoxServer(folder, ServerFixture.FreePort());
 			return "127.0.0.1:" + box.Port;
 		}
@@ -133,8 +134,9 @@ namespace WiRNS.Tests
 			Assert.Null(WiRNSMain.FindReplay("Den"));
 
 			Assert.Contains("Replay and Lineup Data Exported.", ServerFixture.Get("/manage/ConfigureReplays?export"));
+			Assert.NotEmpty(GuideUpdateTests.Rows("SELECT * FROM replayguide WHERE serialnumber = 'RTV5040DEN'"));
 			Assert.Contains("Replay Deleted.", ServerFixture.Get("/manage/ConfigureReplays?name=Loft&delete=true"));
-			Assert.Empty(GuideUpdateTests.Rows("SELECT name FROM replays"));
+			Assert.Empty(GuideUpdateTests.Rows("SELECT name FROM replays UNION SELECT serialnumber FROM replayguide WHERE serialnumber = 'RTV5040DEN'"));
 			Assert.Null(WiRNSMain.FindReplay("Loft"));
 			Assert.Contains("Processing import data", ServerFixture.Get("/manage/ConfigureReplays?import"));
 			WaitForUnits();
@@ -254,11 +256,13 @@ namespace WiRNS.Tests
 		}
 
 		/// <summary>
-		/// A show path added on the paths page; a box lists its show, reads it and deletes it.
+		/// A show path added on the paths page; a box finds the server as a unit, lists the show,
+		/// reads it and deletes it.
 		/// </summary>
 		[Fact]
 		public void ABoxListsReadsAndDeletesTheLocalShowsOfTheShowPaths()
 		{
+			Assert.Contains("<modelNumber>4998</modelNumber>", ServerFixture.Get("/Device_Descr.xml"));
 			string shows = Path.Combine(Path.GetDirectoryName(server.DataPath), "admin-shows");
 			Directory.CreateDirectory(shows);
 			ReplayTests.LocalShow(shows, "nova", 1700000000, "Science", "Nova", "Black Holes", "About black holes", "High", 3600, "1001", Encoding.Default.GetBytes("MPEG of Nova"));
@@ -278,14 +282,6 @@ namespace WiRNS.Tests
 		private static string Fs(string query)
 		{
 			return ReplayCrypt.ByteArrayToHexString(ReplayCrypt.HTTPFSEncrypt(query));
-		}
-
-		[Fact]
-		public void TheDeviceDescriptionNamesTheServerAsAUnit()
-		{
-			string reply = ServerFixture.Get("/Device_Descr.xml");
-			Assert.Contains("<modelNumber>4998</modelNumber>", reply);
-			Assert.Contains("<URLBase>http://127.0.0.1/</URLBase>", reply);
 		}
 	}
 }

@@ -225,6 +225,8 @@ namespace WiRNS
 						// way a Replay that was renamed or re-serialed in the form leaves no rows
 						// behind. The database queue is held from waitForQueue until deQueue.
 						case "delete":
+							if (serial == "" && WiRNSMain.FindReplay(name) != null)
+								serial = WiRNSMain.FindReplay(name).serial;
 							WiRNSMain.waitForQueue(30);
 							SQLiteConnection conn = WiRNSMain.OpenDatabase();
 							SQLiteCommand cmd = conn.CreateCommand();
