@@ -10,6 +10,28 @@ namespace WiRNS
 	public partial class WiRNSMain
 	{
 		/// <summary>
+		/// The page format's colours as a new install has them (name, value).
+		/// </summary>
+		private static string[] pageColors = { "Background", "#FFFFFF", "Text", "#000000", "DarkRow", "#C0C0C0", "LightRow", "#FFFFFF",
+			"PageHeader", "#29414A", "PageHeaderText", "#FFFFFF", "MenuLabelOn", "#73A2FF", "MenuLabelOff", "#336699", "MenuItemOn", "#D69A18",
+			"MenuItemOff", "#336699", "MenuText", "#FFFFFF", "todoNo", "#FF0000", "todoMaybe", "#FFFF00", "todoAlready", "#64FA0A", "todoEarlier", "#F9972B" };
+
+		/// <summary>
+		/// Writes the colours the page format does not have yet, so that the pages and the colour
+		/// page show them.
+		/// </summary>
+		private static void SetPageColors()
+		{
+			RegistryKey pageFormat = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration\pageformat");
+			for (int i = 0; i < pageColors.Length; i += 2)
+			{
+				if (pageFormat.GetValue(pageColors[i]) == null)
+					pageFormat.SetValue(pageColors[i], pageColors[i + 1]);
+			}
+			pageFormat.Close();
+		}
+
+		/// <summary>
 		/// The page head, styles and menu; it leaves a DIV open that each page closes before
 		/// calling contentTop(). "&lt;!--SLIDER--&gt;" and "&lt;!--RSS--&gt;" mark where a page adds
 		/// its slider script and feed links.
@@ -20,12 +42,12 @@ namespace WiRNS
 			{
 				RegistryKey pageFormat = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration\pageformat");
 				string header = "<HTML><HEAD><STYLE>"
-					+ "BODY{background-color:" + pageFormat.GetValue("Background", "#FFFFFF") + ";color:" + pageFormat.GetValue("Text", "#000000") + "}"
-					+ ".pageheader{background-color:" + pageFormat.GetValue("PageHeader", "#29414A") + ";color:" + pageFormat.GetValue("PageHeaderText", "#FFFFFF") + "}"
-					+ ".menu{background-color:" + pageFormat.GetValue("MenuItemOff", "#336699") + "}"
-					+ ".menu A{color:" + pageFormat.GetValue("MenuText", "#FFFFFF") + ";font-family:Verdana;font-size:10pt}"
-					+ ".darkrow{background-color:" + pageFormat.GetValue("DarkRow", "#C0C0C0") + "}"
-					+ ".lightrow{background-color:" + pageFormat.GetValue("LightRow", "#FFFFFF") + "}"
+					+ "BODY{background-color:" + pageFormat.GetValue("Background") + ";color:" + pageFormat.GetValue("Text") + "}"
+					+ ".pageheader{background-color:" + pageFormat.GetValue("PageHeader") + ";color:" + pageFormat.GetValue("PageHeaderText") + "}"
+					+ ".menu{background-color:" + pageFormat.GetValue("MenuItemOff") + "}"
+					+ ".menu A{color:" + pageFormat.GetValue("MenuText") + ";font-family:Verdana;font-size:10pt}"
+					+ ".darkrow{background-color:" + pageFormat.GetValue("DarkRow") + "}"
+					+ ".lightrow{background-color:" + pageFormat.GetValue("LightRow") + "}"
 					+ "</STYLE><!--SLIDER--><!--RSS-->"
 					+ "<SCRIPT language=JavaScript>function contentTop(){window.scrollTo(0,0);}</SCRIPT></HEAD>"
 					+ "<TABLE CLASS=\"menu\" WIDTH=\"100%\"><TR><TD>";
@@ -52,11 +74,17 @@ namespace WiRNS
 		/// TCP.popup(field) opens the colour picker for a form field; resetColors() puts the page
 		/// format's colours back to their defaults.
 		/// </summary>
-		public static string pickerJavascript = "var TCP={field:null,popup:function(f){TCP.field=f;window.open('/manage/PickerPopup','picker','width=260,height=120');}};\n"
-			+ "function resetColors(){var d={Background:'#FFFFFF',Text:'#000000',DarkRow:'#C0C0C0',LightRow:'#FFFFFF',PageHeader:'#29414A',PageHeaderText:'#FFFFFF',"
-			+ "MenuLabelOn:'#73A2FF',MenuLabelOff:'#336699',MenuItemOn:'#D69A18',MenuItemOff:'#336699',MenuText:'#FFFFFF',"
-			+ "todoNo:'#FF0000',todoMaybe:'#FFFF00',todoAlready:'#64FA0A',todoEarlier:'#F9972B'};"
-			+ "var e=document.forms['picker'].elements;for(var n in d){if(e[n])e[n].value=d[n];}}\n";
+		public static string pickerJavascript
+		{
+			get
+			{
+				string colors = "";
+				for (int i = 0; i < pageColors.Length; i += 2)
+					colors += ((i > 0) ? "," : "") + pageColors[i] + ":'" + pageColors[i + 1] + "'";
+				return "var TCP={field:null,popup:function(f){TCP.field=f;window.open('/manage/PickerPopup','picker','width=260,height=120');}};\n"
+					+ "function resetColors(){var d={" + colors + "};var e=document.forms['picker'].elements;for(var n in d){if(e[n])e[n].value=d[n];}}\n";
+			}
+		}
 
 		/// <summary>
 		/// The picker window: a click on a colour writes it into the field the page opened it for.

@@ -65,6 +65,7 @@ namespace WiRNS
 			FindPlugins();
 			SetSecurity();
 			JITCount = config.JITFactor;
+			SetPageColors();
 			BuildToDoBitmaps();
 			LoadRealTodo();
 			StartTodoTimer();
