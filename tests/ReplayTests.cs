@@ -206,7 +206,7 @@ namespace WiRNS.Tests
 			AddUnit("Loft", "RTV5040LOFT", "127.0.0.1:" + loft.Port, 5040);
 			AddUnit("Attic", "RTV5040ATTIC", "127.0.0.1:" + attic.Port, 5040);
 			GuideUpdateTests.Sql("UPDATE replays SET enabled = 'false' WHERE name = 'Attic'");
-			while (DateTime.Now.Second > 40)
+			while (DateTime.Now.Second > 20)
 				Thread.Sleep(1000);
 			ServerFixture.SetConfig("NetConnectTime", "127|" + DateTime.Now.ToString("HH:mm"));
 			ServerFixture.SetConfig("NetConnect", "true");

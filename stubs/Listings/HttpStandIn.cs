@@ -1,6 +1,7 @@
 // Shared by the HTTP stand-ins in stubs/ (ListingsServer, PPVSiteServer, DvrBoxServer,
-// RddnsServer): a server on 127.0.0.1 that serves a folder of its own, each request answered by
-// the stand-in's Answer.
+// RddnsServer): a server on the port given that serves a folder of its own, each request answered
+// by the stand-in's Answer. It takes any host name, so that a server name pointed at 127.0.0.1
+// in the hosts file reaches it.
 using System;
 using System.Net;
 using System.Threading;
@@ -15,7 +16,7 @@ namespace WiRNS.Stubs
 		protected HttpStandIn(string dataFolder, int port)
 		{
 			this.dataFolder = dataFolder;
-			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			listener.Prefixes.Add("http://*:" + port + "/");
 			listener.Start();
 			Thread thread = new Thread(new ThreadStart(Serve));
 			thread.IsBackground = true;
