@@ -168,6 +168,33 @@ namespace WiRNS.Tests
 		}
 
 		[Fact]
+		public void ADownloadedShowJoinsTheLocalShowsWithItsDetails()
+		{
+			string shows = Path.Combine(Path.GetDirectoryName(server.DataPath), "shows-dl");
+			Directory.CreateDirectory(Path.Combine(shows, "temp"));
+			GuideUpdateTests.Sql("DELETE FROM showPaths; INSERT INTO showPaths (path, enabled) VALUES (?, 'true')", shows);
+			try
+			{
+				StartWithDen();
+				string show = ReplayTests.showTime.ToString();
+				string video = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide", "Video", show);
+				File.WriteAllText(video + ".mpg", "mpeg of the show");
+				File.WriteAllText(video + ".ndx", "index");
+				Assert.Contains("is being downloaded", Post("/manage/ManageReplayShow", "showID=" + show + "&replay=Den&replayIP=127.0.0.1%3A" + box.Port + "&action=0&submit=Submit"));
+				for (int i = 0; i < 150 && WiRNSMain.GetShowName(show) == ""; i++)
+					System.Threading.Thread.Sleep(100);
+
+				Assert.Equal("Nova: Black Holes", WiRNSMain.GetShowName(show));
+				Assert.Equal("mpeg of the show", File.ReadAllText(WiRNSMain.GetRealFileName(show) + ".mpg"));
+				Assert.Empty(Directory.GetFiles(Path.Combine(shows, "temp")));
+			}
+			finally
+			{
+				GuideUpdateTests.Sql("DELETE FROM showPaths");
+			}
+		}
+
+		[Fact]
 		public void SendShowOffersTheShowToTheUnitOfTheIsnFoundAtTheDirectory()
 		{
 			StartWithDen();

@@ -238,7 +238,7 @@ namespace WiRNS
 		  }
 		  if (action=="0")
 		  {
-                    theDir=WiRNSMain.GetAvailPath((UInt64) mpgsize + (UInt64) evtsize + (UInt64) ndxsize,replayIP);		      
+                    theDir=WiRNSMain.GetAvailPath((UInt64) mpgsize + (UInt64) evtsize + (UInt64) ndxsize,replayIP) + WiRNSMain.sep;		      
 		    if( theDir.IndexOf("NOT_ENUF_SPACE") >= 0 )
 		      enuffSpace = false;                        
                   }

@@ -230,8 +230,8 @@ namespace WiRNS
 		}
 
 		/// <summary>
-		/// The first show path of the unit at ip (else any show path) with bytesNeeded free; the
-		/// first such path if none has.
+		/// The first show path of the unit at ip (else any show path) with bytesNeeded free, or
+		/// "NOT_ENUF_SPACE" when none has.
 		/// </summary>
 		public static string GetAvailPath(UInt64 bytesNeeded, string ip)
 		{
@@ -246,7 +246,7 @@ namespace WiRNS
 				if (free >= bytesNeeded)
 					return path;
 			}
-			return (paths.Count > 0) ? (string)paths[0] : aPath;
+			return "NOT_ENUF_SPACE";
 		}
 	}
 }

@@ -213,9 +213,30 @@ namespace WiRNS.Replay
 
 		public void StartThread()
 		{
-			DownloadThread = new Thread(new ThreadStart(DownLoadFile));
+			DownloadThread = new Thread(new ThreadStart(DownloadShow));
 			DownloadThread.IsBackground = true;
 			DownloadThread.Start();
+		}
+
+		/// <summary>
+		/// A show's download on its own thread: once the file is whole, the show's details (which
+		/// the show page writes meanwhile to temp\name.xml in its folder) join it and the local
+		/// shows are read again.
+		/// </summary>
+		private void DownloadShow()
+		{
+			DownLoadFile();
+			string show = localFile.Replace('\\', '/');
+			string details = Path.GetDirectoryName(show) + "/temp/" + Path.GetFileNameWithoutExtension(show) + ".xml";
+			if (cancel || (size > 0 && new FileInfo(show).Length < size))
+				return;
+			for (int wait = 0; wait < 10 && !File.Exists(details); wait++)
+				Thread.Sleep(1000);
+			if (File.Exists(details))
+			{
+				File.Move(details, Path.ChangeExtension(show, ".xml"));
+				WiRNSMain.RefreshWiRNS();
+			}
 		}
 
 		public static bool IsFileDownloading()
