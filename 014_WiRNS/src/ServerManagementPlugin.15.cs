@@ -236,7 +236,6 @@ namespace WiRNS
                         WiRNSMain.CheckForUpdates(false);
                         headermorer = "Content-Type: text/html\r\n";
                         response = "<HTML><META HTTP-EQUIV=Refresh CONTENT=\"2; URL=/manage/index\"><SCRIPT language=JavaScript>contentTop();</SCRIPT><BR><FONT FACE=\"Verdana\" SIZE=\"2\"> WiRNS is checking for updates.  If updates are found, WiRNS will be stopped briefly and restarted.</FONT></HTML>";
-                        bypassWmv = true;
                         break;
 
                     case "/manage/Downgrade":
