@@ -220,7 +220,9 @@ namespace WiRNS.Tests
 			WiRNSMain.SetSecurity();
 			try
 			{
-				Assert.Contains("<OPTION VALUE=\"Net Connect\">", ServerFixture.Get("/manage/ConfigureEvents"));
+				string page = ServerFixture.Get("/manage/ConfigureEvents");
+				Assert.Contains("<OPTION VALUE=\"Net Connect\">", page);
+				Assert.Contains("value=\"every\" name=\"timertype\" CHECKED>", page);
 				Assert.Contains("Insert of event Net Connect SUCCESSFUL.", ServerFixture.Post("/manage/ConfigureEvents", "wirnsevent=Net+Connect&success=Failed&sequence=2&enabled=Y" +
 					"&year=-1&month=-1&day=-1&hour=-1&min=-1&everynumber=15&everyperiod=minutes&browser=&process=%2Fbin%2Ftrue&arguments=a+b&action=Insert"));
 				Assert.Equal(new string[] { "Net Connect|Failed|2|/bin/true|a b|Y" }, GuideUpdateTests.Rows("SELECT event, result, sequence, process, arguments, enabled FROM triggerEvents"));

@@ -171,7 +171,7 @@ namespace WiRNS.Tests
 		public void ADownloadedShowJoinsTheLocalShowsWithItsDetails()
 		{
 			string shows = Path.Combine(Path.GetDirectoryName(server.DataPath), "shows-dl");
-			Directory.CreateDirectory(Path.Combine(shows, "temp"));
+			Directory.CreateDirectory(shows);
 			GuideUpdateTests.Sql("DELETE FROM showPaths; INSERT INTO showPaths (path, enabled) VALUES (?, 'true')", shows);
 			try
 			{

@@ -136,6 +136,11 @@ namespace WiRNS.Tests
 			string show = "|Cosmos|Black Holes|About Cosmos|60|High|" + showTime + "|Cosmos|KQED|KQED San Francisco|Science";
 			Assert.Equal(new string[] { "RTV4080DEN" + show, "RTV5040LOFT" + show }, GuideUpdateTests.Rows("SELECT serialnumber, program, episode, description, duration, quality, showid, channel, callSign, stationName, Category FROM replayguide ORDER BY serialnumber"));
 			Assert.Equal(4, GuideUpdateTests.Rows("SELECT * FROM categories").Length);
+
+			// No connection is left behind to keep a thread busy: the process idles.
+			TimeSpan cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
+			Thread.Sleep(1000);
+			Assert.True((System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalMilliseconds < 500);
 		}
 
 		/// <summary>

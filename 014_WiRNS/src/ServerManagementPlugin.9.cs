@@ -177,7 +177,7 @@ namespace WiRNS {
                     responseString = responseString + "\n<INPUT TYPE=\"SUBMIT\" NAME=\"action\" VALUE=\"Delete\"></TD></TR></TABLE>";
                     responseString = responseString + "\n<DIV ID=\"timerrow\" STYLE=\"display:none\">";
                     responseString = responseString + "\n<TABLE BORDER=1 CELLPADDING=2 CELLSPACING=2 WIDTH=\"100%\" STYLE=\"font-size: 10pt;font-family: verdana;\">";
-                    responseString = responseString + "\n<TR><TD>Frequency:<INPUT TYPE=\"RADIO\" value=\"once\" name=\"frequency\">One Time"; responseString = responseString + "\n<INPUT TYPE=\"RADIO\" value=\"repeat\" name=\"frequency\" \"CHECKED\">Repeating</TD>";
+                    responseString = responseString + "\n<TR><TD>Frequency:<INPUT TYPE=\"RADIO\" value=\"once\" name=\"frequency\">One Time"; responseString = responseString + "\n<INPUT TYPE=\"RADIO\" value=\"repeat\" name=\"frequency\" CHECKED>Repeating</TD>";
                     responseString = responseString + "\n<TD><INPUT TYPE=\"RADIO\" value=\"at\" name=\"timertype\">At:";   
                     int curYear = DateTime.Now.Year;
                     responseString = responseString + "\nYear:<SELECT NAME=\"year\"><OPTION VALUE=\"-1\">All<OPTION VALUE=\"" + curYear + "\">" + curYear + "<OPTION VALUE=\"" + (curYear + 1) + "\">" + (curYear + 1) + "</SELECT>";
@@ -200,7 +200,7 @@ namespace WiRNS {
                     responseString = responseString + "\n Min:<SELECT NAME=\"min\"><OPTION VALUE=\"-1\">All";
                     for (int x = 0; x < 60; x++) responseString = responseString + "\n<OPTION VALUE=\"" + x + "\">" + Convert.ToString(x).PadLeft(2, z);
                     responseString = responseString + "</SELECT></TD>";
-                    responseString = responseString + "\n<TD><INPUT TYPE=\"RADIO\" value=\"every\" name=\"timertype\" \"CHECKED\">Every:";
+                    responseString = responseString + "\n<TD><INPUT TYPE=\"RADIO\" value=\"every\" name=\"timertype\" CHECKED>Every:";
                     responseString = responseString + "\n<INPUT TYPE=\"TEXT\" NAME=\"everynumber\" VALUE=\"" + everynumber + "\" SIZE=\"3\">";
                     responseString = responseString + "\n<SELECT NAME=\"everyperiod\"><OPTION VALUE=\"minutes\">Minute(s)<OPTION VALUE=\"hours\">Hour(s)<OPTION VALUE=\"Days\">Day(s)</SELECT></TD></TR></TABLE></DIV>";
                     responseString = responseString + "\n<TABLE BORDER=1 CELLPADDING=2 CELLSPACING=2 WIDTH=\"100%\" STYLE=\"font-size: 10pt;font-family: verdana;\">";

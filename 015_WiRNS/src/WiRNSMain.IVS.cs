@@ -114,6 +114,7 @@ namespace WiRNS
 			string baseFileName, string showID, string recordTime, string programFlag, string mpegType, string quality, int seconds,
 			string gopCount, string tuning, string callSign, string stationName, string tmsID, string flags, string suzuki, string channelName)
 		{
+			Directory.CreateDirectory(Path.GetDirectoryName(fileName.Replace('\\', '/')));
 			XmlTextWriter xml = new XmlTextWriter(fileName, Encoding.UTF8);
 			xml.Formatting = Formatting.Indented;
 			xml.WriteStartDocument();

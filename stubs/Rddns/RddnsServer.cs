@@ -45,6 +45,8 @@ namespace WiRNS.Stubs
 			switch ((query == null) ? "" : context.Request.Url.AbsolutePath)
 			{
 				case "/rd/servlet/ul":
+					if (query["isn"] == null)
+						break;
 					units[query["isn"]] = new string[] { query["ip"] ?? context.Request.RemoteEndPoint.Address.ToString(), query["port"] };
 					reply = "1000 OK";
 					break;

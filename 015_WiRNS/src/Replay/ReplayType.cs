@@ -1014,7 +1014,7 @@ namespace WiRNS.Replay
 			return result;
 		}
 		/// <summary>
-		/// WebClient with a read/write timeout. MaxIdleTime 0 keeps no idle connection for reuse
+		/// WebClient with a read/write timeout. No keep-alive: no idle connection is kept for reuse
 		/// between guide requests.
 		/// </summary>
 		class MyWebClient : WebClient
@@ -1029,7 +1029,7 @@ namespace WiRNS.Replay
 			{
 				HttpWebRequest request = (HttpWebRequest)base.GetWebRequest(address);
 				request.ReadWriteTimeout = this.timeout;
-				request.ServicePoint.MaxIdleTime = 0;
+				request.KeepAlive = false;
 
 				return request;
 			}
