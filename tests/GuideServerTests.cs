@@ -26,7 +26,7 @@ namespace WiRNS.Tests
 		{
 			this.server = server;
 			GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM todo; DELETE FROM programs; DELETE FROM schedules; DELETE FROM lineups; DELETE FROM lineupmaps; DELETE FROM stations; " +
-				"DELETE FROM replayguide; DELETE FROM categories; DELETE FROM downloadshows; DELETE FROM PoopliHider");
+				"DELETE FROM replayguide; DELETE FROM categories; DELETE FROM downloadshows; DELETE FROM PoopliHider; DELETE FROM jitRecording");
 		}
 
 		public void Dispose()
@@ -144,6 +144,38 @@ namespace WiRNS.Tests
 
 			Assert.Contains("Show successfully added to Den.", Post("/manage/DoSlotRecord", "slotdata=" + slot + "&replayid=Den&quality=2"));
 			Assert.Equal(slot.Substring(0, 48) + "00000002" + slot.Substring(56, 88), (string)box.Records[0]);
+		}
+
+		[Fact]
+		public void TheJITCycleSendsTheShowsARuleMatchesWithinItsHoursToTheUnitsBox()
+		{
+			int soon = WiRNSMain.UnixTime(DateTime.UtcNow.AddMinutes(30)) / 60 * 60;
+			GuideUpdateTests.Sql("INSERT INTO lineups (name, included) VALUES ('Cable', 'true')");
+			GuideUpdateTests.Sql("INSERT INTO lineupmaps (name, station, channel, Included) VALUES ('Cable', '1234', '7', 'true')");
+			GuideUpdateTests.Sql("INSERT INTO programs (id, title, subtitle, description, year) VALUES ('EP1', 'Frontline', 'Votes', '', 0), ('EP2', 'Frontline', 'Seas', '', 0), ('EP3', 'Frontline', 'Oil', '', 0)");
+			GuideUpdateTests.Sql("INSERT INTO schedules (program, station, unixtime, unixduration) VALUES ('EP1', '1234', ?, 1800), ('EP2', '1234', ?, 1800), ('EP3', '1234', ?, 1800)", soon, soon + 7200, soon + 1800);
+			GuideUpdateTests.Sql(WiRNSMain.OpenDatabase(Path.Combine(WiRNSMain.aPath, "dnra.db")), "INSERT INTO dnra_programs (title, episode, description) VALUES ('Frontline', 'Oil', '')");
+			GuideUpdateTests.Sql("INSERT INTO jitRecording (title, startTime, endTime, replay, dnra, quality, enabled) VALUES ('Frontline', '00:00', '00:00', 'Den', 'Y', '1', 'Y')");
+			// A cycle of 1000 refreshes of 3.6 seconds: one hour from the refresh that ends it.
+			ServerFixture.SetConfig("RefreshInterval", "0.001");
+			ServerFixture.SetConfig("JITFactor", "1000");
+			try
+			{
+				StartWithDen();
+				Assert.Contains(">Votes</A>", ServerFixture.Get("/manage/JITlist"));
+				WiRNSMain.JITCount = 1;
+				for (int i = 0; i < 300 && WiRNSMain.JITCount != 1000; i++)
+					System.Threading.Thread.Sleep(100);
+				Assert.Equal(1000, WiRNSMain.JITCount);
+				Assert.Equal(new object[] { new SlotData(WiRNSMain.MakeTime(soon), 30, 1, 7, 3, 0, 0, 0, 0, 0, 0, 7, 0, 0, 0, 0, "Frontline").ToString().Substring(0, 144) }, box.Records.ToArray());
+				Assert.Contains("Scheduled on Den: Frontline - Votes", server.Log("wirns.jit.log"));
+			}
+			finally
+			{
+				ServerFixture.SetConfig("RefreshInterval", "4");
+				ServerFixture.SetConfig("JITFactor", "1");
+				server.Restart();
+			}
 		}
 
 		[Fact]

@@ -22,6 +22,9 @@ namespace WiRNS.Tests
 
 		public ServerFixture()
 		{
+			// The stand-ins answer in this process, on its thread pool: enough threads that a
+			// box's reply is not held up behind the server's waiting timers.
+			System.Threading.ThreadPool.SetMinThreads(64, 64);
 			string root = Path.Combine(Path.GetTempPath(), "wirns-test-" + Guid.NewGuid().ToString("N"));
 			if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
 				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "registry"));

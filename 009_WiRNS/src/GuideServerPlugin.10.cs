@@ -463,43 +463,12 @@ namespace WiRNS
 
 		{
 			// Build record request
-			string record_request = slotdata.Substring(0, 48);
-			record_request += string.Format("{0:x" + 8 + "}", quality);
-			record_request += slotdata.Substring(56);
-
 			string ip = ((WiRNS.Replay.ReplayType)(WiRNSMain.replays[replayid])).ip;
 			
-			byte[] data = new byte[0];
-			string URL = string.Format("http://{0}/http_replay_guide-record_show?record_request={1}", ip, record_request);
+			string URL = WiRNSMain.RecordRequestURL(ip, slotdata, quality);
 			try
 			{
-				HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(URL);
-				webReq.Method = "GET";
-				HttpWebResponse webRes = (HttpWebResponse)webReq.GetResponse();
-				if (webRes.ContentLength > 0)
-				{
-					Stream s = webRes.GetResponseStream();
-					byte[] bBuffer = new byte[webRes.ContentLength];
-					int totalbytesread = 0;
-					int bytesread = 0;
-
-					while (totalbytesread != (int)webRes.ContentLength)
-					{
-						bytesread = s.Read(bBuffer, 0, (int)webRes.ContentLength);
-						totalbytesread += bytesread;
-						data = GrowArray(data, bytesread);
-						Array.Copy(bBuffer, 0, data, data.Length - bytesread, bytesread);
-					}
-				}
-				else
-				{
-					StreamReader r = new StreamReader(webRes.GetResponseStream());
-					string s = r.ReadToEnd();
-					data = GrowArray(data, s.Length);
-					Array.Copy(Encoding.ASCII.GetBytes(s), 0, data, data.Length - s.Length, s.Length);
-				}
-
-				if (Encoding.Default.GetString(data).IndexOf("record_result=0x0") > -1)
+				if (WiRNSMain.SendRecordRequest(URL))
 					return "<HTML><FONT FACE=\"Verdana\">Show successfully added to " + replayid + ".</FONT></HTML>";
 				else
 					return "<HTML><FONT FACE=\"Verdana\">There was an error scheduling the show on " + replayid + ".</FONT></HTML>";

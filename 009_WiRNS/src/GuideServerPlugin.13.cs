@@ -125,32 +125,7 @@ namespace WiRNS
 			string prevEpTitle = "";
 			string rowColor = "darkrow";
 			SQLiteCommand cmd = Sql;
-			cmd.CommandText = "select DISTINCT unixtime, " +
-				"unixduration, channel, station, title, replay, startTime, endTime, tryAll, subtitle, description, " +
-				"partNumber, partTotal, repeat, priority FROM " +
-				"(select b.unixtime as unixtime, b.unixduration as unixduration, c.channel as channel, c.station as station, a.title as title, d.replay as replay, d.startTime as startTime, d.endTime as endTime, d.tryAll as tryAll, " +
-				"CASE WHEN a.subtitle = '' THEN '-' ELSE a.subtitle END as subtitle, a.description as description, b.partNumber as partNumber, b.partTotal as partTotal, b.repeat as repeat, d.priority as priority " +
-				"from programs as a, schedules as b, lineupmaps as c, jitRecording as d, replays as h, lineups as j " +
-				"left join replayguide as e on (e.program = a.title and e.episode = a.subtitle and e.episode != '' and e.episode IS NOT NULL and (e.partNumber = b.partNumber or b.partNumber = 0) and (e.partTotal = b.partTotal or b.partTotal = 0)) " +
-				"left join productionCrew as f on (d.actor != '' and f.id = a.id and f.role IN ('Actor','Guest Star')) " +
-				"left join dnra_programs as g on (g.title like a.title and a.subtitle like g.episode and ((g.description like a.description) or d.excludeDesc = 'Y') and (g.partNumber * 1 = b.partNumber * 1 or b.partNumber = 0) and (g.partTotal * 1 = b.partTotal * 1 or b.partTotal = 0)) " +
-				"where d.enabled = 'Y' " +
-				"  and (a.title like d.title or d.title IS NULL or d.title = '' or (d.title = 'MOVIES' and a.showType like 'Movie')) " +
-				"  and ((a.subtitle||a.description like '%'||d.description||'%') or d.description IS NULL or d.description = '') " +
-				"  and a.id = b.program " +
-				"  and ((b.repeat IS NULL and d.firstRun = 'Y') or (d.firstRun != 'Y')) " +
-				"  and " + currentUnixTime + " <= b.unixtime " +
-				"  and b.unixtime <= " + endUnixTime + " " +
-				"  and b.station = c.station " +
-				"  and c.Included='true' " +
-				"  and j.name = c.name AND j.included = 'true' " +
-				"  and ((','||d.channels||',' like '%,'||c.channel||',%') or (d.channels IS NULL) or (d.channels = '') or (d.channels like '%-%' and d.lowChannel <= (c.channel*1) and (c.channel*1) <= d.highChannel)) " +
-				"  and e.program IS NULL " +
-				"  and ((d.actor IS NULL or d.actor = '') OR ((f.role = 'Actor' or f.role = 'Guest Star') and f.fullname like d.actor)) " +
-				"  and h.doJIT LIKE 'True' " +
-				"  and (d.replay = h.name or d.tryAll = 'Y') " +
-				"  and (g.title IS NULL or d.dnra != 'Y')" +
-				") ORDER BY unixtime, priority, channel";
+			cmd.CommandText = WiRNSMain.JITMatchQuery(currentUnixTime, endUnixTime);
 
 			DateTime beforeTime = DateTime.Now.AddDays(-2);
 			
@@ -162,16 +137,7 @@ namespace WiRNS
 				DateTime recordTime = WiRNSMain.MakeTime(dr.GetInt32(0));
 				DateTime recordTimeLocal = recordTime.ToLocalTime();
 
-				DateTime dayStart = DateTime.Parse(recordTimeLocal.Date.ToShortDateString() + " " + dr.GetString(6));
-
-				DateTime dayEnd = DateTime.Parse(recordTimeLocal.Date.ToShortDateString() + " " + dr.GetString(7));
-				if (dayEnd >= recordTimeLocal && dayEnd <= dayStart)
-					dayStart = dayStart.AddDays(-1);
-
-				if (dayEnd <= dayStart)
-					dayEnd = dayEnd.AddDays(1);
-
-				if (dayStart <= recordTimeLocal && dayEnd >= recordTimeLocal)
+				if (WiRNSMain.InJITHours(recordTimeLocal, dr.GetString(6), dr.GetString(7)))
 				{
 					int partNumber, partTotal = 0;
 					partNumber = dr.GetInt32(11);

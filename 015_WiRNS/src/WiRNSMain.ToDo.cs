@@ -13,7 +13,7 @@ namespace WiRNS
 {
 	/// <summary>
 	/// The units' to-do lists (table todo): built from their recording rules and the listings
-	/// after a unit refresh and every hour, and the images the to-do pages mark them with.
+	/// after a unit refresh and every refresh interval, and the images the to-do pages mark them with.
 	/// </summary>
 	public partial class WiRNSMain
 	{
@@ -57,10 +57,25 @@ namespace WiRNS
 			configKey.Close();
 		}
 
+		/// <summary>
+		/// Every configuration\RefreshInterval hours the to-do is rebuilt, and every JITFactor-th
+		/// time (JITCount counts down) the JIT cycle runs.
+		/// </summary>
 		public static void StartTodoTimer()
 		{
-			todoTimer = new Timer(3600000);
-			todoTimer.Elapsed += delegate { UpdateToDo(); };
+			RegistryKey configKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			double hours = Convert.ToDouble((string)configKey.GetValue("RefreshInterval", "4"));
+			configKey.Close();
+			todoTimer = new Timer(hours * 3600000);
+			todoTimer.Elapsed += delegate
+			{
+				UpdateToDo();
+				if (--JITCount <= 0)
+				{
+					RunJIT();
+					JITCount = config.JITFactor;
+				}
+			};
 			todoTimer.Start();
 		}
 
