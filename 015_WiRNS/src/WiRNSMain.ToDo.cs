@@ -13,7 +13,7 @@ namespace WiRNS
 {
 	/// <summary>
 	/// The units' to-do lists (table todo): built from their recording rules and the listings
-	/// after a unit refresh and every refresh interval, and the images the to-do pages mark them with.
+	/// every refresh interval and on demand, and the images the to-do pages mark them with.
 	/// </summary>
 	public partial class WiRNSMain
 	{
@@ -58,8 +58,9 @@ namespace WiRNS
 		}
 
 		/// <summary>
-		/// Every configuration\RefreshInterval hours the to-do is rebuilt, and every JITFactor-th
-		/// time (JITCount counts down) the JIT cycle runs.
+		/// Every configuration\RefreshInterval hours the units are read from their boxes again and
+		/// the to-do is rebuilt, and every JITFactor-th time (JITCount counts down) the JIT cycle
+		/// runs.
 		/// </summary>
 		public static void StartTodoTimer()
 		{
@@ -69,6 +70,7 @@ namespace WiRNS
 			todoTimer = new Timer(hours * 3600000);
 			todoTimer.Elapsed += delegate
 			{
+				RefreshReplays();
 				UpdateToDo();
 				if (--JITCount <= 0)
 				{
