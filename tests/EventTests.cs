@@ -20,19 +20,29 @@ namespace WiRNS.Tests
 			this.server = server;
 		}
 
-		[Fact]
-		public void ARefreshRunsTheEnabledScriptsOfItsResultInSequenceOrder()
+		/// <summary>
+		/// A script in its own folder that appends its arguments, a line each run, to output.
+		/// </summary>
+		private string AppendScript(string name, out string output)
 		{
-			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "events");
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), name);
 			Directory.CreateDirectory(folder);
-			string output = Path.Combine(folder, "out.txt");
+			output = Path.Combine(folder, "out.txt");
 			string append = Path.Combine(folder, "append.sh");
 			string script = Path.Combine(folder, "append.txt");
 			File.WriteAllText(append, "echo \"$1\" >> " + output + "\n");
 			File.WriteAllText(script, "RunProcess wait|/bin/sh|" + append + " %args\n");
 			File.Delete(output);
+			return script;
+		}
 
-			string box = Path.Combine(folder, "box");
+		[Fact]
+		public void ARefreshRunsTheEnabledScriptsOfItsResultInSequenceOrder()
+		{
+			string output;
+			string script = AppendScript("events", out output);
+
+			string box = Path.Combine(Path.GetDirectoryName(script), "box");
 			Directory.CreateDirectory(box);
 			File.WriteAllText(Path.Combine(box, "unit.txt"), "name=Den\nmodel=4080\nserial=RTV4080EVT\nisn=00004-00001-00009\nnickname=Den\n");
 			File.WriteAllBytes(Path.Combine(box, "snapshot.dat"), ReplayTests.Snapshot(true, "Nova"));
@@ -61,14 +71,8 @@ namespace WiRNS.Tests
 		[Fact]
 		public void TheTimerRunsTheRowsDueInTheMinuteOfTheStartAndSwitchesOffAOneTimeRow()
 		{
-			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "timer");
-			Directory.CreateDirectory(folder);
-			string output = Path.Combine(folder, "out.txt");
-			string append = Path.Combine(folder, "append.sh");
-			string script = Path.Combine(folder, "append.txt");
-			File.WriteAllText(append, "echo \"$1\" >> " + output + "\n");
-			File.WriteAllText(script, "RunProcess wait|/bin/sh|" + append + " %args\n");
-			File.Delete(output);
+			string output;
+			string script = AppendScript("timer", out output);
 			try
 			{
 				GuideUpdateTests.Sql("DELETE FROM triggerEvents");

@@ -182,14 +182,23 @@ namespace WiRNS
 		public static void StartDownloadTimer()
 		{
 			RegistryKey configKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
-			DateTime at = DateTime.Today + TimeSpan.Parse((string)configKey.GetValue("DownloadTimer", "01:00"));
+			downloadTimer = TimerAt((string)configKey.GetValue("DownloadTimer", "01:00"));
 			configKey.Close();
-			if (at <= DateTime.Now)
-				at = at.AddDays(1);
-			downloadTimer = new System.Timers.Timer((at - DateTime.Now).TotalMilliseconds);
 			downloadTimer.AutoReset = false;
 			downloadTimer.Elapsed += delegate { DownloadLater(); };
 			downloadTimer.Start();
+		}
+
+		/// <summary>
+		/// A timer whose first interval ends at the next time of day "HH:mm" (today's, or else
+		/// tomorrow's).
+		/// </summary>
+		private static System.Timers.Timer TimerAt(string time)
+		{
+			DateTime at = DateTime.Today + TimeSpan.Parse(time);
+			if (at <= DateTime.Now)
+				at = at.AddDays(1);
+			return new System.Timers.Timer((at - DateTime.Now).TotalMilliseconds);
 		}
 
 		private static void DownloadLater()
@@ -235,13 +244,11 @@ namespace WiRNS
 				updateTimer.Stop();
 			RegistryKey updates = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\updates");
 			int days = Convert.ToInt32((string)updates.GetValue("CheckInterval", "0"));
-			DateTime at = DateTime.Today + TimeSpan.Parse((string)updates.GetValue("TimeToCheck", "02:00"));
+			string time = (string)updates.GetValue("TimeToCheck", "02:00");
 			updates.Close();
 			if (days <= 0)
 				return;
-			if (at <= DateTime.Now)
-				at = at.AddDays(1);
-			updateTimer = new System.Timers.Timer((at - DateTime.Now).TotalMilliseconds);
+			updateTimer = TimerAt(time);
 			updateTimer.Elapsed += delegate
 			{
 				updateTimer.Interval = TimeSpan.FromDays(days).TotalMilliseconds;

@@ -15,59 +15,32 @@ using System.Threading;
 
 namespace WiRNS.Stubs
 {
-	public class MailServer
+	public class MailServer : TcpStandIn
 	{
-		private TcpListener listener;
-		private string dataFolder;
 		private X509Certificate2 certificate;
 
-		public MailServer(string dataFolder, int port, string certificateFile)
+		public MailServer(string dataFolder, int port, string certificateFile) : base(dataFolder, port)
 		{
-			this.dataFolder = dataFolder;
 			if (certificateFile != null)
 				certificate = new X509Certificate2(certificateFile);
-			listener = new TcpListener(IPAddress.Loopback, port);
-			listener.Start();
-			Thread thread = new Thread(new ThreadStart(Serve));
-			thread.IsBackground = true;
-			thread.Start();
 		}
 
-		public int Port
+		protected override void Answer(Stream stream)
 		{
-			get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-		}
-
-		public void Stop()
-		{
-			listener.Stop();
-		}
-
-		private void Serve()
-		{
-			try
+			if (certificate != null)
 			{
-				while (true)
+				SslStream ssl = new SslStream(stream, false);
+				try
 				{
-					TcpClient client = listener.AcceptTcpClient();
-					try
-					{
-						Stream stream = client.GetStream();
-						if (certificate != null)
-						{
-							SslStream ssl = new SslStream(stream, false);
-							ssl.AuthenticateAsServer(certificate);
-							stream = ssl;
-						}
-						Session(stream);
-					}
-					catch (IOException) { }
-					catch (System.Security.Authentication.AuthenticationException) { }
-					client.Close();
+					ssl.AuthenticateAsServer(certificate);
 				}
+				catch (System.Security.Authentication.AuthenticationException)
+				{
+					return;
+				}
+				stream = ssl;
 			}
-			catch (SocketException) { }
-			catch (ObjectDisposedException) { }
+			Session(stream);
 		}
 
 		private void Session(Stream stream)

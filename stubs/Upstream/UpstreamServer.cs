@@ -5,59 +5,20 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
 namespace WiRNS.Stubs
 {
-	public class UpstreamServer
+	public class UpstreamServer : TcpStandIn
 	{
 		public ArrayList Requests = ArrayList.Synchronized(new ArrayList());
-		private TcpListener listener;
-		private string dataFolder;
 
-		public UpstreamServer(string dataFolder, int port)
+		public UpstreamServer(string dataFolder, int port) : base(dataFolder, port)
 		{
-			this.dataFolder = dataFolder;
-			listener = new TcpListener(IPAddress.Loopback, port);
-			listener.Start();
-			Thread thread = new Thread(new ThreadStart(Serve));
-			thread.IsBackground = true;
-			thread.Start();
 		}
 
-		public int Port
-		{
-			get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-		}
-
-		public void Stop()
-		{
-			listener.Stop();
-		}
-
-		private void Serve()
-		{
-			try
-			{
-				while (true)
-				{
-					TcpClient client = listener.AcceptTcpClient();
-					try
-					{
-						Answer(client.GetStream());
-					}
-					catch (IOException) { }
-					client.Close();
-				}
-			}
-			catch (SocketException) { }
-			catch (ObjectDisposedException) { }
-		}
-
-		private void Answer(NetworkStream stream)
+		protected override void Answer(Stream stream)
 		{
 			string head = "";
 			while (!head.EndsWith("\r\n\r\n"))
