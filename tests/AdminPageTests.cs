@@ -255,6 +255,8 @@ namespace WiRNS.Tests
 			string page = ServerFixture.Get("/manage/index");
 			Assert.Contains("BODY{background-color:#123456;color:#000000}", page);
 			Assert.Contains(".menu A{color:#ABCDEF;", page);
+			// The picker's reply has no length: it ends with the connection closed.
+			Assert.EndsWith("</BODY></HTML>", ServerFixture.Get("/manage/PickerPopup"));
 		}
 
 		/// <summary>

@@ -86,6 +86,8 @@ namespace WiRNS.Tests
 			Assert.StartsWith("HTTP/1.1 200 OK", reply);
 			Assert.Equal("channels for the box\n", ServerFixture.Body(reply));
 			Assert.Contains("GET /cgi-bin/2.0/getchannels.pl?serial=2222 HTTP/1.0", server.Upstream.Requests.ToArray());
+			Assert.StartsWith("HTTP/1.1 404", ServerFixture.Post("/cgi-bin/2.0/x.pl", "log=boxed"));
+			Assert.Contains("POST /cgi-bin/2.0/x.pl HTTP/1.0\r\n\r\nlog=boxed", server.Upstream.Requests.ToArray());
 
 			File.WriteAllText(Path.Combine(server.DataPath, "skip.no"), "3333\n");
 			Assert.StartsWith("HTTP/1.1 304 Not Modified", ServerFixture.Get("/cgi-bin/2.0/getchannels.pl?serial=3333"));

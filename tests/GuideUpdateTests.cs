@@ -210,11 +210,12 @@ namespace WiRNS.Tests
 				"<programme start='20050119000000 +0000' stop='20050119001500 +0000' channel='I7.example'><title>Nature</title></programme></tv>", System.Text.Encoding.UTF8);
 			ServerFixture.SetConfig("xmlTVpath", "/bin/cat");
 			ServerFixture.SetConfig("xmlTVArguments", file);
+			File.WriteAllText(Path.Combine(server.DataPath, "remapchan.csv"), "2,2 WAAA,102,WAAAHD,TRUE,XMLTV\n7,KQED,,,FALSE,XMLTV\n");
 			Update(server);
 			Update(server);
 			Assert.Equal(new string[] { "XMLTV|XMLTV|XMLTV|false" }, Rows("SELECT name, postalCode, headendid, included FROM lineups"));
-			Assert.Equal(new string[] { "XMLTV|2|2|true", "XMLTV|20007|7|true" }, Rows("SELECT name, station, channel, Included FROM lineupmaps ORDER BY station"));
-			Assert.Equal(new string[] { "2|2 WAAA|2 WAAA", "20007|KQED|7 KQED" }, Rows("SELECT id, callSign, name FROM stations ORDER BY id"));
+			Assert.Equal(new string[] { "XMLTV|2|102|true", "XMLTV|20007|7|false" }, Rows("SELECT name, station, channel, Included FROM lineupmaps ORDER BY station"));
+			Assert.Equal(new string[] { "2|WAAAHD|2 WAAA", "20007|KQED|7 KQED" }, Rows("SELECT id, callSign, name FROM stations ORDER BY id"));
 			Assert.Equal(new string[] { "XM21106098200|Caf\u00e9|Pilot|News", "XM200071106092800|Nature||" }, Rows("SELECT id, title, subtitle, showType FROM programs ORDER BY title"));
 			Assert.Equal(new string[] { "XM200071106092800|20007|1106092800|2005-01-19T00:00:00Z|900|PT00H15M||", "XM21106098200|2|1106098200|2005-01-19T01:30:00Z|3600|PT01H00M|true|TV-PG" },
 				Rows("SELECT program, station, unixtime, time, unixduration, duration, repeat, tvRating FROM schedules ORDER BY unixtime"));

@@ -73,9 +73,11 @@ namespace WiRNS
 					string station = (channel.tmsid != 0) ? channel.tmsid.ToString() : tuning;
 					string callSign = (channel.callsign != null) ? channel.callsign : channel.displayName[0];
 					stations[channel.channelId] = station;
-					SQLStuff.UpdateLineupMaps(cmd, "XMLTV", station, tuning, null, null, null, null, null, "true", tuning);
+					// channel, callsign and whether the channel is included, as remapchan.csv has them
+					string[] remapped = HeadEndRemap.ReMapChan(tuning, callSign, "XMLTV").Split(',');
+					SQLStuff.UpdateLineupMaps(cmd, "XMLTV", station, remapped[0], null, null, null, null, null, remapped[2].ToLower(), tuning);
 					SQLStuff.Execute(cmd, "DELETE FROM stations WHERE id = ?", station);
-					SQLStuff.UpdateStations(cmd, station, callSign, channel.displayName[0], null, null, callSign);
+					SQLStuff.UpdateStations(cmd, station, remapped[1], channel.displayName[0], null, null, callSign);
 				}
 				foreach (Programme programme in listings.Programs)
 				{

@@ -29,7 +29,12 @@ namespace WiRNS.Stubs
 				head += (char)b;
 			}
 			string requestLine = head.Substring(0, head.IndexOf("\r\n"));
-			Requests.Add(requestLine);
+			int at = head.ToLower().IndexOf("\r\ncontent-length: ");
+			int length = (at < 0) ? 0 : Convert.ToInt32(head.Substring(at + 18, head.IndexOf("\r\n", at + 2) - at - 18));
+			string content = "";
+			while (content.Length < length)
+				content += (char)stream.ReadByte();
+			Requests.Add((content.Length > 0) ? requestLine + "\r\n\r\n" + content : requestLine);
 			string target = requestLine.Split(' ')[1];
 			string file = Path.Combine(dataFolder, target.TrimStart('/'));
 			if (!File.Exists(file) && target.IndexOf('?') >= 0)

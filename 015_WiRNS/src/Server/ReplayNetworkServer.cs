@@ -325,14 +325,14 @@ namespace WiRNS.Server
 					{
 						try
 						{
-							response = HTTPClient.ProxyRequest(message, true);
+							response = HTTPClient.ProxyRequest(message, requestContent, true, WiRNSMain.config.production, false);
 						}
 						catch (NullReferenceException)
 						{
 							//was just been switched to proxy, there's a delay while DirectTV server handles the switch
 							//pause and try again
 							System.Threading.Thread.Sleep(250);
-							response = HTTPClient.ProxyRequest(message, true);
+							response = HTTPClient.ProxyRequest(message, requestContent, true, WiRNSMain.config.production, false);
 						}
 					}
 					else
@@ -998,7 +998,7 @@ namespace WiRNS.Server
 			bool bReturnValue = false;
 			String txt = Encoding.Default.GetString(messageData);
 
-			//An HTTP/1.1 response with headers stays connected unless it asks to close.
+			//An HTTP/1.1 response with a Content-Length stays connected unless it asks to close.
 			if (txt.StartsWith("HTTP/1.1"))
 			{
 				StringReader t = new StringReader(txt);
@@ -1007,7 +1007,7 @@ namespace WiRNS.Server
 				while (lines != null && lines.Length > 0 && !lines.ToLower().StartsWith("connection:"))
 				{
 					lines = t.ReadLine();
-					if ((lines != null) && (lines.Contains(":")))
+					if ((lines != null) && (lines.ToLower().StartsWith("content-length:")))
 					{
 						contentlengthfound = true;
 					}
