@@ -168,6 +168,32 @@ namespace WiRNS.Tests
 		}
 
 		[Fact]
+		public void GuideUpdateFetchesAnUnresolvedListingsHostThroughTheProxySetOnTheProxyPage()
+		{
+			ListingsServer service = Service();
+			try
+			{
+				// The listings stand-in is also the proxy: it answers a proxied request's absolute URL.
+				string port = new Uri(Setting("datadirectURL")).Port.ToString();
+				ServerFixture.SetConfig("datadirectURL", "http://listings.invalid/");
+				Update(server);
+				Assert.Empty(service.Requests);
+
+				ServerFixture.Post("/manage/ConfigureProxy", "UseProxy=TRUE&ProxyHost=127.0.0.1&ProxyPort=" + port + "&ProxyUser=&ProxyPassword=&ProxyDomain=");
+				ServerFixture.Get("/manage/GuideUpdate");
+				for (int i = 0; i < 600 && WiRNSMain.IsGuideUpdating(); i++)
+					Thread.Sleep(100);
+				Assert.Equal(new string[] { "Cable A|10001|2", "Cable A|10002|4" }, Rows("SELECT name, station, channel FROM lineupmaps ORDER BY station"));
+				Assert.Equal(2, Rows("SELECT * FROM schedules WHERE station = '10001'").Length);
+			}
+			finally
+			{
+				ServerFixture.Post("/manage/ConfigureProxy", "ProxyHost=");
+				service.Stop();
+			}
+		}
+
+		[Fact]
 		public void WithNoZipCodeNothingIsFetchedAndAWrongLoginFetchesNothingAndStampsNothing()
 		{
 			ListingsServer service = Service();

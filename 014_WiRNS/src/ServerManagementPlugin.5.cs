@@ -93,6 +93,7 @@ namespace WiRNS
 							break;
 					}
 				}
+				WiRNSMain.SetWebProxy();
 				return "</DIV><BR><FONT FACE=\"Verdana\" SIZE=\"2\">Proxy Configuration updated.</FONT>";
 			}
 			

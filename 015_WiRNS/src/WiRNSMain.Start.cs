@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Globalization;
+using System.Net;
 using Microsoft.Win32;
 using WiRNS.Logger;
 using WiRNS.Server;
@@ -35,6 +36,7 @@ namespace WiRNS
 			aPath = dataPath;
 			StartWiRNSLog();
 			CheckRegistry.CheckReg(false);
+			SetWebProxy();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			debugMode = (string)configKey.GetValue("debugMode", "false") == "true";
 
@@ -93,6 +95,29 @@ namespace WiRNS
 			StartGuideTimer();
 			StartEmail();
 			Events.StartTimer();
+		}
+
+		/// <summary>
+		/// The proxy of the program's own web requests (WebRequest, WebClient), from the values
+		/// under Software\WiRNS\WebProxy that /manage/ConfigureProxy saves: UseProxy "true" goes
+		/// through ProxyHost:ProxyPort (with ProxyUser, ProxyPassword and ProxyDomain when a user
+		/// is given), winProxy "true" through the system's proxy, else direct.
+		/// </summary>
+		public static void SetWebProxy()
+		{
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\WebProxy");
+			IWebProxy proxy = null;
+			if ((string)key.GetValue("UseProxy", "false") == "true")
+			{
+				WebProxy webProxy = new WebProxy((string)key.GetValue("ProxyHost", ""), Convert.ToInt32((string)key.GetValue("ProxyPort", "8080")));
+				if ((string)key.GetValue("ProxyUser", "") != "")
+					webProxy.Credentials = new NetworkCredential((string)key.GetValue("ProxyUser"), (string)key.GetValue("ProxyPassword", ""), (string)key.GetValue("ProxyDomain", ""));
+				proxy = webProxy;
+			}
+			else if ((string)key.GetValue("winProxy", "false") == "true")
+				proxy = WebRequest.GetSystemWebProxy();
+			key.Close();
+			WebRequest.DefaultWebProxy = proxy;
 		}
 
 		public static void Stop()
