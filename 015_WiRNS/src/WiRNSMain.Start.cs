@@ -101,12 +101,13 @@ namespace WiRNS
 		/// The proxy of the program's own web requests (WebRequest, WebClient), from the values
 		/// under Software\WiRNS\WebProxy that /manage/ConfigureProxy saves: UseProxy "true" goes
 		/// through ProxyHost:ProxyPort (with ProxyUser, ProxyPassword and ProxyDomain when a user
-		/// is given), winProxy "true" through the system's proxy, else direct.
+		/// is given), winProxy "true" (the page's "Don't check/use Windows proxy settings") direct,
+		/// else through the system's proxy.
 		/// </summary>
 		public static void SetWebProxy()
 		{
 			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\WebProxy");
-			IWebProxy proxy = null;
+			IWebProxy proxy = WebRequest.GetSystemWebProxy();
 			if ((string)key.GetValue("UseProxy", "false") == "true")
 			{
 				WebProxy webProxy = new WebProxy((string)key.GetValue("ProxyHost", ""), Convert.ToInt32((string)key.GetValue("ProxyPort", "8080")));
@@ -115,7 +116,7 @@ namespace WiRNS
 				proxy = webProxy;
 			}
 			else if ((string)key.GetValue("winProxy", "false") == "true")
-				proxy = WebRequest.GetSystemWebProxy();
+				proxy = null;
 			key.Close();
 			WebRequest.DefaultWebProxy = proxy;
 		}
