@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -33,7 +34,9 @@ namespace WiRNS.Tests
 		{
 			if (box != null)
 				box.Stop();
-			GuideUpdateTests.Sql("DELETE FROM replays");
+			GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM showPaths");
+			ServerFixture.SetConfig("DoLogin", "false");
+			WiRNSMain.SetSecurity();
 		}
 
 		/// <summary>
@@ -190,7 +193,9 @@ namespace WiRNS.Tests
 			Assert.StartsWith("HTTP/1.1 204", Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + box.Port + "&replay=Den&channelID=1001&action=1&Download=don%27t+d%2Fl"));
 			Assert.Equal(new string[] { "127.0.0.1:" + box.Port + "|" + show + "|Nova - Black Holes" }, GuideUpdateTests.Rows("SELECT replay, showid, filename FROM downloadshows"));
 			File.WriteAllText(Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide", "Video", show + ".mpg"), "mpeg of the show");
-			Assert.EndsWith("Content-Type: video/mpeg\r\n\r\nmpeg of the show", ServerFixture.Get("/replayShow.mpg?ReplayIP=127.0.0.1:" + box.Port + "&Show=" + show));
+			// Each play gives its connection to the box back: a third play is answered at once.
+			for (int i = 0; i < 3; i++)
+				Assert.EndsWith("Content-Type: video/mpeg\r\n\r\nmpeg of the show", ServerFixture.Get("/replayShow.mpg?ReplayIP=127.0.0.1:" + box.Port + "&Show=" + show));
 			Assert.Contains("Black Holes", ServerFixture.Get("/manage/Queue"));
 
 			Assert.StartsWith("HTTP/1.1 204", Post("/manage/UpdateHider", "id=" + show + "&serialnumber=RTV5040DEN&type=showID&action=Unhide"));
@@ -255,21 +260,23 @@ namespace WiRNS.Tests
 			}
 		}
 
-		private static Bitmap Image(string query)
+		private static Bitmap Image(string path)
 		{
-			return new Bitmap(new MemoryStream(new WebClient().DownloadData("http://127.0.0.1:" + WiRNSMain.config.wirnsportnum + "/img/guideimage/?" + query)));
+			return new Bitmap(new MemoryStream(new WebClient().DownloadData("http://127.0.0.1:" + WiRNSMain.config.wirnsportnum + path)));
 		}
 
 		[Fact]
-		public void TheButtonImagesComeInTheUnitsColour()
+		public void TheButtonImagesComeInTheUnitsColourAndThePagesArtIsThere()
 		{
-			Bitmap image = Image("color=blue&type=double&padded=padded&open=open");
+			Bitmap image = Image("/img/guideimage/?color=blue&type=double&padded=padded&open=open");
 			Assert.Equal(new Size(28, 15), image.Size);
 			Assert.Equal(Color.Blue.ToArgb(), image.GetPixel(2, 6).ToArgb());
 			Assert.Equal(Color.White.ToArgb(), image.GetPixel(10, 7).ToArgb());
 			Assert.Equal(Color.Blue.ToArgb(), image.GetPixel(8, 13).ToArgb());
-			Assert.Equal(Color.Red.ToArgb(), Image("color=red&type=zone").GetPixel(1, 1).ToArgb());
-			Assert.Equal(Color.Red.ToArgb(), Image("color=no&type=record").GetPixel(14, 0).ToArgb());
+			Assert.Equal(Color.Red.ToArgb(), Image("/img/guideimage/?color=red&type=zone").GetPixel(1, 1).ToArgb());
+			Assert.Equal(Color.Red.ToArgb(), Image("/img/guideimage/?color=no&type=record").GetPixel(14, 0).ToArgb());
+			Assert.Equal(ImageFormat.Gif, Image("/img/guideimage/?color=banner1&type=WiRNS").RawFormat);
+			Assert.Equal(ImageFormat.Icon, Image("/favicon.ico").RawFormat);
 		}
 
 		[Fact]
@@ -295,11 +302,22 @@ namespace WiRNS.Tests
 			}
 		}
 
+		/// <summary>
+		/// With the login on (the photo and show pages ask for it), a show path, and a picture on
+		/// the unit's screen.
+		/// </summary>
 		[Fact]
 		public void EveryOtherPageAnswersWithItsPage()
 		{
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "pages");
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "a.jpg"), "photo");
+			GuideUpdateTests.Sql("DELETE FROM showPaths; INSERT INTO showPaths (path, enabled) VALUES (?, 'true')", folder);
+			ServerFixture.SetConfig("DoLogin", "true");
+			StartWithDen();
+			new Bitmap(8, 6).Save(Path.Combine(Path.GetDirectoryName(folder), "box-guide", "screenshot.bmp"), ImageFormat.Bmp);
 			string[] pages = { "/manage/CurrentRecording", "What's Happening List", "/manage/DoIVSTracker", "IVSTracker: ", "/manage/JITlist", "Upcoming JIT List",
-				"/manage/DoShowSearch", "NAME=\"showtitle\"", "/manage/Photos", "Manage Replay Photos", "/manage/Shows", "Manage Replay Shows",
+				"/manage/DoShowSearch", "NAME=\"showtitle\"", "/manage/Photos", "NAME=\"DeleteLocal\"", "/manage/Shows", "Manage Replay Shows",
 				"/manage/ScreenShot?ReplayIP=127.0.0.1", "/manage/GetScreenShot?ReplayIP=127.0.0.1", "/manage/Login", "NAME=\"Password\"" };
 			for (int i = 0; i < pages.Length; i += 2)
 			{
@@ -309,6 +327,12 @@ namespace WiRNS.Tests
 			}
 			Assert.Contains("Set-Cookie: WiRNS=", Post("/manage/Login", "UserID=WiRNS&Password=WiRNS"));
 			Assert.StartsWith("HTTP/1.1 404", ServerFixture.Get("/robots.txt"));
+			Assert.Equal(new Size(8, 6), Image("/manage/GetScreenShot?ReplayIP=127.0.0.1:" + box.Port).Size);
+
+			Post("/manage/Photos", "browser=&directory=" + Uri.EscapeDataString(folder) + "&replay=127.0.0.1%3A" + box.Port + "&newfolder=&wirns=a.jpg&folderHeight=20&DeleteLocal=Delete");
+			Assert.False(File.Exists(Path.Combine(folder, "a.jpg")));
+			Post("/manage/Shows", "leftFolder=" + Uri.EscapeDataString(folder) + "&rightFolder=" + Uri.EscapeDataString(folder) + "&folderHeight=35&Action=Delete");
+			Assert.Contains("'n_value' : 35,", ServerFixture.Get("/manage/Shows"));
 		}
 	}
 }

@@ -330,8 +330,8 @@ namespace WiRNS
 	
     private void GetScreenShot(string ReplayIP, bool doJpeg, bool http11)
 		{
-			string strBMP = WiRNSMain.aPath + "\\" + ReplayIP + ".bmp";
-			string strJPG = WiRNSMain.aPath + "\\" + ReplayIP + ".jpg";
+			string strBMP = WiRNSMain.aPath + Path.DirectorySeparatorChar + ReplayIP + ".bmp";
+			string strJPG = WiRNSMain.aPath + Path.DirectorySeparatorChar + ReplayIP + ".jpg";
 
 			WiRNSMain.CheckFileInUse(strBMP);
 			try

@@ -427,9 +427,9 @@ namespace WiRNS
         {
             try
             {
-                string baseDir = System.IO.Path.GetFullPath(folder + @"\").TrimEnd('\\');
+                string baseDir = System.IO.Path.GetFullPath(folder + @"\").TrimEnd('\\', '/');
                 string parent = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path));
-                return parent != null && string.Equals(parent.TrimEnd('\\'), baseDir, StringComparison.OrdinalIgnoreCase);
+                return parent != null && string.Equals(parent.TrimEnd('\\', '/'), baseDir, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {

@@ -56,7 +56,7 @@ namespace WiRNS
 
 				reg.SetValue("leftShowFolder", leftFolder);
 				reg.SetValue("rightShowFolder", rightFolder);
-				reg.SetValue("FolderHeight", folderHeight.ToString());
+				reg.SetValue("folderHeight", folderHeight.ToString());
 
 				reg.Close();
 
@@ -525,6 +525,7 @@ namespace WiRNS
 						show = GrowArray(show, nbytes);
 						Array.Copy(read, 0, show, show.Length - nbytes, nbytes);
 					}
+					webResp.Close();
 					buf = Encoding.Default.GetBytes("HTTP/1.1 200 OK\r\nDate: " + date + "\r\nServer: Apache/1.3.20 (Unix) mod_perl/1.26\r\nContent-Length: " + sizeWritten + "\r\nContent-Type: video/mpeg\r\n\r\n");
 					buf = GrowArray(buf, show.Length);
 					Array.Copy(show, 0, buf, buf.Length - show.Length, show.Length);

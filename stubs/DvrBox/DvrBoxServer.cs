@@ -1,11 +1,12 @@
 // Stand-in for a DVR box on the network, which can't be had here. On 127.0.0.1:port it answers
 // the calls the server makes of a box from a folder of its own, read anew for each request:
 // unit.txt (name=, model=, serial=, isn=, nickname= lines), snapshot.dat (its guide snapshot,
-// dated by the file's last write) and the folders under it (Photo, Video: its file system, for
-// /httpfs-*; Video/<showid>.mpg, .ndx and .evt are also the shows it sends to another unit,
-// /ivs-IVSGetFileChunk). It keeps the remote-control codes (Codes) and the record requests
-// (Records) it is sent, and answers the UPnP (SSDP) search for its device type, sent to
-// 239.255.255.250:1900 on the loopback interface, with the place of its description.
+// dated by the file's last write), screenshot.bmp (its screen, /screenshot.bmp; 404 without one)
+// and the folders under it (Photo, Video: its file system, for /httpfs-*; Video/<showid>.mpg,
+// .ndx and .evt are also the shows it sends to another unit, /ivs-IVSGetFileChunk). It keeps
+// the remote-control codes (Codes) and the record requests (Records) it is sent, and answers the
+// UPnP (SSDP) search for its device type, sent to 239.255.255.250:1900 on the loopback
+// interface, with the place of its description.
 using System;
 using System.Collections;
 using System.IO;
@@ -120,6 +121,12 @@ namespace WiRNS.Stubs
 					return Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?>\n<root xmlns=\"urn:schemas-upnp-org:device-1-0\">\n<URLBase>http://127.0.0.1:" + port + "/</URLBase>\n<device>\n" +
 						"  <deviceType>" + DeviceType + "</deviceType>\n  <friendlyName>" + Unit("name") + "</friendlyName>\n  <modelNumber>" + Unit("model") + "</modelNumber>\n" +
 						"  <serialNumber>" + Unit("serial") + "</serialNumber>\n</device>\n</root>\n");
+				case "/screenshot.bmp":
+					string screen = Path.Combine(dataFolder, "screenshot.bmp");
+					if (File.Exists(screen))
+						return File.ReadAllBytes(screen);
+					context.Response.StatusCode = 404;
+					break;
 				case "/ivs-IVSGetUnitInfo":
 					return Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='UTF-8'?>\n<UnitInfo isn=\"" + Unit("isn") + "\" nickname=\"" + Unit("nickname") + "\" />\n");
 				case "/ivs-IVSGetFileChunk":
