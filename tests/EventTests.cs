@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
+using Microsoft.Win32;
 using WiRNS;
 using WiRNS.Stubs;
 using Xunit;
@@ -34,6 +37,24 @@ namespace WiRNS.Tests
 			File.WriteAllText(script, "RunProcess wait|/bin/sh|" + append + " %args\n");
 			File.Delete(output);
 			return script;
+		}
+
+		/// <summary>
+		/// Script lines, run once by the timer at the start with the row's arguments; the log once
+		/// the script has finished.
+		/// </summary>
+		private string RunByTimer(string name, string lines, string arguments)
+		{
+			string script = Path.Combine(Path.GetDirectoryName(server.DataPath), name + ".txt");
+			File.WriteAllText(script, lines);
+			GuideUpdateTests.Sql("DELETE FROM triggerEvents");
+			GuideUpdateTests.Sql("INSERT INTO triggerEvents (event, result, sequence, process, arguments, enabled, frequency, timerType, year, month, day, hour, minute, everyNumber, everyPeriod) VALUES " +
+				"('Timer', 'Success', 1, ?, ?, 'Y', 'once', 'at', -1, -1, -1, -1, -1, 15, 'minutes')", script, arguments);
+			server.Restart();
+			DateTime until = DateTime.Now.AddSeconds(30);
+			while (!server.Log("wirns.log").Contains("Finished " + script) && DateTime.Now < until)
+				System.Threading.Thread.Sleep(200);
+			return server.Log("wirns.log");
 		}
 
 		[Fact]
@@ -98,6 +119,107 @@ namespace WiRNS.Tests
 			{
 				GuideUpdateTests.Sql("DELETE FROM triggerEvents");
 				WiRNS.EventProcessing.Events.LoadEvents();
+			}
+		}
+
+		/// <summary>
+		/// The commands on a unit's box: photos (and a page) uploaded, the moved ones' local copies
+		/// deleted, an upload into a folder the box does not have refused while the box goes on
+		/// answering; the unit's new shows of a channel found for SendNewShow, and its shows not
+		/// downloaded yet for DownloadShow (both then call the server on port 80).
+		/// </summary>
+		[Fact]
+		public void AScriptUploadsToTheBoxAndFindsTheUnitsNewAndNotDownloadedShows()
+		{
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "events-box");
+			string box = Path.Combine(folder, "box");
+			string photos = Path.Combine(folder, "photos");
+			Directory.CreateDirectory(Path.Combine(box, "Photo", "Trip"));
+			Directory.CreateDirectory(photos);
+			File.WriteAllText(Path.Combine(box, "unit.txt"), "name=Den\nmodel=5040\nserial=RTV5040EVT\nisn=00004-00001-00009\nnickname=Den\n");
+			File.WriteAllBytes(Path.Combine(box, "snapshot.dat"), ReplayTests.Snapshot(false, "Nova"));
+			foreach (string name in new string[] { "a", "b", "c" })
+				File.WriteAllText(Path.Combine(photos, name + ".jpg"), "jpeg " + name);
+			File.WriteAllText(Path.Combine(Path.GetDirectoryName(server.DataPath), "upstream", "page.html"), "a page");
+			ServerFixture.SetConfig("ToDoUpdated", new DateTime(1970, 1, 1).AddSeconds(ReplayTests.showTime).ToLocalTime().ToString());
+			DvrBoxServer den = new DvrBoxServer(box, ServerFixture.FreePort());
+			try
+			{
+				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayguide");
+				GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, includeReceived, enabled) VALUES ('Den', 'RTV5040EVT', ?, 5040, '', 'true', 'true')", "127.0.0.1:" + den.Port);
+				string log = RunByTimer("events-box", "MovePhoto " + photos + "\\c.jpg|Den|Missing\nUploadPhoto " + photos + "\\a.jpg|Den\nMovePhoto " + photos + "\\b.jpg|Den|Trip\n" +
+					"UploadURL http://127.0.0.1:" + server.Upstream.Port + "/page.html|Den|Trip\nSendNewShow Den|Nova|00004-00009-00001\nDownloadShow all|Den\n", "");
+
+				Assert.Equal("jpeg a", File.ReadAllText(Path.Combine(box, "Photo", "a.jpg")));
+				Assert.Equal("jpeg b", File.ReadAllText(Path.Combine(box, "Photo", "Trip", "b.jpg")));
+				Assert.Equal("a page", File.ReadAllText(Path.Combine(box, "Photo", "Trip", "page.html")));
+				string[] left = Array.ConvertAll(Directory.GetFiles(photos), Path.GetFileName);
+				Array.Sort(left);
+				Assert.Equal(new string[] { "a.jpg", "c.jpg" }, left);
+				Assert.Empty(Directory.GetFiles(Path.Combine(server.DataPath, "temppath")));
+				Assert.Contains("ERROR Uploading: c.jpg", log);
+				Assert.DoesNotContain("ERROR Uploading: b.jpg", log);
+				Assert.Contains("SendNewShow: Found new show Nova in channel Nova.", log);
+				Assert.Contains("Found Nova", log);
+			}
+			finally
+			{
+				den.Stop();
+				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM triggerEvents");
+				WiRNS.EventProcessing.Events.LoadEvents();
+			}
+		}
+
+		/// <summary>
+		/// Email mails the page of its URL with the subject and to the addressee the row gives,
+		/// through Debian's python3-aiosmtpd as the SMTP server (SmtpClient's port 25), whose
+		/// default handler prints each mail.
+		/// </summary>
+		[Fact]
+		public void TheEmailCommandMailsThePageWithTheSubjectToTheAddresseeOfTheRow()
+		{
+			ProcessStartInfo start = new ProcessStartInfo("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:25");
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			Process smtp = Process.Start(start);
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email");
+			key.SetValue("SendEmail", "true");
+			key.SetValue("SMTPServer", "127.0.0.1");
+			key.SetValue("SMTPFrom", "wirns@home");
+			key.SetValue("SMTPTo", "all@home");
+			key.Close();
+			File.WriteAllText(Path.Combine(Path.GetDirectoryName(server.DataPath), "upstream", "tonight.html"), "<B>Nova</B> tonight");
+			try
+			{
+				for (int i = 0; i < 50 && !Listens(25); i++)
+					System.Threading.Thread.Sleep(200);
+				RunByTimer("events-email", "Email %args\n", "http://127.0.0.1:" + server.Upstream.Port + "/tonight.html|1|Tonight on Den|me@home");
+			}
+			finally
+			{
+				smtp.Kill();
+				key = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email");
+				key.SetValue("SendEmail", "false");
+				key.Close();
+				GuideUpdateTests.Sql("DELETE FROM triggerEvents");
+				WiRNS.EventProcessing.Events.LoadEvents();
+			}
+			string mail = smtp.StandardOutput.ReadToEnd();
+			Assert.Contains("To: me@home", mail);
+			Assert.Contains("Subject: Tonight on Den", mail);
+			Assert.Contains("<B>Nova</B> tonight", mail);
+		}
+
+		private static bool Listens(int port)
+		{
+			try
+			{
+				new TcpClient("127.0.0.1", port).Close();
+				return true;
+			}
+			catch (SocketException)
+			{
+				return false;
 			}
 		}
 	}

@@ -219,6 +219,10 @@ namespace WiRNS.Tests
 				Assert.Equal("Nova: Black Holes", WiRNSMain.GetShowName(show));
 				Assert.Equal("mpeg of the show", File.ReadAllText(WiRNSMain.GetRealFileName(show) + ".mpg"));
 				Assert.Empty(Directory.GetFiles(Path.Combine(shows, "temp")));
+				// The unit's recording is marked downloaded, and stays so when the unit's recordings are read again.
+				Assert.Equal(new string[] { "true" }, GuideUpdateTests.Rows("SELECT downloaded FROM replayguide WHERE showid = ?", show));
+				server.Restart();
+				Assert.Equal(new string[] { "true" }, GuideUpdateTests.Rows("SELECT downloaded FROM replayguide WHERE showid = ?", show));
 			}
 			finally
 			{

@@ -543,7 +543,7 @@ namespace WiRNS
 				}
 
 				CommandText = "CREATE TABLE replayguide " +
-						"(serialnumber TEXT,program TEXT,episode TEXT,description TEXT,recordtime TEXT,duration TEXT,quality TEXT,showid TEXT,channel TEXT,channelID TEXT,actors TEXT,gueststars TEXT,producers TEXT,director TEXT,GOPcount TEXT,tuning TEXT,tmsID TEXT,callSign TEXT,stationName TEXT,mpaaRating TEXT,tvRating TEXT,MovieRecord TEXT,Suzuki TEXT,Flags TEXT,Category TEXT,downloaded TEXT,duplicate TEXT,partNumber INTEGER,partTotal INTEGER,ProgramFlag TEXT,timesSent INTEGER,startTimeGMT STRING,hidden STRING)";
+						"(serialnumber TEXT,program TEXT,episode TEXT,description TEXT,recordtime TEXT,duration TEXT,quality TEXT,showid TEXT,channel TEXT,channelID TEXT,actors TEXT,gueststars TEXT,producers TEXT,director TEXT,GOPcount TEXT,tuning TEXT,tmsID TEXT,callSign TEXT,stationName TEXT,mpaaRating TEXT,tvRating TEXT,MovieRecord TEXT,Suzuki TEXT,Flags TEXT,Category TEXT,downloaded TEXT DEFAULT 'false',duplicate TEXT,partNumber INTEGER,partTotal INTEGER,ProgramFlag TEXT,timesSent INTEGER,startTimeGMT STRING,hidden STRING)";
 				tableChanged = CheckTable(_cmd, CommandText);
 
 				CommandText = "CREATE INDEX idx_replayguide_serialnumbers " +

@@ -152,22 +152,22 @@ namespace WiRNS.Stubs
 						long inUse = 0;
 						foreach (string file in Directory.GetFiles(local, "*", SearchOption.AllDirectories))
 							inUse += new FileInfo(file).Length;
-						reply = "0\ncap=" + new DriveInfo(Path.GetFullPath(local)).TotalSize + "\ninuse=" + inUse + "\n";
+						reply = "00000000\ncap=" + new DriveInfo(Path.GetFullPath(local)).TotalSize + "\ninuse=" + inUse + "\n";
 					}
 					break;
 				case "/httpfs-ls":
 					if (Directory.Exists(local))
 					{
-						reply = "0\n";
+						reply = "00000000\n";
 						foreach (string entry in Directory.GetFileSystemEntries(local))
 							reply += Path.GetFileName(entry) + "\n";
 					}
 					break;
 				case "/httpfs-fstat":
 					if (Directory.Exists(local))
-						reply = "0\ntype=d\nsize=-1\n";
+						reply = "00000000\ntype=d\nsize=-1\n";
 					else if (File.Exists(local))
-						reply = "0\ntype=f\nsize=" + new FileInfo(local).Length + "\n";
+						reply = "00000000\ntype=f\nsize=" + new FileInfo(local).Length + "\n";
 					break;
 				case "/httpfs-readfile":
 					if (File.Exists(local))
@@ -185,15 +185,18 @@ namespace WiRNS.Stubs
 						File.Delete(local);
 					else
 						break;
-					reply = "0\n";
+					reply = "00000000\n";
 					break;
 				case "/httpfs-mkdir":
 					Directory.CreateDirectory(local);
-					reply = "0\n";
+					reply = "00000000\n";
 					break;
 				case "/httpfs-create":
-					File.WriteAllBytes(local, new byte[0]);
-					reply = "0\n";
+					if (Directory.Exists(Path.GetDirectoryName(local)))
+					{
+						File.WriteAllBytes(local, new byte[0]);
+						reply = "00000000\n";
+					}
 					break;
 				case "/httpfs-writefile":
 					if (File.Exists(local))
@@ -202,7 +205,7 @@ namespace WiRNS.Stubs
 						file.Position = pos;
 						context.Request.InputStream.CopyTo(file);
 						file.Close();
-						reply = "0\n";
+						reply = "00000000\n";
 					}
 					break;
 				default:

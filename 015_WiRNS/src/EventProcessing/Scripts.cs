@@ -257,7 +257,7 @@ namespace WiRNS.EventProcessing
                                 {
                                     if (deleteLocal)
                                     {
-                                        string[] line = { file.FullName };
+                                        string[] line = { folder + file.Name };
                                         DeleteLocal(line);
                                     }
                                 }
@@ -478,10 +478,10 @@ namespace WiRNS.EventProcessing
             //Get List of matching channel shows available in the replay guide
             Finisar.SQLite.SQLiteConnection dbConn = WiRNSMain.OpenDatabase();
             Finisar.SQLite.SQLiteCommand dbCommG = dbConn.CreateCommand();
-            dbCommG.CommandText = "SELECT showid,program,channel from replayguide where serialnumber="
-                + serial + " and channel LIKE " 
+            dbCommG.CommandText = "SELECT showid,program,channel from replayguide where serialnumber='"
+                + serial + "' and channel LIKE '" 
                 + WiRNSMain.sqlEscape(channelName)
-                + " and showid  + (duration * 60) > " + startUnix;
+                + "' and showid  + (duration * 60) > " + startUnix;
             IDataReader rd = dbCommG.ExecuteReader();
             ArrayList shows = new ArrayList();
             while (rd.Read())

@@ -10,9 +10,9 @@ namespace WiRNS.Replay
 	/// <summary>
 	/// A unit's file system over HTTP: /httpfs-volinfo, -ls, -fstat, -readfile, -rm, -mkdir,
 	/// -create and -writefile, each given the file's name. A reply starts with a status line,
-	/// "0" when done, else an error code such as 80820005 (no such file); then key=value or
-	/// name lines, or for readfile the file's bytes. One show file at a time downloads in the
-	/// background (DownloadThread).
+	/// 00000000 when done (the server's own unit writes it "0" for volinfo, fstat and ls), else an
+	/// error code such as 80820005 (no such file); then key=value or name lines, or for readfile
+	/// the file's bytes. One show file at a time downloads in the background (DownloadThread).
 	/// </summary>
 	public class FileStuff
 	{
@@ -84,7 +84,7 @@ namespace WiRNS.Replay
 		public static string httpfsvolinfo(string path, string ip)
 		{
 			string[] reply = Call(ip, "volinfo", path);
-			if (reply[0] != "0")
+			if (reply[0].TrimStart('0') != "")
 				throw new IOException("volinfo " + path + ": " + reply[0]);
 			return Convert.ToInt64(Value(reply, "cap")) + "," + Convert.ToInt64(Value(reply, "inuse"));
 		}
@@ -105,7 +105,7 @@ namespace WiRNS.Replay
 			try
 			{
 				string[] reply = Call(ip, "fstat", path);
-				return (reply[0] == "0") ? Convert.ToInt64(Value(reply, "size")) : 0;
+				return (reply[0].TrimStart('0') == "") ? Convert.ToInt64(Value(reply, "size")) : 0;
 			}
 			catch (Exception)
 			{
@@ -121,7 +121,7 @@ namespace WiRNS.Replay
 		{
 			int found = 0;
 			string[] reply = Call(ip, "ls", path);
-			for (int i = 1; reply[0] == "0" && i < reply.Length; i++)
+			for (int i = 1; reply[0].TrimStart('0') == "" && i < reply.Length; i++)
 			{
 				string entry = path + "/" + reply[i];
 				if (Value(Call(ip, "fstat", entry), "type") == "d")
@@ -144,7 +144,7 @@ namespace WiRNS.Replay
 		{
 			byte[] data = HTTPClient.Get(Url(ip, "readfile", "name=" + replayDir + "/" + fileName));
 			File.WriteAllBytes(wirnsDir + @"\" + fileName, data);
-			return "0";
+			return "00000000";
 		}
 
 		public static string httpfsrm(string path, string ip)
@@ -164,7 +164,7 @@ namespace WiRNS.Replay
 		{
 			string path = replayDir + "/" + fileName;
 			string status = Call(ip, "create", path)[0];
-			if (status != "0")
+			if (status != "00000000")
 				return status;
 			WebClient client = new WebClient();
 			byte[] reply = client.UploadData(Url(ip, "writefile", "name=" + path + "&pos=0"), File.ReadAllBytes(wirnsDir + @"\" + fileName));
@@ -219,9 +219,9 @@ namespace WiRNS.Replay
 		}
 
 		/// <summary>
-		/// A show's download on its own thread: once the file is whole, the show's details (which
-		/// the show page writes meanwhile to temp\name.xml in its folder) join it and the local
-		/// shows are read again.
+		/// A show's download on its own thread: once the file is whole, the unit's recording is
+		/// marked downloaded (replayguide), the show's details (which the show page writes
+		/// meanwhile to temp\name.xml in its folder) join it and the local shows are read again.
 		/// </summary>
 		private void DownloadShow()
 		{
@@ -230,6 +230,12 @@ namespace WiRNS.Replay
 			string details = Path.GetDirectoryName(show) + "/temp/" + Path.GetFileNameWithoutExtension(show) + ".xml";
 			if (cancel || (size > 0 && new FileInfo(show).Length < size))
 				return;
+			Finisar.SQLite.SQLiteConnection conn = WiRNSMain.OpenDatabase();
+			Finisar.SQLite.SQLiteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "UPDATE replayguide SET downloaded = 'true' WHERE showid = ? AND serialnumber IN (SELECT serialnumber FROM replays WHERE ipaddress = ?)";
+			WiRNSMain.SetSqlParameters(cmd, Path.GetFileNameWithoutExtension(remoteFile), ip);
+			cmd.ExecuteNonQuery();
+			conn.Close();
 			for (int wait = 0; wait < 10 && !File.Exists(details); wait++)
 				Thread.Sleep(1000);
 			if (File.Exists(details))

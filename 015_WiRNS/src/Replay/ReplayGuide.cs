@@ -69,6 +69,15 @@ namespace WiRNS.Replay
 
 			SQLiteConnection _conn = WiRNSMain.OpenDatabase();
 			SQLiteCommand _cmd = _conn.CreateCommand();
+			// The recordings already downloaded to this server stay marked when they are written again.
+			ArrayList downloaded = new ArrayList();
+			_cmd.CommandText = "SELECT showid FROM replayguide WHERE serialnumber = @serial AND downloaded = 'true'";
+			AddTextParameter(_cmd, "@serial", serial);
+			IDataReader _dr = _cmd.ExecuteReader();
+			while (_dr.Read())
+				downloaded.Add(_dr.GetString(0));
+			_dr.Close();
+			((IDbCommand)_cmd).Parameters.Clear();
 			_cmd.CommandText = "DELETE FROM replayguide where serialnumber = '" + serial + "'";
 			_cmd.ExecuteNonQuery();
 			_cmd.CommandText = "DELETE FROM categories WHERE serialnumber = @serial";
@@ -80,6 +89,14 @@ namespace WiRNS.Replay
 			try
 			{
 				retVal = SaveGuideAsXML(_cmd);
+				_cmd.CommandText = "UPDATE replayguide SET downloaded = 'true' WHERE serialnumber = @serial AND showid = @showid";
+				foreach (string showid in downloaded)
+				{
+					AddTextParameter(_cmd, "@serial", serial);
+					AddTextParameter(_cmd, "@showid", showid);
+					_cmd.ExecuteNonQuery();
+					((IDbCommand)_cmd).Parameters.Clear();
+				}
 				dbTrans.Commit();
 			}
 			catch (Exception ex)
