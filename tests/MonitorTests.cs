@@ -19,6 +19,8 @@ namespace WiRNS.Tests
 		private string root = Path.Combine(Path.GetTempPath(), "wirns-monitor-" + Guid.NewGuid().ToString("N"));
 		private string app;
 		private string registry;
+		private string display;
+		private ArrayList started = new ArrayList();
 
 		public MonitorTests()
 		{
@@ -26,12 +28,20 @@ namespace WiRNS.Tests
 			registry = Path.Combine(root, "registry");
 			Directory.CreateDirectory(Path.Combine(app, "Plugins"));
 			string bin = Path.Combine(Path.GetDirectoryName(typeof(MonitorTests).Assembly.Location), "..");
-			foreach (string file in new string[] { "WiRNSMon.exe", "StartWirnsMinimized.bat", "WiRNS.exe", "WiRNS_Main.dll", "Finisar.SQLite.dll" })
+			foreach (string file in new string[] { "WiRNSMon.exe", "StartWirnsMinimized.bat", "WiRNS.exe", "WiRNS_Main.dll", "Finisar.SQLite.dll", "Plugins/ServerManagementPlugin.dll" })
 				File.Copy(Path.Combine(bin, file), Path.Combine(app, file));
 		}
 
 		public void Dispose()
 		{
+			foreach (Process process in started)
+			{
+				try
+				{
+					process.Kill();
+				}
+				catch (Exception) { }
+			}
 			foreach (int pid in ServerPids())
 			{
 				try
@@ -56,6 +66,37 @@ namespace WiRNS.Tests
 		}
 
 		/// <summary>
+		/// An X server of the test's own (Xvfb, on the first free display) for the programs Start runs.
+		/// </summary>
+		private void StartX()
+		{
+			Process x = new Process();
+			x.StartInfo.FileName = "Xvfb";
+			x.StartInfo.Arguments = "-displayfd 1 -nolisten tcp";
+			x.StartInfo.UseShellExecute = false;
+			x.StartInfo.RedirectStandardOutput = true;
+			x.Start();
+			started.Add(x);
+			display = ":" + x.StandardOutput.ReadLine();
+		}
+
+		/// <summary>
+		/// Runs a program on the test's X server with the install's registry, as a desktop session does.
+		/// </summary>
+		private Process Start(string program, string arguments)
+		{
+			Process process = new Process();
+			process.StartInfo.FileName = program;
+			process.StartInfo.Arguments = arguments;
+			process.StartInfo.UseShellExecute = false;
+			process.StartInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+			process.StartInfo.EnvironmentVariables["DISPLAY"] = display;
+			process.Start();
+			started.Add(process);
+			return process;
+		}
+
+		/// <summary>
 		/// The WiRNS.exe processes of the install folder, as the start script runs them.
 		/// </summary>
 		private ArrayList ServerPids()
@@ -76,6 +117,17 @@ namespace WiRNS.Tests
 		private string RegistryFile(string key)
 		{
 			return Path.Combine(registry, "LocalMachine/software/wirns/" + key + "/values.xml");
+		}
+
+		/// <summary>
+		/// Writes a registry key's string values, given as name, value, name, value...
+		/// </summary>
+		private void SetValues(string key, params string[] values)
+		{
+			string xml = "<values>\n";
+			for (int i = 0; i < values.Length; i += 2)
+				xml += "<value name=\"" + values[i] + "\"\ntype=\"string\">" + values[i + 1] + "</value>\n";
+			WriteFile(RegistryFile(key), xml + "</values>\n", DateTime.Now);
 		}
 
 		/// <summary>
@@ -124,6 +176,24 @@ namespace WiRNS.Tests
 			Assert.Contains("WiRNS starting in " + app, File.ReadAllText(Path.Combine(app, "wirns.log")));
 		}
 
+		[Fact]
+		public void ASecondMonitorOfTheFolderEndsWhileTheFirstRuns()
+		{
+			StartX();
+			Process first = Start("mono", Path.Combine(app, "WiRNSMon.exe"));
+			for (int i = 0; i < 100 && Running() != "0"; i++)
+				Thread.Sleep(200);
+			Process second = Start("mono", Path.Combine(app, "WiRNSMon.exe"));
+			// It says the monitor is already running; its box is answered.
+			for (int i = 0; i < 40 && !second.HasExited; i++)
+			{
+				Start("xdotool", "search --onlyvisible --name ^OK$ mousemove --window %1 10 10 click 1").WaitForExit();
+				Thread.Sleep(500);
+			}
+			Assert.True(second.HasExited, "the second monitor still runs");
+			Assert.False(first.HasExited);
+		}
+
 		private static void WriteFile(string path, string text, DateTime time)
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -144,7 +214,7 @@ namespace WiRNS.Tests
 			WriteFile(Path.Combine(app, "Plugins/Old.dll"), "old", new DateTime(2020, 1, 1));
 			int port = ServerFixture.FreePort();
 			UpdateServer server = new UpdateServer(served, port);
-			WriteFile(RegistryFile("updates"), "<values>\n<value name=\"UpdateServerPath\"\ntype=\"string\">http://127.0.0.1:" + port + "/</value>\n</values>\n", DateTime.Now);
+			SetValues("updates", "UpdateServerPath", "http://127.0.0.1:" + port + "/");
 
 			Monitor("updatequiet");
 			server.Stop();
@@ -155,6 +225,29 @@ namespace WiRNS.Tests
 			Assert.False(File.Exists(Path.Combine(app, "Plugins/Old.dll")));
 			Assert.True(File.Exists(Path.Combine(app, "files3.txt")));
 			Assert.False(server.Sent.Contains("same.txt"));
+		}
+
+		[Fact]
+		public void TheUpdateCheckOfTheAdminPagesInstallsTheNewerFileAndRestartsTheServer()
+		{
+			string served = Path.Combine(root, "updates");
+			WriteFile(Path.Combine(served, "files3.txt"), "# List of current WiRNS files\nkeep.txt\n", DateTime.Now.AddHours(-1));
+			WriteFile(Path.Combine(served, "keep.txt"), "new", new DateTime(2024, 1, 1));
+			WriteFile(Path.Combine(app, "keep.txt"), "old", new DateTime(2020, 1, 1));
+			int port = ServerFixture.FreePort();
+			UpdateServer server = new UpdateServer(served, port);
+			SetValues("updates", "UpdateServerPath", "http://127.0.0.1:" + port + "/");
+			port = ServerFixture.FreePort();
+			SetValues("configuration", "configured", "true", "wirnsip", "127.0.0.1", "wirnsport", port.ToString());
+			StartX();
+			Start(Path.Combine(app, "StartWirnsMinimized.bat"), "");
+			int first = WaitForServer(0);
+
+			ServerFixture.Send(port, "GET /manage/CheckForUpdates HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+			WaitForServer(first);
+			server.Stop();
+
+			Assert.Equal("new", File.ReadAllText(Path.Combine(app, "keep.txt")));
 		}
 	}
 }

@@ -148,7 +148,7 @@ namespace WiRNS
 			}
 			if (folder != null && Directory.Exists(install + @"\" + folder))
 			{
-				Process.Start(install + @"\WiRNSMon.exe", "downgrade \"" + install + @"\" + folder + "\"");
+				Process.Start(Path.Combine(install, "WiRNSMon.exe"), "downgrade \"" + install + @"\" + folder + "\"");
 				return "</DIV><BR><FONT FACE=\"Verdana\" SIZE=\"2\">WiRNS is going back to " + HttpUtility.HtmlEncode(folder) + " and will restart.</FONT>";
 			}
 			string page = "<title>WiRNS - Downgrade</title></DIV><SCRIPT language=JavaScript>contentTop();</SCRIPT><BR>";

@@ -232,7 +232,7 @@ namespace WiRNS
 		/// </summary>
 		public static void CheckForUpdates(bool show)
 		{
-			Process.Start(Path.GetDirectoryName(typeof(WiRNSMain).Assembly.Location) + @"\WiRNSMon.exe", show ? "update" : "updatequiet");
+			Process.Start(Path.Combine(Path.GetDirectoryName(typeof(WiRNSMain).Assembly.Location), "WiRNSMon.exe"), show ? "update" : "updatequiet");
 		}
 
 		/// <summary>

@@ -44,7 +44,7 @@ namespace WiRNS {
 			
 			// Set up FileSystemWatcher for updating logs when they change
 			try {
-				watcher = new FileSystemWatcher(modMain.aPath + @"\", "*.log");
+				watcher = new FileSystemWatcher(modMain.aPath + Path.DirectorySeparatorChar, "*.log");
 				// Only size changes raise events, so a log reloads when text is appended to it.
 				watcher.NotifyFilter = NotifyFilters.Size;
 				watcher.Changed += new FileSystemEventHandler(OnChanged);

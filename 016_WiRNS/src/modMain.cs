@@ -31,7 +31,7 @@ namespace WiRNS
         private static RegistryValues regKeyUpdates;
         private static string fileViewer;
         private static string httpGet;
-        private static Mutex objMutex;
+        private static FileStream objMutex;
         private static Updates frm1;
         private static LiveLog LL1;
 
@@ -42,8 +42,12 @@ namespace WiRNS
             {
                 if (args.GetLength(0) == 0)
                 {
-                    objMutex = new Mutex(false, "WiRNS_Service_Monitor");
-                    if (!objMutex.WaitOne(0, false))
+                    objMutex = new FileStream(Path.Combine(aPath, "WiRNSMon.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    try
+                    {
+                        objMutex.Lock(0, 1);
+                    }
+                    catch (IOException)
                     {
                         objMutex.Close();
                         objMutex = null;
@@ -469,7 +473,7 @@ namespace WiRNS
             {
                 if (File.Exists(aPath + @"\wirns.log"))
                 {
-                    Process.Start(fileViewer, aPath + @"\wirns.log");
+                    Process.Start(fileViewer, Path.Combine(aPath, "wirns.log"));
                 }
             }
             catch { }
@@ -481,7 +485,7 @@ namespace WiRNS
             {
                 if (File.Exists(aPath + @"\wirns.debug.log"))
                 {
-                    Process.Start(fileViewer, aPath + @"\wirns.debug.log");
+                    Process.Start(fileViewer, Path.Combine(aPath, "wirns.debug.log"));
                 }
 
             }
@@ -494,12 +498,12 @@ namespace WiRNS
             {
                 if (File.Exists(aPath + @"\shellcmds"))
                 {
-                    Process.Start("notepad.exe", aPath + @"\shellcmds");
+                    Process.Start("notepad.exe", Path.Combine(aPath, "shellcmds"));
                 }
                 else
                 {
                     File.Create(aPath + @"\shellcmds").Close();
-                    Process.Start("notepad.exe", aPath + @"\shellcmds");
+                    Process.Start("notepad.exe", Path.Combine(aPath, "shellcmds"));
                 }
             }
             catch { }
@@ -511,12 +515,12 @@ namespace WiRNS
             {
                 if (File.Exists(aPath + @"\IVSProvider.conf"))
                 {
-                    Process.Start("notepad.exe", aPath + @"\IVSProvider.conf");
+                    Process.Start("notepad.exe", Path.Combine(aPath, "IVSProvider.conf"));
                 }
                 else
                 {
                     File.Create(aPath + @"\IVSProvider.conf").Close();
-                    Process.Start("notepad.exe", aPath + @"\IVSProvider.conf");
+                    Process.Start("notepad.exe", Path.Combine(aPath, "IVSProvider.conf"));
                 }
             }
             catch { }
@@ -1038,7 +1042,9 @@ namespace WiRNS
                             WiRNSMon.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
                             mobNotifyIcon.Visible = false;
                             mobNotifyIcon.Dispose();
+                            objMutex.Close();
                             WiRNSMon.Start();
+                            Environment.Exit(0);
                         }
                         catch (Exception ex)
                         {
