@@ -201,20 +201,31 @@ namespace WiRNS.Tests
 			File.SetLastWriteTime(path, time);
 		}
 
+		/// <summary>
+		/// The update server stand-in, which the monitor is pointed at, serving the manifest's
+		/// lines and a newer keep.txt than the install's.
+		/// </summary>
+		private UpdateServer ServeUpdates(string manifest)
+		{
+			string served = Path.Combine(root, "updates");
+			WriteFile(Path.Combine(served, "files3.txt"), "# List of current WiRNS files\n" + manifest, DateTime.Now.AddHours(-1));
+			WriteFile(Path.Combine(served, "keep.txt"), "new", new DateTime(2024, 1, 1));
+			WriteFile(Path.Combine(app, "keep.txt"), "old", new DateTime(2020, 1, 1));
+			int port = ServerFixture.FreePort();
+			UpdateServer server = new UpdateServer(served, port);
+			SetValues("updates", "UpdateServerPath", "http://127.0.0.1:" + port + "/");
+			return server;
+		}
+
 		[Fact]
 		public void UpdateCheckInstallsTheNewerFilesOfTheManifestAndDeletesTheOnesItNames()
 		{
 			string served = Path.Combine(root, "updates");
-			WriteFile(Path.Combine(served, "files3.txt"), "# List of current WiRNS files\nkeep.txt\nsame.txt\nPlugins/New.dll\ndelete Plugins/Old.dll\n", DateTime.Now.AddHours(-1));
-			WriteFile(Path.Combine(served, "keep.txt"), "new", new DateTime(2024, 1, 1));
 			WriteFile(Path.Combine(served, "same.txt"), "served", new DateTime(2021, 1, 1));
 			WriteFile(Path.Combine(served, "Plugins/New.dll"), "new", new DateTime(2024, 1, 1));
-			WriteFile(Path.Combine(app, "keep.txt"), "old", new DateTime(2020, 1, 1));
 			WriteFile(Path.Combine(app, "same.txt"), "local", DateTime.Now);
 			WriteFile(Path.Combine(app, "Plugins/Old.dll"), "old", new DateTime(2020, 1, 1));
-			int port = ServerFixture.FreePort();
-			UpdateServer server = new UpdateServer(served, port);
-			SetValues("updates", "UpdateServerPath", "http://127.0.0.1:" + port + "/");
+			UpdateServer server = ServeUpdates("keep.txt\nsame.txt\nPlugins/New.dll\ndelete Plugins/Old.dll\n");
 
 			Monitor("updatequiet");
 			server.Stop();
@@ -230,14 +241,8 @@ namespace WiRNS.Tests
 		[Fact]
 		public void TheUpdateCheckOfTheAdminPagesInstallsTheNewerFileAndRestartsTheServer()
 		{
-			string served = Path.Combine(root, "updates");
-			WriteFile(Path.Combine(served, "files3.txt"), "# List of current WiRNS files\nkeep.txt\n", DateTime.Now.AddHours(-1));
-			WriteFile(Path.Combine(served, "keep.txt"), "new", new DateTime(2024, 1, 1));
-			WriteFile(Path.Combine(app, "keep.txt"), "old", new DateTime(2020, 1, 1));
+			UpdateServer server = ServeUpdates("keep.txt\n");
 			int port = ServerFixture.FreePort();
-			UpdateServer server = new UpdateServer(served, port);
-			SetValues("updates", "UpdateServerPath", "http://127.0.0.1:" + port + "/");
-			port = ServerFixture.FreePort();
 			SetValues("configuration", "configured", "true", "wirnsip", "127.0.0.1", "wirnsport", port.ToString());
 			StartX();
 			Start(Path.Combine(app, "StartWirnsMinimized.bat"), "");
