@@ -180,8 +180,10 @@ namespace WiRNS.Tests
 				Assert.Empty(service.Requests);
 
 				ServerFixture.Post("/manage/ConfigureProxy", "UseProxy=TRUE&ProxyHost=127.0.0.1&ProxyPort=" + port + "&ProxyUser=&ProxyPassword=&ProxyDomain=");
+				// The page starts the update on a thread of its own: wait for the update's stamp.
+				Assert.Null(Setting("GuideUpdated"));
 				ServerFixture.Get("/manage/GuideUpdate");
-				for (int i = 0; i < 600 && WiRNSMain.IsGuideUpdating(); i++)
+				for (int i = 0; i < 600 && (Setting("GuideUpdated") == null || WiRNSMain.IsGuideUpdating()); i++)
 					Thread.Sleep(100);
 				Assert.Equal(new string[] { "Cable A|10001|2", "Cable A|10002|4" }, Rows("SELECT name, station, channel FROM lineupmaps ORDER BY station"));
 				Assert.Equal(2, Rows("SELECT * FROM schedules WHERE station = '10001'").Length);
