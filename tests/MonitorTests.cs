@@ -56,23 +56,21 @@ namespace WiRNS.Tests
 
 		private void Monitor(string verb)
 		{
-			Process monitor = new Process();
-			monitor.StartInfo.FileName = "xvfb-run";
-			monitor.StartInfo.Arguments = "-a -n " + new Random().Next(100, 900) + " mono " + Path.Combine(app, "WiRNSMon.exe") + " " + verb;
-			monitor.StartInfo.UseShellExecute = false;
-			monitor.StartInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
-			monitor.Start();
-			Assert.True(monitor.WaitForExit(60000), "WiRNSMon " + verb + " did not end");
+			if (display == null)
+				StartX();
+			Assert.True(Start("mono", Path.Combine(app, "WiRNSMon.exe") + " " + verb).WaitForExit(60000), "WiRNSMon " + verb + " did not end");
 		}
 
 		/// <summary>
-		/// An X server of the test's own (Xvfb, on the first free display) for the programs Start runs.
+		/// An X server of the test's own (Xvfb, on the first free display, which it names once it
+		/// takes connections) for the programs Start runs. It does not reset when a client leaves:
+		/// a client that comes during a reset is refused.
 		/// </summary>
 		private void StartX()
 		{
 			Process x = new Process();
 			x.StartInfo.FileName = "Xvfb";
-			x.StartInfo.Arguments = "-displayfd 1 -nolisten tcp";
+			x.StartInfo.Arguments = "-displayfd 1 -nolisten tcp -noreset";
 			x.StartInfo.UseShellExecute = false;
 			x.StartInfo.RedirectStandardOutput = true;
 			x.Start();

@@ -102,7 +102,22 @@ namespace WiRNS.Tests
 
 		public static string Send(int port, string request)
 		{
-			TcpClient client = new TcpClient("127.0.0.1", port);
+			// The server opens its port on a thread of its own once it has started: a refused
+			// connection is tried again for a while.
+			TcpClient client = null;
+			for (int i = 0; client == null; i++)
+			{
+				try
+				{
+					client = new TcpClient("127.0.0.1", port);
+				}
+				catch (SocketException)
+				{
+					if (i == 50)
+						throw;
+					System.Threading.Thread.Sleep(200);
+				}
+			}
 			client.ReceiveTimeout = 10000;
 			NetworkStream stream = client.GetStream();
 			byte[] data = Encoding.Default.GetBytes(request);
