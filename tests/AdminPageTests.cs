@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Microsoft.Win32;
 using WiRNS;
 using WiRNS.EventProcessing;
 using WiRNS.Replay;
@@ -49,10 +48,7 @@ namespace WiRNS.Tests
 
 		private static string Email(string name)
 		{
-			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\email");
-			string value = (string)key.GetValue(name);
-			key.Close();
-			return value;
+			return GuideUpdateTests.Setting(name, "email");
 		}
 
 		private static void WaitForUnits()

@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Text;
-using Microsoft.Win32;
 using WiRNS;
 using WiRNS.Replay;
 using WiRNS.Stubs;
@@ -55,20 +54,6 @@ namespace WiRNS.Tests
 			server.Restart();
 		}
 
-		private static string Post(string path, string body)
-		{
-			return ServerFixture.Send(WiRNSMain.config.wirnsportnum, "POST " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: " +
-				body.Length + "\r\n\r\n" + body);
-		}
-
-		private static string Config(string name)
-		{
-			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
-			string value = (string)key.GetValue(name);
-			key.Close();
-			return value;
-		}
-
 		[Fact]
 		public void ToDoListsTheUnitsSessionsInItsViewAndARefreshRebuildsIt()
 		{
@@ -84,13 +69,13 @@ namespace WiRNS.Tests
 			Assert.Contains("<IMG SRC=\"/img/guideimage/?color=yes&type=record\" BORDER=\"0\" style=\"background-image: url(/img/guideimage/?color=blue&type=single)", page);
 			Assert.Contains("/img/guideimage/?color=no&type=record", page);
 			page = ServerFixture.Get("/manage/ToDoListCompact");
-			Assert.Equal("true", Config("CompactToDo"));
+			Assert.Equal("true", GuideUpdateTests.Setting("CompactToDo"));
 			Assert.Contains("ToDo List: No Conflicts", page);
 			Assert.DoesNotContain("?color=no&type=record\" BORDER", page);
 
-			Assert.Contains("URL=/manage/ToDoList", Post("/manage/ToDoRefresh", "replay=Den"));
+			Assert.Contains("URL=/manage/ToDoList", ServerFixture.Post("/manage/ToDoRefresh", "replay=Den"));
 			Assert.Empty(GuideUpdateTests.Rows("SELECT * FROM todo"));
-			Assert.NotNull(Config("ToDoUpdated"));
+			Assert.NotNull(GuideUpdateTests.Setting("ToDoUpdated"));
 		}
 
 		[Fact]
@@ -98,13 +83,13 @@ namespace WiRNS.Tests
 		{
 			StartWithDen();
 			GuideUpdateTests.Sql("DELETE FROM replayguide");
-			Assert.Contains("URL=/manage/ReplayGuide", Post("/manage/ReplayGuideRefresh", "replay=Den"));
+			Assert.Contains("URL=/manage/ReplayGuide", ServerFixture.Post("/manage/ReplayGuideRefresh", "replay=Den"));
 			Assert.Equal(new string[] { "RTV5040DEN|Nova|Black Holes" }, GuideUpdateTests.Rows("SELECT serialnumber, program, episode FROM replayguide"));
-			Assert.NotNull(Config("GuideRefreshed"));
+			Assert.NotNull(GuideUpdateTests.Setting("GuideRefreshed"));
 
 			string page = ServerFixture.Get("/manage/ReplayGuide?Days=0&sort0=lower%28program%29&Desc0=DESC");
 			Assert.Contains(">Black Holes</A>", page);
-			Assert.Equal("lower(program) DESC", Config("ReplayGuideSort"));
+			Assert.Equal("lower(program) DESC", GuideUpdateTests.Setting("ReplayGuideSort"));
 			page = ServerFixture.Get("/manage/RecordingSchedule");
 			Assert.Contains("<I>Den</I>: 1 schedule", page);
 			Assert.Contains(">Nova</FONT>", page);
@@ -123,7 +108,7 @@ namespace WiRNS.Tests
 				"channelID, quality, guaranteed) VALUES ('RTV5040DEN', 'Cable', 'EP1', '1234', ?, 7, 0, 0, 0, 3, 1, 1800, 1800, ?, 1001, 0, 1)", later, later);
 			StartWithDen();
 
-			string page = Post("/manage/ShowSearch", "field=title&option=contains&showtitle=ov&SEARCH=Search");
+			string page = ServerFixture.Post("/manage/ShowSearch", "field=title&option=contains&showtitle=ov&SEARCH=Search");
 			Assert.Contains("Search results for: <b>ov</b>", page);
 			Assert.Equal(1, page.Split(new string[] { "/manage/SlotRequest?ShowTime=" + later + "&tmsid=1234" }, StringSplitOptions.None).Length - 1);
 			Assert.DoesNotContain("ShowTime=" + (later - 86400), page);
@@ -145,7 +130,7 @@ namespace WiRNS.Tests
 			string slot = page.Substring(page.IndexOf("NAME=\"slotdata\" VALUE=\"") + 23, 224);
 			Assert.Equal(new SlotData(new DateTime(2030, 1, 2, 20, 30, 0), 60, 1, 7, 3, 0, 0, 0, 0, 0, 0, 7, 0, 0, 0, 0, "Nova").ToString(), slot);
 
-			Assert.Contains("Show successfully added to Den.", Post("/manage/DoSlotRecord", "slotdata=" + slot + "&replayid=Den&quality=2"));
+			Assert.Contains("Show successfully added to Den.", ServerFixture.Post("/manage/DoSlotRecord", "slotdata=" + slot + "&replayid=Den&quality=2"));
 			Assert.Equal(slot.Substring(0, 48) + "00000002" + slot.Substring(56, 88), (string)box.Records[0]);
 		}
 
@@ -190,7 +175,7 @@ namespace WiRNS.Tests
 			Assert.Contains("<title>Nova - Black Holes</title>", page);
 			Assert.Contains("<OPTION VALUE=\"1\">Download Later", page);
 
-			Assert.StartsWith("HTTP/1.1 204", Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + box.Port + "&replay=Den&channelID=1001&action=1&Download=don%27t+d%2Fl"));
+			Assert.StartsWith("HTTP/1.1 204", ServerFixture.Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + box.Port + "&replay=Den&channelID=1001&action=1&Download=don%27t+d%2Fl"));
 			Assert.Equal(new string[] { "127.0.0.1:" + box.Port + "|" + show + "|Nova - Black Holes" }, GuideUpdateTests.Rows("SELECT replay, showid, filename FROM downloadshows"));
 			File.WriteAllText(Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide", "Video", show + ".mpg"), "mpeg of the show");
 			// Each play gives its connection to the box back: a third play is answered at once.
@@ -198,7 +183,7 @@ namespace WiRNS.Tests
 				Assert.EndsWith("Content-Type: video/mpeg\r\n\r\nmpeg of the show", ServerFixture.Get("/replayShow.mpg?ReplayIP=127.0.0.1:" + box.Port + "&Show=" + show));
 			Assert.Contains("Black Holes", ServerFixture.Get("/manage/Queue"));
 
-			Assert.StartsWith("HTTP/1.1 204", Post("/manage/UpdateHider", "id=" + show + "&serialnumber=RTV5040DEN&type=showID&action=Unhide"));
+			Assert.StartsWith("HTTP/1.1 204", ServerFixture.Post("/manage/UpdateHider", "id=" + show + "&serialnumber=RTV5040DEN&type=showID&action=Unhide"));
 			Assert.Equal(new string[] { "RTV5040DEN|showID|" + show }, GuideUpdateTests.Rows("SELECT * FROM PoopliHider"));
 			Assert.Equal(new string[] { "true" }, GuideUpdateTests.Rows("SELECT hidden FROM replayguide"));
 			Assert.Equal("showID " + show + "\r\n", File.ReadAllText(Path.Combine(server.DataPath, "RTV5040DEN", "hider.txt")));
@@ -217,7 +202,7 @@ namespace WiRNS.Tests
 				string video = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide", "Video", show);
 				File.WriteAllText(video + ".mpg", "mpeg of the show");
 				File.WriteAllText(video + ".ndx", "index");
-				Assert.Contains("is being downloaded", Post("/manage/ManageReplayShow", "showID=" + show + "&replay=Den&replayIP=127.0.0.1%3A" + box.Port + "&action=0&submit=Submit"));
+				Assert.Contains("is being downloaded", ServerFixture.Post("/manage/ManageReplayShow", "showID=" + show + "&replay=Den&replayIP=127.0.0.1%3A" + box.Port + "&action=0&submit=Submit"));
 				for (int i = 0; i < 150 && WiRNSMain.GetShowName(show) == ""; i++)
 					System.Threading.Thread.Sleep(100);
 
@@ -251,7 +236,7 @@ namespace WiRNS.Tests
 				RDDNS.RDDNSUpdate2("00004-00009-00001|" + WiRNSMain.config.wirnsportnum + "|127.0.0.1", false, WiRNSMain.config.rddns_production);
 				RDDNS.RDDNSUpdate2("00004-00001-00009|" + box.Port + "|127.0.0.1", false, WiRNSMain.config.rddns_production);
 
-				string page = Post("/manage/ManageReplayShow", "showID=" + ReplayTests.showTime + "&replay=Den&replayIP=127.0.0.1%3A" + box.Port + "&action=3&recipientISN=00004-00009-00001&submit=Submit");
+				string page = ServerFixture.Post("/manage/ManageReplayShow", "showID=" + ReplayTests.showTime + "&replay=Den&replayIP=127.0.0.1%3A" + box.Port + "&action=3&recipientISN=00004-00009-00001&submit=Submit");
 				Assert.Contains(" to 00004-00009-00001 successful.", page);
 				Assert.Equal(new string[] { "Nova|Black Holes|00004-00001-00009|" + ReplayTests.showTime }, IVSTests.IvsRows("SELECT program, episode, ISN, showid FROM IVSShow"));
 				Assert.Equal(new string[] { "Receive", "Send" }, IVSTests.IvsRows("SELECT Action FROM ivsxfer ORDER BY Action"));
@@ -329,13 +314,13 @@ namespace WiRNS.Tests
 				Assert.StartsWith("HTTP/1.1 200 OK", page);
 				Assert.Contains(pages[i + 1], page);
 			}
-			Assert.Contains("Set-Cookie: WiRNS=", Post("/manage/Login", "UserID=WiRNS&Password=WiRNS"));
+			Assert.Contains("Set-Cookie: WiRNS=", ServerFixture.Post("/manage/Login", "UserID=WiRNS&Password=WiRNS"));
 			Assert.StartsWith("HTTP/1.1 404", ServerFixture.Get("/robots.txt"));
 			Assert.Equal(new Size(8, 6), Image("/manage/GetScreenShot?ReplayIP=127.0.0.1:" + box.Port).Size);
 
-			Post("/manage/Photos", "browser=&directory=" + Uri.EscapeDataString(folder) + "&replay=127.0.0.1%3A" + box.Port + "&newfolder=&wirns=a.jpg&folderHeight=20&DeleteLocal=Delete");
+			ServerFixture.Post("/manage/Photos", "browser=&directory=" + Uri.EscapeDataString(folder) + "&replay=127.0.0.1%3A" + box.Port + "&newfolder=&wirns=a.jpg&folderHeight=20&DeleteLocal=Delete");
 			Assert.False(File.Exists(Path.Combine(folder, "a.jpg")));
-			Post("/manage/Shows", "leftFolder=" + Uri.EscapeDataString(folder) + "&rightFolder=" + Uri.EscapeDataString(folder) + "&folderHeight=35&Action=Delete");
+			ServerFixture.Post("/manage/Shows", "leftFolder=" + Uri.EscapeDataString(folder) + "&rightFolder=" + Uri.EscapeDataString(folder) + "&folderHeight=35&Action=Delete");
 			Assert.Contains("'n_value' : 35,", ServerFixture.Get("/manage/Shows"));
 		}
 	}

@@ -66,7 +66,14 @@ namespace WiRNS.Tests
 		/// </summary>
 		internal static string[] Rows(string sql, params object[] values)
 		{
-			SQLiteConnection conn = WiRNSMain.OpenDatabase();
+			return Rows(WiRNSMain.OpenDatabase(), sql, values);
+		}
+
+		/// <summary>
+		/// Each row's columns joined by '|', from the database of conn, which it closes.
+		/// </summary>
+		internal static string[] Rows(SQLiteConnection conn, string sql, params object[] values)
+		{
 			IDataReader reader = Command(conn, sql, values).ExecuteReader();
 			ArrayList rows = new ArrayList();
 			while (reader.Read())
@@ -93,9 +100,9 @@ namespace WiRNS.Tests
 				Thread.Sleep(100);
 		}
 
-		internal static string Setting(string name)
+		internal static string Setting(string name, string keyName = "configuration")
 		{
-			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\" + keyName);
 			string value = (string)key.GetValue(name);
 			key.Close();
 			return value;

@@ -1,10 +1,7 @@
 using System;
-using System.Collections;
-using System.Data;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Finisar.SQLite;
 using WiRNS;
 using WiRNS.Replay;
 using WiRNS.Stubs;
@@ -25,7 +22,6 @@ namespace WiRNS.Tests
 		private const string End = "#####REPLAY_CHUNK_END#####\r\n";
 		private ServerFixture server;
 		private string shows;
-		private int showTime = WiRNSMain.UnixTime(DateTime.UtcNow.Date.AddDays(-1).AddHours(20));
 
 		public IVSTests(ServerFixture server)
 		{
@@ -60,21 +56,7 @@ namespace WiRNS.Tests
 
 		internal static string[] IvsRows(string sql)
 		{
-			SQLiteConnection conn = WiRNSMain.OpenDatabase(WiRNSMain.aPath + @"\ivsxfer.db");
-			SQLiteCommand cmd = conn.CreateCommand();
-			cmd.CommandText = sql;
-			IDataReader reader = cmd.ExecuteReader();
-			ArrayList rows = new ArrayList();
-			while (reader.Read())
-			{
-				string[] columns = new string[reader.FieldCount];
-				for (int i = 0; i < columns.Length; i++)
-					columns[i] = reader.GetString(i);
-				rows.Add(String.Join("|", columns));
-			}
-			reader.Close();
-			conn.Close();
-			return (string[])rows.ToArray(typeof(string));
+			return GuideUpdateTests.Rows(WiRNSMain.OpenDatabase(WiRNSMain.aPath + @"\ivsxfer.db"), sql);
 		}
 
 		private static string Request(string path)
@@ -122,9 +104,9 @@ namespace WiRNS.Tests
 		public void APeerGetsALocalShowInChunksUntilItsSendIsDenied()
 		{
 			byte[] mpg = Content(100000);
-			ReplayTests.LocalShow(shows, "nova", showTime, "", "Nova", "Black Holes", "About black holes", "High", 3600, "1001", mpg);
+			ReplayTests.LocalShow(shows, "nova", ReplayTests.showTime, "", "Nova", "Black Holes", "About black holes", "High", 3600, "1001", mpg);
 			server.Restart();
-			string chunk = "/ivs-IVSGetFileChunk?isn=" + HomeIsn + "&chunksize=4194304&filepath=/name/mpeg/" + showTime + ".mpg&start=";
+			string chunk = "/ivs-IVSGetFileChunk?isn=" + HomeIsn + "&chunksize=4194304&filepath=/name/mpeg/" + ReplayTests.showTime + ".mpg&start=";
 
 			string reply = Request(chunk + "0");
 			Assert.StartsWith("HTTP/1.1 200 OK", reply);
@@ -135,7 +117,7 @@ namespace WiRNS.Tests
 				Thread.Sleep(100);
 			Assert.Equal(new string[] { "Nova|Black Holes|Send|127.0.0.1|127.0.0.1|100000|False" }, IvsRows("SELECT showTitle, showEpisode, Action, ReplayIP, RecipientIP, MPGBytes, Denied FROM ivsxfer"));
 
-			Assert.Contains("2001 File Not Found", Request(chunk.Replace(showTime + ".mpg", "1.mpg") + "0"));
+			Assert.Contains("2001 File Not Found", Request(chunk.Replace(ReplayTests.showTime + ".mpg", "1.mpg") + "0"));
 			Ivs("UPDATE ivsxfer SET Denied = 'True'");
 			Assert.EndsWith("\r\n\r\n2001 File Not Found", Request(chunk + "0"));
 		}
@@ -180,7 +162,7 @@ namespace WiRNS.Tests
 		private static string[] extensions = { ".mpg", ".ndx", ".evt" };
 
 		/// <summary>
-		/// The box Den (ISN 00004-00001-00007) with a show's files at showTime.
+		/// The box Den (ISN 00004-00001-00007) with a show's files at ReplayTests.showTime.
 		/// </summary>
 		private DvrBoxServer Box(byte[][] files)
 		{
@@ -188,7 +170,7 @@ namespace WiRNS.Tests
 			Directory.CreateDirectory(Path.Combine(folder, "Video"));
 			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=Den\nmodel=5040\nserial=RTV5040DEN\nisn=00004-00001-00007\nnickname=Den\n");
 			for (int i = 0; i < files.Length; i++)
-				File.WriteAllBytes(Path.Combine(folder, "Video", showTime + extensions[i]), files[i]);
+				File.WriteAllBytes(Path.Combine(folder, "Video", ReplayTests.showTime + extensions[i]), files[i]);
 			return new DvrBoxServer(folder, ServerFixture.FreePort());
 		}
 
@@ -206,7 +188,7 @@ namespace WiRNS.Tests
 			{
 				GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, isn, port, ivsNickname, enabled) VALUES ('Den', 'RTV5040DEN', ?, 5040, '00004-00001-00007', ?, 'Den', 'true')", "127.0.0.1:" + box.Port, box.Port);
 				server.Restart();
-				string reply = ServerFixture.Send(WiRNSMain.config.wirnsportnum, "GET /ivs-IVSGetFileChunk?isn=00004-00001-00007&start=0&chunksize=4194304&filepath=/name/mpeg/" + showTime +
+				string reply = ServerFixture.Send(WiRNSMain.config.wirnsportnum, "GET /ivs-IVSGetFileChunk?isn=00004-00001-00007&start=0&chunksize=4194304&filepath=/name/mpeg/" + ReplayTests.showTime +
 					".mpg HTTP/1.1\r\nX-User-Agent: ivsmagic\r\nX-Dest-Addr: 127.0.0.1:" + box.Port + "\r\n\r\n");
 
 				Assert.StartsWith("HTTP/1.0 200 OK", reply);
@@ -232,7 +214,7 @@ namespace WiRNS.Tests
 				WiRNSMain.config.rddns_production = WiRNSMain.config.rddns_rns = "127.0.0.1:" + directory.Port;
 				RDDNS.RDDNSUpdate2("00004-00001-00007|" + box.Port + "|127.0.0.1", false, WiRNSMain.config.rddns_production);
 
-				Assert.Equal("0x00000000", Dechunk(Request(Offer("00004-00001-00007", showTime, files[1].Length, files[0].Length))));
+				Assert.Equal("0x00000000", Dechunk(Request(Offer("00004-00001-00007", ReplayTests.showTime, files[1].Length, files[0].Length))));
 				Assert.Equal(new string[] { "Nova|Black Holes|00004-00001-00007|Den" }, IvsRows("SELECT program, episode, ISN, NickName FROM IVSShow"));
 				Assert.Equal(new string[] { "Receive|True|127.0.0.1|" + box.Port + "|127.0.0.1|" + HomeIsn }, IvsRows("SELECT Action, Paused, ReplayIP, ReplayPort, RecipientIP, RecipientRealISN FROM ivsxfer"));
 				Assert.Empty(Directory.GetFileSystemEntries(shows));
