@@ -41,7 +41,8 @@ namespace WiRNS
 					case "/img/guideimage/":
 						return Reply(DoImage(rawQuery), "");
 					case "/favicon.ico":
-						return Reply(new System.IO.BinaryReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("GuideServerPlugin.References.favicon.ico")).ReadBytes(8192), "Content-Type: image/x-icon\r\n");
+						using (System.IO.BinaryReader favicon = new System.IO.BinaryReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("GuideServerPlugin.References.favicon.ico")))
+							return Reply(favicon.ReadBytes(8192), "Content-Type: image/x-icon\r\n");
 					case "/manage/GuideServer":
 						response += DoGuideServer();
 						break;

@@ -33,12 +33,7 @@ namespace WiRNS
 			cmd.CommandText = "SELECT DISTINCT c.channel, e.callSign, b.unixtime, b.unixduration, a.title, a.subtitle, a.description, c.station FROM programs AS a, schedules AS b, lineupmaps AS c, " +
 				"stations AS e, lineups AS f WHERE a.id = b.program AND c.station = b.station AND e.id = c.station AND c.Included = 'true' AND f.name = c.name AND f.included = 'true' " +
 				"AND b.unixtime + b.unixduration > ? AND b.unixtime < ? ORDER BY c.channel + 0, b.unixtime";
-			foreach (int time in new int[] { now, now + hours * 3600 })
-			{
-				IDbDataParameter parameter = cmd.CreateParameter();
-				parameter.Value = time;
-				cmd.Parameters.Add(parameter);
-			}
+			WiRNSMain.SetSqlParameters(cmd, now, now + hours * 3600);
 			IDataReader reader = cmd.ExecuteReader();
 			string channel = null;
 			while (reader.Read())

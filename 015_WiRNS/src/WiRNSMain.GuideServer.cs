@@ -124,16 +124,22 @@ namespace WiRNS
 		public static int SendShow(string replayName, string showID, string isn, bool viaRDDNS)
 		{
 			ReplayType replay = FindReplay(replayName);
+			if (replay == null)
+				return 1;
 			string recipient = null;
-			if (viaRDDNS && getIVSProviderHost().Length > 0)
+			string provider = getIVSProviderHost();
+			if (viaRDDNS && provider.Length > 0)
 			{
-				string found = RDDNS.RDDNSLookup2(isn, false, getIVSProviderHost(), 60000);
+				string found = RDDNS.RDDNSLookup2(isn, false, provider, 60000);
 				if (found != null && found.StartsWith("ISN:"))
-					recipient = found.Split(' ')[3] + ":" + found.Split(' ')[5];
+				{
+					string[] parts = found.Split(' ');
+					recipient = parts[3] + ":" + parts[5];
+				}
 			}
 			if (recipient == null)
 				recipient = RDDNS.GetRemoteIpPort(isn);
-			if (replay == null || recipient == "")
+			if (recipient == "")
 				return 1;
 			byte[] data = new byte[78 + 444];
 			SQLiteConnection conn = OpenDatabase();

@@ -13,20 +13,24 @@ namespace WiRNS
 	public partial class modMain
 	{
 		/// <summary>
-		/// The WiRNS processes: those Process.GetProcessesByName("WiRNS") finds, and, since Mono
-		/// names a program started as "mono WiRNS.exe" after mono, the processes whose command line
-		/// runs the WiRNS.exe in WiRNSPath (read from /proc, a relative path against the process's
-		/// own working folder).
+		/// The WiRNS processes: those named WiRNS, as Process.GetProcessesByName("WiRNS") finds
+		/// them, and, since Mono names a program started as "mono WiRNS.exe" after mono, the
+		/// processes whose command line runs the WiRNS.exe in WiRNSPath (read from /proc, a relative
+		/// path against the process's own working folder). One pass over the processes, as the
+		/// running check asks every second.
 		/// </summary>
 		private static Process[] GetWiRNSProcesses()
 		{
-			ArrayList found = new ArrayList(Process.GetProcessesByName("WiRNS"));
-			if (Directory.Exists("/proc/self"))
+			ArrayList found = new ArrayList();
+			bool proc = Directory.Exists("/proc/self");
+			string exe = Path.GetFullPath(Path.Combine(WiRNSPath, "WiRNS.exe"));
+			foreach (Process p in Process.GetProcesses())
 			{
-				string exe = Path.GetFullPath(Path.Combine(WiRNSPath, "WiRNS.exe"));
-				foreach (Process p in Process.GetProcesses())
+				try
 				{
-					try
+					if (string.Compare(p.ProcessName, "WiRNS", true) == 0)
+						found.Add(p);
+					else if (proc)
 					{
 						foreach (string arg in File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0'))
 						{
@@ -38,8 +42,8 @@ namespace WiRNS
 							}
 						}
 					}
-					catch { }
 				}
+				catch { }
 			}
 			return (Process[])found.ToArray(typeof(Process));
 		}

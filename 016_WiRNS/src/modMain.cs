@@ -389,31 +389,21 @@ namespace WiRNS
                     break;
                 case "rotate logs":
                     strURI = "/manage/RotateLogs";
-                    if (httpGet != "")
-                        process.StartInfo.FileName = httpGet;
                     break;
                 case "view log":
                     strURI = "/manage/ViewLogFile";
                     break;
                 case "update guide":
                     strURI = "/manage/GuideUpdate";
-                    if (httpGet != "")
-                        process.StartInfo.FileName = httpGet;
                     break;
                 case "force net connect(s)":
                     strURI = "/manage/ForceNetConnects";
-                    if (httpGet != "")
-                        process.StartInfo.FileName = httpGet;
                     break;
                 case "rebuild todo":
                     strURI = "/manage/RebuildToDo";
-                    if (httpGet != "")
-                        process.StartInfo.FileName = httpGet;
                     break;
                 case "rebuild replayguide":
                     strURI = "/manage/ReplayGuideUpdate";
-                    if (httpGet != "")
-                        process.StartInfo.FileName = httpGet;
                     break;
                 case "channel guide":
                     strURI = "/manage/GuideServer";

@@ -44,18 +44,29 @@ namespace Pop3
 		public void Connect()
 		{
 			client = new TcpClient(host, port);
-			client.ReceiveTimeout = readTimeout;
-			stream = client.GetStream();
-			if (useSSL)
+			try
 			{
-				SslStream ssl = new SslStream(stream, false);
-				ssl.AuthenticateAsClient(host);
-				stream = ssl;
+				client.ReceiveTimeout = readTimeout;
+				stream = client.GetStream();
+				if (useSSL)
+				{
+					SslStream ssl = new SslStream(stream, false);
+					ssl.AuthenticateAsClient(host);
+					stream = ssl;
+				}
+				reader = new StreamReader(stream, Encoding.Default);
+				Reply();
+				Command("USER " + user);
+				Command("PASS " + password);
 			}
-			reader = new StreamReader(stream, Encoding.Default);
-			Reply();
-			Command("USER " + user);
-			Command("PASS " + password);
+			catch
+			{
+				// A refused logon or handshake leaves no connection open: the caller does not
+				// disconnect after a failed Connect.
+				client.Close();
+				client = null;
+				throw;
+			}
 		}
 
 		public void GetMailboxStats(out int numberOfMails, out int mailboxSize)

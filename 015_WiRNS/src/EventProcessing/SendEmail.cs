@@ -37,15 +37,16 @@ namespace WiRNS.EventProcessing
 				WiRNSMain.WiRNSLogger.Log("E-mail sends are not enabled; " + subject + " not sent.");
 				return;
 			}
-			MailMessage message = new MailMessage(from, to, subject, body);
-			message.IsBodyHtml = isHtml;
-			SmtpClient client = new SmtpClient(server);
-			if (account != "")
+			using (MailMessage message = new MailMessage(from, to, subject, body))
+			using (SmtpClient client = new SmtpClient(server))
 			{
-				client.Credentials = new NetworkCredential(account, password);
+				message.IsBodyHtml = isHtml;
+				if (account != "")
+				{
+					client.Credentials = new NetworkCredential(account, password);
+				}
+				client.Send(message);
 			}
-			client.Send(message);
-			message.Dispose();
 		}
 	}
 }

@@ -230,18 +230,26 @@ namespace WiRNS.Replay
 			string details = Path.GetDirectoryName(show) + "/temp/" + Path.GetFileNameWithoutExtension(show) + ".xml";
 			if (cancel || (size > 0 && new FileInfo(show).Length < size))
 				return;
-			Finisar.SQLite.SQLiteConnection conn = WiRNSMain.OpenDatabase();
-			Finisar.SQLite.SQLiteCommand cmd = conn.CreateCommand();
-			cmd.CommandText = "UPDATE replayguide SET downloaded = 'true' WHERE showid = ? AND serialnumber IN (SELECT serialnumber FROM replays WHERE ipaddress = ?)";
-			WiRNSMain.SetSqlParameters(cmd, Path.GetFileNameWithoutExtension(remoteFile), ip);
-			cmd.ExecuteNonQuery();
-			conn.Close();
-			for (int wait = 0; wait < 10 && !File.Exists(details); wait++)
-				Thread.Sleep(1000);
-			if (File.Exists(details))
+			// On this thread an error would end the server: it is logged, as DownLoadFile's are.
+			try
 			{
-				File.Move(details, Path.ChangeExtension(show, ".xml"));
-				WiRNSMain.RefreshWiRNS();
+				Finisar.SQLite.SQLiteConnection conn = WiRNSMain.OpenDatabase();
+				Finisar.SQLite.SQLiteCommand cmd = conn.CreateCommand();
+				cmd.CommandText = "UPDATE replayguide SET downloaded = 'true' WHERE showid = ? AND serialnumber IN (SELECT serialnumber FROM replays WHERE ipaddress = ?)";
+				WiRNSMain.SetSqlParameters(cmd, Path.GetFileNameWithoutExtension(remoteFile), ip);
+				cmd.ExecuteNonQuery();
+				conn.Close();
+				for (int wait = 0; wait < 10 && !File.Exists(details); wait++)
+					Thread.Sleep(1000);
+				if (File.Exists(details))
+				{
+					File.Move(details, Path.ChangeExtension(show, ".xml"));
+					WiRNSMain.RefreshWiRNS();
+				}
+			}
+			catch (Exception e)
+			{
+				WiRNSMain.DebugLogger.Log("DownloadShow: " + e);
 			}
 		}
 
