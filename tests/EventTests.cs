@@ -40,8 +40,9 @@ namespace WiRNS.Tests
 		}
 
 		/// <summary>
-		/// Script lines, run once by the timer at the start with the row's arguments; the log once
-		/// the script has finished.
+		/// Script lines, run once by the timer at the start with the row's arguments, with the main
+		/// server on port 80 (where the script's calls to the server itself go); the log once the
+		/// script has finished.
 		/// </summary>
 		private string RunByTimer(string name, string lines, string arguments)
 		{
@@ -50,10 +51,14 @@ namespace WiRNS.Tests
 			GuideUpdateTests.Sql("DELETE FROM triggerEvents");
 			GuideUpdateTests.Sql("INSERT INTO triggerEvents (event, result, sequence, process, arguments, enabled, frequency, timerType, year, month, day, hour, minute, everyNumber, everyPeriod) VALUES " +
 				"('Timer', 'Success', 1, ?, ?, 'Y', 'once', 'at', -1, -1, -1, -1, -1, 15, 'minutes')", script, arguments);
+			string port = GuideUpdateTests.Setting("wirnsport");
+			ServerFixture.SetConfig("wirnsport", "80");
 			server.Restart();
 			DateTime until = DateTime.Now.AddSeconds(30);
 			while (!server.Log("wirns.log").Contains("Finished " + script) && DateTime.Now < until)
 				System.Threading.Thread.Sleep(200);
+			ServerFixture.SetConfig("wirnsport", port);
+			server.Restart();
 			return server.Log("wirns.log");
 		}
 
@@ -125,8 +130,9 @@ namespace WiRNS.Tests
 		/// <summary>
 		/// The commands on a unit's box: photos (and a page) uploaded, the moved ones' local copies
 		/// deleted, an upload into a folder the box does not have refused while the box goes on
-		/// answering; the unit's new shows of a channel found for SendNewShow, and its shows not
-		/// downloaded yet for DownloadShow (both then call the server on port 80).
+		/// answering; the unit's new shows of a channel sent by SendNewShow to the unit of the ISN
+		/// (here the server itself, found through IVSProvider.conf's directory), and its shows not
+		/// downloaded yet found for DownloadShow.
 		/// </summary>
 		[Fact]
 		public void AScriptUploadsToTheBoxAndFindsTheUnitsNewAndNotDownloadedShows()
@@ -143,10 +149,18 @@ namespace WiRNS.Tests
 			File.WriteAllText(Path.Combine(Path.GetDirectoryName(server.DataPath), "upstream", "page.html"), "a page");
 			ServerFixture.SetConfig("ToDoUpdated", new DateTime(1970, 1, 1).AddSeconds(ReplayTests.showTime).ToLocalTime().ToString());
 			DvrBoxServer den = new DvrBoxServer(box, ServerFixture.FreePort());
+			RddnsServer directory = new RddnsServer(ServerFixture.FreePort());
+			File.WriteAllText(Path.Combine(server.DataPath, "IVSProvider.conf"), "127.0.0.1:" + directory.Port + "\n");
+			WiRNS.Replay.RDDNS.RDDNSUpdate2("00004-00009-00001|80|127.0.0.1", false, "127.0.0.1:" + directory.Port);
+			WiRNS.Replay.RDDNS.RDDNSUpdate2("00004-00001-00009|" + den.Port + "|127.0.0.1", false, "127.0.0.1:" + directory.Port);
+			ServerFixture.SetConfig("IVSTracker", "true");
+			ServerFixture.SetConfig("NeedRealReplay", "false");
+			IVSTests.Ivs("DELETE FROM ivsxfer; DELETE FROM IVSShow");
 			try
 			{
 				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayguide");
-				GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, includeReceived, enabled) VALUES ('Den', 'RTV5040EVT', ?, 5040, '', 'true', 'true')", "127.0.0.1:" + den.Port);
+				GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, isn, port, includeReceived, enabled) VALUES ('Den', 'RTV5040EVT', ?, 5040, '00004-00001-00009', '', 'true', 'true')", "127.0.0.1:" + den.Port);
+				GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, isn, port, ivsNickname, enabled) VALUES ('Home', 'RTV5998HOME', '127.0.0.1', 4998, '00004-00009-00001', '7800', 'Home', 'true')");
 				string log = RunByTimer("events-box", "MovePhoto " + photos + "\\c.jpg|Den|Missing\nUploadPhoto " + photos + "\\a.jpg|Den\nMovePhoto " + photos + "\\b.jpg|Den|Trip\n" +
 					"UploadURL http://127.0.0.1:" + server.Upstream.Port + "/page.html|Den|Trip\nSendNewShow Den|Nova|00004-00009-00001\nDownloadShow all|Den\n", "");
 
@@ -160,20 +174,26 @@ namespace WiRNS.Tests
 				Assert.Contains("ERROR Uploading: c.jpg", log);
 				Assert.DoesNotContain("ERROR Uploading: b.jpg", log);
 				Assert.Contains("SendNewShow: Found new show Nova in channel Nova.", log);
+				Assert.Equal(new string[] { "Nova|Black Holes|00004-00001-00009|" + ReplayTests.showTime }, IVSTests.IvsRows("SELECT program, episode, ISN, showid FROM IVSShow"));
 				Assert.Contains("Found Nova", log);
 			}
 			finally
 			{
 				den.Stop();
+				directory.Stop();
+				File.Delete(Path.Combine(server.DataPath, "IVSProvider.conf"));
+				ServerFixture.SetConfig("IVSTracker", "false");
+				ServerFixture.SetConfig("NeedRealReplay", "true");
 				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM triggerEvents");
 				WiRNS.EventProcessing.Events.LoadEvents();
 			}
 		}
 
 		/// <summary>
-		/// Email mails the page of its URL with the subject and to the addressee the row gives,
-		/// through Debian's python3-aiosmtpd as the SMTP server (SmtpClient's port 25), whose
-		/// default handler prints each mail.
+		/// Email mails the page of its URL, and the to-do (a page of one long line), with the
+		/// subject and to the addressee the row gives, through Debian's python3-aiosmtpd as the
+		/// SMTP server (SmtpClient's port 25), which keeps SMTP's line limit and whose default
+		/// handler prints each mail.
 		/// </summary>
 		[Fact]
 		public void TheEmailCommandMailsThePageWithTheSubjectToTheAddresseeOfTheRow()
@@ -193,7 +213,7 @@ namespace WiRNS.Tests
 			{
 				for (int i = 0; i < 50 && !Listens(25); i++)
 					System.Threading.Thread.Sleep(200);
-				RunByTimer("events-email", "Email %args\n", "http://127.0.0.1:" + server.Upstream.Port + "/tonight.html|1|Tonight on Den|me@home");
+				RunByTimer("events-email", "Email %args\nEmail todo|1|ToDo on Den|me@home\n", "http://127.0.0.1:" + server.Upstream.Port + "/tonight.html|1|Tonight on Den|me@home");
 			}
 			finally
 			{
@@ -204,10 +224,22 @@ namespace WiRNS.Tests
 				GuideUpdateTests.Sql("DELETE FROM triggerEvents");
 				WiRNS.EventProcessing.Events.LoadEvents();
 			}
-			string mail = smtp.StandardOutput.ReadToEnd();
-			Assert.Contains("To: me@home", mail);
-			Assert.Contains("Subject: Tonight on Den", mail);
-			Assert.Contains("<B>Nova</B> tonight", mail);
+			string[] mails = smtp.StandardOutput.ReadToEnd().Split(new string[] { "---------- MESSAGE FOLLOWS ----------" }, StringSplitOptions.RemoveEmptyEntries);
+			Assert.Equal(2, mails.Length);
+			Assert.Contains("To: me@home", mails[0]);
+			Assert.Contains("Subject: Tonight on Den", mails[0]);
+			Assert.Contains("<B>Nova</B> tonight", Body(mails[0]));
+			Assert.Contains("Subject: ToDo on Den", mails[1]);
+			Assert.Contains("<title>WiRNS - ToDo List", Body(mails[1]));
+		}
+
+		/// <summary>
+		/// The body of a mail as the SMTP server prints it, sent base64-encoded.
+		/// </summary>
+		private static string Body(string mail)
+		{
+			string body = mail.Substring(mail.IndexOf("\n\n") + 2);
+			return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(body.Substring(0, body.IndexOf("------------ END MESSAGE"))));
 		}
 
 		private static bool Listens(int port)

@@ -189,6 +189,55 @@ namespace WiRNS.Tests
 			Assert.Equal("showID " + show + "\r\n", File.ReadAllText(Path.Combine(server.DataPath, "RTV5040DEN", "hider.txt")));
 		}
 
+		/// <summary>
+		/// Shows of two units queued for later: at DownloadTimer one timer downloads the queue,
+		/// each file once.
+		/// </summary>
+		[Fact]
+		public void TheShowsQueuedForLaterDownloadOnceEachAtTheDownloadTime()
+		{
+			string shows = Path.Combine(Path.GetDirectoryName(server.DataPath), "shows-later");
+			Directory.CreateDirectory(shows);
+			GuideUpdateTests.Sql("DELETE FROM showPaths; INSERT INTO showPaths (path, enabled) VALUES (?, 'true')", shows);
+			string loftFolder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-loft");
+			Directory.CreateDirectory(Path.Combine(loftFolder, "Video"));
+			File.WriteAllText(Path.Combine(loftFolder, "unit.txt"), "name=Loft\nmodel=5040\nserial=RTV5040LOFT\nisn=00004-00001-00008\nnickname=Loft\n");
+			File.WriteAllBytes(Path.Combine(loftFolder, "snapshot.dat"), ReplayTests.Snapshot(false, "Frontline"));
+			DvrBoxServer loft = new DvrBoxServer(loftFolder, ServerFixture.FreePort());
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, enabled) VALUES ('Loft', 'RTV5040LOFT', ?, 5040, ?, 'true')", "127.0.0.1:" + loft.Port, loft.Port.ToString());
+			try
+			{
+				StartWithDen();
+				string show = ReplayTests.showTime.ToString();
+				int logged = server.Log("wirns.log").Length;
+				ServerFixture.SetConfig("DownloadTimer", DateTime.Now.AddSeconds(3).ToString("HH:mm:ss"));
+				foreach (DvrBoxServer unit in new DvrBoxServer[] { box, loft })
+				{
+					string video = Path.Combine(Path.GetDirectoryName(server.DataPath), unit == box ? "box-guide" : "box-loft", "Video", show);
+					File.WriteAllText(video + ".mpg", "mpeg of the show");
+					File.WriteAllText(video + ".ndx", "index");
+					Assert.StartsWith("HTTP/1.1 204", ServerFixture.Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + unit.Port + "&replay=" + (unit == box ? "Den" : "Loft") + "&channelID=1001&action=1&Download=don%27t+d%2Fl"));
+				}
+				for (int i = 0; i < 300 && GuideUpdateTests.Rows("SELECT * FROM downloadshows").Length > 0; i++)
+					System.Threading.Thread.Sleep(100);
+				System.Threading.Thread.Sleep(2000);
+
+				string log = server.Log("wirns.log").Substring(logged);
+				// The .ndx, .evt and .mpg of each show.
+				Assert.Equal(6, log.Split(new string[] { "Downloaded " }, StringSplitOptions.None).Length - 1);
+				Assert.DoesNotContain("failed", log);
+				string[] files = Array.ConvertAll(Directory.GetFiles(shows, "*.mpg"), Path.GetFileName);
+				Array.Sort(files);
+				Assert.Equal(new string[] { "Frontline - Black Holes.mpg", "Nova - Black Holes.mpg" }, files);
+			}
+			finally
+			{
+				loft.Stop();
+				ServerFixture.SetConfig("DownloadTimer", "01:00");
+				GuideUpdateTests.Sql("DELETE FROM showPaths; DELETE FROM downloadshows");
+			}
+		}
+
 		[Fact]
 		public void ADownloadedShowJoinsTheLocalShowsWithItsDetails()
 		{

@@ -194,6 +194,12 @@ namespace WiRNS.Tests
 					Thread.Sleep(100);
 				Assert.Equal(new string[] { "Cable A|10001|2", "Cable A|10002|4" }, Rows("SELECT name, station, channel FROM lineupmaps ORDER BY station"));
 				Assert.Equal(2, Rows("SELECT * FROM schedules WHERE station = '10001'").Length);
+
+				// A proxy saved without its port is logged at the next start, which goes on without it.
+				ServerFixture.Post("/manage/ConfigureProxy", "UseProxy=TRUE&ProxyHost=127.0.0.1&ProxyPort=&ProxyUser=&ProxyPassword=&ProxyDomain=");
+				server.Restart();
+				Assert.Contains("The proxy 127.0.0.1: is not valid; it is not used.", server.Log("wirns.log"));
+				Assert.StartsWith("HTTP/1.1 200", ServerFixture.Get("/manage/Index"));
 			}
 			finally
 			{

@@ -177,10 +177,13 @@ namespace WiRNS
 
 		/// <summary>
 		/// At configuration\DownloadTimer ("HH:mm") downloads the shows queued for later (table
-		/// downloadshows), one at a time, through the show page's own download and dequeue.
+		/// downloadshows), one at a time, through the show page's own download and dequeue; a timer
+		/// set before is stopped, so one timer runs the queue.
 		/// </summary>
 		public static void StartDownloadTimer()
 		{
+			if (downloadTimer != null)
+				downloadTimer.Stop();
 			RegistryKey configKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration");
 			downloadTimer = TimerAt((string)configKey.GetValue("DownloadTimer", "01:00"));
 			configKey.Close();

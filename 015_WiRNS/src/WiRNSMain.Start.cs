@@ -101,7 +101,7 @@ namespace WiRNS
 		/// The proxy of the program's own web requests (WebRequest, WebClient), from the values
 		/// under Software\WiRNS\WebProxy that /manage/ConfigureProxy saves: UseProxy "true" goes
 		/// through ProxyHost:ProxyPort (with ProxyUser, ProxyPassword and ProxyDomain when a user
-		/// is given), winProxy "true" (the page's "Don't check/use Windows proxy settings") direct,
+		/// is given; a host or port that is not valid is logged and not used), winProxy "true" (the page's "Don't check/use Windows proxy settings") direct,
 		/// else through the system's proxy.
 		/// </summary>
 		public static void SetWebProxy()
@@ -110,10 +110,17 @@ namespace WiRNS
 			IWebProxy proxy = WebRequest.GetSystemWebProxy();
 			if ((string)key.GetValue("UseProxy", "false") == "true")
 			{
-				WebProxy webProxy = new WebProxy((string)key.GetValue("ProxyHost", ""), Convert.ToInt32((string)key.GetValue("ProxyPort", "8080")));
-				if ((string)key.GetValue("ProxyUser", "") != "")
-					webProxy.Credentials = new NetworkCredential((string)key.GetValue("ProxyUser"), (string)key.GetValue("ProxyPassword", ""), (string)key.GetValue("ProxyDomain", ""));
-				proxy = webProxy;
+				try
+				{
+					WebProxy webProxy = new WebProxy((string)key.GetValue("ProxyHost", ""), Convert.ToInt32((string)key.GetValue("ProxyPort", "8080")));
+					if ((string)key.GetValue("ProxyUser", "") != "")
+						webProxy.Credentials = new NetworkCredential((string)key.GetValue("ProxyUser"), (string)key.GetValue("ProxyPassword", ""), (string)key.GetValue("ProxyDomain", ""));
+					proxy = webProxy;
+				}
+				catch (FormatException)
+				{
+					WiRNSLogger.Log("The proxy " + key.GetValue("ProxyHost", "") + ":" + key.GetValue("ProxyPort", "") + " is not valid; it is not used.");
+				}
 			}
 			else if ((string)key.GetValue("winProxy", "false") == "true")
 				proxy = null;

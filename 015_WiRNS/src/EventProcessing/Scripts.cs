@@ -540,7 +540,7 @@ namespace WiRNS.EventProcessing
                     HTTPClient.Get("http://" + WiRNSMain.config.wirnsip
                         + "/manage/CurrentRecording2?ISN=" + replaySN
                         + "&replay=" + HttpUtility.UrlEncode(replayName)
-                        + "&showID=" + shows[s]);
+                        + "&showID=" + shows[s] + "&Request=Send");
                     
                 }
                 catch

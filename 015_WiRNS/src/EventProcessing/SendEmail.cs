@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Mail;
+using System.Text;
 using Microsoft.Win32;
 
 namespace WiRNS.EventProcessing
@@ -41,6 +42,9 @@ namespace WiRNS.EventProcessing
 			using (SmtpClient client = new SmtpClient(server))
 			{
 				message.IsBodyHtml = isHtml;
+				// UTF-8 has the body sent encoded in short lines: a page of one long line keeps
+				// SMTP's line limit.
+				message.BodyEncoding = Encoding.UTF8;
 				if (account != "")
 				{
 					client.Credentials = new NetworkCredential(account, password);
