@@ -197,7 +197,10 @@ namespace WiRNS.Tests
 
 				// A proxy saved without its port is logged at the next start, which goes on without it.
 				ServerFixture.Post("/manage/ConfigureProxy", "UseProxy=TRUE&ProxyHost=127.0.0.1&ProxyPort=&ProxyUser=&ProxyPassword=&ProxyDomain=");
-				server.Restart();
+				WiRNSMain.Stop();
+				// As in a new process: no logger before the start's own.
+				WiRNSMain.WiRNSLogger = null;
+				server.Start();
 				Assert.Contains("The proxy 127.0.0.1: is not valid; it is not used.", server.Log("wirns.log"));
 				Assert.StartsWith("HTTP/1.1 200", ServerFixture.Get("/manage/Index"));
 			}

@@ -36,7 +36,6 @@ namespace WiRNS
 			aPath = dataPath;
 			StartWiRNSLog();
 			CheckRegistry.CheckReg(false);
-			SetWebProxy();
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration");
 			debugMode = (string)configKey.GetValue("debugMode", "false") == "true";
 
@@ -57,6 +56,7 @@ namespace WiRNS
 			DebugLogger = new FileLogger(aPath + @"\wirns.debug.log", false, true, debugMode);
 			SQLLogger = new FileLogger(aPath + @"\wirns.sql.log", false, debugMode);
 			WiRNSLogger.Log("WiRNS starting in " + aPath);
+			SetWebProxy();
 
 			config = new Configuration();
 			DBCreate.CreateDatabase(false);
