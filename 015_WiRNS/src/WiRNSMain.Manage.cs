@@ -206,6 +206,8 @@ namespace WiRNS
 
 		private static void DownloadLater()
 		{
+			// The timer has run: a show queued meanwhile sets the next one.
+			downloadTimer = null;
 			ArrayList shows = new ArrayList();
 			SQLiteConnection conn = OpenDatabase();
 			SQLiteCommand cmd = conn.CreateCommand();
@@ -227,7 +229,6 @@ namespace WiRNS
 					Thread.Sleep(1000);
 				HTTPClient.Get(page + show + "&action=-1&submit=Submit");
 			}
-			downloadTimer = null;
 		}
 
 		/// <summary>
