@@ -210,7 +210,8 @@ namespace WiRNS.Tests
 				StartWithDen();
 				string show = ReplayTests.showTime.ToString();
 				int logged = server.Log("wirns.log").Length;
-				ServerFixture.SetConfig("DownloadTimer", DateTime.Now.AddSeconds(3).ToString("HH:mm:ss"));
+				// Both shows are queued before the time comes.
+				ServerFixture.SetConfig("DownloadTimer", DateTime.Now.AddSeconds(8).ToString("HH:mm:ss"));
 				foreach (DvrBoxServer unit in new DvrBoxServer[] { box, loft })
 				{
 					string video = Path.Combine(Path.GetDirectoryName(server.DataPath), unit == box ? "box-guide" : "box-loft", "Video", show);

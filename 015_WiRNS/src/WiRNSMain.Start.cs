@@ -101,8 +101,9 @@ namespace WiRNS
 		/// The proxy of the program's own web requests (WebRequest, WebClient), from the values
 		/// under Software\WiRNS\WebProxy that /manage/ConfigureProxy saves: UseProxy "true" goes
 		/// through ProxyHost:ProxyPort (with ProxyUser, ProxyPassword and ProxyDomain when a user
-		/// is given; a host or port that is not valid is logged and not used), winProxy "true" (the page's "Don't check/use Windows proxy settings") direct,
-		/// else through the system's proxy.
+		/// is given; a host or port that is not valid is logged and not used), winProxy "true"
+		/// (the page's "Don't check/use Windows proxy settings") direct, else through the
+		/// system's proxy.
 		/// </summary>
 		public static void SetWebProxy()
 		{
