@@ -149,18 +149,12 @@ namespace WiRNS.Tests
 			File.WriteAllText(Path.Combine(Path.GetDirectoryName(server.DataPath), "upstream", "page.html"), "a page");
 			ServerFixture.SetConfig("ToDoUpdated", new DateTime(1970, 1, 1).AddSeconds(ReplayTests.showTime).ToLocalTime().ToString());
 			DvrBoxServer den = new DvrBoxServer(box, ServerFixture.FreePort());
-			RddnsServer directory = new RddnsServer(ServerFixture.FreePort());
+			GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayguide");
+			RddnsServer directory = GuideServerTests.HomeDirectory(80, den.Port);
 			File.WriteAllText(Path.Combine(server.DataPath, "IVSProvider.conf"), "127.0.0.1:" + directory.Port + "\n");
-			WiRNS.Replay.RDDNS.RDDNSUpdate2("00004-00009-00001|80|127.0.0.1", false, "127.0.0.1:" + directory.Port);
-			WiRNS.Replay.RDDNS.RDDNSUpdate2("00004-00001-00009|" + den.Port + "|127.0.0.1", false, "127.0.0.1:" + directory.Port);
-			ServerFixture.SetConfig("IVSTracker", "true");
-			ServerFixture.SetConfig("NeedRealReplay", "false");
-			IVSTests.Ivs("DELETE FROM ivsxfer; DELETE FROM IVSShow");
 			try
 			{
-				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM replayguide");
 				GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, isn, port, includeReceived, enabled) VALUES ('Den', 'RTV5040EVT', ?, 5040, '00004-00001-00009', '', 'true', 'true')", "127.0.0.1:" + den.Port);
-				GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, isn, port, ivsNickname, enabled) VALUES ('Home', 'RTV5998HOME', '127.0.0.1', 4998, '00004-00009-00001', '7800', 'Home', 'true')");
 				string log = RunByTimer("events-box", "MovePhoto " + photos + "\\c.jpg|Den|Missing\nUploadPhoto " + photos + "\\a.jpg|Den\nMovePhoto " + photos + "\\b.jpg|Den|Trip\n" +
 					"UploadURL http://127.0.0.1:" + server.Upstream.Port + "/page.html|Den|Trip\nSendNewShow Den|Nova|00004-00009-00001\nDownloadShow all|Den\n", "");
 
@@ -180,10 +174,8 @@ namespace WiRNS.Tests
 			finally
 			{
 				den.Stop();
-				directory.Stop();
+				GuideServerTests.StopDirectory(directory);
 				File.Delete(Path.Combine(server.DataPath, "IVSProvider.conf"));
-				ServerFixture.SetConfig("IVSTracker", "false");
-				ServerFixture.SetConfig("NeedRealReplay", "true");
 				GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM triggerEvents");
 				WiRNS.EventProcessing.Events.LoadEvents();
 			}

@@ -212,13 +212,14 @@ namespace WiRNS.Tests
 				int logged = server.Log("wirns.log").Length;
 				// Both shows are queued before the time comes.
 				ServerFixture.SetConfig("DownloadTimer", DateTime.Now.AddSeconds(8).ToString("HH:mm:ss"));
-				foreach (DvrBoxServer unit in new DvrBoxServer[] { box, loft })
+				foreach (string folder in new string[] { "box-guide", "box-loft" })
 				{
-					string video = Path.Combine(Path.GetDirectoryName(server.DataPath), unit == box ? "box-guide" : "box-loft", "Video", show);
+					string video = Path.Combine(Path.GetDirectoryName(server.DataPath), folder, "Video", show);
 					File.WriteAllText(video + ".mpg", "mpeg of the show");
 					File.WriteAllText(video + ".ndx", "index");
-					Assert.StartsWith("HTTP/1.1 204", ServerFixture.Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + unit.Port + "&replay=" + (unit == box ? "Den" : "Loft") + "&channelID=1001&action=1&Download=don%27t+d%2Fl"));
 				}
+				foreach (string unit in new string[] { box.Port + "&replay=Den", loft.Port + "&replay=Loft" })
+					Assert.StartsWith("HTTP/1.1 204", ServerFixture.Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + unit + "&channelID=1001&action=1&Download=don%27t+d%2Fl"));
 				for (int i = 0; i < 300 && GuideUpdateTests.Rows("SELECT * FROM downloadshows").Length > 0; i++)
 					System.Threading.Thread.Sleep(100);
 				System.Threading.Thread.Sleep(2000);
@@ -274,17 +275,11 @@ namespace WiRNS.Tests
 		public void SendShowOffersTheShowToTheUnitOfTheIsnFoundAtTheDirectory()
 		{
 			StartWithDen();
-			RddnsServer directory = new RddnsServer(ServerFixture.FreePort());
-			ServerFixture.SetConfig("IVSTracker", "true");
-			ServerFixture.SetConfig("NeedRealReplay", "false");
-			IVSTests.Ivs("DELETE FROM ivsxfer; DELETE FROM IVSShow");
-			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, isn, port, ivsNickname, enabled) VALUES ('Home', 'RTV5998HOME', '127.0.0.1', 4998, '00004-00009-00001', '7800', 'Home', 'true')");
+			RddnsServer directory = HomeDirectory(WiRNSMain.config.wirnsportnum, box.Port);
 			try
 			{
 				server.Restart();
 				WiRNSMain.config.rddns_production = WiRNSMain.config.rddns_rns = "127.0.0.1:" + directory.Port;
-				RDDNS.RDDNSUpdate2("00004-00009-00001|" + WiRNSMain.config.wirnsportnum + "|127.0.0.1", false, WiRNSMain.config.rddns_production);
-				RDDNS.RDDNSUpdate2("00004-00001-00009|" + box.Port + "|127.0.0.1", false, WiRNSMain.config.rddns_production);
 
 				string page = ServerFixture.Post("/manage/ManageReplayShow", "showID=" + ReplayTests.showTime + "&replay=Den&replayIP=127.0.0.1%3A" + box.Port + "&action=3&recipientISN=00004-00009-00001&submit=Submit");
 				Assert.Contains(" to 00004-00009-00001 successful.", page);
@@ -293,10 +288,32 @@ namespace WiRNS.Tests
 			}
 			finally
 			{
-				ServerFixture.SetConfig("IVSTracker", "false");
-				ServerFixture.SetConfig("NeedRealReplay", "true");
-				directory.Stop();
+				StopDirectory(directory);
 			}
+		}
+
+		/// <summary>
+		/// A unit directory that finds this server as unit Home (ISN 00004-00009-00001, added to
+		/// the units) on port and Den's box (ISN 00004-00001-00009) on boxPort, with the sends
+		/// tracked (IVSTracker) to a recipient that need not be a real unit.
+		/// </summary>
+		internal static RddnsServer HomeDirectory(int port, int boxPort)
+		{
+			RddnsServer directory = new RddnsServer(ServerFixture.FreePort());
+			RDDNS.RDDNSUpdate2("00004-00009-00001|" + port + "|127.0.0.1", false, "127.0.0.1:" + directory.Port);
+			RDDNS.RDDNSUpdate2("00004-00001-00009|" + boxPort + "|127.0.0.1", false, "127.0.0.1:" + directory.Port);
+			ServerFixture.SetConfig("IVSTracker", "true");
+			ServerFixture.SetConfig("NeedRealReplay", "false");
+			IVSTests.Ivs("DELETE FROM ivsxfer; DELETE FROM IVSShow");
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, isn, port, ivsNickname, enabled) VALUES ('Home', 'RTV5998HOME', '127.0.0.1', 4998, '00004-00009-00001', '7800', 'Home', 'true')");
+			return directory;
+		}
+
+		internal static void StopDirectory(RddnsServer directory)
+		{
+			ServerFixture.SetConfig("IVSTracker", "false");
+			ServerFixture.SetConfig("NeedRealReplay", "true");
+			directory.Stop();
 		}
 
 		private static Bitmap Image(string path)
