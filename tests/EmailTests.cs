@@ -32,26 +32,41 @@ namespace WiRNS.Tests
 
 		public void Dispose()
 		{
+			// The check stops first: its key use does not meet this write (see Settings).
+			Email.StopEmailTimer();
 			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email");
 			key.SetValue("CheckEmail", "false");
 			key.Close();
-			Email.StopEmailTimer();
 			mail.Stop();
 			Directory.Delete(mailbox, true);
 		}
 
 		private void Settings(string method, bool useSSL, int port)
 		{
-			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email");
-			key.SetValue("CheckEmail", "true");
-			key.SetValue("Method", method);
-			key.SetValue("useSSL", useSSL.ToString().ToLower());
-			key.SetValue("Account", "me@home");
-			key.SetValue("EPassword", WiRNSMain.EncodeHex(WiRNSMain.EncodeHex("secret")));
-			key.SetValue("Server", "127.0.0.1:" + port);
-			key.SetValue("Delete", "true");
-			key.SetValue("CheckInterval", "1");
-			key.Close();
+			// Under Mono a key held here goes stale ("marked for deletion") when the server's
+			// running e-mail check opens and closes the same key meanwhile: the writes are made again.
+			for (int i = 0; ; i++)
+			{
+				try
+				{
+					RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\email");
+					key.SetValue("CheckEmail", "true");
+					key.SetValue("Method", method);
+					key.SetValue("useSSL", useSSL.ToString().ToLower());
+					key.SetValue("Account", "me@home");
+					key.SetValue("EPassword", WiRNSMain.EncodeHex(WiRNSMain.EncodeHex("secret")));
+					key.SetValue("Server", "127.0.0.1:" + port);
+					key.SetValue("Delete", "true");
+					key.SetValue("CheckInterval", "1");
+					key.Close();
+					return;
+				}
+				catch (IOException)
+				{
+					if (i == 10)
+						throw;
+				}
+			}
 		}
 
 		private void Mail(string name, string from, string subject, string body)
