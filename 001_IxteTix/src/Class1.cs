@@ -9,10 +9,8 @@ namespace IxteTix
         // next line throw.
         GuideEntry i = (GuideEntry)x;
         GuideEntry j = (GuideEntry)y;
-        // Times are compared as text, so ordering follows characters rather than numbers: 900
-        // becomes "900900", which sorts after 1000 as "10001000". Doubling each string does not
-        // change the order.
-        return( (i.Time.ToString()+i.Time.ToString()).CompareTo((j.Time.ToString()+j.Time.ToString())) );
+        // Times are compared as numbers, so 900 sorts before 1000.
+        return( i.Time.CompareTo(j.Time) );
     }
 }
 
