@@ -313,7 +313,10 @@ namespace WiRNS
 
 						SortedList oldchanlist = new SortedList();
 						WiRNSMain.waitForQueue(30);
-						SQLiteConnection mydb = WiRNSMain.OpenDatabase();
+						SQLiteConnection mydb = null;
+						try
+						{
+						mydb = WiRNSMain.OpenDatabase();
 						SQLiteCommand mycmd = mydb.CreateCommand();
 						IDbTransaction mytrans = mydb.BeginTransaction();
 						mycmd.CommandText = "SELECT DISTINCT a.name, a.originalChannel, b.originalCallsign from lineupmaps as a, stations as b, lineups as c, replays as d WHERE c.included = 'true' AND a.name = c.name AND a.station = b.id AND (a.name = d.lineup1 OR a.name = d.lineup2 OR a.name = d.lineup3) ORDER BY a.name,a.originalChannel*1";
@@ -372,8 +375,12 @@ namespace WiRNS
 
 						myreader.Close();
 						mytrans.Commit();
-						mydb.Close();
-						WiRNSMain.deQueue();
+						}
+						finally
+						{
+							if (mydb != null) mydb.Close();
+							WiRNSMain.deQueue();
+						}
 						string checkedValue;
 
 						sb.Append("<FORM METHOD=\"POST\"><TABLE BORDER=1 CELLPADDING=2 CELLSPACING=2>");
