@@ -17,7 +17,8 @@ namespace WiRNS
             {
                 System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(requestUri);
                 req.Method = "GET";
-                System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
+                using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
+                {
 
                 // If you know the Content-Length, do the normal thing:
                 if (resp.ContentLength > 0)
@@ -58,6 +59,7 @@ namespace WiRNS
                     // finally, copy the buffer into the output array, starting
                     // at the correct position. 
                     System.Array.Copy(System.Text.Encoding.ASCII.GetBytes(bytes), 0, output, output.Length - bytes.Length, bytes.Length);
+                }
                 }
             }
             catch (Exception)
@@ -159,7 +161,7 @@ namespace WiRNS
             string fileStatus = "";
 
             string action = "";
-            if (requestValues != null)
+            if (requestValues != null && WiRNSMain.doSecurity)
             {
                 string[] allValues = requestValues.Split('&');
                 foreach (string perElement in allValues)
@@ -331,7 +333,7 @@ namespace WiRNS
                     SetDisabled="DISABLED";
                 }
                 table += "\n<INPUT TYPE=\"file\" NAME=\"browser\" " + SetDisabled +" SIZE=\"60\" STYLE=\"z-index:0; \" onchange = \"var i = this.value.lastIndexOf('\\\\'); document.getElementById('frmPhotos').directory.value = this.value.substr(0,i);document.getElementById('frmPhotos').directory.onchange();\">";
-                table += "\n<INPUT TYPE=\"TEXT\" NAME=\"directory\" VALUE=\"" + wirnsDir + "\" STYLE=\"position:absolute; left:10px; width:380px; z-index:1; \" onchange=\"pleasewait(this.value,frmPhotos.folderHeight.value);\">";
+                table += "\n<INPUT TYPE=\"TEXT\" NAME=\"directory\" VALUE=\"" + System.Web.HttpUtility.HtmlAttributeEncode(wirnsDir) + "\" STYLE=\"position:absolute; left:10px; width:380px; z-index:1; \" onchange=\"pleasewait(this.value,frmPhotos.folderHeight.value);\">";
                 table += "\n</TD><TD></TD><TD ALIGN=\"CENTER\"><b>Replay:</b><SELECT NAME=\"replay\" onchange=changeReplay(this.value);>";
 
                 for (int i = 0; i < WiRNSMain.replays.Count; i++)
@@ -474,7 +476,7 @@ namespace WiRNS
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\Photos", true);
             key.SetValue("LastReplayPath", replayDir);
             key.SetValue("LastReplay", replayIP);
-            string tr = "\n<br>Folder:<SELECT id=\"repfolder\" NAME=\"repfolder\" onchange=changeFolder('" + replayIP + "',this.value,frmPhotos.folderHeight.value);>";
+            string tr = "\n<br>Folder:<SELECT id=\"repfolder\" NAME=\"repfolder\" onchange=\"changeFolder('" + System.Web.HttpUtility.HtmlAttributeEncode(System.Web.HttpUtility.JavaScriptStringEncode(replayIP)) + "',this.value,frmPhotos.folderHeight.value);\">";
             string selected = "";
             string folderName = "";
             string ipFolder;
