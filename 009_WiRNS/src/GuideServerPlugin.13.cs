@@ -24,6 +24,11 @@ namespace WiRNS
 		private static string DisplayJITlist(string requestValues)
 		{
             WiRNSMain.waitForQueue(30);
+			SQLiteConnection dbc = null;
+			IDbTransaction myTransaction = null;
+			IDataReader dr = null;
+			try
+			{
 
 			// check for do not record all exclude list
 			RegistryKey wirnsKey = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration",true);
@@ -46,7 +51,7 @@ namespace WiRNS
             DateTime n = DateTime.Now;
             int year = n.Year, month = n.Month, day = n.Day, hour = n.Hour;
 
-			SQLiteConnection dbc = WiRNSMain.OpenDatabase();
+			dbc = WiRNSMain.OpenDatabase();
 			
 			SQLiteCommand Sql = dbc.CreateCommand();
 			o.Append("<title>WiRNS - Upcoming JIT List</title></DIV>");
@@ -119,7 +124,7 @@ namespace WiRNS
 			Sql.CommandText = "ATTACH DATABASE '" + WiRNSMain.aPath + "\\dnra.db' AS dnra";
 			Sql.ExecuteNonQuery();
 			
-			IDbTransaction myTransaction = dbc.BeginReaderTransaction();
+			myTransaction = dbc.BeginReaderTransaction();
 
 			string prevTitle = "";
 			string prevEpTitle = "";
@@ -129,7 +134,7 @@ namespace WiRNS
 
 			DateTime beforeTime = DateTime.Now.AddDays(-2);
 			
-			IDataReader dr = Sql.ExecuteReader();
+			dr = Sql.ExecuteReader();
 			long currentRow = 0;
 			while (dr.Read())
 			{
@@ -159,17 +164,17 @@ namespace WiRNS
 						o.Append("\n<TD>" + dr.GetString(2) + "</TD>");
 						if (titleStyleReplay != "")
 							o.Append("\n<TD>" + WiRNSMain.sqlUnEscape(dr.GetString(5)) + "</TD>"); // replay name column
-						o.Append("\n<TD><A HREF=/manage/ShowSearch?option=is&field=title&showtitle=" + HttpUtility.UrlEncode(dr.GetString(4)) + " target=\"_blank\">" + WiRNSMain.sqlUnEscape(dr.GetString(4)) + "</A></TD>");
+						o.Append("\n<TD><A HREF=/manage/ShowSearch?option=is&field=title&showtitle=" + HttpUtility.UrlEncode(dr.GetString(4)) + " target=\"_blank\">" + HttpUtility.HtmlEncode(WiRNSMain.sqlUnEscape(dr.GetString(4))) + "</A></TD>");
 						if (WiRNSMain.sqlUnEscape(dr.GetString(9)) != "-" || partNumber > 0)
 						{
 							string fullEpisode = WiRNSMain.sqlUnEscape(dr.GetString(10)).Replace("'","\\'").Replace("\"","\\'\\'");
 							string episodeTitle = WiRNSMain.sqlUnEscape(dr.GetString(9));
 							if (partNumber > 0)
 								episodeTitle += " (Part " + partNumber + " of " + partTotal + ")";
-							o.Append("\n<TD><A onmouseover=\"popup('" + fullEpisode + "','lavender')\" onmouseout=\"kill()\" HREF=\"javascript://\">" + episodeTitle + "</A></TD>");
+							o.Append("\n<TD><A onmouseover=\"popup('" + fullEpisode + "','lavender')\" onmouseout=\"kill()\" HREF=\"javascript://\">" + HttpUtility.HtmlEncode(episodeTitle) + "</A></TD>");
 						}
 						else if (WiRNSMain.sqlUnEscape(dr.GetString(10)) != "")
-							o.Append("\n<TD>" + WiRNSMain.sqlUnEscape(dr.GetString(10)) + "</TD>");
+							o.Append("\n<TD>" + HttpUtility.HtmlEncode(WiRNSMain.sqlUnEscape(dr.GetString(10))) + "</TD>");
 						else
 							o.Append("\n<TD>-</TD>");
 
@@ -239,10 +244,23 @@ namespace WiRNS
 			}
 			dr.Close();
 			myTransaction.Commit();
-			dbc.Close();
-            WiRNSMain.deQueue();
 			o.Append("</TABLE></DIV></BODY></HTML>");
 			return(o.ToString());
+			}
+			catch
+			{
+				if (dr != null)
+					dr.Close();
+				if (myTransaction != null)
+					myTransaction.Rollback();
+				throw;
+			}
+			finally
+			{
+				if (dbc != null)
+					dbc.Close();
+				WiRNSMain.deQueue();
+			}
 		}
 		private string UpdateJitMatchRecord(string requestValues)
 		{
