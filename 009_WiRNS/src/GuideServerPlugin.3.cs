@@ -67,7 +67,7 @@ namespace WiRNS
                         string replaycolor = " COLOR=\"white\" ";
                         if (replay.UpdateFailed)
                             replaycolor = " COLOR = \"red\" ";
-                        string refresh = "<FORM METHOD=\"POST\" ACTION=\"/manage/RecordingScheduleRefresh\" STYLE=\"DISPLAY:INLINE\"><INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + WiRNSMain.replays.GetKey(i) + "\"><INPUT TYPE=\"submit\" VALUE=\"Refresh\" TITLE=\"Press to refresh schedules\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px\"></FORM>";
+                        string refresh = "<FORM METHOD=\"POST\" ACTION=\"/manage/RecordingScheduleRefresh\" STYLE=\"DISPLAY:INLINE\"><INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + Convert.ToString(WiRNSMain.replays.GetKey(i)).Replace("{", "{{").Replace("}", "}}") + "\"><INPUT TYPE=\"submit\" VALUE=\"Refresh\" TITLE=\"Press to refresh schedules\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px\"></FORM>";
                         string updatetime = "";
                         if (replay.guideFileTime != 0)
                         {
@@ -240,7 +240,7 @@ namespace WiRNS
                                     + "&prepad=" + rge.beforePadding
                                     + "&postpad=" + rge.afterPadding
                                     + "&keep=" + rge.keep
-                                    + "&replayid=" + label
+                                    + "&replayid=" + Uri.EscapeDataString(label).Replace("'", "%27")
                                     + "&guaranteed=" + reservedslots
                                     + "&quality=" + rge.Quality
                                     + "&recordtype=" + recordType
@@ -267,7 +267,7 @@ namespace WiRNS
 
                                 recordLink = "javascript:popUp('/manage/SlotRequest?title=" + WiRNSMain.EncodeHex(rge.showTitle) +
                                     "&Action=Change&channelID=" + channelID 
-                                    + "&replayid=" + label
+                                    + "&replayid=" + Uri.EscapeDataString(label).Replace("'", "%27")
                                     + "&guaranteed=" + reservedslots
                                     + "&quality=" + rge.Quality
                                     + "&channeltype=" + recordType
