@@ -346,7 +346,7 @@ namespace WiRNS
                             tempHider = "\t\t" + hiderInputs + " <INPUT TYPE=\"SUBMIT\" NAME=\"action\" VALUE=\"" + temp10 + "\" TITLE=\"Press to " + temp10.ToLower() + " all shows\" onclick=\"setState(this)\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px; background-color: " + temp15 + "\">\n\t</FORM>\n";
                         }
 
-                        string tempRefresher = "<FORM METHOD=\"POST\" ACTION=\"/manage/ReplayGuideRefresh\" STYLE=\"DISPLAY:INLINE\"><INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + WiRNSMain.replays.GetKey(replayCounter) + "\"><INPUT TYPE=\"submit\" VALUE=\"Refresh\" TITLE=\"Press to refresh guide\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px\"></FORM>";
+                        string tempRefresher = "<FORM METHOD=\"POST\" ACTION=\"/manage/ReplayGuideRefresh\" STYLE=\"DISPLAY:INLINE\"><INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + Convert.ToString(WiRNSMain.replays.GetKey(replayCounter)).Replace("{", "{{").Replace("}", "}}") + "\"><INPUT TYPE=\"submit\" VALUE=\"Refresh\" TITLE=\"Press to refresh guide\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px\"></FORM>";
                         sb.Append("<TD><TABLE CELLPADDING=2 CELLSPACING=2 BORDER=1>");
                         displaySort = "";
                         if (WiRNSMain.doRSS)
@@ -545,7 +545,7 @@ namespace WiRNS
                                         if (showTotal == true)
                                             order2 = ": --totalcount--";
 
-                                        sb.AppendFormat("\n<TR>\n<TD  BGCOLOR=\"#29414A\" COLSPAN=\"3\"><FONT FACE=\"Verdana\" COLOR=\"white\" SIZE=\"2\"><B>" + tempC + order2 + "</B></TD></TR>");
+                                        sb.Append("\n<TR>\n<TD  BGCOLOR=\"#29414A\" COLSPAN=\"3\"><FONT FACE=\"Verdana\" COLOR=\"white\" SIZE=\"2\"><B>" + tempC + order2 + "</B></TD></TR>");
                                         clump2 = tempC;
                                         clump3 = tempCI;
                                         groupCounter = 0;
@@ -575,16 +575,15 @@ namespace WiRNS
                                     showLink = "javascript:popUp('/manage/ManageReplayShow?showID=" + dr.GetString(3) + "&replay=" + rep.name + "&replayIP=" + rep.ip + "')";
                                 else
                                     showLink = "javascript:popUp('/manage/ManageReplayShow?showID=" + dr.GetString(3) + "&replay=" + rep.name + "')";
-                                sb.AppendFormat
+                                sb.Append
                                 (
                                     "\n<TR CLASS=\"" + linkState + "\" ID=\"RD" + review + "" + replayCounter + "\" style=\"font-size: 9pt; font-weight: 500; font-family: arial; \">\n<TD VALIGN=\"MIDDLE\" ID=\"D" + review + "" + replayCounter + "\"" + valeClass + ">" +
                                                 tempStar +
-                                                optionalB +
+                                                optionalB.Replace("{0}", sqlUnEscape(dr.GetString(0))) +
                                                 tempViewer +
-                                                "<A onmouseover=\"popup('" + descGuide.Replace("'", "\\'").Replace("\"", "\\'\\'") + "','lavender')\" onmouseout=\"kill()\" HREF=\"" + showLink + "\">{1}</A></DIV></TD>\n" +
-                                                "<TD " + valeClass + " ALIGN=\"RIGHT\">{2}&nbsp;({3}m)</TD>" +
-                                                showForm + "<FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + stateColor + "\"><INPUT TYPE=\"SUBMIT\" id=\"ED" + review + "" + replayCounter + "\" NAME=\"Delete\" VALUE=\"Delete\"" + valeDL + " onFocus=\"this.blur()\" onclick=\"delShow('D" + review + "" + replayCounter + "','" + dr.GetString(0).Replace("'", "\\'") + "','" + confirmDelete + "','" + dr.GetString(3) + "','" + deleteIP + "','" + dr.GetString(11) + "','" + dr.GetString(12) + "') \" style=\"width: " + thirdLevel + "; background-color: #FF0000;font-size: 7pt;font-family: verdana;\"></TD></FORM>\n</TR>",
-                                                        sqlUnEscape(dr.GetString(0)), clump, timely, dr.GetString(5)
+                                                "<A onmouseover=\"popup('" + descGuide.Replace("'", "\\'").Replace("\"", "\\'\\'") + "','lavender')\" onmouseout=\"kill()\" HREF=\"" + showLink + "\">" + clump + "</A></DIV></TD>\n" +
+                                                "<TD " + valeClass + " ALIGN=\"RIGHT\">" + timely + "&nbsp;(" + dr.GetString(5) + "m)</TD>" +
+                                                showForm + "<FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + stateColor + "\"><INPUT TYPE=\"SUBMIT\" id=\"ED" + review + "" + replayCounter + "\" NAME=\"Delete\" VALUE=\"Delete\"" + valeDL + " onFocus=\"this.blur()\" onclick=\"delShow('D" + review + "" + replayCounter + "','" + dr.GetString(0).Replace("'", "\\'") + "','" + confirmDelete + "','" + dr.GetString(3) + "','" + deleteIP + "','" + dr.GetString(11) + "','" + dr.GetString(12) + "') \" style=\"width: " + thirdLevel + "; background-color: #FF0000;font-size: 7pt;font-family: verdana;\"></TD></FORM>\n</TR>"
                                                     );
                                 if (darker == "darkrow")
                                     darker = "lightrow";
