@@ -130,7 +130,7 @@ namespace WiRNS
                             channelID = kvarray[1];
                             break;
                         case "moreInfo":
-                            moreInfo = WiRNSMain.DecodeHex(kvarray[1]);
+                            moreInfo = HttpUtility.HtmlEncode(WiRNSMain.DecodeHex(kvarray[1]));
                             break;
                         case "subtitle":
                             subtitle = WiRNSMain.DecodeHex(kvarray[1]);
@@ -244,11 +244,15 @@ namespace WiRNS
                   }
                   WiRNSMain.waitForQueue();
 
-                  SQLiteConnection db = WiRNSMain.OpenDatabase();
+                  SQLiteConnection db = null;
+                  IDataReader datareader = null;
+                  try
+                  {
+                  db = WiRNSMain.OpenDatabase();
                   SQLiteCommand cmd = db.CreateCommand();
                   cmd.CommandText = "select a.program, a.episode, a.description, a.duration, a.quality, a.channelID, a.actors, a.gueststars, a.producers, a.director, a.serialnumber, b.name, b.isn,a.recordtime,a.duration,a.quality,a.showid,a.channel,a.GOPcount,b.type,a.tuning,a.tmsID,a.callSign,a.stationName,a.tvRating,a.ProgramFlag,a.MovieRecord,a.Flags,a.Suzuki,a.partNumber,a.partTotal,a.category,b.serialnumber,c.categoryID from replayguide as a, replays as b, categories as c where b.name=? AND b.serialnumber=a.serialnumber AND c.serialnumber=a.serialnumber AND a.showid=? AND c.categoryName=a.Category";
                   SetSqlParameters(cmd, replay, showID);
-                  IDataReader datareader = cmd.ExecuteReader();
+                  datareader = cmd.ExecuteReader();
                   while (datareader.Read())
                   {
                       program = sqlUnEscape(datareader.GetString(0));
@@ -283,7 +287,7 @@ namespace WiRNS
 			  
 			  string mpaaRating,subyearTitle,subratingTitle;
 			  mpaaRating=	subyearTitle=	subratingTitle="";
-			  if (((Convert.ToInt64(Flags)>>5)&0x01)==1)
+			  if (Flags.Length > 0 && ((Convert.ToInt64(Flags)>>5)&0x01)==1)
 			  {
 			      long realrating=0;
 			      try
@@ -392,7 +396,7 @@ namespace WiRNS
 			      actorLink +=	  "<A HREF=\"http://www.imdb.com/find?s=nm&q="
 				          + HttpUtility.UrlEncode(strArray[i].Trim())
 				          + "\" target=\"_blank\">"
-				          + strArray[i].Trim() + "</A>";
+				          + HttpUtility.HtmlEncode(strArray[i].Trim()) + "</A>";
                               if (i < (strArray.Length - 1))
                               {
                                   actorLink+= ", ";
@@ -409,7 +413,7 @@ namespace WiRNS
 			      guestLink +=	  "<A HREF=\"http://www.imdb.com/find?s=nm&q="
 				          + HttpUtility.UrlEncode(strArray[i].Trim())
 				          + "\" target=\"_blank\">"
-				          + strArray[i].Trim()+ "</A>";
+				          + HttpUtility.HtmlEncode(strArray[i].Trim())+ "</A>";
                               if (i < (strArray.Length - 1))
                               {
                                   guestLink += ", ";
@@ -417,13 +421,13 @@ namespace WiRNS
                           }
                           guestLink="\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Guest(s): </B>" + guestLink  + "</FONT><BR>\n";
                       }
-                      if (datareader.GetString(8).Length > 1)
+                      if (producer.Length > 1)
                       {
-                          producerLink = "\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Producer(s): </B>" + sqlUnEscape(datareader.GetString(8))  + "</FONT><BR>\n";
+                          producerLink = "\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Producer(s): </B>" + HttpUtility.HtmlEncode(producer)  + "</FONT><BR>\n";
                       }
-                      if (datareader.GetString(9).Length > 1)
+                      if (director.Length > 1)
                       {
-                          directorLink = "\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Director(s): </B>" + sqlUnEscape(datareader.GetString(9))  + "</FONT><BR>\n";
+                          directorLink = "\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Director(s): </B>" + HttpUtility.HtmlEncode(director)  + "</FONT><BR>\n";
                       }
                   }
                   datareader.Close();
@@ -453,13 +457,19 @@ namespace WiRNS
                       CategoryHideButtonState = "Unhide";
                       CategoryHideButtonColor = "#FF0000";
                   }
-                  datareader.Close();
-                  db.Close();
+                  }
+                  finally
+                  {
+                      if (datareader != null)
+                          datareader.Close();
+                      if (db != null)
+                          db.Close();
+                      WiRNSMain.deQueue();
+                  }
                   if(subtitle.Length > 0)
                       datFilename = WiRNSMain.FixupFilename(program + " - " + subtitle);
                   else
                       datFilename = WiRNSMain.FixupFilename(program);
-                  WiRNSMain.deQueue();
               }
             }
             if (submit == "Submit")
@@ -813,9 +823,9 @@ namespace WiRNS
 						  Flags = xtr.GetAttribute("FLAGS");
 					      if( xtr.GetAttribute("SUZUKI") != null )
 						  Suzuki = xtr.GetAttribute("SUZUKI");
-					      mpgsize = Convert.ToInt32(xtr.GetAttribute("MPEGSIZE"));
-					      evtsize = Convert.ToInt32(xtr.GetAttribute("EVTSIZE"));
-					      ndxsize = Convert.ToInt32(xtr.GetAttribute("NDXSIZE"));
+					      mpgsize = Convert.ToInt64(xtr.GetAttribute("MPEGSIZE"));
+					      evtsize = Convert.ToInt64(xtr.GetAttribute("EVTSIZE"));
+					      ndxsize = Convert.ToInt64(xtr.GetAttribute("NDXSIZE"));
                                               string ndxtime = xtr.GetAttribute("EVENT_TIME");
                                               break;
 
@@ -833,15 +843,15 @@ namespace WiRNS
                           string temp = "<option value=\"MPEG_RTV50\">ReplayTV V5.0 MPEG</option><option value=\"MPEG_RTV45\">ReplayTV V4.5 MPEG</option><option value=\"MPEG_RTV43\">ReplayTV V4.3 MPEG</option></select>";
                           string HTML = temp.Replace("option value=\"" + MPEGtype + "\"","option SELECTED=\"selected\" VALUE=\"" + MPEGtype + "\" ");
                           xmltext.Append("<html>\n");
-                          xmltext.Append("<title>Edit Show Details: " + WiRNSMain.revertXMLSpecialChar(program) + " - " + WiRNSMain.revertXMLSpecialChar(subtitle) + "</title>\n");
-                          xmltext.Append("<head><FONT FACE=\"Verdana\" SIZE=\"4\"><B>Edit Show Details:</B> " + program + " - " + subtitle + "</FONT><br>\n");
+                          xmltext.Append("<title>Edit Show Details: " + HttpUtility.HtmlEncode(WiRNSMain.revertXMLSpecialChar(program)) + " - " + HttpUtility.HtmlEncode(WiRNSMain.revertXMLSpecialChar(subtitle)) + "</title>\n");
+                          xmltext.Append("<head><FONT FACE=\"Verdana\" SIZE=\"4\"><B>Edit Show Details:</B> " + HttpUtility.HtmlEncode(program) + " - " + HttpUtility.HtmlEncode(subtitle) + "</FONT><br>\n");
                           xmltext.Append("</head>\n");
                           xmltext.Append("<FONT FACE=\"Verdana\" SIZE=\"2\"><B>Show File Name:</B> " + HttpUtility.HtmlEncode(FileName) + "</FONT><br>\n");
                           xmltext.Append("<body bgcolor=\"#CCCCFF\">\n");
                           string width = "STYLE=\"width: 100%;\"";
                           xmltext.Append("\t<FORM ACTION=\"/manage/ManageReplayShow\" METHOD=\"POST\"><TABLE BORDER=1 CELLPADDING=2 CELLSPACING=2 WIDTH=\"100%\">\n");
-                          xmltext.Append("\t<TR><TD STYLE=\"width: 10%;\"><FONT FACE=\"Verdana\" SIZE=\"2\"><B>Show</B></FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"show\" " + width + " VALUE=\"" + WiRNSMain.revertXMLSpecialChar(program) + "\"></TD></TR>\n");
-                          xmltext.Append("\t<TR><TD STYLE=\"width: 10%;\"><FONT FACE=\"Verdana\" SIZE=\"2\"><B>Episode</B></FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"episode\"  " + width + " VALUE=\"" + WiRNSMain.revertXMLSpecialChar(subtitle) + "\"></TD></TR>\n");
+                          xmltext.Append("\t<TR><TD STYLE=\"width: 10%;\"><FONT FACE=\"Verdana\" SIZE=\"2\"><B>Show</B></FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"show\" " + width + " VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.revertXMLSpecialChar(program)) + "\"></TD></TR>\n");
+                          xmltext.Append("\t<TR><TD STYLE=\"width: 10%;\"><FONT FACE=\"Verdana\" SIZE=\"2\"><B>Episode</B></FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"episode\"  " + width + " VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.revertXMLSpecialChar(subtitle)) + "\"></TD></TR>\n");
                           xmltext.Append("\t<TR><TD STYLE=\"width: 10%;\"><FONT FACE=\"Verdana\" SIZE=\"2\"><B>Description</B></FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"showdesc\"  " + width + " VALUE=\"" + WiRNSMain.revertXMLSpecialChar(description) + "\"></TD></TR>\n");
                           xmltext.Append("\t<TR><TD STYLE=\"width: 10%;\"><FONT FACE=\"Verdana\" SIZE=\"2\"><B>Actors</B></FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"actors\"  " + width + " VALUE=\"" + WiRNSMain.revertXMLSpecialChar(actors) + "\"></TD></TR>\n");
                           xmltext.Append("\t<TR><TD STYLE=\"width: 10%;\"><FONT FACE=\"Verdana\" SIZE=\"2\"><B>Guest Stars</B></FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"guests\"  " + width + " VALUE=\"" + WiRNSMain.revertXMLSpecialChar(guests) + "\"></TD></TR>\n");
