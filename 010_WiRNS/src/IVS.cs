@@ -110,9 +110,10 @@ namespace WiRNS
 
 				for(int i=0;i<WiRNSMain.replays.Count;++i)
 				{
-					r = (ReplayType)WiRNSMain.replays.GetByIndex(i);
-					if(r.port == publicPort)
+					ReplayType rp = (ReplayType)WiRNSMain.replays.GetByIndex(i);
+					if(rp.port == publicPort)
 					{
+						r = rp;
 						wirnsProxyAddr = r.ip;
 						if(r.ip != WiRNSMain.config.wirnsip)
 							doProxy = true;
@@ -156,11 +157,11 @@ namespace WiRNS
 				string proxyRequest = "http://";
 				if(proxy || doProxy)
 				{
-					IPhdr = "X-Dest-Addr: " + r.ip + "\r\n";
+					IPhdr = "X-Dest-Addr: " + wirnsProxyAddr + "\r\n";
 					doProxy = true;
 					if(proxy)
 						http11 = false;
-					proxyRequest += r.ip + messageParams[0] + (messageParams.Length>1?"?"+messageParams[1]:"");
+					proxyRequest += wirnsProxyAddr + messageParams[0] + (messageParams.Length>1?"?"+messageParams[1]:"");
 				}
 
 				if((port == WiRNSMain.config.ispport) || (port == WiRNSMain.config.wirnsport))
@@ -425,7 +426,7 @@ namespace WiRNS
 					{
 						if(doProxy)
 						{
-							response = Encoding.Default.GetString(Replay.HTTPClient.ProxyRequest(message,false,r.ip,false));
+							response = Encoding.Default.GetString(Replay.HTTPClient.ProxyRequest(message,false,wirnsProxyAddr,false));
 						}
 						else
 						{
@@ -512,11 +513,11 @@ namespace WiRNS
 								if(!WiRNSMain.HaveRealReplay || (wirnsProxyAddr.IndexOf(WiRNSMain.config.wirnsip) < 0 && !r.IVSIntercept))
 								{
 									response = Encoding.Default.GetString(ProxyIVSRequest(message,data,false,wirnsProxyAddr,http11));
-									rg.DoIVSShow(showData,remoteaddress,fromAddr,ref sr,r.IVSIntercept,autoReceive);
+									rg.DoIVSShow(showData,remoteaddress,fromAddr,ref sr,r != null && r.IVSIntercept,autoReceive);
 								}
 								else if(WiRNSMain.HaveRealReplay)
 								{
-									bool started = rg.DoIVSShow(showData,remoteaddress,fromAddr,ref sr,r.IVSIntercept,autoReceive);
+									bool started = rg.DoIVSShow(showData,remoteaddress,fromAddr,ref sr,r != null && r.IVSIntercept,autoReceive);
 
 									if(started)
 									{
@@ -634,6 +635,7 @@ namespace WiRNS
 
 			byte[] firstBytes = new byte[0];
 			byte[] headerBytes = new byte[0];
+			HttpWebResponse httpWebResponse = null;
 
 			try
 			{
@@ -675,7 +677,7 @@ namespace WiRNS
 
 
 				// Get the response.
-				HttpWebResponse httpWebResponse = (HttpWebResponse) req.GetResponse();
+				httpWebResponse = (HttpWebResponse) req.GetResponse();
 				Stream responseStream = httpWebResponse.GetResponseStream();
 	
 				byte[] connect = Encoding.Default.GetBytes("#####REPLAY_CHUNK_START#####4194304#####0\r\n");
@@ -911,6 +913,11 @@ namespace WiRNS
 				WiRNSMain.DebugLogger.Log("GetIVSFile(): requestUri: " + requestUri + " Offset: " + Offset + " fileSize: " + fileSize);
 				WiRNSMain.DebugLogger.Log("GetIVSFile(): " + ex);
 			}
+			finally
+			{
+				if(httpWebResponse != null)
+					httpWebResponse.Close();
+			}
 		
 			if(!WiRNSMain.isWin32NT)
 				currentProcess.PriorityClass = currentPriority;
@@ -1099,6 +1106,7 @@ namespace WiRNS
 					reader.Flush();
 					reader.Close();
 					reader.Dispose();
+					reader = null;
 
 					eos=true;
 
@@ -1389,6 +1397,7 @@ namespace WiRNS
 				bytes = GrowArray(bytes,recvd.Length);
 				Array.Copy(Encoding.ASCII.GetBytes(recvd),0,bytes,bytes.Length - recvd.Length,recvd.Length);
 			}
+			res.Close();
 
 			return bytes;
 		}
