@@ -155,8 +155,11 @@ namespace IxteTix
                 WiRNSMain.DebugLogger.Log("Syslog write decoded syslog file: " + exc);
             }
 
-            tsw.Flush();
-            tsw.Close();
+            if (tsw != null)
+            {
+                tsw.Flush();
+                tsw.Close();
+            }
             WiRNSMain.DebugLogger.Log("Plain text syslog: " + prefix.Replace('\\', '/') + ".txt");
         }
 
