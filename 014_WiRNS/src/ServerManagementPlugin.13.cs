@@ -413,7 +413,7 @@ namespace WiRNS
       {
         // Any error while listing paths stops that list silently, and the rest of the page still
         // renders.
-        for (int i = 0; i < showPaths.GetLength(0); i++)
+        for (int i = 0; i < showPaths.GetLength(1); i++)
         {
           if (showPaths[0, i] != null && showPaths[0, i].Length > 0)
           {
