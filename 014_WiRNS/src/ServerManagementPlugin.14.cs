@@ -611,6 +611,7 @@ namespace WiRNS
                 fs.Flush();
                 fs.Close();
                 fs.Dispose();
+                fs = null;
                 if (http11)
                 {
                     xSend = GrowArray(xSend, xTail.Length);
@@ -659,6 +660,7 @@ namespace WiRNS
         {
             string cHeader = "";
             string xSend = "";
+            System.IO.FileStream fs = null;
             try
             {
                 long bytesSent = 0;
@@ -672,7 +674,7 @@ namespace WiRNS
                     xSend = WiRNSMain.HTTP10HeaderXUA.Replace("X-Host-Addr: " + WiRNSMain.config.wirnsip + "\r\n", "X-Host-Addr: " + WiRNSMain.config.wirnsip + "\r\n");
                 
 
-                System.IO.FileStream fs = new System.IO.FileStream(FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                fs = new System.IO.FileStream(FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 // The attached-file header carries the guide time as both names and the full file
                 // length, followed by the start marker that the file bytes follow.
                 cHeader = "00000000\n";
@@ -714,7 +716,7 @@ namespace WiRNS
                     }
                     byte[] added = new byte[rLen];
                     System.Array.Copy(downBytes, added, rLen);
-                    cHeader += System.Text.Encoding.Default.GetString(added);
+                    cHeader += System.Text.Encoding.GetEncoding(28591).GetString(added);
                     int cp1Len = cHeader.Length;
                     if (lastChunk)
                     {
@@ -730,7 +732,7 @@ namespace WiRNS
                     firstChunk = false;
                     if (!lastChunk)
                     {
-                        l_handler.Send(System.Text.Encoding.Default.GetBytes(xSend), xSend.Length, System.Net.Sockets.SocketFlags.None);
+                        l_handler.Send(System.Text.Encoding.GetEncoding(28591).GetBytes(xSend), xSend.Length, System.Net.Sockets.SocketFlags.None);
                         xSend = "";
                     }
                 }
@@ -767,17 +769,21 @@ namespace WiRNS
                         xSend += cHeader;
                     }
                 }
-                l_handler.Send(System.Text.Encoding.Default.GetBytes(xSend), xSend.Length, System.Net.Sockets.SocketFlags.None);
+                l_handler.Send(System.Text.Encoding.GetEncoding(28591).GetBytes(xSend), xSend.Length, System.Net.Sockets.SocketFlags.None);
                 l_handler.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                 l_handler.Close();
             }
             catch (System.Net.Sockets.SocketException)
             {
                 // ignore socket timeout or any other socket exceptions
+                if (fs != null)
+                    fs.Close();
             }
             catch (Exception ex)
             {
                 WiRNSMain.DebugLogger.Log("SendChunkFile: " + ex.Message);
+                if (fs != null)
+                    fs.Close();
             }
             cHeader = "";
             xSend = "";
