@@ -296,7 +296,7 @@ namespace WiRNS
                             response = response + "<FONT FACE=\"Verdana\" SIZE=\"2\"><b>WiRNS Log</b></FONT> " + feedLink + "<BR>";
                             while ((s = r.ReadLine()) != null)
                             {
-                                response = response + s + "<BR>";
+                                response = response + HttpUtility.HtmlEncode(s) + "<BR>";
                             }
                             r.Close();
                             r.Dispose();
@@ -327,7 +327,7 @@ namespace WiRNS
                                     response = response + "<BR><FONT FACE=\"Verdana\" SIZE=\"2\"><b>WiRNS Debug Log</b></FONT><BR>";
                                     while ((s = r.ReadLine()) != null)
                                     {
-                                        response = response + s + "<BR>";
+                                        response = response + HttpUtility.HtmlEncode(s) + "<BR>";
                                     }
                                     r.Close();
                                     r.Dispose();
@@ -390,7 +390,7 @@ namespace WiRNS
                                     StreamReader r = new StreamReader(fs);
                                     while ((backup_s = r.ReadLine()) != null)
                                     {
-                                        response = response + backup_s + "<BR>";
+                                        response = response + HttpUtility.HtmlEncode(backup_s) + "<BR>";
                                     }
                                     r.Close();
                                     r.Dispose();
