@@ -220,8 +220,9 @@ namespace WiRNS {
 
 		    case "repeatDays":
 			
+			int repeatDaysValue = Int32.Parse(HttpUtility.UrlDecode(pairs[1]));
 			myKey.SetValue("RepeatDays", HttpUtility.UrlDecode(pairs[1]));
-			if (Int32.Parse(HttpUtility.UrlDecode(pairs[1])) > 0) {
+			if (repeatDaysValue > 0) {
 			    WiRNSMain.WiRNSLogger.Log("WiRNS will flag all shows as Repeat if Original Air Date is more than " + HttpUtility.UrlDecode(pairs[1]) + " days older than showtime.");
 			}
 		
@@ -313,18 +314,18 @@ namespace WiRNS {
 
 		helpvar = "This is your login for your SchedulesDirect account.";
 		configPage += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + helpImage.Replace("REPLACE_ME", helpvar) + "<A HREF=\"http://www.schedulesdirect.org\" target=\"_blank\">SchedulesDirect</A> Login 1:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectlogin0\" VALUE=\""+
-		    WiRNSMain.config.datadirectlogin[0]+ "\"></TD>";
+		    HttpUtility.HtmlEncode(WiRNSMain.config.datadirectlogin[0])+ "\"></TD>";
 		helpvar = "This is your password for your SchedulesDirect account.";
 		configPage += "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + helpImage.Replace("REPLACE_ME", helpvar) + "SchedulesDirect Password 1:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectpassword0\" VALUE=\""+
-		    WiRNSMain.config.datadirectpassword[0] + "\"></TD></TR>";
+		    HttpUtility.HtmlEncode(WiRNSMain.config.datadirectpassword[0]) + "\"></TD></TR>";
 
 		configPage += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\"><A HREF=\"http://www.schedulesdirect.org\" target=\"_blank\">SchedulesDirect</A> Login 2:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectlogin1\" VALUE=\""+
-		    WiRNSMain.config.datadirectlogin[1]+ "\"></TD><TD><FONT FACE=\"Verdana\" SIZE=\"2\">SchedulesDirect Password 2:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectpassword1\" VALUE=\""+
-		    WiRNSMain.config.datadirectpassword[1] + "\"></TD></TR>";
+		    HttpUtility.HtmlEncode(WiRNSMain.config.datadirectlogin[1])+ "\"></TD><TD><FONT FACE=\"Verdana\" SIZE=\"2\">SchedulesDirect Password 2:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectpassword1\" VALUE=\""+
+		    HttpUtility.HtmlEncode(WiRNSMain.config.datadirectpassword[1]) + "\"></TD></TR>";
 
 		configPage += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\"><A HREF=\"http://www.schedulesdirect.org\" target=\"_blank\">SchedulesDirect</A> Login 3:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectlogin2\" VALUE=\""+
-		    WiRNSMain.config.datadirectlogin[2]+ "\"></TD><TD><FONT FACE=\"Verdana\" SIZE=\"2\">SchedulesDirect Password 3:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectpassword2\" VALUE=\""+
-		    WiRNSMain.config.datadirectpassword[2] + "\"></TD></TR>";
+		    HttpUtility.HtmlEncode(WiRNSMain.config.datadirectlogin[2])+ "\"></TD><TD><FONT FACE=\"Verdana\" SIZE=\"2\">SchedulesDirect Password 3:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectpassword2\" VALUE=\""+
+		    HttpUtility.HtmlEncode(WiRNSMain.config.datadirectpassword[2]) + "\"></TD></TR>";
 
 		configPage += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Lineup 1 Offset:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"offset1\" VALUE=\""+WiRNSMain.config.Offset1+"\"></TD>";
 		configPage += "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">Lineup 2 Offset:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"offset2\" VALUE=\""+WiRNSMain.config.Offset2+"\"></TD>";
@@ -403,8 +404,8 @@ namespace WiRNS {
 		configPage += dropTemp.Replace("OPTION VALUE=\"" + NetTime[1].Substring(3,2) + "\"", "OPTION SELECTED=\"selected\" VALUE=\"" + NetTime[1].Substring(3,2) +"\"");
 
 		helpvar = "Full path to batch file for executing an XMLTV scraper.";
-		String tmpString = configPage + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + helpImage.Replace("REPLACE_ME", helpvar) + "xmlTV command:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"xmltvpath\" VALUE=\"" + (string) myKey.GetValue("xmlTVpath","") + "\"></TD>";
-		configPage = tmpString + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">xmlTV Arguments:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"xmlTVArguments\" VALUE=\"" + XMLTVArgs + "\"></TD></TR>";
+		String tmpString = configPage + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + helpImage.Replace("REPLACE_ME", helpvar) + "xmlTV command:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"xmltvpath\" VALUE=\"" + HttpUtility.HtmlEncode((string) myKey.GetValue("xmlTVpath","")) + "\"></TD>";
+		configPage = tmpString + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">xmlTV Arguments:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"xmlTVArguments\" VALUE=\"" + HttpUtility.HtmlEncode(XMLTVArgs) + "\"></TD></TR>";
 
 		configPage += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Next Call Start Time:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"NextCallStartTime\" VALUE=\"" + NextCallStartTime + "\"></TD></TR>";
 		string forceNextCallTime = "";
