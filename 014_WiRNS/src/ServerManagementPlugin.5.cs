@@ -42,7 +42,7 @@ namespace WiRNS
 			bool useWebProxy;
 			bool useWinProxy;
 			string proxyHost;
-			int proxyPort;
+			string proxyPort;
 			string proxyUser;
 			string proxyPassword;
 			string proxyDomain;
@@ -55,7 +55,7 @@ namespace WiRNS
 			useWebProxy = Convert.ToBoolean((string)regProxy.GetValue("UseProxy", "false"));
 			useWinProxy = Convert.ToBoolean((string)regProxy.GetValue("winProxy", "false"));
 			proxyHost = (string)regProxy.GetValue("ProxyHost", "");
-			proxyPort = Convert.ToInt32((string)regProxy.GetValue("ProxyPort", "8080"));
+			proxyPort = (string)regProxy.GetValue("ProxyPort", "8080");
 			proxyUser = (string)regProxy.GetValue("ProxyUser", "");
 			proxyPassword = (string)regProxy.GetValue("ProxyPassword", "");
 			proxyDomain = (string)regProxy.GetValue("ProxyDomain", "");
@@ -75,19 +75,19 @@ namespace WiRNS
 							regProxy.SetValue("winProxy", "true".ToLower());
 							break;
 						case "ProxyHost":
-							regProxy.SetValue("ProxyHost", newValues[1]);
+							regProxy.SetValue("ProxyHost", HttpUtility.UrlDecode(newValues[1]));
 							break;
 						case "ProxyPort":
-							regProxy.SetValue("ProxyPort", newValues[1]);
+							regProxy.SetValue("ProxyPort", HttpUtility.UrlDecode(newValues[1]));
 							break;
 						case "ProxyUser":
-							regProxy.SetValue("ProxyUser", newValues[1]);
+							regProxy.SetValue("ProxyUser", HttpUtility.UrlDecode(newValues[1]));
 							break;
 						case "ProxyPassword":
-							regProxy.SetValue("ProxyPassword", newValues[1]);
+							regProxy.SetValue("ProxyPassword", HttpUtility.UrlDecode(newValues[1]));
 							break;
 						case "ProxyDomain":
-							regProxy.SetValue("ProxyDomain", newValues[1]);
+							regProxy.SetValue("ProxyDomain", HttpUtility.UrlDecode(newValues[1]));
 							break;
 						default:
 							break;
@@ -107,7 +107,7 @@ namespace WiRNS
 				{ string p; if(useWebProxy){ p=" CHECKED" ; } else { p=""; } toolTip="Enable these proxy settings.";response += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + formPart.Replace("REPLACE_ME", toolTip) + "Use these proxy settings</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"UseProxy\"" + p + " VALUE=\"TRUE\"></TD></TR>";}
 				{ string p; if(useWinProxy){ p=" CHECKED" ; } else { p=""; } toolTip="Don't check/use Windows proxy settings.";response += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + formPart.Replace("REPLACE_ME", toolTip) + "Don't check/use Windows proxy settings.</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"winProxy\"" + p + " VALUE=\"TRUE\"></TD></TR>";}
 				toolTip="Host name or IP of proxy server.";response += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + formPart.Replace("REPLACE_ME", toolTip) + "Proxy Host</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"ProxyHost\" STYLE=\"width: 200px; \"  VALUE=\"" + HttpUtility.HtmlEncode(proxyHost) + "\"></TD></TR>";
-				toolTip="TCP Port the proxy server listens to.";response += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + formPart.Replace("REPLACE_ME", toolTip) + "Proxy Port</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"ProxyPort\" STYLE=\"width: 200px; \"  VALUE=\"" + proxyPort + "\"></TD></TR>";
+				toolTip="TCP Port the proxy server listens to.";response += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + formPart.Replace("REPLACE_ME", toolTip) + "Proxy Port</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"ProxyPort\" STYLE=\"width: 200px; \"  VALUE=\"" + HttpUtility.HtmlEncode(proxyPort) + "\"></TD></TR>";
 				toolTip="Username for the proxy server.";response += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + formPart.Replace("REPLACE_ME", toolTip) + "Proxy Username</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"ProxyUser\" STYLE=\"width: 200px; \"  VALUE=\"" + HttpUtility.HtmlEncode(proxyUser) + "\"></TD></TR>";
 				toolTip="Password for the proxy server.";response += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + formPart.Replace("REPLACE_ME", toolTip) + "Proxy Password</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"ProxyPassword\" STYLE=\"width: 200px; \"  VALUE=\"" + HttpUtility.HtmlEncode(proxyPassword) + "\"></TD></TR>";
 				toolTip="Authentication domain.";response += "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + formPart.Replace("REPLACE_ME", toolTip) + "Proxy Domain</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"ProxyDomain\" STYLE=\"width: 200px; \"  VALUE=\"" + HttpUtility.HtmlEncode(proxyDomain) + "\"></TD></TR>";
