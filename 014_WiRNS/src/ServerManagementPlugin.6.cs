@@ -147,7 +147,9 @@ namespace WiRNS
                      regkey.SetValue("upnpHost", HttpUtility.UrlDecode(paramset[1]));
                      break;
                   case "refresh":
-                     regkey.SetValue("RefreshInterval", HttpUtility.UrlDecode(paramset[1]));
+                     double newRefresh;
+                     if (double.TryParse(HttpUtility.UrlDecode(paramset[1]), out newRefresh))
+                        regkey.SetValue("RefreshInterval", HttpUtility.UrlDecode(paramset[1]));
                      break;
                   case "localShowsReadOnly":
                      regkey.SetValue("LocalShowsReadOnly", paramset[1].ToLower());
@@ -194,10 +196,14 @@ namespace WiRNS
                      splash.SetValue("ShowSplash", "true");
                      break;
                   case "MaxLogBackups":
-                     WiRNSMain.config.logLimit = System.Convert.ToInt32(paramset[1]);
+                     int newLogLimit;
+                     if (int.TryParse(paramset[1], out newLogLimit))
+                        WiRNSMain.config.logLimit = newLogLimit;
                      break;
                   case "jitfactor":
-                     WiRNSMain.config.JITFactor = System.Convert.ToInt32(paramset[1]);
+                     int newJITFactor;
+                     if (int.TryParse(paramset[1], out newJITFactor))
+                        WiRNSMain.config.JITFactor = newJITFactor;
                      break;
                }
             }
@@ -281,7 +287,9 @@ namespace WiRNS
          String refresh = (String)regkey.GetValue("RefreshInterval", "4");
          bFound = "Updates to ReplayGuide/ToDo/Poopli";
          guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Refresh Interval&nbsp(Hours):</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 35px \" NAME=\"refresh\" VALUE=\"" + HttpUtility.HtmlEncode(refresh) + "\"></TD>";
-         String fullJIT = Convert.ToString(WiRNSMain.config.JITFactor * Convert.ToDouble(refresh));
+         double refreshHours;
+         double.TryParse(refresh, out refreshHours);
+         String fullJIT = Convert.ToString(WiRNSMain.config.JITFactor * refreshHours);
          bFound = "If Refresh Interval=4 and Factor=2, JIT will run every 8 hours, covering 8 hours";
          guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Refresh Intervals per JIT Cycle:</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 35px \" NAME=\"jitfactor\" VALUE=\"" + HttpUtility.HtmlEncode((String)regkey.GetValue("JITFactor", "1")) + "\"> (Current Cycle: " + HttpUtility.HtmlEncode(fullJIT) + " hours)</TD></TR>";
          showTimeOPTIONS = "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Show Download Time: </FONT></TD><TD><SELECT NAME=\"DLHour\"><OPTION VALUE=\"01\">1<OPTION VALUE=\"02\">2<OPTION VALUE=\"03\">3<OPTION VALUE=\"04\">4<OPTION VALUE=\"05\">5<OPTION VALUE=\"06\">6<OPTION VALUE=\"07\">7<OPTION VALUE=\"08\">8<OPTION VALUE=\"09\">9<OPTION VALUE=\"10\">10<OPTION VALUE=\"11\">11<OPTION VALUE=\"12\">12<OPTION VALUE=\"13\">13<OPTION VALUE=\"14\">14<OPTION VALUE=\"15\">15<OPTION VALUE=\"16\">16<OPTION VALUE=\"17\">17<OPTION VALUE=\"18\">18<OPTION VALUE=\"19\">19<OPTION VALUE=\"20\">20<OPTION VALUE=\"21\">21<OPTION VALUE=\"22\">22<OPTION VALUE=\"23\">23<OPTION VALUE=\"00\">24</SELECT>";
