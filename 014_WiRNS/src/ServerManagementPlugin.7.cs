@@ -215,7 +215,7 @@ namespace WiRNS
                         tmpS = reader.GetString(0);
                         if (tmpS != curr)
                         {
-                            ret += "\n<TD><INPUT TYPE=\"TEXT\" NAME=\"fav" + tmpS + "\" STYLE=\"font-size: 8pt;font-family: verdana;font-weight:bold;width: 100%;text-align: center;cursor: text\" VALUE=\"" + tmpS + "\"></b></FONT></TD>";
+                            ret += "\n<TD><INPUT TYPE=\"TEXT\" NAME=\"fav" + HttpUtility.HtmlAttributeEncode(tmpS) + "\" STYLE=\"font-size: 8pt;font-family: verdana;font-weight:bold;width: 100%;text-align: center;cursor: text\" VALUE=\"" + HttpUtility.HtmlAttributeEncode(tmpS) + "\"></b></FONT></TD>";
                             favNames.Add(tmpS);
                             curr = tmpS;
                         }
@@ -281,7 +281,7 @@ namespace WiRNS
                             if (listOfBoxes != null && listOfBoxes.Contains(";" + channel.ToString() + ";"))
                                 CHECKED = " CHECKED";
 
-                            ret += "\n<TD ALIGN='center'><INPUT TYPE=\"CHECKBOX\" NAME=\"box" + curFav + "|"  + currentProvider + "|" + channel + "\" VALUE=\"1\"" + CHECKED +  "></TD>";
+                            ret += "\n<TD ALIGN='center'><INPUT TYPE=\"CHECKBOX\" NAME=\"box" + HttpUtility.HtmlAttributeEncode(curFav) + "|"  + currentProvider + "|" + channel + "\" VALUE=\"1\"" + CHECKED +  "></TD>";
                         }
 
                         ret += "\n<TD ALIGN='center'><INPUT TYPE=\"CHECKBOX\" NAME=\"box#NEW#|" + currentProvider + "|" + channel + "\" VALUE=\"1\"></TD>";
@@ -359,7 +359,9 @@ namespace WiRNS
                             reg.SetValue("Server", HttpUtility.UrlDecode(parts[1]));
                             break;
                         case "CheckInterval":
-                            reg.SetValue("CheckInterval", Convert.ToString(Convert.ToInt32(parts[1])));
+                            Int32 newInterval;
+                            if (Int32.TryParse(parts[1], out newInterval))
+                                reg.SetValue("CheckInterval", Convert.ToString(newInterval));
                             Email.StopEmailTimer();
                             Email.StartEmailTimer();
                             reg = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\email", true);
@@ -432,12 +434,12 @@ namespace WiRNS
                 ret += "<INPUT TYPE=RADIO NAME=\"Method\" VALUE=\"mapi\"" + checkedMAPI + ">MAPI</TD>";
 
                 helpTxt = "Your ISP's mail server. mail.server.com:port - port optional";
-                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "POP3 Mail Server</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"Server\"  STYLE=\"width: 200px; \"VALUE=\"" + Server + "\"></TD></TR>";
+                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "POP3 Mail Server</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"Server\"  STYLE=\"width: 200px; \"VALUE=\"" + HttpUtility.HtmlAttributeEncode(Server) + "\"></TD></TR>";
                 
                 helpTxt = "May not be required for MAPI.";
-                ret += "<TR><TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "e-mail Account</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"Account\" VALUE=\"" + Account + "\"></TD>";
+                ret += "<TR><TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "e-mail Account</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"Account\" VALUE=\"" + HttpUtility.HtmlAttributeEncode(Account) + "\"></TD>";
 
-                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "Password</TD><TD><INPUT TYPE=\"PASSWORD\" NAME=\"Password\" VALUE=\"" + Password + "\"></TD></TR>";
+                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "Password</TD><TD><INPUT TYPE=\"PASSWORD\" NAME=\"Password\" VALUE=\"" + HttpUtility.HtmlAttributeEncode(Password) + "\"></TD></TR>";
 
                 String checkedMarkAsRead = "";
                 String checkedDelete = "";
@@ -468,18 +470,18 @@ namespace WiRNS
                 ret += "<TR><TD>Enable e-mail Sends:</TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"SendEmail\"" + checkedSendEmail + " VALUE=\"TRUE\"></TD>";
 
                 helpTxt = "Your ISP's SMTP mail server.";
-                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "SMTP Mail Server:</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"SMTPServer\"  STYLE=\"width: 200px; \" VALUE=\"" + SMTPServer + "\"></TD></TR>";
+                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "SMTP Mail Server:</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"SMTPServer\"  STYLE=\"width: 200px; \" VALUE=\"" + HttpUtility.HtmlAttributeEncode(SMTPServer) + "\"></TD></TR>";
                 
                 helpTxt = "Not required if your ISP allows unauthenticated sends.";
-                ret += "<TR><TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "SMTP Account:</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"SMTPAccount\" STYLE=\"width: 200px; \" VALUE=\"" + SMTPAccount + "\"></TD>";
+                ret += "<TR><TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "SMTP Account:</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"SMTPAccount\" STYLE=\"width: 200px; \" VALUE=\"" + HttpUtility.HtmlAttributeEncode(SMTPAccount) + "\"></TD>";
 
-                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "Password:</TD><TD><INPUT TYPE=\"PASSWORD\" NAME=\"SMTPPassword\" VALUE=\"" + SMTPPassword + "\"></TD></TR>";
+                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "Password:</TD><TD><INPUT TYPE=\"PASSWORD\" NAME=\"SMTPPassword\" VALUE=\"" + HttpUtility.HtmlAttributeEncode(SMTPPassword) + "\"></TD></TR>";
 
                 helpTxt = "Sender email address, must be in proper email address format.";
-                ret += "<TR><TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "From:</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"SMTPFrom\" STYLE=\"width: 200px; \" VALUE=\"" + SMTPFrom + "\"></TD>";
+                ret += "<TR><TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "From:</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"SMTPFrom\" STYLE=\"width: 200px; \" VALUE=\"" + HttpUtility.HtmlAttributeEncode(SMTPFrom) + "\"></TD>";
 
                 helpTxt = "Address to which the emails will be sent.  Must be in proper email address format.";
-                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "To:</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"SMTPTo\" STYLE=\"width: 200px; \" VALUE=\"" + SMTPTo + "\"></TD></TR>";
+                ret += "<TD>" + helpIcon.Replace("REPLACE_ME", helpTxt) + "To:</TD><TD><INPUT TYPE=\"TEXT\" NAME=\"SMTPTo\" STYLE=\"width: 200px; \" VALUE=\"" + HttpUtility.HtmlAttributeEncode(SMTPTo) + "\"></TD></TR>";
 
                 ret += "\n<TR><TD COLSPAN=\"4\" ALIGN=\"CENTER\"><INPUT TYPE=\"SUBMIT\" NAME=\"UPDATE\" VALUE=\"UPDATE\"></TD></TR></TABLE></FORM>";
 
