@@ -32,7 +32,7 @@ namespace WiRNS {
             int everynumber = 15;
             string everyperiod = "";
 
-            if (requestValues != null) {
+            if (requestValues != null && WiRNSMain.doSecurity) {
                 string wirnsevent = "";
                 string success = "";
                 string sequence = "";
@@ -126,9 +126,9 @@ namespace WiRNS {
                 }//end switch
 
                 if (updateSQL) {
-                    responseString = "<META HTTP-EQUIV=Refresh CONTENT=\"2; URL=/manage/ConfigureEvents\"></DIV><BR><FONT FACE=\"Verdana\" SIZE=\"2\">" + action + " of event " + wirnsevent + " SUCCESSFUL.</FONT><BR>";
+                    responseString = "<META HTTP-EQUIV=Refresh CONTENT=\"2; URL=/manage/ConfigureEvents\"></DIV><BR><FONT FACE=\"Verdana\" SIZE=\"2\">" + HttpUtility.HtmlEncode(action) + " of event " + HttpUtility.HtmlEncode(wirnsevent) + " SUCCESSFUL.</FONT><BR>";
                 } else {
-                    responseString = "<META HTTP-EQUIV=Refresh CONTENT=\"2; URL=/manage/ConfigureEvents\"></HEAD><BODY bgcolor=\"#FF0000\"></DIV><BR><FONT FACE=\"Verdana\" SIZE=\"2\">" + action + " of event " + wirnsevent + " FAILED.</FONT><BR>";
+                    responseString = "<META HTTP-EQUIV=Refresh CONTENT=\"2; URL=/manage/ConfigureEvents\"></HEAD><BODY bgcolor=\"#FF0000\"></DIV><BR><FONT FACE=\"Verdana\" SIZE=\"2\">" + HttpUtility.HtmlEncode(action) + " of event " + HttpUtility.HtmlEncode(wirnsevent) + " FAILED.</FONT><BR>";
                 }
                 Events.LoadEvents();
             } else {
@@ -225,9 +225,9 @@ namespace WiRNS {
                                 tmpData = tmpData.Substring(0, tmpData.Length);
                             }
                             if (y == 4) {
-                                responseString = responseString + "\n<INPUT TYPE=\"HIDDEN\" id=\"col" + (x + 5) + "_" + y + "\" VALUE=\"" + tmpData + "\">";
+                                responseString = responseString + "\n<INPUT TYPE=\"HIDDEN\" id=\"col" + (x + 5) + "_" + y + "\" VALUE=\"" + HttpUtility.HtmlEncode(tmpData) + "\">";
                             } else {
-                                responseString = responseString + "\n<TD><INPUT TYPE=\"HIDDEN\" id=\"col" + (x + 5) + "_" + y + "\" VALUE=\"" + tmpData + "\">" + tmpData + "</TD>";
+                                responseString = responseString + "\n<TD><INPUT TYPE=\"HIDDEN\" id=\"col" + (x + 5) + "_" + y + "\" VALUE=\"" + HttpUtility.HtmlEncode(tmpData) + "\">" + HttpUtility.HtmlEncode(tmpData) + "</TD>";
                             }
                         }
                         responseString = responseString + "\n<TD><INPUT TYPE=\"BUTTON\" NAME=\"EDIT\" VALUE=\"Edit\" onclick=\"EditRow(" + (x + 5) + ")\"></TD></TR>";
@@ -252,9 +252,9 @@ namespace WiRNS {
                             } else {
                                 responseString = responseString + "\n";
                             }
-                            responseString = responseString + "<INPUT TYPE=\"HIDDEN\" id=\"col" + (x + 5) + "_" + y + "\" VALUE=\"" + tmpdata + "\">";
+                            responseString = responseString + "<INPUT TYPE=\"HIDDEN\" id=\"col" + (x + 5) + "_" + y + "\" VALUE=\"" + HttpUtility.HtmlEncode(tmpdata) + "\">";
                             if (writecol != "") {
-                                responseString = responseString + writecol + "</TD>";
+                                responseString = responseString + HttpUtility.HtmlEncode(writecol) + "</TD>";
                             }
                         }
                         responseString = responseString + "\n</TR></TABLE></TD></TR>";
