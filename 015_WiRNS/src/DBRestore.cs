@@ -62,11 +62,10 @@ namespace WiRNS {
 						WiRNSMain.WiRNSLogger.Log("Restoring Table:" + RestoreTable);
 						IDbTransaction SQLTransaction = dbMain.BeginTransaction();
 						try {
-							// This delete is committed on its own. If the copy below fails, the
-							// table stays empty.
+							// This delete shares one transaction with the inserts below. If the
+							// copy fails, the old rows are kept.
 							cmdMain.CommandText = "DELETE FROM " + RestoreTable;//make sure the restore table is empty
 							cmdMain.ExecuteNonQuery();
-							SQLTransaction.Commit();
 
 							cmdMain.CommandText = "PRAGMA table_info(" + RestoreTable + ")";
 							IDataReader reader1 = cmdMain.ExecuteReader();
@@ -101,9 +100,8 @@ namespace WiRNS {
 							}
 							cmdBackup.CommandText = StrSelect + " from " + RestoreTable;
 							reader1 = cmdBackup.ExecuteReader(); //start loop through table
-							// All inserts share one transaction, which is committed even after an
-							// error. Rows copied before the failure are kept.
-							SQLTransaction = dbMain.BeginTransaction();
+							// The delete and all inserts share one transaction, which is rolled
+							// back after an error.
 							while (reader1.Read()) { //loop through ever row
 								first = true;
 								string StrValues = StrInsert + ") VALUES (";
@@ -122,7 +120,7 @@ namespace WiRNS {
 							WiRNSMain.WiRNSLogger.Log("Error: Unable to restore " + RestoreTable);
 							Continue = false;
 						}
-						SQLTransaction.Commit();
+						if (Continue) SQLTransaction.Commit(); else SQLTransaction.Rollback();
 						// Runs whether or not the copy succeeded.
 						cmdMain.CommandText = "REINDEX " + RestoreTable;//reindex must always be done
 						cmdMain.ExecuteNonQuery();
@@ -138,6 +136,7 @@ namespace WiRNS {
 			} catch (Exception DBRestoreExcept) {
 				WiRNSMain.WiRNSLogger.Log("Error restoring data for table " + RestoreTable);
 				WiRNSMain.DebugLogger.Log("Error restoring data for table " + RestoreTable + ": " + DBRestoreExcept);
+				Continue = false;
 			}
 			return Continue;
 		}
