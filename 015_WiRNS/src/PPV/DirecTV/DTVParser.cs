@@ -274,12 +274,19 @@ namespace WiRNS.PPV.DirecTV
 				int iExcludedCharPos = sLine.IndexOf('"');
 				if (iExcludedCharPos >= 0)
 				{
-					sFields[iField] = sLine.Substring(iExcludedCharPos+1,1);				
+					sFields[iField] = sLine.Substring(iExcludedCharPos+1);
+					int iEndQuotePos = sFields[iField].IndexOf('"');
+					if (iEndQuotePos >= 0)
+						sFields[iField] = sFields[iField].Substring(0, iEndQuotePos);
 				
 					if(sFields[iField].StartsWith("\""))
 					{
 						sFields[iField] = "";			
 					}
+				}
+				else
+				{
+					sFields[iField] = sLine;
 				}
 			}
 			return sFields;
