@@ -403,7 +403,8 @@ namespace WiRNS.PPV.DirecTVSports
 
                     SQLiteCommand oCmd = oConn.CreateCommand();
                     IDbTransaction transaction = oConn.BeginTransaction();
-
+                    try
+                    {
                     while (Enumerator.MoveNext())
                     {
 
@@ -462,6 +463,13 @@ namespace WiRNS.PPV.DirecTVSports
                     }
 
                     transaction.Commit();
+                    }
+                    catch
+                    {
+                        transaction.Rollback();
+                        oConn.Close();
+                        throw;
+                    }
                     oConn.Close();
                 }
 
@@ -469,8 +477,8 @@ namespace WiRNS.PPV.DirecTVSports
             }
             catch (Exception e)
             {
-                // On failure the transaction is never committed and the connection is not closed
-                // here.
+                // On failure the transaction has already been rolled back and the connection
+                // closed.
                 WiRNSMain.WiRNSLogger.Log(String.Format("Error processing PROGRAM_TABLE: {0}", e.Message));
 
             }
@@ -494,7 +502,8 @@ namespace WiRNS.PPV.DirecTVSports
                 SQLiteConnection oConn = WiRNSMain.OpenDatabase();
                 SQLiteCommand oCmd = oConn.CreateCommand();
                 IDbTransaction transaction = oConn.BeginTransaction();
-
+                try
+                {
                 IEnumerator Enumerator = DTVSports.aEpisodes.GetEnumerator();
 
 
@@ -568,6 +577,13 @@ namespace WiRNS.PPV.DirecTVSports
 
 
                 transaction.Commit();
+                }
+                catch
+                {
+                    transaction.Rollback();
+                    oConn.Close();
+                    throw;
+                }
                 oConn.Close();
             }
             catch (Exception e)
