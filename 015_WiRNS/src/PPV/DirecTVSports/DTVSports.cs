@@ -167,7 +167,7 @@ namespace WiRNS.PPV.DirecTVSports
 					char[] sEndExclude = {'"','}',')'};
 					string[] sFields = SplitProgramLine(sLine, sSplitter, sBeginExclude, sEndExclude);
 
-					if(sFields.Length > 1)
+					if(sFields[1] != null)
 					{
 						if(sFields[1].Length < 4)
 							program.sProgramID = "SP" +sFields[1]+"1230000";
@@ -180,7 +180,7 @@ namespace WiRNS.PPV.DirecTVSports
 					{
 						program.sEPGID = sFields[2];
 					}
-					if(sFields.Length > 3)
+					if(sFields[3] != null)
 					{
 						program.sTitle = sFields[3].Replace("'","''");
 					}
@@ -192,7 +192,7 @@ namespace WiRNS.PPV.DirecTVSports
 					{
 						program.sProgramYear = sFields[5];
 					}
-					if(sFields.Length > 7)
+					if(sFields[7] != null)
 					{
 						program.sDescription = sFields[7].Replace("'","''");
 					}
