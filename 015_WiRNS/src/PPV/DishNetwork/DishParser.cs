@@ -486,6 +486,7 @@ namespace WiRNS.PPV.DishNetwork
 
 		private bool FetchTitleData()
 		{
+			ArrayList DishPrograms = new ArrayList();
 			try {
 				string FetchURLStr = PPVSetting("DetailsURL", @"http://dishnetwork.tvlistings.zap2it.com/dishsite/listings/progdetails.asp?prog_id=");
 				string titleRegexStr = "<b>(?<title>.+)\\s*</b>";
@@ -499,7 +500,6 @@ namespace WiRNS.PPV.DishNetwork
 				string DhtmlResponse = null;
 				string[] ShowBits = null;
 				
-				ArrayList DishPrograms = new ArrayList();
 				Regex extraRegex = null;
 				Match extraMatch = null;
 				IDictionaryEnumerator TitlesEnum = DishPPVTitles.GetEnumerator();
@@ -699,9 +699,12 @@ namespace WiRNS.PPV.DishNetwork
 			}
 			catch (Exception )
 			{
+				Xmltv.Programme[] tempProgArray = new Xmltv.Programme[DishPrograms.Count];
+				DishPrograms.CopyTo(tempProgArray);
+				DishPPVListings.Programs = tempProgArray;
 			}
-			// Any error above is swallowed. In that case the programmes already collected are
-			// never assigned, and the listings keep whatever programmes they had before.
+			// Any error above is swallowed. In that case the programmes collected so far are
+			// still assigned to the listings.
 			return true;
 		}
 
