@@ -17,6 +17,7 @@ namespace WiRNS.Replay
 		private string data;
 		private string isn;
 		private bool all;
+		private static readonly object guideSaveLock = new object();
 
 		public ReplayGuide()
 		{}
@@ -110,12 +111,17 @@ namespace WiRNS.Replay
 
 		public int SaveGuideAsXML(SQLiteCommand _cmd)
 		{
-			while (WiRNSMain.guideIsSaving)
+			lock (guideSaveLock)
 			{
-				System.Threading.Thread.Sleep(500);
+				while (WiRNSMain.guideIsSaving)
+				{
+					System.Threading.Thread.Sleep(500);
+				}
+				WiRNSMain.guideIsSaving = true;
 			}
-			WiRNSMain.guideIsSaving = true;
 			int retVal = -1;
+			try
+			{
 			if (File.Exists(guideFile))
 			{
 				switch (CheckVersion())
@@ -133,7 +139,11 @@ namespace WiRNS.Replay
 			{
 				WiRNSMain.WiRNSLogger.Log("No ReplayGuide for " + fname);
 			}
-			WiRNSMain.guideIsSaving = false;
+			}
+			finally
+			{
+				WiRNSMain.guideIsSaving = false;
+			}
 			return retVal;
 		}
 
@@ -417,7 +427,7 @@ namespace WiRNS.Replay
 
 						if (write1Show && timesSent < 15)
 						{
-							if (channelid != lastch)
+							if (channelid != lastch || !info.channelDone)
 							{
 								if(firstchannel == true)
 									firstchannel = false;
@@ -835,7 +845,7 @@ namespace WiRNS.Replay
 
 						if (write1Show && timesSent < 15)
 						{
-							if (channelid != lastch)
+							if (channelid != lastch || !info.channelDone)
 							{
 								if(firstchannel == true)
 									firstchannel = false;
@@ -1602,6 +1612,7 @@ namespace WiRNS.Replay
 					if (offsetOfShow < 0)
 					{
 						WiRNSMain.DebugLogger.Log(String.Format("Show not found on {0}.", fname));
+						return null;
 					}
 					Array.Copy(qnature, offsetOfShow, progRecord, 0, progRecord.Length);
 				}
