@@ -429,7 +429,7 @@ namespace WiRNS.Server
 							l_State.contentStart = Encoding.ASCII.GetString(l_State.memStream.ToArray()).IndexOf("\n\n") + 2;
 						}
 					}
-					if (l_State.memStream.Length == l_State.contentStart + l_State.contentLength)
+					if (l_State.memStream.Length >= l_State.contentStart + l_State.contentLength)
 					{
 						//request is fully received if upload is a larger file,we dont want to send a message as large as we received,so let's break it up by headers
 						message = Encoding.ASCII.GetString(l_State.memStream.ToArray());
