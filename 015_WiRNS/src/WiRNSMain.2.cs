@@ -448,6 +448,7 @@ namespace WiRNS
 	    private static void DoDishPPV(String providerName, String timezone) // parse Dish Network PPV programs
 	    {
 	        SetStatus("Processing Dish PPV", false);
+	        SQLiteConnection conn = null;
 	        try
 	        {
 	            WiRNSLogger.Log("Fetching DishNetwork PPV");
@@ -459,7 +460,7 @@ namespace WiRNS
 	            {
 	                WiRNS.Xmltv.Programme[] programs = ppv_data.Programs;
 	                waitForQueue(60);
-	                SQLiteConnection conn = OpenDatabase();
+	                conn = OpenDatabase();
 	                SQLiteCommand cmd = conn.CreateCommand();
 	                System.Collections.SortedList channels = new System.Collections.SortedList();
 	                IDbTransaction trans = conn.BeginTransaction();
@@ -572,6 +573,7 @@ namespace WiRNS
 	        catch (Exception ex)
 	        {
 	            WiRNSLogger.Log("DoDishPPV(): " + ex);
+	            if (conn != null) conn.Close();
 	        }
 	    }
 	    public static string GetRecordDays(int days_of_week)
