@@ -99,7 +99,7 @@ namespace WiRNS.Xmltv
 
             foreach (Channel channel in channels)
             {
-                if (channel.channelId.Equals(channelId))
+                if (channel.channelId != null && channel.channelId.Equals(channelId))
                 {
                     returns = channel.displayName[0].Split(' ');
  
