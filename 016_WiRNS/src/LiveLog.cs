@@ -56,6 +56,7 @@ namespace WiRNS {
 		/// Clean up any resources being used.
 		/// </summary>
 		protected override void Dispose(bool disposing) {
+			if (disposing && watcher != null) watcher.Dispose();
 			base.Dispose(disposing);
 		}
 		
@@ -279,13 +280,21 @@ namespace WiRNS {
 			// This reverses the file-name mapping in ProcessLogFile, so "wirns.debug.log" gives
 			// "debug" and "wirns.log" gives "wirns".
 			if (aTabName.StartsWith("wirns.", StringComparison.OrdinalIgnoreCase)) aTabName = aTabName.Substring(6);
-			foreach (Control tab in tabControl1.Controls) {
-				foreach (Control ctrl in tab.Controls) {
-					if (ctrl is RichTextBox) {
-						if (string.Equals(ctrl.Name, aTabName, StringComparison.OrdinalIgnoreCase)) ProcessLogFile((RichTextBox)ctrl);
-						this.ScrollReset(ctrl);
+			try {
+				this.Invoke((MethodInvoker)delegate {
+					foreach (Control tab in tabControl1.Controls) {
+						foreach (Control ctrl in tab.Controls) {
+							if (ctrl is RichTextBox) {
+								if (string.Equals(ctrl.Name, aTabName, StringComparison.OrdinalIgnoreCase)) ProcessLogFile((RichTextBox)ctrl);
+								this.ScrollReset(ctrl);
+							}
+						}
 					}
-				}
+				});
+			} catch (ObjectDisposedException) {
+				return;
+			} catch (InvalidOperationException) {
+				return;
 			}
 			
 			// Start watching again
