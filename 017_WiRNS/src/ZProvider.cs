@@ -226,7 +226,7 @@ namespace WiRNS
 							  {
 								// Trims again so that "WiRNS_DirecTV:" fits as well. A
 								// 50-character name drops to 42, and 14 + 42 = 56.
-								if (length + "_DirecTV".Length > zipcodeHeader) length = length - (length + "_DirecTV".Length - zipcodeHeader);
+								if (length + "WiRNS_DirecTV:".Length > zipcodeHeader) length = length - (length + "WiRNS_DirecTV:".Length - zipcodeHeader);
 
 								zipcode_name = "WiRNS_DirecTV:" + tmp.Substring(0, length);
 							  }
