@@ -24,7 +24,7 @@ namespace WiRNS
 			ArrayList leftFolderList = new ArrayList();
 			ArrayList rightFolderList = new ArrayList();
 
-			if (requestValues != null)
+			if (requestValues != null && WiRNSMain.doSecurity)
 			{
 				foreach (string aval in requestValues.Split('&'))
 				{
