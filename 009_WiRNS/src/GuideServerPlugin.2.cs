@@ -121,7 +121,7 @@ namespace WiRNS {
                         if (replay.UpdateFailed) {
                             tmpColor = " COLOR = \"red\" ";
                         } 
-                        String rForm = "<FORM METHOD=\"POST\" ACTION=\"/manage/ToDoRefresh\" STYLE=\"DISPLAY:INLINE\"><INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + WiRNSMain.replays.GetKey(i) + "\"><INPUT TYPE=\"submit\" VALUE=\"Refresh\" TITLE=\"Press to refresh ToDo\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px\"></FORM>";
+                        String rForm = "<FORM METHOD=\"POST\" ACTION=\"/manage/ToDoRefresh\" STYLE=\"DISPLAY:INLINE\"><INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + Convert.ToString(WiRNSMain.replays.GetKey(i)).Replace("{", "{{").Replace("}", "}}") + "\"><INPUT TYPE=\"submit\" VALUE=\"Refresh\" TITLE=\"Press to refresh ToDo\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px\"></FORM>";
                         result.AppendFormat("<TR><TD BGCOLOR=\"#29414A\" COLSPAN=\"" + cols + "\"><FONT FACE=\"Verdana\"" + tmpColor + "SIZE=\"2\"><B>" + rForm + "<I>{0} {1}</I></B></TD></TR>", replay.name, rss);
 
                         String now = Convert.ToString(WiRNSMain.UnixTime(System.DateTime.Now.ToUniversalTime()));

@@ -386,7 +386,7 @@ namespace WiRNS
 							rowColor = "#9999FF";
 							sb.Append("<TD><TABLE CELLPADDING=2 CELLSPACING=2 BORDER=1>\n");
 							string refreshButton = "<FORM METHOD=\"POST\" ACTION=\"/manage/RecordingGuideUpdate\" STYLE=\"DISPLAY:INLINE\">"
-								+ "<INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + WiRNSMain.replays.GetKey(curTable) + "\">"
+								+ "<INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + Convert.ToString(WiRNSMain.replays.GetKey(curTable)).Replace("{", "{{").Replace("}", "}}") + "\">"
 								+"<INPUT TYPE=\"submit\" VALUE=\"Refresh\" TITLE=\"Press to refresh Replay\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px\"></FORM>";
 							sb.AppendFormat("<TR><TD BGCOLOR=\"#29414A\" COLSPAN=\"" + columns + "\"><FONT FACE=\"Verdana\" COLOR=\"white\" SIZE=\"2\"><B>" + refreshButton + "</B> <I>{0}</I>--flashingIcon--</TD></TR>\n", WiRNSMain.replays.GetKey(curTable));
 							long now2 = WiRNSMain.UnixTime(DateTime.Now.ToUniversalTime());
