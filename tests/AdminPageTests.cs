@@ -84,9 +84,10 @@ namespace WiRNS.Tests
 				int port = WiRNSMain.config.wirnsportnum;
 				WiRNSMain.config = new Configuration();
 				WiRNSMain.config.wirnsportnum = port;
-				string reply = ServerFixture.Post("/manage/ConfigureWirns", "upnpHost=Den+Server&upnpSerial=&wirnsip=127.0.0.1&dnsserver=&wirnsport=" + port +
+				string form = "upnpHost=Den+Server&upnpSerial=&wirnsip=127.0.0.1&dnsserver=&wirnsport=" + port +
 					"&ispport=0&UserTimeZoneDD=&UserTimeZone=&doUserTimeZone=False&ntpip=pool.ntp.org&MaxLogBackups=5&upnpUUID=&refresh=4&jitfactor=1&DLHour=03&DLMin=15" +
-					"&DownloadPowerOff=TRUE&throttleRate=500&smartDownload=TRUE&DoLogin=TRUE&skipLogon=&UserID=admin&Password=secret&UPDATE=UPDATE");
+					"&DownloadPowerOff=TRUE&throttleRate=500&smartDownload=TRUE&DoLogin=TRUE&skipLogon=&UserID=admin&Password=secret&UPDATE=UPDATE";
+				string reply = ServerFixture.Post("/manage/ConfigureWirns", form);
 
 				Assert.Contains("Configuration updated/reloaded.", reply);
 				Assert.Equal("Den Server|03:15|512000|true|false|admin|secret|true", String.Join("|", new string[] { GuideUpdateTests.Setting("upnpHost"), GuideUpdateTests.Setting("DownloadTimer"),
@@ -94,6 +95,13 @@ namespace WiRNS.Tests
 					GuideUpdateTests.Setting("DownloadAll"), GuideUpdateTests.Setting("UserID"), GuideUpdateTests.Setting("Password"), GuideUpdateTests.Setting("configured") }));
 				Assert.Equal("Den Server", WiRNSMain.config.upnpHost);
 				Assert.True(WiRNSMain.doSecurity);
+
+				// Empty numbers keep their values and a refresh interval that is no number is not
+				// saved: the rest is saved, and the status page and the to-do timer go on.
+				Assert.Contains("Configuration updated/reloaded.", ServerFixture.Post("/manage/ConfigureWirns", form.Replace("MaxLogBackups=5", "MaxLogBackups=")
+					.Replace("refresh=4", "refresh=four").Replace("jitfactor=1", "jitfactor=").Replace("DLMin=15", "DLMin=45")));
+				Assert.Equal("4|03:45", GuideUpdateTests.Setting("RefreshInterval") + "|" + GuideUpdateTests.Setting("DownloadTimer"));
+				Assert.StartsWith("HTTP/1.1 200 OK", ServerFixture.Get("/manage/index"));
 			}
 			finally
 			{
@@ -145,11 +153,18 @@ namespace WiRNS.Tests
 		{
 			try
 			{
-				Assert.Contains("Configuration updated/reloaded.", ServerFixture.Post("/manage/ConfigureDataDirect", "GuideUpdateTimeHour=00&GuideUpdateTimeMin=00" +
+				string form = "GuideUpdateTimeHour=00&GuideUpdateTimeMin=00" +
 					"&datadirectlogin0=&datadirectpassword0=&datadirectlogin1=&datadirectpassword1=&datadirectlogin2=&datadirectpassword2=&offset1=0&offset2=1000&offset3=2000" +
 					"&datadirectdays=2&repeatDays=3&FlagAntenna=satellite&powerDownNetConnect=TRUE&NetConnDay=1&NetConnHour=07&NetConnMin=00&xmltvpath=&xmlTVArguments=" +
-					"&NextCallStartTime=45&GetNextCallHour=02&GetNextCallMin=00&UPDATE=UPDATE"));
+					"&NextCallStartTime=45&GetNextCallHour=02&GetNextCallMin=00&UPDATE=UPDATE";
+				Assert.Contains("Configuration updated/reloaded.", ServerFixture.Post("/manage/ConfigureDataDirect", form));
 				Assert.Equal("3|1|07:00|02:00", GuideUpdateTests.Setting("RepeatDays") + "|" + GuideUpdateTests.Setting("NetConnectTime") + "|" + GuideUpdateTests.Setting("GetNextCall"));
+
+				// Repeat days that are no number are not saved: the page and the status page still show.
+				ServerFixture.Post("/manage/ConfigureDataDirect", form.Replace("repeatDays=3", "repeatDays=three"));
+				Assert.Equal("3", GuideUpdateTests.Setting("RepeatDays"));
+				Assert.StartsWith("HTTP/1.1 200 OK", ServerFixture.Get("/manage/ConfigureDataDirect"));
+				Assert.StartsWith("HTTP/1.1 200 OK", ServerFixture.Get("/manage/index"));
 			}
 			finally
 			{
@@ -205,6 +220,21 @@ namespace WiRNS.Tests
 			Assert.Contains("Table lineups restored.", ServerFixture.Post("/manage/RestoreDatabase", "table=lineups"));
 			Assert.Equal(new string[] { "Saved|true" }, GuideUpdateTests.Rows("SELECT name, included FROM lineups"));
 			GuideUpdateTests.Sql("DELETE FROM lineups");
+
+			// A table whose rows the backup cannot fill (a column more, that must be set) is not
+			// restored, and keeps its rows.
+			GuideUpdateTests.Sql("CREATE TABLE restored (name TEXT); INSERT INTO restored VALUES ('Old')");
+			try
+			{
+				ServerFixture.Get("/manage/BackupDatabase");
+				GuideUpdateTests.Sql("DROP TABLE restored; CREATE TABLE restored (name TEXT, added TEXT NOT NULL); INSERT INTO restored VALUES ('Kept', 'yes')");
+				Assert.Contains("Table restored not restored", ServerFixture.Post("/manage/RestoreDatabase", "table=restored"));
+				Assert.Equal(new string[] { "Kept|yes" }, GuideUpdateTests.Rows("SELECT name, added FROM restored"));
+			}
+			finally
+			{
+				GuideUpdateTests.Sql("DROP TABLE restored");
+			}
 		}
 
 		[Fact]
@@ -212,6 +242,11 @@ namespace WiRNS.Tests
 		{
 			GuideUpdateTests.Sql("DELETE FROM triggerEvents");
 			Assert.Contains("Security MUST be enabled", ServerFixture.Get("/manage/ConfigureEvents"));
+			string insert = "wirnsevent=Net+Connect&success=Failed&sequence=2&enabled=Y" +
+				"&year=-1&month=-1&day=-1&hour=-1&min=-1&everynumber=15&everyperiod=minutes&browser=&process=%2Fbin%2Ftrue&arguments=a+b&action=Insert";
+			// With the login off the form adds nothing either.
+			Assert.Contains("Security MUST be enabled", ServerFixture.Post("/manage/ConfigureEvents", insert));
+			Assert.Empty(GuideUpdateTests.Rows("SELECT event FROM triggerEvents"));
 			ServerFixture.SetConfig("DoLogin", "true");
 			WiRNSMain.SetSecurity();
 			try
@@ -219,8 +254,7 @@ namespace WiRNS.Tests
 				string page = ServerFixture.Get("/manage/ConfigureEvents");
 				Assert.Contains("<OPTION VALUE=\"Net Connect\">", page);
 				Assert.Contains("value=\"every\" name=\"timertype\" CHECKED>", page);
-				Assert.Contains("Insert of event Net Connect SUCCESSFUL.", ServerFixture.Post("/manage/ConfigureEvents", "wirnsevent=Net+Connect&success=Failed&sequence=2&enabled=Y" +
-					"&year=-1&month=-1&day=-1&hour=-1&min=-1&everynumber=15&everyperiod=minutes&browser=&process=%2Fbin%2Ftrue&arguments=a+b&action=Insert"));
+				Assert.Contains("Insert of event Net Connect SUCCESSFUL.", ServerFixture.Post("/manage/ConfigureEvents", insert));
 				Assert.Equal(new string[] { "Net Connect|Failed|2|/bin/true|a b|Y" }, GuideUpdateTests.Rows("SELECT event, result, sequence, process, arguments, enabled FROM triggerEvents"));
 				Assert.Equal("/bin/true", ((string[])Events.events[0])[3]);
 			}
@@ -240,6 +274,10 @@ namespace WiRNS.Tests
 			Assert.Contains("e-mail Configuration updated.", ServerFixture.Post("/manage/ConfigureEmail", "Method=pop3&Server=pop.home&Account=me&Password=pw&CheckInterval=5" +
 				"&SMTPServer=smtp.home&SMTPAccount=me&SMTPPassword=pw&SMTPFrom=WiRNS&SMTPTo=me%40home&UPDATE=UPDATE"));
 			Assert.Equal("pop.home|me|5|smtp.home|me@home|false", String.Join("|", new string[] { Email("Server"), Email("Account"), Email("CheckInterval"), Email("SMTPServer"), Email("SMTPTo"), Email("CheckEmail") }));
+			// An empty check interval keeps its value; the fields after it are saved.
+			Assert.Contains("e-mail Configuration updated.", ServerFixture.Post("/manage/ConfigureEmail", "Method=pop3&Server=pop.home&Account=me&Password=pw&CheckInterval=" +
+				"&SMTPServer=smtp.home&SMTPAccount=me&SMTPPassword=pw&SMTPFrom=WiRNS&SMTPTo=you%40home&UPDATE=UPDATE"));
+			Assert.Equal("5|you@home", Email("CheckInterval") + "|" + Email("SMTPTo"));
 		}
 
 		[Fact]

@@ -42,15 +42,15 @@ namespace WiRNS.Tests
 		/// Unit Den (blue, lineup Cable), a box whose snapshot holds the rule and show "Nova" (ReplayTests), as
 		/// the program holds it after a start.
 		/// </summary>
-		private void StartWithDen()
+		private void StartWithDen(string name = "Den", string title = "Nova")
 		{
 			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide");
 			Directory.CreateDirectory(Path.Combine(folder, "Video"));
 			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=Den\nmodel=5040\nserial=RTV5040DEN\nisn=00004-00001-00009\nnickname=Den Box\n");
-			File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), ReplayTests.Snapshot(false, "Nova"));
+			File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), ReplayTests.Snapshot(false, title));
 			box = new DvrBoxServer(folder, ServerFixture.FreePort());
-			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, color, isn, lineup1, enabled) VALUES ('Den', 'RTV5040DEN', ?, 5040, ?, 'blue', '00004-00001-00009', 'Cable', 'true')",
-				"127.0.0.1:" + box.Port, box.Port.ToString());
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, color, isn, lineup1, enabled) VALUES (?, 'RTV5040DEN', ?, 5040, ?, 'blue', '00004-00001-00009', 'Cable', 'true')",
+				name, "127.0.0.1:" + box.Port, box.Port.ToString());
 			server.Restart();
 		}
 
@@ -93,6 +93,23 @@ namespace WiRNS.Tests
 			page = ServerFixture.Get("/manage/RecordingSchedule");
 			Assert.Contains("<I>Den</I>: 1 schedule", page);
 			Assert.Contains(">Nova</FONT>", page);
+		}
+
+		/// <summary>
+		/// Braces in a unit's name and in a show's title, and a recording without flags.
+		/// </summary>
+		[Fact]
+		public void TheGuidePagesShowUnusualNamesAndARecordingWithoutFlags()
+		{
+			StartWithDen("Den {A}", "Nova {B}");
+			Assert.Contains(">Black Holes</A>", ServerFixture.Get("/manage/ReplayGuide?Days=0&sort0=lower%28program%29&Grouped=TRUE"));
+			Assert.Contains(">Black Holes</A>", ServerFixture.Get("/manage/ReplayGuide?Days=0"));
+			Assert.Contains("<I>Den {A}</I>: 1 schedule", ServerFixture.Get("/manage/RecordingSchedule"));
+			Assert.Contains("VALUE=\"Den {A}\"", ServerFixture.Get("/manage/ToDoList"));
+			Assert.Contains("VALUE=\"Den {A}\"", ServerFixture.Get("/manage/CurrentRecording"));
+
+			GuideUpdateTests.Sql("UPDATE replayguide SET Flags = NULL");
+			Assert.Contains("<title>Nova {B} - Black Holes</title>", ServerFixture.Get("/manage/ManageReplayShow?showID=" + ReplayTests.showTime + "&replay=Den+%7BA%7D&replayIP=127.0.0.1:" + box.Port));
 		}
 
 		[Fact]
@@ -385,8 +402,17 @@ namespace WiRNS.Tests
 			Assert.StartsWith("HTTP/1.1 404", ServerFixture.Get("/robots.txt"));
 			Assert.Equal(new Size(8, 6), Image("/manage/GetScreenShot?ReplayIP=127.0.0.1:" + box.Port).Size);
 
-			ServerFixture.Post("/manage/Photos", "browser=&directory=" + Uri.EscapeDataString(folder) + "&replay=127.0.0.1%3A" + box.Port + "&newfolder=&wirns=a.jpg&folderHeight=20&DeleteLocal=Delete");
+			string delete = "browser=&directory=" + Uri.EscapeDataString(folder) + "&replay=127.0.0.1%3A" + box.Port + "&newfolder=&wirns=a.jpg&folderHeight=20&DeleteLocal=Delete";
+			ServerFixture.Post("/manage/Photos", delete);
 			Assert.False(File.Exists(Path.Combine(folder, "a.jpg")));
+			// With the login off the photo page deletes nothing.
+			File.WriteAllText(Path.Combine(folder, "a.jpg"), "photo");
+			ServerFixture.SetConfig("DoLogin", "false");
+			WiRNSMain.SetSecurity();
+			Assert.Contains("Security MUST be enabled", ServerFixture.Post("/manage/Photos", delete));
+			Assert.True(File.Exists(Path.Combine(folder, "a.jpg")));
+			ServerFixture.SetConfig("DoLogin", "true");
+			WiRNSMain.SetSecurity();
 			ServerFixture.Post("/manage/Shows", "leftFolder=" + Uri.EscapeDataString(folder) + "&rightFolder=" + Uri.EscapeDataString(folder) + "&folderHeight=35&Action=Delete");
 			Assert.Contains("'n_value' : 35,", ServerFixture.Get("/manage/Shows"));
 		}

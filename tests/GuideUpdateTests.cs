@@ -195,8 +195,11 @@ namespace WiRNS.Tests
 				Assert.Equal(new string[] { "Cable A|10001|2", "Cable A|10002|4" }, Rows("SELECT name, station, channel FROM lineupmaps ORDER BY station"));
 				Assert.Equal(2, Rows("SELECT * FROM schedules WHERE station = '10001'").Length);
 
-				// A proxy saved without its port is logged at the next start, which goes on without it.
-				ServerFixture.Post("/manage/ConfigureProxy", "UseProxy=TRUE&ProxyHost=127.0.0.1&ProxyPort=&ProxyUser=&ProxyPassword=&ProxyDomain=");
+				// A proxy saved without its port is logged at the next start, which goes on without it;
+				// the page still shows, and the values are saved as they were typed.
+				ServerFixture.Post("/manage/ConfigureProxy", "UseProxy=TRUE&ProxyHost=127.0.0.1&ProxyPort=&ProxyUser=me%40home&ProxyPassword=&ProxyDomain=");
+				Assert.Equal("me@home", Setting("ProxyUser", "WebProxy"));
+				Assert.StartsWith("HTTP/1.1 200", ServerFixture.Get("/manage/ConfigureProxy"));
 				WiRNSMain.Stop();
 				// As in a new process: no logger before the start's own.
 				WiRNSMain.WiRNSLogger = null;

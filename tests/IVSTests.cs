@@ -105,6 +105,8 @@ namespace WiRNS.Tests
 		{
 			byte[] mpg = Content(100000);
 			ReplayTests.LocalShow(shows, "nova", ReplayTests.showTime, "", "Nova", "Black Holes", "About black holes", "High", 3600, "1001", mpg);
+			// A unit elsewhere, listed after Home, is not the one that sends.
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, enabled) VALUES ('Zed', 'RTV5040ZED', '127.0.0.2:1', 5040, '1', 'true')");
 			server.Restart();
 			string chunk = "/ivs-IVSGetFileChunk?isn=" + HomeIsn + "&chunksize=4194304&filepath=/name/mpeg/" + ReplayTests.showTime + ".mpg&start=";
 
@@ -120,6 +122,13 @@ namespace WiRNS.Tests
 			Assert.Contains("2001 File Not Found", Request(chunk.Replace(ReplayTests.showTime + ".mpg", "1.mpg") + "0"));
 			Ivs("UPDATE ivsxfer SET Denied = 'True'");
 			Assert.EndsWith("\r\n\r\n2001 File Not Found", Request(chunk + "0"));
+
+			// Asked without an ISN, the show is sent by the server's own unit too.
+			Ivs("DELETE FROM ivsxfer");
+			Assert.Equal(Start + Encoding.Default.GetString(mpg) + End, Dechunk(Request(chunk.Replace("isn=" + HomeIsn + "&", "") + "0")));
+			for (int i = 0; i < 50 && IvsRows("SELECT showid FROM ivsxfer").Length == 0; i++)
+				Thread.Sleep(100);
+			Assert.Equal(new string[] { "127.0.0.1" }, IvsRows("SELECT DISTINCT ReplayIP FROM ivsxfer"));
 		}
 
 		/// <summary>

@@ -58,6 +58,25 @@ namespace WiRNS.Tests
 		}
 
 		[Fact]
+		public void ALongSatelliteNameUnderSerialControlKeepsToItsPlaceInTheRecord()
+		{
+			string upstream = Record("NY31234", "DirecTV Satellite Service", 'S', "DTV Providers");
+			Upstream("cgi-bin/2.0/getzipcode2.pl", upstream);
+			string name = "Sky Satellite Television Service Of The Region";
+			GuideUpdateTests.Sql("INSERT INTO lineups (name, type, included) VALUES (?, 'Satellite', 'true')", name);
+			ServerFixture.SetConfig("SerialControl", "true");
+			try
+			{
+				Assert.Equal(upstream + Record("WIRNS01", "WiRNS_DirecTV:" + name.Substring(0, 42), 'S', ""),
+					ServerFixture.Body(ServerFixture.Get("/cgi-bin/2.0/getzipcode2.pl?serial=1111&zip=10001")));
+			}
+			finally
+			{
+				ServerFixture.SetConfig("SerialControl", "false");
+			}
+		}
+
+		[Fact]
 		public void ZipCodeAnswers500WhenALineupCannotBeTyped()
 		{
 			ServerFixture.SetConfig("FlagAntenna", "");

@@ -1,6 +1,9 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Finisar.SQLite;
 using Microsoft.Win32;
 using WiRNS;
@@ -55,6 +58,22 @@ namespace WiRNS.Tests
 			string reply = ServerFixture.Get("/index.html");
 			Assert.StartsWith("HTTP/1.1 200 OK", reply);
 			Assert.Contains("<META HTTP-EQUIV=\"Refresh\" CONTENT=\"0; URL=/manage/index\">", reply);
+		}
+
+		[Fact]
+		public void AFormSentAfterItsHeadAndFollowedByALineBreakIsAnswered()
+		{
+			using (TcpClient client = new TcpClient("127.0.0.1", WiRNSMain.config.wirnsportnum))
+			{
+				NetworkStream stream = client.GetStream();
+				stream.ReadTimeout = 20000;
+				byte[] head = Encoding.ASCII.GetBytes("POST /manage/ShowSearch HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: 26\r\n\r\n");
+				stream.Write(head, 0, head.Length);
+				Thread.Sleep(500);
+				byte[] form = Encoding.ASCII.GetBytes("field=title&showtitle=Nova\r\n");
+				stream.Write(form, 0, form.Length);
+				Assert.StartsWith("HTTP/1.1 200 OK", new StreamReader(stream, Encoding.ASCII).ReadLine() + "\r\n");
+			}
 		}
 	}
 }
