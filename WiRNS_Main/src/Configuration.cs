@@ -92,55 +92,55 @@ namespace WiRNS
             // any missing parent keys.
             RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"Software\WiRNS\configuration", true);
             if (rKey == null) { rKey = Registry.LocalMachine.CreateSubKey(@"Software\WiRNS\configuration"); }
-            rKey.SetValue("wirnsip", (Object)wirnsip);
-            rKey.SetValue("wirnsport",  (Object) wirnsport);
-            rKey.SetValue("ntpip", (Object) ntpip);
-            rKey.SetValue("IVSMagic", (Object) ivsmIPPort);
-            rKey.SetValue("IVSCategory", (Object) IVSCategory);
-            rKey.SetValue("UserTimeZone", (Object) UserTimeZone);
-            rKey.SetValue("doUserTimeZone", (Object) doUserTimeZone.ToString().ToLower());
-            rKey.SetValue("ispport", (Object) ispport);
-            rKey.SetValue("dnsserver", (Object) dnsserver);
+            rKey.SetValue("wirnsip", wirnsip);
+            rKey.SetValue("wirnsport",  wirnsport);
+            rKey.SetValue("ntpip", ntpip);
+            rKey.SetValue("IVSMagic", ivsmIPPort);
+            rKey.SetValue("IVSCategory", IVSCategory);
+            rKey.SetValue("UserTimeZone", UserTimeZone);
+            rKey.SetValue("doUserTimeZone", doUserTimeZone.ToString().ToLower());
+            rKey.SetValue("ispport", ispport);
+            rKey.SetValue("dnsserver", dnsserver);
             
             // Non web based servers
-            rKey.SetValue("StreamPort", (Object) StreamPort);
+            rKey.SetValue("StreamPort", StreamPort);
 
             // DataDirect service info
-            rKey.SetValue("datadirectlogin", (Object) datadirectlogin[0]);
-            rKey.SetValue("datadirectpassword", (Object) datadirectpassword[0]);
-            rKey.SetValue("datadirectlogin1", (Object) datadirectlogin[1]);
-            rKey.SetValue("datadirectpassword1", (Object) datadirectpassword[1]);
-            rKey.SetValue("datadirectlogin2", (Object) datadirectlogin[2]);
-            rKey.SetValue("datadirectpassword2", (Object) datadirectpassword[2]);
-            rKey.SetValue("backupDB", (Object) backupDB.ToString().ToLower());
+            rKey.SetValue("datadirectlogin", datadirectlogin[0]);
+            rKey.SetValue("datadirectpassword", datadirectpassword[0]);
+            rKey.SetValue("datadirectlogin1", datadirectlogin[1]);
+            rKey.SetValue("datadirectpassword1", datadirectpassword[1]);
+            rKey.SetValue("datadirectlogin2", datadirectlogin[2]);
+            rKey.SetValue("datadirectpassword2", datadirectpassword[2]);
+            rKey.SetValue("backupDB", backupDB.ToString().ToLower());
             String daysText = datadirectdays.ToString();
-            rKey.SetValue("datadirectdays", (Object)daysText);
-            rKey.SetValue("DDaddZIP", (Object) DDaddZIP.ToString().ToLower());
-            rKey.SetValue("awayMode", (Object) awayMode.ToString().ToLower());
-            rKey.SetValue("upnpServer", (Object) upnpServer.ToString().ToLower());
-            rKey.SetValue("upnpHost", (Object) upnpHost);
-            rKey.SetValue("showPriorities", (Object) showPriorities.ToString().ToLower());
-            rKey.SetValue("showClawfoot", (Object) showClawfoot.ToString().ToLower());
+            rKey.SetValue("datadirectdays", daysText);
+            rKey.SetValue("DDaddZIP", DDaddZIP.ToString().ToLower());
+            rKey.SetValue("awayMode", awayMode.ToString().ToLower());
+            rKey.SetValue("upnpServer", upnpServer.ToString().ToLower());
+            rKey.SetValue("upnpHost", upnpHost);
+            rKey.SetValue("showPriorities", showPriorities.ToString().ToLower());
+            rKey.SetValue("showClawfoot", showClawfoot.ToString().ToLower());
 
             // Serve guide data to Poopli
-            rKey.SetValue("DoServeGuideData", (Object) DoServeGuideData.ToString().ToLower());
-            rKey.SetValue("ServeMaxDescription", (Object) ServeMaxDescription.ToString().ToLower());
-            rKey.SetValue("ServeMaxAvailDescription", (Object) ServeMaxAvailDescription.ToString().ToLower());
-            rKey.SetValue("Offset1", (Object) Offset1.ToString());
-            rKey.SetValue("Offset2", (Object) Offset2.ToString());
-            rKey.SetValue("Offset3", (Object) Offset3.ToString());
-            rKey.SetValue("IVSTracker", (Object) IVSTracker.ToString().ToLower());
-            rKey.SetValue("ForceGetNextCall", (Object) forceGNC.ToString().ToLower());
+            rKey.SetValue("DoServeGuideData", DoServeGuideData.ToString().ToLower());
+            rKey.SetValue("ServeMaxDescription", ServeMaxDescription.ToString().ToLower());
+            rKey.SetValue("ServeMaxAvailDescription", ServeMaxAvailDescription.ToString().ToLower());
+            rKey.SetValue("Offset1", Offset1.ToString());
+            rKey.SetValue("Offset2", Offset2.ToString());
+            rKey.SetValue("Offset3", Offset3.ToString());
+            rKey.SetValue("IVSTracker", IVSTracker.ToString().ToLower());
+            rKey.SetValue("ForceGetNextCall", forceGNC.ToString().ToLower());
             // The registry name differs from the field name. The constructor reads it back as
             // MaxLogBackups.
-            rKey.SetValue("MaxLogBackups", (Object) logLimit.ToString().ToLower());
-            rKey.SetValue("doFileWatcher", (Object) doFileWatcher.ToString().ToLower());
-            rKey.SetValue("doPoopliUpdate", (Object) doPoopliUpdate.ToString().ToLower());
-            rKey.SetValue("JITFactor", (Object) JITFactor.ToString());
-            rKey.SetValue("PersonalToDo", (Object)showCGtodo.ToString().ToLower());
-            rKey.SetValue("ShowRecentRec", (Object)showRecent.ToString().ToLower());
-            rKey.SetValue("UpdateFlags", (Object)updateFlags.ToString().ToLower());
-            rKey.SetValue("doVoopliUpdate", (Object)doVoopliUpdate.ToString().ToLower());
+            rKey.SetValue("MaxLogBackups", logLimit.ToString().ToLower());
+            rKey.SetValue("doFileWatcher", doFileWatcher.ToString().ToLower());
+            rKey.SetValue("doPoopliUpdate", doPoopliUpdate.ToString().ToLower());
+            rKey.SetValue("JITFactor", JITFactor.ToString());
+            rKey.SetValue("PersonalToDo", showCGtodo.ToString().ToLower());
+            rKey.SetValue("ShowRecentRec", showRecent.ToString().ToLower());
+            rKey.SetValue("UpdateFlags", updateFlags.ToString().ToLower());
+            rKey.SetValue("doVoopliUpdate", doVoopliUpdate.ToString().ToLower());
             rKey.Close();
             WiRNSMain.WiRNSLogger.Log("New configuration saved.");
         }
