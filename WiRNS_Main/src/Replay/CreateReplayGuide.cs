@@ -347,12 +347,12 @@ namespace WiRNS.Replay
                 byte[] repeat =new byte[1];
                 byte[] star  =new byte[1];
                 byte[] more =new byte[2];
-                byte[] musicLength= new byte[1];
-                byte[] artistLength= new byte[1];
-                byte[] songLength = new byte[1];
-                byte[] aspectLength = new byte[1];
-                byte[] lyricLength  = new byte[1];
-                byte[] albumLength = new byte[1];
+                byte[] titleLengthByte= new byte[1];
+                byte[] episodeLengthByte= new byte[1];
+                byte[] descriptionLengthByte = new byte[1];
+                byte[] actorsLengthByte = new byte[1];
+                byte[] guestsLengthByte  = new byte[1];
+                byte[] suzukiLengthByte = new byte[1];
                 byte[] recordLength = new byte[1];
                 byte[] labelLength = new byte[1];
                 byte[] extraFlags = new byte[4];
@@ -489,12 +489,12 @@ namespace WiRNS.Replay
                 repeat  = ReplayIntToByte(0, 1);
                 star  = ReplayIntToByte(0, 1);
                 more = ReplayIntToByte(0, 2);
-                musicLength= ReplayIntToByte(titleLength, 1);
-                artistLength= ReplayIntToByte(episodeLength, 1);
-                songLength = ReplayIntToByte(descriptionLength, 1);
-                aspectLength = ReplayIntToByte(actorsLength, 1);
-                lyricLength  = ReplayIntToByte(guestsLength, 1);
-                albumLength = ReplayIntToByte(suzukiLength, 1);
+                titleLengthByte= ReplayIntToByte(titleLength, 1);
+                episodeLengthByte= ReplayIntToByte(episodeLength, 1);
+                descriptionLengthByte = ReplayIntToByte(descriptionLength, 1);
+                actorsLengthByte = ReplayIntToByte(actorsLength, 1);
+                guestsLengthByte  = ReplayIntToByte(guestsLength, 1);
+                suzukiLengthByte = ReplayIntToByte(suzukiLength, 1);
                 recordLength = ReplayIntToByte(producerLength, 1);
                 labelLength = ReplayIntToByte(directorLength, 1);
 
@@ -513,12 +513,12 @@ namespace WiRNS.Replay
                 Array.Copy(repeat, 0, output, 32, 1);
                 Array.Copy(star, 0, output, 33, 1);
                 Array.Copy(more, 0, output, 34, 2);
-                Array.Copy(musicLength, 0, output, 36, 1);
-                Array.Copy(artistLength, 0, output, 37, 1);
-                Array.Copy(songLength, 0, output, 38, 1);
-                Array.Copy(aspectLength, 0, output, 39, 1);
-                Array.Copy(lyricLength, 0, output, 40, 1);
-                Array.Copy(albumLength, 0, output, 41, 1);
+                Array.Copy(titleLengthByte, 0, output, 36, 1);
+                Array.Copy(episodeLengthByte, 0, output, 37, 1);
+                Array.Copy(descriptionLengthByte, 0, output, 38, 1);
+                Array.Copy(actorsLengthByte, 0, output, 39, 1);
+                Array.Copy(guestsLengthByte, 0, output, 40, 1);
+                Array.Copy(suzukiLengthByte, 0, output, 41, 1);
                 Array.Copy(recordLength, 0, output, 42, 1);
                 Array.Copy(labelLength, 0, output, 43, 1);
 
