@@ -171,13 +171,13 @@ namespace WiRNS.Replay
 
 			FileStream header = File.OpenRead(guideFile);
 			int numbytes = (int)header.Length;
-			byte[] qnature = new byte[numbytes];
-			header.Read(qnature, 0, numbytes);
+			byte[] guideBytes = new byte[numbytes];
+			header.Read(guideBytes, 0, numbytes);
 			header.Close();
 			header.Dispose();
 
 			SortedList catArray = new SortedList();
-			catArray = Build5000Categories(qnature);
+			catArray = Build5000Categories(guideBytes);
 
 			if (!all)
 			{
@@ -210,7 +210,7 @@ namespace WiRNS.Replay
 			}
 		
 			SortedList chList = new SortedList();
-			chList = Build5000Channels(qnature, catArray);
+			chList = Build5000Channels(guideBytes, catArray);
 
 			if (!all)
 			{
@@ -222,19 +222,19 @@ namespace WiRNS.Replay
 				int lastch = 0;
 
 				int recordSize = 512;
-				WiRNSMain.ReplayByteToInt(qnature, (0x01 * 16), 4); // unknownint6
-				int numShows = WiRNSMain.ReplayByteToInt(qnature, (0x02*16), 4);
-				int progOffset = WiRNSMain.ReplayByteToInt(qnature, (0x09*4), 4);
+				WiRNSMain.ReplayByteToInt(guideBytes, (0x01 * 16), 4); // unknownint6
+				int numShows = WiRNSMain.ReplayByteToInt(guideBytes, (0x02*16), 4);
+				int progOffset = WiRNSMain.ReplayByteToInt(guideBytes, (0x09*4), 4);
 				int progArrayLen = 0;
 
-				if (qnature.Length - progOffset>= 0)
-					progArrayLen = qnature.Length - progOffset;
+				if (guideBytes.Length - progOffset>= 0)
+					progArrayLen = guideBytes.Length - progOffset;
 
 				byte[] progArray = new byte[progArrayLen];
 				byte[] progRecord = new byte[recordSize];
 				if (progArrayLen > 0)
 				{
-					Array.Copy(qnature, progOffset, progArray, 0, progArrayLen);
+					Array.Copy(guideBytes, progOffset, progArray, 0, progArrayLen);
 
 					for (int y=0; (progArrayLen-(recordSize*y)) >= recordSize; y++)
 					{
@@ -590,13 +590,13 @@ namespace WiRNS.Replay
 
 			FileStream header = File.OpenRead(guideFile);
 			int numbytes = (int)header.Length;
-			byte[] qnature = new byte[numbytes];
-			header.Read(qnature, 0, numbytes);
+			byte[] guideBytes = new byte[numbytes];
+			header.Read(guideBytes, 0, numbytes);
 			header.Close();
 			header.Dispose();
 
 			SortedList catArray = new SortedList();
-			catArray = Build4000Categories(qnature);
+			catArray = Build4000Categories(guideBytes);
 
 			if (!all)
 			{
@@ -629,7 +629,7 @@ namespace WiRNS.Replay
 			}
 		
 			SortedList chList = new SortedList();
-			chList = Build4000Channels(qnature, catArray);
+			chList = Build4000Channels(guideBytes, catArray);
 
 			if (!all)
 			{
@@ -641,18 +641,18 @@ namespace WiRNS.Replay
 				int lastch = 0;
 
 				int recordSize = 0x1bc; // 444
-				int numShows = WiRNSMain.ReplayByteToInt(qnature, 0x02 * 4, 4);
-				WiRNSMain.ReplayByteToInt(qnature, 0x05 * 4, 4);
-				int progOffset = WiRNSMain.ReplayByteToInt(qnature, 0x06 * 4, 4);
+				int numShows = WiRNSMain.ReplayByteToInt(guideBytes, 0x02 * 4, 4);
+				WiRNSMain.ReplayByteToInt(guideBytes, 0x05 * 4, 4);
+				int progOffset = WiRNSMain.ReplayByteToInt(guideBytes, 0x06 * 4, 4);
 				int progArrayLen = 0;
-				if (qnature.Length - progOffset >= 0)
-					progArrayLen = qnature.Length - progOffset;
+				if (guideBytes.Length - progOffset >= 0)
+					progArrayLen = guideBytes.Length - progOffset;
 
 				byte[] progArray = new byte[progArrayLen];
 				byte[] progRecord = new byte[recordSize];
 				if(progArrayLen > 0)
 				{
-					Array.Copy(qnature, progOffset, progArray, 0, progArrayLen);
+					Array.Copy(guideBytes, progOffset, progArray, 0, progArrayLen);
 			
 					for(int y = 0; ((progArrayLen - (recordSize * y)) >= recordSize) ; y++)
 					{
@@ -990,50 +990,50 @@ namespace WiRNS.Replay
 				SortedList catArray = new SortedList();
 				DateTime dtime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 
-				byte[] qnature = ReplayCrypt.HexStringToByteArray(Data); //Hex convert Data
-				int field0 = WiRNSMain.ReplayByteToInt(qnature, 0*4, 4); //unknownint1
-				int field1 = WiRNSMain.ReplayByteToInt(qnature, 1*4, 4); //unknownint2
-				int field2 = WiRNSMain.ReplayByteToInt(qnature, 2*4, 4); //unknownint3
-				int field3 = WiRNSMain.ReplayByteToInt(qnature, 3*4, 4); //unknownint4
-				int field4 = WiRNSMain.ReplayByteToInt(qnature, 4*4, 4); //unknownint5
+				byte[] guideBytes = ReplayCrypt.HexStringToByteArray(Data); //Hex convert Data
+				int field0 = WiRNSMain.ReplayByteToInt(guideBytes, 0*4, 4); //unknownint1
+				int field1 = WiRNSMain.ReplayByteToInt(guideBytes, 1*4, 4); //unknownint2
+				int field2 = WiRNSMain.ReplayByteToInt(guideBytes, 2*4, 4); //unknownint3
+				int field3 = WiRNSMain.ReplayByteToInt(guideBytes, 3*4, 4); //unknownint4
+				int field4 = WiRNSMain.ReplayByteToInt(guideBytes, 4*4, 4); //unknownint5
 
 				int p = 0;
 				for (p=0; p<18; p++)
 				{
-					if (qnature[20+p] == 0)
+					if (guideBytes[20+p] == 0)
 						break;
 				}
-				string recipIP = Encoding.Default.GetString(qnature, 20, p);
+				string recipIP = Encoding.Default.GetString(guideBytes, 20, p);
 
-				int port = WiRNSMain.ReplayByteToInt(qnature, 38, 4); //port# at 38?
+				int port = WiRNSMain.ReplayByteToInt(guideBytes, 38, 4); //port# at 38?
 
-				int tunitCode = WiRNSMain.ReplayByteToInt(qnature, 42, 4); //unit type, 5 = 5500
+				int tunitCode = WiRNSMain.ReplayByteToInt(guideBytes, 42, 4); //unit type, 5 = 5500
 
 				for (p=0; p<21; p++) //nickname
 				{
-					if (qnature[46+p] == 0)
+					if (guideBytes[46+p] == 0)
 						break;
 				}
-				string nickname = Encoding.Default.GetString(qnature, 46, p);
+				string nickname = Encoding.Default.GetString(guideBytes, 46, p);
 				
 				byte[] isnByte = new byte[6]; //        may not work from a linux server
 
 				if (BitConverter.IsLittleEndian)
 				{
-					isnByte[0] = qnature[72];
-					isnByte[1] = qnature[71];
+					isnByte[0] = guideBytes[72];
+					isnByte[1] = guideBytes[71];
 				
-					isnByte[2] = qnature[70];
-					isnByte[3] = qnature[69];
+					isnByte[2] = guideBytes[70];
+					isnByte[3] = guideBytes[69];
 
-					isnByte[4] = qnature[68];
-					isnByte[5] = qnature[67];
+					isnByte[4] = guideBytes[68];
+					isnByte[5] = guideBytes[67];
 				}
 
 				string isn = WiRNSMain.DecodeISN(isnByte);
 
-				int field6_2 = WiRNSMain.ReplayByteToInt(qnature, 73, 1); 
-				int field5 = WiRNSMain.ReplayByteToInt(qnature, 74, 4);		/* separate ir signals?? */
+				int field6_2 = WiRNSMain.ReplayByteToInt(guideBytes, 73, 1); 
+				int field5 = WiRNSMain.ReplayByteToInt(guideBytes, 74, 4);		/* separate ir signals?? */
 
 				string replayip = "none";
 				string replayport = "";
@@ -1063,7 +1063,7 @@ namespace WiRNS.Replay
 				string category = WiRNSMain.config.IVSCategory;
 
 				byte[] record = new byte[444];					/* seems fixed at 444 or 0x1BC bytes */
-					Array.Copy(qnature, 78, record, 0, record.Length);
+					Array.Copy(guideBytes, 78, record, 0, record.Length);
 
 				int channelid = WiRNSMain.ReplayByteToInt(record, 0*4, 4);	/* it's always null on the video replay, but not always on the audio replay */
 				int showid = WiRNSMain.ReplayByteToInt(record, 1*4, 4); /*showid*/
@@ -1118,54 +1118,54 @@ namespace WiRNS.Replay
 				WiRNSMain.ReplayByteToInt(record, 31*4, 4);
 				int tmsId = WiRNSMain.ReplayByteToInt(record, 32*4, 4);
 
-				int title_length    = qnature[218] - 1;
-				int episode_length  = qnature[219] - 1;
-				int desc_length     = qnature[220] - 1;
-				int actor_length    = qnature[221] - 1;
-				int guest_length    = qnature[222] - 1;
-				int misc_length     = qnature[223] - 1;
-				int producer_length = qnature[224] - 1;
-				int director_length = qnature[225] - 1;
+				int title_length    = guideBytes[218] - 1;
+				int episode_length  = guideBytes[219] - 1;
+				int desc_length     = guideBytes[220] - 1;
+				int actor_length    = guideBytes[221] - 1;
+				int guest_length    = guideBytes[222] - 1;
+				int misc_length     = guideBytes[223] - 1;
+				int producer_length = guideBytes[224] - 1;
+				int director_length = guideBytes[225] - 1;
 				int offset = 226 + chanTypeNum;
 
 				string program = null;
 				if(title_length>0)
-				program = Encoding.Default.GetString(qnature, offset , title_length);
+				program = Encoding.Default.GetString(guideBytes, offset , title_length);
 
 				offset += title_length + 1;
 				string episode = null;
 				if(episode_length>0)
-				episode = Encoding.Default.GetString(qnature, offset , episode_length);
+				episode = Encoding.Default.GetString(guideBytes, offset , episode_length);
 
 				offset += episode_length + 1;
 				string desc = null;
 				if(desc_length>0)
-				desc = Encoding.Default.GetString(qnature, offset , desc_length);
+				desc = Encoding.Default.GetString(guideBytes, offset , desc_length);
 
 				offset += desc_length + 1;
 				string actors = null;
 				if(actor_length>0)
-				actors = Encoding.Default.GetString(qnature, offset , actor_length);
+				actors = Encoding.Default.GetString(guideBytes, offset , actor_length);
 
 				offset += actor_length + 1;
 				string gstars = null;
 				if(guest_length>0)
-				gstars = Encoding.Default.GetString(qnature, offset , guest_length);
+				gstars = Encoding.Default.GetString(guideBytes, offset , guest_length);
 
 				offset += guest_length + 1;
 				string misc = null;
 				if(misc_length>0)
-				misc = Encoding.Default.GetString(qnature, offset , misc_length);
+				misc = Encoding.Default.GetString(guideBytes, offset , misc_length);
 
 				offset += misc_length + 1;
 				string producers = null;
 				if(producer_length>0)
-				producers = Encoding.Default.GetString(qnature, offset , producer_length);
+				producers = Encoding.Default.GetString(guideBytes, offset , producer_length);
 
 				offset += producer_length + 1;
 				string director = null;
 				if(director_length>0)
-				director = Encoding.Default.GetString(qnature, offset , director_length);
+				director = Encoding.Default.GetString(guideBytes, offset , director_length);
 
 				WiRNSMain.ReplayByteToInt(record, 380, 4);
 				int timesSent = WiRNSMain.ReplayByteToInt(record, 388, 4);
@@ -1185,9 +1185,9 @@ namespace WiRNS.Replay
 				long recipMpegSize; 
 				if (tunitCode == 5) //5500
 				{
-					recipIndexSize = ReplayByteToLong(qnature, 550, 8); 
-					recipMpegSize = WiRNSMain.ReplayByteToLong(qnature, 558, 8);
-					WiRNSMain.ReplayByteToLong(qnature, 574, 8);
+					recipIndexSize = ReplayByteToLong(guideBytes, 550, 8); 
+					recipMpegSize = WiRNSMain.ReplayByteToLong(guideBytes, 558, 8);
+					WiRNSMain.ReplayByteToLong(guideBytes, 574, 8);
 				}
 				else
 				{
@@ -1358,20 +1358,20 @@ namespace WiRNS.Replay
 			if (File.Exists(guideFile))
 			{
 				FileStream header = File.OpenRead(guideFile);
-				byte[] qnature = new byte[header.Length];
-				header.Read(qnature, 0, qnature.Length);
+				byte[] guideBytes = new byte[header.Length];
+				header.Read(guideBytes, 0, guideBytes.Length);
 				header.Close();
 
 				switch (CheckVersion())
 				{
 					case 1:
 					case 2:
-						catArray = Build4000Categories(qnature);
-						channelList = Build4000Channels(qnature, catArray);
+						catArray = Build4000Categories(guideBytes);
+						channelList = Build4000Channels(guideBytes, catArray);
 						break;
 					case 3:
-						catArray = Build5000Categories(qnature);
-						channelList = Build5000Channels(qnature, catArray);
+						catArray = Build5000Categories(guideBytes);
+						channelList = Build5000Channels(guideBytes, catArray);
 						break;
 				}
 			}
@@ -1577,9 +1577,9 @@ namespace WiRNS.Replay
 			if (File.Exists(guideFile))
 			{
 				FileStream header = File.OpenRead(guideFile);
-				byte[] qnature = new byte[header.Length];
-				int numbytes = qnature.Length;
-				header.Read(qnature, 0, numbytes);
+				byte[] guideBytes = new byte[header.Length];
+				int numbytes = guideBytes.Length;
+				header.Read(guideBytes, 0, numbytes);
 				header.Close();
 
 				int progOffset = -1;
@@ -1598,12 +1598,12 @@ namespace WiRNS.Replay
 
 				if (progOffset > 0)
 				{
-					int currOffset = WiRNSMain.ReplayByteToInt(qnature, progOffset, 4);
+					int currOffset = WiRNSMain.ReplayByteToInt(guideBytes, progOffset, 4);
 
 					int offsetOfShow = -1;
 					while ((offsetOfShow < 0) && (currOffset < numbytes))
 					{
-						int tmpshowid = WiRNSMain.ReplayByteToInt(qnature, currOffset + 4, 4);
+						int tmpshowid = WiRNSMain.ReplayByteToInt(guideBytes, currOffset + 4, 4);
 						if (showID == tmpshowid)
 							offsetOfShow = currOffset;
 						else
@@ -1614,7 +1614,7 @@ namespace WiRNS.Replay
 						WiRNSMain.DebugLogger.Log(String.Format("Show not found on {0}.", fname));
 						return null;
 					}
-					Array.Copy(qnature, offsetOfShow, progRecord, 0, progRecord.Length);
+					Array.Copy(guideBytes, offsetOfShow, progRecord, 0, progRecord.Length);
 				}
 			}
 			return progRecord;
