@@ -212,21 +212,21 @@ namespace WiRNS
 
 	            if (canRecord)
 	            {
-	                int showtime = rdr.GetInt32(0) + channelNumberOffset;
-	                int chantime = rdr.GetInt32(1); // showtime - 946713600
+	                int channelNumber = rdr.GetInt32(0) + channelNumberOffset;
+	                int startTime = rdr.GetInt32(1); // show time - 946713600
 	                double priority = ge.Priority;  // Priority is a value 1..10
 	                if (ge.is4K)
-	                    priority += (10000 - showtime) / 10000d;
+	                    priority += (10000 - channelNumber) / 10000d;
 	                else
-	                    priority += (10000000000 - chantime) / 10000000000d + (10000 - showtime) / 100000000000000d;
+	                    priority += (10000000000 - startTime) / 10000000000d + (10000 - channelNumber) / 100000000000000d;
 	                int duration = rdr.GetInt32(2);
 	                // A show longer than the entry's minute setting is flagged as a repeat.
 	                bool repeat = duration > ge.minutes * 60;
 	                // The order of this array is read by position elsewhere; keep it when adding
 	                // fields.
 	                entries.Add(new Object[] {
-	                    rdr.GetInt32(1),		//chantime
-	                    rdr.GetInt32(0) + channelNumberOffset,	// showtime + offset
+	                    rdr.GetInt32(1),		//startTime
+	                    rdr.GetInt32(0) + channelNumberOffset,	// channelNumber + offset
 	                    sqlUnEscape(rdr.GetString(3)),				// title
 	                    MakeTime(rdr.GetInt32(1)).ToLocalTime(),	// datetime
 	                    MakeTime(rdr.GetInt32(1)).ToLocalTime().Month.ToString(), // month
@@ -247,7 +247,7 @@ namespace WiRNS
 	                    rdr.GetInt32(2) / 60,
 	                    input,
 	                    rdr.GetInt32(2) / 60,
-	                    rdr.GetInt32(1),	// chantime
+	                    rdr.GetInt32(1),	// startTime
 	                    ge.channelID,		// channelID
 	                    ge.daysOfWeek,		// days of week to record
 	                    ge.category,			// category
