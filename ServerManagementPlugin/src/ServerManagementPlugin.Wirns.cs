@@ -37,7 +37,7 @@ namespace WiRNS
          string skipLogon = (String)regkey.GetValue("SkipLogon", "");
          string userid = (String)regkey.GetValue("UserID", "WiRNS");
          string password = (String)regkey.GetValue("Password", "WiRNS");
-         string bFound = "";
+         string tipText = "";
          string imgInfo = "<IMG BORDER=\"0\" SRC=\"/img/guideimage/?color=help&type=questionmark\" TITLE=\"REPLACE_ME\">";
          if (configServer)
             imgInfo = "";
@@ -233,27 +233,27 @@ namespace WiRNS
          string guideContent2 = "<title>WiRNS - Edit WiRNS Configuration</title></DIV>";
          guideContent2 = guideContent2 + "<SCRIPT language=JavaScript>contentTop();</SCRIPT>";
          guideContent2 = guideContent2 + "<FORM ACTION=\"/manage/ConfigureWirns\" METHOD=\"POST\"><TABLE BORDER=1 CELLPADDING=2 CELLSPACING=2>";
-         bFound = "This is the name that your ReplayTV(s) will see for this WiRNS Server.";
-         guideContent2 = guideContent2 + "<TR><TD STYLE=\"width:225px;\"><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Host Name:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"upnpHost\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.upnpHost) + "\"></TD>";
+         tipText = "This is the name that your ReplayTV(s) will see for this WiRNS Server.";
+         guideContent2 = guideContent2 + "<TR><TD STYLE=\"width:225px;\"><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Host Name:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"upnpHost\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.upnpHost) + "\"></TD>";
          guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">Serial Number:</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 100% \" NAME=\"upnpSerial\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.serialNumber) + "\"></TD></TR>";
-         bFound = "Unique PC IP Address assigned to WiRNS.";
-         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "WiRNS IP:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"wirnsip\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.wirnsip) + "\"></TD>";
-         bFound = "Public DNS Server IP.";
-         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "DNS Server IP:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"dnsserver\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.dnsserver) + "\"></TD></TR>";
-         bFound = "Must be 80.";
-         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Primary Web Port:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"wirnsport\" STYLE=\"width: 55px; \" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.wirnsport) + "\">  Default 80</TD>";
-         bFound = "If your ISP blocks port 80. Also used for the WiRNS virtual Replay to share local shows.";
-         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Secondary Web Port:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"ispport\" STYLE=\"width: 55px; \" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.ispport) + "\"> Disabled if 0 (Zero)</TD>";
+         tipText = "Unique PC IP Address assigned to WiRNS.";
+         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "WiRNS IP:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"wirnsip\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.wirnsip) + "\"></TD>";
+         tipText = "Public DNS Server IP.";
+         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "DNS Server IP:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"dnsserver\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.dnsserver) + "\"></TD></TR>";
+         tipText = "Must be 80.";
+         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Primary Web Port:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"wirnsport\" STYLE=\"width: 55px; \" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.wirnsport) + "\">  Default 80</TD>";
+         tipText = "If your ISP blocks port 80. Also used for the WiRNS virtual Replay to share local shows.";
+         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Secondary Web Port:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"ispport\" STYLE=\"width: 55px; \" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.ispport) + "\"> Disabled if 0 (Zero)</TD>";
          if (WiRNSMain.config.upnpServer)
             checkBoxUPNP = "CHECKED";
-         bFound = "Required for your ReplayTV(s) to see WiRNS to stream shows.";
-         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "UPNP Server:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"upnpEnabled\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD>";
+         tipText = "Required for your ReplayTV(s) to see WiRNS to stream shows.";
+         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "UPNP Server:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"upnpEnabled\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD>";
          if (ispForDVA)
             checkBoxUPNP = "CHECKED";
          else
             checkBoxUPNP = "";
          guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">DVArchive uses Secondary Web Port:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"ispForDVA\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD></TR>";
-         bFound = "Common time zone selections.  Sets the required Time Zone string automatically.";
+         tipText = "Common time zone selections.  Sets the required Time Zone string automatically.";
          string timeZoneDD = "<OPTION VALUE=\"NOMATCH\">Change Time Zone<OPTION VALUE=\"EST5EDT,M3.2.0,M11.1.0\">Eastern<OPTION VALUE=\"EST5\">Eastern - No DST<OPTION VALUE=\"CST6CDT,M3.2.0,M11.1.0\">Central<OPTION VALUE=\"CST6\">Central - No DST<OPTION VALUE=\"MST7MDT,M3.2.0,M11.1.0\">Mountain<OPTION VALUE=\"MST7\">Mountain - No DST<OPTION VALUE=\"PST8PDT,M3.2.0,M11.1.0\">Pacific<OPTION VALUE=\"PST8\">Pacific - No DST<OPTION VALUE=\"AKST9AKDT,M3.2.0,M11.1.0\">Alaska<OPTION VALUE=\"AKST9\">Alaska - No DST<OPTION VALUE=\"HAST10HADT,M3.2.0,M11.1.0\">Hawaii - Aleutian<OPTION VALUE=\"HST10\">Hawaii - No DST";
          if ((String.IsNullOrEmpty(WiRNSMain.config.UserTimeZone) == false) && (timeZoneDD.Contains("\"" + WiRNSMain.config.UserTimeZone + "\"")))
          {
@@ -264,34 +264,34 @@ namespace WiRNS
          {
             timeZoneDD = timeZoneDD.Replace("\"NOMATCH\"", "\"\" SELECTED");
          }
-         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Time Zone:</FONT></TD><TD><SELECT NAME=\"UserTimeZoneDD\" onChange='this.form.UserTimeZone.value=this.options[this.selectedIndex].value;this.form.doUserTimeZone.value=\"TRUE\";'>" + timeZoneDD + "</SELECT>";
-         bFound = "Edit this string only if necessary (eg. the Time Zone drop down selections don't apply.)";
-         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Time Zone String:</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 100% \" NAME=\"UserTimeZone\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.UserTimeZone) + "\"></TD></TR>";
+         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Time Zone:</FONT></TD><TD><SELECT NAME=\"UserTimeZoneDD\" onChange='this.form.UserTimeZone.value=this.options[this.selectedIndex].value;this.form.doUserTimeZone.value=\"TRUE\";'>" + timeZoneDD + "</SELECT>";
+         tipText = "Edit this string only if necessary (eg. the Time Zone drop down selections don't apply.)";
+         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Time Zone String:</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 100% \" NAME=\"UserTimeZone\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.UserTimeZone) + "\"></TD></TR>";
          guideContent2 += "<input type=\"HIDDEN\" name=\"doUserTimeZone\" VALUE=\"" + WiRNSMain.config.doUserTimeZone + "\">";
          guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">NTP Server:</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 100% \" NAME=\"ntpip\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.ntpip) + "\"></TD>";
-         bFound = "Maximum number of backup logs to keep";
-         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Max Backup Logs:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"MaxLogBackups\" " + "STYLE=\"width: 55px; \" VALUE=\"" + WiRNSMain.config.logLimit + "\"></TD>";
+         tipText = "Maximum number of backup logs to keep";
+         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Max Backup Logs:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"MaxLogBackups\" " + "STYLE=\"width: 55px; \" VALUE=\"" + WiRNSMain.config.logLimit + "\"></TD>";
          guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">UUID:</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 250px \" NAME=\"upnpUUID\" VALUE=\"" + HttpUtility.HtmlEncode(WiRNSMain.config.uuid) + "\"></TD></TR>";
          if (startupMonitor)
             checkBoxUPNP = "CHECKED";
          else
             checkBoxUPNP = "";
-         bFound = "Monitors WiRNS from the system tray.";
-         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Load WiRNSMon at Windows startup:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"LoadMon\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD>";
+         tipText = "Monitors WiRNS from the system tray.";
+         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Load WiRNSMon at Windows startup:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"LoadMon\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD>";
          if (showSplash)
             checkBoxUPNP = "CHECKED";
          else
             checkBoxUPNP = "";
-         bFound = "Do not select if running as a service.";
-         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Show Splash Screen at startup:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"splash\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD></TR>";
+         tipText = "Do not select if running as a service.";
+         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Show Splash Screen at startup:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"splash\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD></TR>";
          String refresh = (String)regkey.GetValue("RefreshInterval", "4");
-         bFound = "Updates to ReplayGuide/ToDo/Poopli";
-         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Refresh Interval&nbsp(Hours):</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 35px \" NAME=\"refresh\" VALUE=\"" + HttpUtility.HtmlEncode(refresh) + "\"></TD>";
+         tipText = "Updates to ReplayGuide/ToDo/Poopli";
+         guideContent2 = guideContent2 + "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Refresh Interval&nbsp(Hours):</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 35px \" NAME=\"refresh\" VALUE=\"" + HttpUtility.HtmlEncode(refresh) + "\"></TD>";
          double refreshHours;
          double.TryParse(refresh, out refreshHours);
          String fullJIT = Convert.ToString(WiRNSMain.config.JITFactor * refreshHours);
-         bFound = "If Refresh Interval=4 and Factor=2, JIT will run every 8 hours, covering 8 hours";
-         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Refresh Intervals per JIT Cycle:</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 35px \" NAME=\"jitfactor\" VALUE=\"" + HttpUtility.HtmlEncode((String)regkey.GetValue("JITFactor", "1")) + "\"> (Current Cycle: " + HttpUtility.HtmlEncode(fullJIT) + " hours)</TD></TR>";
+         tipText = "If Refresh Interval=4 and Factor=2, JIT will run every 8 hours, covering 8 hours";
+         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Refresh Intervals per JIT Cycle:</FONT></TD><TD><INPUT TYPE=\"TEXT\" STYLE=\"width: 35px \" NAME=\"jitfactor\" VALUE=\"" + HttpUtility.HtmlEncode((String)regkey.GetValue("JITFactor", "1")) + "\"> (Current Cycle: " + HttpUtility.HtmlEncode(fullJIT) + " hours)</TD></TR>";
          showTimeOPTIONS = "<TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Show Download Time: </FONT></TD><TD><SELECT NAME=\"DLHour\"><OPTION VALUE=\"01\">1<OPTION VALUE=\"02\">2<OPTION VALUE=\"03\">3<OPTION VALUE=\"04\">4<OPTION VALUE=\"05\">5<OPTION VALUE=\"06\">6<OPTION VALUE=\"07\">7<OPTION VALUE=\"08\">8<OPTION VALUE=\"09\">9<OPTION VALUE=\"10\">10<OPTION VALUE=\"11\">11<OPTION VALUE=\"12\">12<OPTION VALUE=\"13\">13<OPTION VALUE=\"14\">14<OPTION VALUE=\"15\">15<OPTION VALUE=\"16\">16<OPTION VALUE=\"17\">17<OPTION VALUE=\"18\">18<OPTION VALUE=\"19\">19<OPTION VALUE=\"20\">20<OPTION VALUE=\"21\">21<OPTION VALUE=\"22\">22<OPTION VALUE=\"23\">23<OPTION VALUE=\"00\">24</SELECT>";
          guideContent2 += showTimeOPTIONS.Replace("OPTION VALUE=\"" + showTime.Substring(0, 2) + "\"", "OPTION SELECTED=\"selected\" VALUE=\"" + showTime.Substring(0, 2) + "\"");
          showTimeOPTIONS = " : <SELECT NAME=\"DLMin\"><OPTION VALUE=\"00\">00<OPTION VALUE=\"05\">05<OPTION VALUE=\"10\">10<OPTION VALUE=\"15\">15<OPTION VALUE=\"20\">20<OPTION VALUE=\"25\">25<OPTION VALUE=\"30\">30<OPTION VALUE=\"35\">35<OPTION VALUE=\"40\">40<OPTION VALUE=\"45\">45<OPTION VALUE=\"50\">50<OPTION VALUE=\"55\">55</TD>";
@@ -301,8 +301,8 @@ namespace WiRNS
             checkBoxUPNP = "CHECKED";
          else
             checkBoxUPNP = "";
-         bFound = "Prohibit deleting local shows from ReplayTV(s) or WiRNS ReplayGuide.";
-         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Local Shows Read-Only:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"localShowsReadOnly\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD></TR>";
+         tipText = "Prohibit deleting local shows from ReplayTV(s) or WiRNS ReplayGuide.";
+         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Local Shows Read-Only:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"localShowsReadOnly\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD></TR>";
          if (DownloadPowerOff)
             checkBoxUPNP = "CHECKED";
          else
@@ -348,8 +348,8 @@ namespace WiRNS
             checkBoxUPNP = "CHECKED";
          else
             checkBoxUPNP = "";
-         bFound = "WiRNS will adjust the download speed if the ReplayTV is busy.";
-         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Use SmartDownload:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"smartDownload\" " + checkBoxUPNP + " VALUE=\"TRUE\"> <b>*Recommended*</b></TD></TR>";
+         tipText = "WiRNS will adjust the download speed if the ReplayTV is busy.";
+         guideContent2 = guideContent2 + "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Use SmartDownload:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"smartDownload\" " + checkBoxUPNP + " VALUE=\"TRUE\"> <b>*Recommended*</b></TD></TR>";
          if (allowRemoteSecurity == true)
          {
             if (doLogin)
@@ -357,8 +357,8 @@ namespace WiRNS
             else
                checkBoxUPNP = "";
             guideContent2 = guideContent2 + "<TR><TD BGCOLOR=\"#FF0000\"><FONT FACE=\"Verdana\" SIZE=\"2\">Require Login:</FONT></TD><TD BGCOLOR=\"#FF0000\"><INPUT TYPE=\"CHECKBOX\" NAME=\"DoLogin\" " + checkBoxUPNP + " VALUE=\"TRUE\"></TD>";
-            bFound = "Comma-separated values\nEx: 192.168.1.,10.10.10.2.";
-            guideContent2 = guideContent2 + "<TD BGCOLOR=\"#FF0000\"><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", bFound) + "Bypass IPs:</FONT></TD><TD BGCOLOR=\"#FF0000\"><INPUT TYPE=\"TEXT\" STYLE=\"width: 100% \" NAME=\"skipLogon\" VALUE=\"" + HttpUtility.HtmlEncode(skipLogon) + "\"></TD></TR>";
+            tipText = "Comma-separated values\nEx: 192.168.1.,10.10.10.2.";
+            guideContent2 = guideContent2 + "<TD BGCOLOR=\"#FF0000\"><FONT FACE=\"Verdana\" SIZE=\"2\">" + imgInfo.Replace("REPLACE_ME", tipText) + "Bypass IPs:</FONT></TD><TD BGCOLOR=\"#FF0000\"><INPUT TYPE=\"TEXT\" STYLE=\"width: 100% \" NAME=\"skipLogon\" VALUE=\"" + HttpUtility.HtmlEncode(skipLogon) + "\"></TD></TR>";
             guideContent2 = guideContent2 + "<TR><TD BGCOLOR=\"#FF0000\"><FONT FACE=\"Verdana\" SIZE=\"2\">Username:</FONT></TD><TD BGCOLOR=\"#FF0000\"><INPUT TYPE=\"TEXT\" NAME=\"UserID\" VALUE=\"" + HttpUtility.HtmlEncode(userid) + "\"></TD>";
             guideContent2 = guideContent2 + "<TD BGCOLOR=\"#FF0000\"><FONT FACE=\"Verdana\" SIZE=\"2\">Password:</FONT></TD><TD BGCOLOR=\"#FF0000\"><INPUT TYPE=\"TEXT\" NAME=\"Password\" VALUE=\"" + HttpUtility.HtmlEncode(password) + "\"></TD></TR>";
          }
