@@ -1192,28 +1192,28 @@ namespace WiRNS
                                 }
                             }
 
-                            string path2rg = WiRNSMain.aPath + "\\" + serial + "\\guide.dat";
-                            if (!IsSingleFolderName(serial) || (!File.Exists(path2rg) && serial != "all"))
+                            string guidePath = WiRNSMain.aPath + "\\" + serial + "\\guide.dat";
+                            if (!IsSingleFolderName(serial) || (!File.Exists(guidePath) && serial != "all"))
                             {
-                                path2rg = WiRNSMain.aPath + "\\" + WiRNSMain.config.serialNumber + "\\guide.dat";
-                                if (!File.Exists(path2rg))
+                                guidePath = WiRNSMain.aPath + "\\" + WiRNSMain.config.serialNumber + "\\guide.dat";
+                                if (!File.Exists(guidePath))
                                 {
-                                    path2rg = WiRNSMain.aPath + "\\all\\guide.dat";
+                                    guidePath = WiRNSMain.aPath + "\\all\\guide.dat";
                                 }
                             }
-                            bool newguide = true;
+                            bool boxGuideUpToDate = true;
 
-                            string tess = path2rg + ".bak";
+                            string guideBackupPath = guidePath + ".bak";
                             long unixT = 0;
                             try
                             {
-                                if (File.Exists(tess))
+                                if (File.Exists(guideBackupPath))
                                 {
-                                    unixT = WiRNSMain.UnixTime(File.GetLastWriteTimeUtc(tess));
+                                    unixT = WiRNSMain.UnixTime(File.GetLastWriteTimeUtc(guideBackupPath));
                                 }
-                                else if (File.Exists(path2rg))
+                                else if (File.Exists(guidePath))
                                 {
-                                    unixT = WiRNSMain.UnixTime(File.GetLastWriteTimeUtc(path2rg));
+                                    unixT = WiRNSMain.UnixTime(File.GetLastWriteTimeUtc(guidePath));
                                 }
                             }
                             catch (Exception e)
@@ -1222,20 +1222,20 @@ namespace WiRNS
 
                             if ((unixT == 0) || (unixT != filename) || (requestValues[1].IndexOf("guide_file_name=0&") >= 0))
                             {
-                                newguide = false;
+                                boxGuideUpToDate = false;
                             }
-                            WiRNSMain.CheckFileInUse(path2rg);
-                            if ((File.Exists(path2rg)) && (newguide == false))
+                            WiRNSMain.CheckFileInUse(guidePath);
+                            if ((File.Exists(guidePath)) && (boxGuideUpToDate == false))
                             {
                                 if (unixT == 0)
                                 {
                                     unixT = WiRNSMain.UnixTime(DateTime.UtcNow);
                                 }
-                                SendChunkFile(path2rg, unixT, handler, HTTP_1_1);
+                                SendChunkFile(guidePath, unixT, handler, HTTP_1_1);
                                 pluginResults = Encoding.Default.GetBytes("DO_NOT_SEND");
                                 return pluginResults;
                             }
-                            else if (File.Exists(path2rg) && newguide == true)
+                            else if (File.Exists(guidePath) && boxGuideUpToDate == true)
                             {
                                 response = "00000000\n";
                                 response += "guide_file_name=upToDate\n";
