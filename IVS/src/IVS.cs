@@ -1701,7 +1701,7 @@ namespace WiRNS
 				if(path.IndexOf("NOT_ENUF_SPACE")>=0)
 					success = false;
 				
-				string connectionString = path + list.isn + "_" + list.showid;
+				string receiveFolder = path + list.isn + "_" + list.showid;
 			
 				string showName=list.title;
 				string mpegType="MPEG_RTV43";
@@ -1709,14 +1709,14 @@ namespace WiRNS
 
 				if(success)
 				{
-					if(!Directory.Exists(connectionString))
+					if(!Directory.Exists(receiveFolder))
 					{
-						Directory.CreateDirectory(connectionString);
+						Directory.CreateDirectory(receiveFolder);
 					}
 					if(list.episode != null && list.episode != "")
 						showName += " - " + list.episode;
 
-					showName = connectionString +WiRNSMain.sep+ WiRNSMain.FixupFilename(showName);
+					showName = receiveFolder +WiRNSMain.sep+ WiRNSMain.FixupFilename(showName);
 				
 					string msn = list.isn.Substring(0,5);
 					switch(msn)
@@ -1759,7 +1759,7 @@ namespace WiRNS
 					{
 						DateTime dlCompleteTime;
 
-						DirectoryInfo di = new DirectoryInfo(connectionString);
+						DirectoryInfo di = new DirectoryInfo(receiveFolder);
 						if(di.Exists)
 						{
 							foreach(FileInfo fi in di.GetFiles("*.mpg"))
@@ -1859,7 +1859,7 @@ namespace WiRNS
 					{
 						try
 						{
-							DirectoryInfo di = new DirectoryInfo(connectionString);
+							DirectoryInfo di = new DirectoryInfo(receiveFolder);
 							if(di.Exists)
 							{
 								foreach(FileInfo fi in di.GetFiles("*"))
