@@ -326,8 +326,8 @@ namespace WiRNS
                             }
                         }
 
-                        string temp10 = "Hide";
-                        string temp15 = "#66FF33";
+                        string hideAllLabel = "Hide";
+                        string hideAllColor = "#66FF33";
                         string tempHider = "";
                         string hiderInputs = "";
                         if (isOpenCable)
@@ -336,14 +336,14 @@ namespace WiRNS
                             dr = cmd.ExecuteReader();
                             if (dr.Read())
                             {
-                                temp10 = "Unhide";
-                                temp15 = "#FF0000";
+                                hideAllLabel = "Unhide";
+                                hideAllColor = "#FF0000";
                             }
                             dr.Close();
 
                             hiderInputs = "<FORM ACTION=\"/manage/UpdateHider\" METHOD=\"POST\" STYLE=\"display:inline\"><INPUT TYPE=\"HIDDEN\" NAME=\"id\"    VALUE=\"true\"><INPUT TYPE=\"HIDDEN\" NAME=\"serialnumber\"    VALUE=\"" + rep.serial + "\"><INPUT TYPE=\"HIDDEN\" NAME=\"type\"    VALUE=\"unit\">";
                             sb.Append("<SCRIPT LANGUAGE=\"JavaScript\">function setState(button) {var btext=button.value;\nvar newv='Hide';\nvar newc='#66FF33';\nvar btitle=button.title;\nvar newt='unhide';\nswitch(btext){\ncase 'Hide': \nnewv='Unhide';newc='#FF0000';newt=btitle.replace('hide','unhide');break; \ncase 'Unhide': \nnewt=btitle.replace('unhide','hide');break;} \nbutton.value=newv; button.style.background=newc; button.title=newt;}\n</script>\n");
-                            tempHider = "\t\t" + hiderInputs + " <INPUT TYPE=\"SUBMIT\" NAME=\"action\" VALUE=\"" + temp10 + "\" TITLE=\"Press to " + temp10.ToLower() + " all shows\" onclick=\"setState(this)\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px; background-color: " + temp15 + "\">\n\t</FORM>\n";
+                            tempHider = "\t\t" + hiderInputs + " <INPUT TYPE=\"SUBMIT\" NAME=\"action\" VALUE=\"" + hideAllLabel + "\" TITLE=\"Press to " + hideAllLabel.ToLower() + " all shows\" onclick=\"setState(this)\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px; background-color: " + hideAllColor + "\">\n\t</FORM>\n";
                         }
 
                         string tempRefresher = "<FORM METHOD=\"POST\" ACTION=\"/manage/ReplayGuideRefresh\" STYLE=\"DISPLAY:INLINE\"><INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + Convert.ToString(WiRNSMain.replays.GetKey(replayCounter)).Replace("{", "{{").Replace("}", "}}") + "\"><INPUT TYPE=\"submit\" VALUE=\"Refresh\" TITLE=\"Press to refresh guide\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px\"></FORM>";
