@@ -430,9 +430,9 @@ namespace WiRNS
 											rtb = true;
 											int Offset = 0;
 											int xchanID = reader.GetInt32(16);
-											int xpriority = reader.GetInt32(17);
-											int xkeep = reader.GetInt32(18);
-											string xstation = reader.GetString(15);
+											int xdaysofweek = reader.GetInt32(17);
+											int xcategory = reader.GetInt32(18);
+											string xreplayName = reader.GetString(15);
 											
 											if(rep.input1 == reader.GetString(10)) {
 												Offset = WiRNSMain.config.Offset1;													
