@@ -70,7 +70,7 @@ namespace WiRNS
                     ignoreCount = false;
                 }
                 RegistryKey myKey = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration", true);
-                string advNumber = (string)myKey.GetValue("upnpHost");
+                string upnpFriendlyName = (string)myKey.GetValue("upnpHost");
                 bool roll = Convert.ToBoolean((string)myKey.GetValue("LocalShowsReadOnly", "false"));
                 string skipLogon = (string)myKey.GetValue("SkipLogon", "");
                 bool forDVA = false;
@@ -721,7 +721,7 @@ namespace WiRNS
                         }
                         xmlText += "<device>\n";
                         xmlText += "  <deviceType>urn:replaytv-com:device:ReplayDevice:1</deviceType>\n";
-                        xmlText += "  <friendlyName>" + advNumber + "</friendlyName>\n";
+                        xmlText += "  <friendlyName>" + upnpFriendlyName + "</friendlyName>\n";
                         if (WiRNSMain.config.serialNumber.StartsWith("RTV5"))
                         {
                             xmlText += "  <modelDescription>ReplayTV 5000 Digital Video Recorder</modelDescription>\n";
