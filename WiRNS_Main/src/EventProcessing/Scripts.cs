@@ -505,8 +505,8 @@ namespace WiRNS.EventProcessing
             }
 
             //Remove shows that have already been sent to this replay
-            string noxfer = WiRNSMain.aPath + "\\ivsxfer.db";
-            Finisar.SQLite.SQLiteConnection db2Conn = WiRNSMain.OpenDatabase(noxfer, 3);
+            string ivsxferDbPath = WiRNSMain.aPath + "\\ivsxfer.db";
+            Finisar.SQLite.SQLiteConnection db2Conn = WiRNSMain.OpenDatabase(ivsxferDbPath, 3);
             Finisar.SQLite.SQLiteCommand db2Comm = db2Conn.CreateCommand();
             try
             {
@@ -530,7 +530,7 @@ namespace WiRNS.EventProcessing
                 }
             }
             catch { }
-            db2Conn.Close(noxfer);
+            db2Conn.Close(ivsxferDbPath);
 
             //Send remaining shows that have not been sent to this replay
             for (int s = 0; s < shows.Count; s++)
