@@ -1215,11 +1215,11 @@ namespace WiRNS
                 try
                 {
                     mobServiceController = new ServiceController("WiRNS");
-                    string obLDPath = "Win32_Service.Name='" + mobServiceController.ServiceName + "'";
-                    ManagementObject obLDisk = new ManagementObject(obLDPath);
-                    obLDisk.Get();
+                    string servicePath = "Win32_Service.Name='" + mobServiceController.ServiceName + "'";
+                    ManagementObject service = new ManagementObject(servicePath);
+                    service.Get();
 
-                    if (obLDisk["StartMode"].ToString() != "Disabled")
+                    if (service["StartMode"].ToString() != "Disabled")
                     {
                         iDoService = true;
                         try
