@@ -1620,9 +1620,9 @@ namespace WiRNS.Replay
 			return progRecord;
 		}
 
-		public static string ReplaceUTF8InString(string SamIAm)
+		public static string ReplaceUTF8InString(string text)
 		{
-			return WiRNSMain.ReplaceUTF8InString(SamIAm);
+			return WiRNSMain.ReplaceUTF8InString(text);
 		}
 
 		internal class ReplayChannelGuide
