@@ -186,22 +186,22 @@ namespace WiRNS.PPV.DirecTV
 					
 				while (enumerator.MoveNext()) 
 				{
-					PPVPrograms station_ecord = (PPVPrograms) enumerator.Current;
+					PPVPrograms programRecord = (PPVPrograms) enumerator.Current;
 
-					sCur = station_ecord.sProgramID;
+					sCur = programRecord.sProgramID;
 					if(sCur != sLast)
 					{
 						//first get rid of old entries
-						string query2 = String.Format("DELETE FROM programs WHERE id = '{0}'",Escape(station_ecord.sProgramID));
+						string query2 = String.Format("DELETE FROM programs WHERE id = '{0}'",Escape(programRecord.sProgramID));
 						cmd1.CommandText = query2;
 						cmd1.ExecuteNonQuery();
 						sLast = sCur;
 					}
-					string sEPGID = station_ecord.sEPGID.Substring(1);
+					string sEPGID = programRecord.sEPGID.Substring(1);
 					
 					string sValues3 = String.Format("VALUES ('{0}','{1}','{2}','{3}', '{4}','{5}','{6}','{7}','{8}','{9}','{10}')",
-						Escape(station_ecord.sProgramID), Escape(sEPGID), station_ecord.sTitle, " ", station_ecord.sDescription,
-						"PG-13", Escape(station_ecord.sStars), " ", Escape(station_ecord.sProgramYear), "Drama", " ");
+						Escape(programRecord.sProgramID), Escape(sEPGID), programRecord.sTitle, " ", programRecord.sDescription,
+						"PG-13", Escape(programRecord.sStars), " ", Escape(programRecord.sProgramYear), "Drama", " ");
 					
 					cmd1.CommandText = "INSERT into programs (id, series, title, subtitle, description, mpaaRating, starRating, runtime, year, showType, colorCode)" +
 						sValues3;
