@@ -118,6 +118,11 @@ namespace WiRNS.Tests
 			for (int i = 0; i < 50 && IvsRows("SELECT showid FROM ivsxfer WHERE MPGBytes = '100000'").Length == 0; i++)
 				Thread.Sleep(100);
 			Assert.Equal(new string[] { "Nova|Black Holes|Send|127.0.0.1|127.0.0.1|100000|False" }, IvsRows("SELECT showTitle, showEpisode, Action, ReplayIP, RecipientIP, MPGBytes, Denied FROM ivsxfer"));
+			// The tracker shows a title and a peer's nickname with markup or braces as text.
+			Ivs("UPDATE ivsxfer SET showTitle = 'Nova <Live> {x}', RecipientNickName = 'Bob <Home>'");
+			string tracker = ServerFixture.Get("/manage/DoIVSTracker");
+			Assert.Contains(">Nova &lt;Live&gt; {x}</A>", tracker);
+			Assert.Contains("Bob &lt;Home&gt;", tracker);
 
 			Assert.Contains("2001 File Not Found", Request(chunk.Replace(ReplayTests.showTime + ".mpg", "1.mpg") + "0"));
 			Ivs("UPDATE ivsxfer SET Denied = 'True'");

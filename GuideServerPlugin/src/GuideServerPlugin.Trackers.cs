@@ -138,10 +138,10 @@ namespace WiRNS
 						DateTime time2 = time1.ToLocalTime();
 						string rectime = time2.ToString("G", WiRNSMain.dtf);
 
-						string title = "<i>" + xf.showTitle;
+						string title = "<i>" + HttpUtility.HtmlEncode(xf.showTitle);
 						if (xf.showEpisode != "")
 						{
-							title += ": " + xf.showEpisode;
+							title += ": " + HttpUtility.HtmlEncode(xf.showEpisode);
 						}
 						title += "</i>";
 						if (xf.MPGSize > 0)
@@ -210,7 +210,7 @@ namespace WiRNS
 						}
 						buf.AppendFormat("\n<TR CLASS=\"" + rowcolor + "\" ID=\"R" + xf.key + "\" CLASS=\"\"  STYLE=\"font-size: 10pt;font-family: verdana;\">"
 							+ (fromisn == "" ? "<TD>{3}</TD>" : "<TD><A onmouseover=\"popup('" + fromisn + "','lavender')\" onmouseout=\"kill()\" HREF=\"" + frompag + "\">{3}</A></TD>")
-							+ "<TD><A onmouseover=\"popup('" + title.Replace("'", "\\'").Replace("\"", "\\'\\'") + "','lavender')\" onmouseout=\"kill()\" HREF=\"javascript://\">{0}</A></TD>"
+							+ "<TD><A onmouseover=\"popup('" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(title)).Replace("{", "{{").Replace("}", "}}") + "','lavender')\" onmouseout=\"kill()\" HREF=\"javascript://\">{0}</A></TD>"
 							+ "<TD>{1}</TD>"
 							+ (toisn == "" ? "<TD>{4}</TD>" : "<TD><A onmouseover=\"popup('" + toisn + "','lavender')\" onmouseout=\"kill()\" HREF=\"" + topag + "\">{4}</A></TD>")
 							+ "<TD ALIGN=\"RIGHT\">{2}" + pcent + "</TD>"
@@ -225,7 +225,7 @@ namespace WiRNS
 							+ "<INPUT TYPE=\"SUBMIT\" NAME=\"submit\" VALUE=\"Delete\""
 								+ disable + "onclick=\"delTrack('R" + xf.key
 								+ "')\" STYLE=\"font-size: 7pt;font-family: verdana;width: 45px; background-color: #FF0000\">",
-							WiRNSMain.sqlUnEscape(xf.showTitle), xf.Action, xf.Percent, nickname, tonickname, xf.EstCompletion,
+							HttpUtility.HtmlEncode(WiRNSMain.sqlUnEscape(xf.showTitle)), xf.Action, xf.Percent, HttpUtility.HtmlEncode(nickname), HttpUtility.HtmlEncode(tonickname), xf.EstCompletion,
 							WiRNSMain.MakeTime(xf.LastUpdate).ToLocalTime().ToString("G", WiRNSMain.dtf),
 							xf.xferRate);
 						if (xf.Action == "Send" || wirnsReceive)
