@@ -35,6 +35,7 @@ namespace WiRNS.Tests
 				box.Stop();
 			GuideUpdateTests.Sql("DELETE FROM replays; DELETE FROM showPaths");
 			ServerFixture.SetConfig("DoLogin", "false");
+			ServerFixture.SetConfig("Offset1", "0");
 			WiRNSMain.SetSecurity();
 		}
 
@@ -118,11 +119,20 @@ namespace WiRNS.Tests
 			GuideUpdateTests.Sql("INSERT INTO lineups (name, included) VALUES ('Cable', 'true')");
 			GuideUpdateTests.Sql("INSERT INTO lineupmaps (name, station, channel, Included) VALUES ('Cable', '1234', '7', 'true')");
 			GuideUpdateTests.Sql("INSERT INTO stations (id, callSign) VALUES ('1234', 'KQED')");
-			GuideUpdateTests.Sql("INSERT INTO programs (id, title, subtitle, description, year) VALUES ('EP1', 'Nova', 'Black Holes', 'About stars', 0), ('EP2', 'Frontline', 'Votes', '', 0)");
+			GuideUpdateTests.Sql("INSERT INTO programs (id, title, subtitle, description, year) VALUES ('EP1', 'Nova', 'Black Holes', 'About {stars}', 0), ('EP2', 'Frontline', 'Votes', '', 0)");
 			GuideUpdateTests.Sql("INSERT INTO schedules (program, station, unixtime, unixduration, repeat) VALUES ('EP1', '1234', ?, 1800, 'false'), ('EP1', '1234', ?, 1800, 'false'), ('EP2', '1234', ?, 1800, 'false')",
 				later, later - 86400, later);
 			GuideUpdateTests.Sql("INSERT INTO todo (serialnumber, provider, program, station, unixtime, tuning, conflict, PrePad, PostPad, channelType, autorecord, showduration, guideduration, guidetime, " +
-				"channelID, quality, guaranteed) VALUES ('RTV5040DEN', 'Cable', 'EP1', '1234', ?, 7, 0, 0, 0, 3, 1, 1800, 1800, ?, 1001, 0, 1)", later, later);
+				"channelID, quality, guaranteed) VALUES ('RTV5040DEN', 'Cable', 'EP1', '1234', ?, 107, 0, 0, 0, 3, 1, 1800, 1800, ?, 1001, 0, 1), " +
+				"('RTV5040LOFT', 'Cable', 'EP1', '1234', ?, 7, 0, 0, 0, 3, 1, 1800, 1800, ?, 1001, 0, 1)", later, later, later, later);
+			// Den's lineup Cable is its first input, whose offset is 100; Loft has no input of that name.
+			ServerFixture.SetConfig("Offset1", "100");
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-loft");
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=Loft\nmodel=5040\nserial=RTV5040LOFT\nisn=00004-00001-00010\nnickname=Loft\n");
+			File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), ReplayTests.Snapshot(false, "Nova"));
+			DvrBoxServer loft = new DvrBoxServer(folder, ServerFixture.FreePort());
+			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, color, enabled) VALUES ('Loft', 'RTV5040LOFT', ?, 5040, ?, 'red', 'true')", "127.0.0.1:" + loft.Port, loft.Port.ToString());
 			StartWithDen();
 
 			string page = ServerFixture.Post("/manage/ShowSearch", "field=title&option=contains&showtitle=ov&SEARCH=Search");
@@ -131,6 +141,10 @@ namespace WiRNS.Tests
 			Assert.DoesNotContain("ShowTime=" + (later - 86400), page);
 			Assert.DoesNotContain("Frontline", page);
 			Assert.Contains("<IMG SRC=\"/img/guideimage/?color=yes&type=record\" BORDER=\"0\" style=\"background-image: url(/img/guideimage/?color=blue&type=single)", page);
+			Assert.Contains("url(/img/guideimage/?color=red&type=single)", page);
+			loft.Stop();
+			// The record image edits the unit's recording at its own time.
+			Assert.Contains("&hour=20&minute=0&duration=", page);
 			page = ServerFixture.Get("/manage/GuideServer");
 			Assert.Contains("<TR><TD ALIGN=\"RIGHT\">7</TD><TD>KQED</TD>", page);
 			Assert.Contains("popUp('/manage/SlotRequest?ShowTime=" + later + "&tmsid=1234", page);
