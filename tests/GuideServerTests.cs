@@ -208,6 +208,9 @@ namespace WiRNS.Tests
 
 			Assert.StartsWith("HTTP/1.1 204", ServerFixture.Post("/manage/ReplayGuideShow", "showID=" + show + "&replayIP=127.0.0.1%3A" + box.Port + "&replay=Den&channelID=1001&action=1&Download=don%27t+d%2Fl"));
 			Assert.Equal(new string[] { "127.0.0.1:" + box.Port + "|" + show + "|Nova - Black Holes" }, GuideUpdateTests.Rows("SELECT replay, showid, filename FROM downloadshows"));
+			// Sending the channel's future shows queues no download.
+			ServerFixture.Post("/manage/ManageReplayShow", "showID=" + show + "&replay=Den&replayIP=127.0.0.1%3A" + box.Port + "&channelID=1001&recipientISN=00004-00001-00002&action=5&submit=Submit");
+			Assert.Single(GuideUpdateTests.Rows("SELECT * FROM downloadshows"));
 			File.WriteAllText(Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide", "Video", show + ".mpg"), "mpeg of the show");
 			// Each play gives its connection to the box back: a third play is answered at once.
 			for (int i = 0; i < 3; i++)

@@ -526,7 +526,7 @@ namespace WiRNS
 		      else
 			  return "<HTML><FONT FACE=\"Verdana\" SIZE=\"2\">Not enough local disk space to download " + HttpUtility.HtmlEncode(program) + ".</FONT><BR>";
 		  }
-		  else if(action=="1" || action=="5" )
+		  else if(action=="1")
 		  {
                       durSecs = Convert.ToInt32(fileSize.Remove(fileSize.Length - 1, 1)) * 60;
                       WiRNSMain.waitForQueue();
