@@ -273,7 +273,7 @@ namespace WiRNS.Tests
 		public void RemapFilesRenameTheLineupMoveAndDropChannelsAndAddChannels()
 		{
 			File.WriteAllText(Path.Combine(server.DataPath, "remapProvider.txt"), "# key|name|device|type\nCable A|My Cable|Y|Digital\n");
-			File.WriteAllText(Path.Combine(server.DataPath, "remapchan.csv"), "# Don't include new channels\n2,WAAA,12,WAAAHD,true,My Cable\n");
+			File.WriteAllText(Path.Combine(server.DataPath, "remapchan.csv"), "# Don't include new channels\n4,WBBB,14,,false\n2,WAAA,12,WAAAHD,true,My Cable\n");
 			File.WriteAllText(Path.Combine(server.DataPath, "addchannels.csv"), "99,INFO,My Cable\n");
 			ListingsServer service = Service();
 			try
@@ -281,7 +281,7 @@ namespace WiRNS.Tests
 				Sql("UPDATE replays SET lineup1 = 'My Cable'; INSERT INTO lineups (name, included) VALUES ('My Cable', 'true')");
 				Update(server);
 				Assert.Equal(new string[] { "My Cable|Y|Digital|10001|true" }, Rows("SELECT name, device, type, postalCode, included FROM lineups WHERE name = 'My Cable'"));
-				Assert.Equal(new string[] { "My Cable|10001|12|true|2", "My Cable|10002|4|false|4", "My Cable|99737870|99|true|99" },
+				Assert.Equal(new string[] { "My Cable|10001|12|true|2", "My Cable|10002|14|false|4", "My Cable|99737870|99|true|99" },
 					Rows("SELECT name, station, channel, Included, originalChannel FROM lineupmaps ORDER BY station"));
 				Assert.Equal(new string[] { "10001|WAAAHD|WAAA", "10002|WBBB|WBBB", "99737870|INFO|INFO" }, Rows("SELECT id, callSign, originalCallSign FROM stations ORDER BY id"));
 				Assert.Equal(2, Rows("SELECT * FROM schedules WHERE station = '10001'").Length);

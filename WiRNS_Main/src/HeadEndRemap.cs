@@ -68,7 +68,7 @@ namespace WiRNS
 						olddata = true;
 						stuff = toread.Split(',');
 						if (stuff[0].Equals(oldchan) && stuff[1].Equals(oldCS) &&
-							(stuff[5] == null || stuff[5].Equals(provider)))
+							(stuff.Length < 6 || stuff[5].Equals(provider)))
 						{
 							if (stuff[4] != null && stuff[4].Length > 0)
 							{
