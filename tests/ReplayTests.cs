@@ -177,6 +177,11 @@ namespace WiRNS.Tests
 				server.Restart();
 
 				byte[] guide = File.ReadAllBytes(Path.Combine(server.DataPath, serial, "guide.dat"));
+				// A rebuild in the same run gives the same guide.
+				ServerFixture.Get("/manage/ReplayGuideUpdate");
+				for (int i = 0; i < 100 && WiRNSMain.IsReplayUpdating(); i++)
+					Thread.Sleep(100);
+				Assert.Equal(guide, File.ReadAllBytes(Path.Combine(server.DataPath, serial, "guide.dat")));
 				Assert.Equal(serial.StartsWith("RTV4") ? 0x00050001 : 2, WiRNSMain.ReplayByteToInt(guide, 0, 4));
 				Assert.Equal(expected, String.Join("|", GuideUpdateTests.Rows("SELECT program, episode, description, duration, quality, showid, channel, Category FROM replayguide WHERE serialnumber = ? ORDER BY showid", serial)));
 				Assert.Equal(1000, WiRNSMain.ReplayByteToLong(new ReplayGuide("Home", serial).GetReplayShow(showTime), 428, 8));

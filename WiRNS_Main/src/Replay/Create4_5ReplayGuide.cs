@@ -11,8 +11,7 @@ using System.ComponentModel;
 namespace WiRNS.Replay {
     /// <summary>
     /// All record state lives in static fields that each Get call overwrites, so only one record
-    /// can be built at a time. Fields a call does not set, such as SortHint, TvRating or Flags on
-    /// the channel path, keep whatever the previous call left there.
+    /// can be built at a time.
     /// </summary>
     public class Create4_5ReplayGuide
     {
@@ -77,6 +76,13 @@ namespace WiRNS.Replay {
             InputSource = 3;
             UseTuner = 1;
             ChannelFlag = 4;
+            // The show fields a channel record does not set are cleared, so none is left from the
+            // last show record built.
+            SortHint = 0;
+            TvRating = 0;
+            ProgramFlag = 0;
+            MovieRecord = 0;
+            Flags = 0;
                        
 
             // A tuning of 65535 together with a "Line..." station ID marks a line input instead of

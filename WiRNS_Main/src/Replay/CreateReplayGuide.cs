@@ -129,6 +129,13 @@ namespace WiRNS.Replay
             InputSource=3;
             UseTuner=1;
 			ChannelFlag = 4;
+            // The show fields a channel record does not set are cleared, so none is left from the
+            // last show record built.
+            SortHint=0;
+            TvRating=0;
+            ProgramFlag=0;
+            MovieRecord=0L;
+            Flags=0L;
             // A tuning of 65535 with a station id starting "Line" marks a line input, not a tuner
             // channel. The last character of the id must be a digit, which becomes the input
             // source (for example, "Line2" gives 2). Any other last character makes Convert throw.
