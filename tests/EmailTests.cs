@@ -87,6 +87,8 @@ namespace WiRNS.Tests
 			Mail("6", "poopli-robot@volpe.com", "ReplayTV show request", "Dave has requested that you send the following show:\r\nShow: Frontline\r\nEpisode: The Wall\r\n" +
 				"Origin RTV: 00004-00001-00007 (Kitchen)\r\nDestination RTV: 00004-00001-00008\r\nRecorded on: 2007-03-15 20:00 PT");
 			Mail("7", "Alice <alice@example.com>", "Hello", "Is requesting too much, recorded on a whim.");
+			Mail("8", "poopli-robot@volpe.com", "ReplayTV Show Request - Request Canceled", "Dave has requested that you send the following show:\r\nShow: Frontline\r\nEpisode: The Wall\r\n" +
+				"Origin RTV: 00004-00001-00007 (Kitchen)\r\nDestination RTV: 00004-00001-00008\r\nRecorded on: 2007-03-15 20:00 PT");
 			Settings("pop3", false, mail.Port);
 
 			server.Restart();
@@ -100,9 +102,9 @@ namespace WiRNS.Tests
 				"Bob|Nova|Nova|00004-00001-00002|Pending|Poopli|Den|00004-00001-00003",
 				"Bob|Seinfeld|The Contest|00004-00001-00002|Cancelled|Poopli|Den|00004-00001-00003",
 				"Carol|Cosmos|The Shores|00004-00001-00005|Pending|IVSBase||",
-				"Dave|Frontline|The Wall|00004-00001-00008|Pending|Voopli|Kitchen|00004-00001-00007" },
+				"Dave|Frontline|The Wall|00004-00001-00008|Cancelled|Voopli|Kitchen|00004-00001-00007" },
 				GuideUpdateTests.Rows("SELECT requester, title, episode, isn, status, source, localReplay, localISN FROM sendRequests ORDER BY requester, title"));
-			Assert.Equal(3, WiRNSMain.SendPending);
+			Assert.Equal(2, WiRNSMain.SendPending);
 		}
 
 		[Fact]

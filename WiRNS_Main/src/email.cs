@@ -239,7 +239,7 @@ namespace WiRNS
 								//Find messages from Poopli, IVSBase, or Voopli
 								if (emailText.IndexOf("Subject:") >= 0)
 								{
-									if ((emailText.IndexOf("ReplayTV show request") >= 0 && (emailText.IndexOf("ReplayTV Show Request - Request Canceled") >= 0 || emailText.IndexOf("ReplayTV Show Request -") < 0)) || emailText.IndexOf("New show request") >= 0)
+									if ((emailText.ToLower().IndexOf("replaytv show request") >= 0 && (emailText.IndexOf("ReplayTV Show Request - Request Canceled") >= 0 || emailText.IndexOf("ReplayTV Show Request -") < 0)) || emailText.IndexOf("New show request") >= 0)
 									{
 										emailType = "send";
 										if (emailText.IndexOf("ReplayTV show request has been deleted") >= 0 
@@ -398,7 +398,7 @@ namespace WiRNS
 									//Find messages from Poopli, IVSBase, or Voopli
 									if (emailText.IndexOf("Subject:") >= 0)
 									{
-										if ((emailText.IndexOf("ReplayTV show request") >= 0 && (emailText.IndexOf("ReplayTV Show Request - Request Canceled") >= 0 || emailText.IndexOf("ReplayTV Show Request -") < 0)) || emailText.IndexOf("New show request") >= 0)
+										if ((emailText.ToLower().IndexOf("replaytv show request") >= 0 && (emailText.IndexOf("ReplayTV Show Request - Request Canceled") >= 0 || emailText.IndexOf("ReplayTV Show Request -") < 0)) || emailText.IndexOf("New show request") >= 0)
 										{
 											emailType = "send";
 											if (emailText.IndexOf("ReplayTV show request has been deleted") >= 0 
@@ -584,7 +584,7 @@ namespace WiRNS
 								//Find messages from Poopli, IVSBase, or Voopli
 								if (emailText.IndexOf("Subject:") >= 0)
 								{
-									if ((emailText.IndexOf("ReplayTV show request") >= 0 && (emailText.IndexOf("ReplayTV Show Request - Request Canceled") >= 0 || emailText.IndexOf("ReplayTV Show Request -") < 0)) || emailText.IndexOf("New show request") >= 0)
+									if ((emailText.ToLower().IndexOf("replaytv show request") >= 0 && (emailText.IndexOf("ReplayTV Show Request - Request Canceled") >= 0 || emailText.IndexOf("ReplayTV Show Request -") < 0)) || emailText.IndexOf("New show request") >= 0)
 									{
 										emailType = "send";
 										if (emailText.IndexOf("ReplayTV show request has been deleted") >= 0 
