@@ -392,6 +392,7 @@ namespace WiRNS
 						}
 						Bitmap bmp = new Bitmap(strBMP);
 						bmp.Save(strJPG, ImageFormat.Jpeg);
+						bmp.Dispose();
 					}
 				}
 			}
