@@ -517,6 +517,7 @@ namespace WiRNS
 				string date = String.Format("{0:r}", DateTime.Now);
 				byte[] show = new byte[0];
 
+				using (webResp)
 				{
 					int nbytes;
 					while ((nbytes = strm.Read(read, 0, read.Length)) > 0)
