@@ -84,11 +84,11 @@ namespace WiRNS.Tests
 			Mail("3", poopli, "ReplayTV show request has been deleted.", "Bob has deleted the request for Seinfeld, The Contest recorded on 2007/03/15 20:00 on NBC.");
 			File.Copy(Path.Combine(mailbox, "2.eml"), Path.Combine(mailbox, "4.eml"));
 			Mail("5", "No_replies@ivsbase.com", "New show request has been posted", "IVS Base member Carol (ISN# 00004-00001-00005) is requesting \"Cosmos - The Shores\" shown on 2007-03-15 20:00:00 on PBS.");
-			Mail("6", "poopli-robot@volpe.com", "ReplayTV show request", "Dave has requested that you send the following show:\r\nShow: Frontline\r\nEpisode: The Wall\r\n" +
-				"Origin RTV: 00004-00001-00007 (Kitchen)\r\nDestination RTV: 00004-00001-00008\r\nRecorded on: 2007-03-15 20:00 PT");
+			string voopli = "Dave has requested that you send the following show:\r\nShow: Frontline\r\nEpisode: The Wall\r\n" +
+				"Origin RTV: 00004-00001-00007 (Kitchen)\r\nDestination RTV: 00004-00001-00008\r\nRecorded on: 2007-03-15 20:00 PT";
+			Mail("6", "poopli-robot@volpe.com", "ReplayTV show request", voopli);
 			Mail("7", "Alice <alice@example.com>", "Hello", "Is requesting too much, recorded on a whim.");
-			Mail("8", "poopli-robot@volpe.com", "ReplayTV Show Request - Request Canceled", "Dave has requested that you send the following show:\r\nShow: Frontline\r\nEpisode: The Wall\r\n" +
-				"Origin RTV: 00004-00001-00007 (Kitchen)\r\nDestination RTV: 00004-00001-00008\r\nRecorded on: 2007-03-15 20:00 PT");
+			Mail("8", "poopli-robot@volpe.com", "ReplayTV Show Request - Request Canceled", voopli);
 			Settings("pop3", false, mail.Port);
 
 			server.Restart();

@@ -45,14 +45,22 @@ namespace WiRNS.Tests
 		/// </summary>
 		private void StartWithDen(string name = "Den", string title = "Nova")
 		{
-			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-guide");
-			Directory.CreateDirectory(Path.Combine(folder, "Video"));
-			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=Den\nmodel=5040\nserial=RTV5040DEN\nisn=00004-00001-00009\nnickname=Den Box\n");
-			File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), ReplayTests.Snapshot(false, title));
-			box = new DvrBoxServer(folder, ServerFixture.FreePort());
+			box = Box("box-guide", "name=Den\nmodel=5040\nserial=RTV5040DEN\nisn=00004-00001-00009\nnickname=Den Box\n", title);
 			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, color, isn, lineup1, enabled) VALUES (?, 'RTV5040DEN', ?, 5040, ?, 'blue', '00004-00001-00009', 'Cable', 'true')",
 				name, "127.0.0.1:" + box.Port, box.Port.ToString());
 			server.Restart();
+		}
+
+		/// <summary>
+		/// A box from its folder beside the data folder: its unit.txt and a snapshot of the show title.
+		/// </summary>
+		private DvrBoxServer Box(string folderName, string unit, string title)
+		{
+			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), folderName);
+			Directory.CreateDirectory(Path.Combine(folder, "Video"));
+			File.WriteAllText(Path.Combine(folder, "unit.txt"), unit);
+			File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), ReplayTests.Snapshot(false, title));
+			return new DvrBoxServer(folder, ServerFixture.FreePort());
 		}
 
 		[Fact]
@@ -127,11 +135,7 @@ namespace WiRNS.Tests
 				"('RTV5040LOFT', 'Cable', 'EP1', '1234', ?, 7, 0, 0, 0, 3, 1, 1800, 1800, ?, 1001, 0, 1)", later, later, later, later);
 			// Den's lineup Cable is its first input, whose offset is 100; Loft has no input of that name.
 			ServerFixture.SetConfig("Offset1", "100");
-			string folder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-loft");
-			Directory.CreateDirectory(folder);
-			File.WriteAllText(Path.Combine(folder, "unit.txt"), "name=Loft\nmodel=5040\nserial=RTV5040LOFT\nisn=00004-00001-00010\nnickname=Loft\n");
-			File.WriteAllBytes(Path.Combine(folder, "snapshot.dat"), ReplayTests.Snapshot(false, "Nova"));
-			DvrBoxServer loft = new DvrBoxServer(folder, ServerFixture.FreePort());
+			DvrBoxServer loft = Box("box-loft", "name=Loft\nmodel=5040\nserial=RTV5040LOFT\nisn=00004-00001-00010\nnickname=Loft\n", "Nova");
 			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, color, enabled) VALUES ('Loft', 'RTV5040LOFT', ?, 5040, ?, 'red', 'true')", "127.0.0.1:" + loft.Port, loft.Port.ToString());
 			StartWithDen();
 
@@ -233,11 +237,7 @@ namespace WiRNS.Tests
 			string shows = Path.Combine(Path.GetDirectoryName(server.DataPath), "shows-later");
 			Directory.CreateDirectory(shows);
 			GuideUpdateTests.Sql("DELETE FROM showPaths; INSERT INTO showPaths (path, enabled) VALUES (?, 'true')", shows);
-			string loftFolder = Path.Combine(Path.GetDirectoryName(server.DataPath), "box-loft");
-			Directory.CreateDirectory(Path.Combine(loftFolder, "Video"));
-			File.WriteAllText(Path.Combine(loftFolder, "unit.txt"), "name=Loft\nmodel=5040\nserial=RTV5040LOFT\nisn=00004-00001-00008\nnickname=Loft\n");
-			File.WriteAllBytes(Path.Combine(loftFolder, "snapshot.dat"), ReplayTests.Snapshot(false, "Frontline"));
-			DvrBoxServer loft = new DvrBoxServer(loftFolder, ServerFixture.FreePort());
+			DvrBoxServer loft = Box("box-loft", "name=Loft\nmodel=5040\nserial=RTV5040LOFT\nisn=00004-00001-00008\nnickname=Loft\n", "Frontline");
 			GuideUpdateTests.Sql("INSERT INTO replays (name, serialnumber, ipaddress, type, port, enabled) VALUES ('Loft', 'RTV5040LOFT', ?, 5040, ?, 'true')", "127.0.0.1:" + loft.Port, loft.Port.ToString());
 			try
 			{
